@@ -1,0 +1,40 @@
+using Cyrilia.WhatsApp.Domain.Messaging;
+
+namespace Cyrilia.WhatsApp.Application.Reporting;
+
+public sealed record MessageReportPeriodMetric(
+    DateTime PeriodUtc,
+    long Created,
+    long Sent,
+    long Pending,
+    long RetryScheduled,
+    long Failed,
+    long DeadLetter);
+
+public sealed record MessageReportBreakdownItem(
+    string Name,
+    long Total,
+    long Sent,
+    long Failed,
+    long DeadLetter);
+
+public sealed record MessageReportErrorItem(
+    string ErrorCode,
+    long Occurrences);
+
+/// <summary>
+/// Record equality compares every field, so two rows with the same MessageId are unequal once
+/// State, AttemptCount or any timestamp differs.
+/// </summary>
+public sealed record MessageReportMessageItem(
+    long MessageId,
+    DateTime CreatedUtc,
+    DateTime? SentUtc,
+    DateTime StateChangedUtc,
+    DateTime EventUtc,
+    string AccountName,
+    string RecipientMasked,
+    string Operation,
+    OutboundMessageState State,
+    int AttemptCount,
+    string LastErrorCode);

@@ -1,0 +1,6 @@
+namespace System.Runtime.CompilerServices;
+
+/// <summary>
+/// Lets records and init accessors compile on .NET Framework, which lacks this type.
+/// </summary>
+internal sealed class IsExternalInit;

@@ -1,0 +1,6 @@
+using System.Windows.Controls;
+
+namespace Cyrilia.WhatsApp.Desktop.Presentation.SystemAdministration
+{
+    public partial class WorkerServiceView : UserControl { public WorkerServiceView() => InitializeComponent(); }
+}

@@ -1,0 +1,24 @@
+using Microsoft.Extensions.Logging;
+
+namespace Cyrilia.WhatsApp.Desktop.ViewModels;
+
+/// <summary>
+/// Ids 4500–4504 are written with each entry; renumbering separates new entries from older ones of
+/// the same kind.
+/// </summary>
+internal static class DesktopLogEvents
+{
+    internal static readonly EventId OperationFailed = new(4500, nameof(OperationFailed));
+
+    internal static readonly EventId CredentialStoreFailed =
+        new(4501, nameof(CredentialStoreFailed));
+
+    internal static readonly EventId ManualSendQueued =
+        new(4502, nameof(ManualSendQueued));
+
+    internal static readonly EventId UiOperationFailed =
+        new(4503, nameof(UiOperationFailed));
+
+    internal static readonly EventId AuthorizationDenied =
+        new(4504, nameof(AuthorizationDenied));
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Cyrilia.WhatsApp.Desktop.Views;
+
+public partial class PublishedExchangeRatesView : UserControl
+{
+    /// <summary>
+    /// No code-behind logic; all behaviour is declared in XAML.
+    /// </summary>
+    public PublishedExchangeRatesView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Cyrilia.WhatsApp.Desktop.Views;
+
+public partial class ReportsView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; any behaviour belongs in the view model.
+    /// </summary>
+    public ReportsView()
+    {
+        InitializeComponent();
+    }
+}

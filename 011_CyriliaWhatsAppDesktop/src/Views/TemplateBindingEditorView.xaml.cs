@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Cyrilia.WhatsApp.Desktop.Views;
+
+public partial class TemplateBindingEditorView : UserControl
+{
+    /// <summary>
+    /// No code-behind logic; all behaviour is declared in XAML.
+    /// </summary>
+    public TemplateBindingEditorView() => InitializeComponent();
+}
