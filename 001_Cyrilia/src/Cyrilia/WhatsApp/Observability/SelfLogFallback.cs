@@ -31,6 +31,27 @@ internal sealed partial class SelfLogFallback : IDisposable
         Write(message);
     }
 
+    private void Write(string message)
+    {
+        lock (_gate)
+        {
+            if (_disposed)
+                return;
+            try
+            {
+                // The file is capped at MaximumBytes; later lines are dropped rather than rolled.
+                var file = new FileInfo(_path);
+                if (file.Exists && file.Length >= MaximumBytes)
+                    return;
+                File.AppendAllText(_path, DateTime.UtcNow.ToString("O") + " " + message + Environment.NewLine);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                // Self-log failures have nowhere else to go.
+            }
+        }
+    }
+
     public void Dispose()
     {
         // Set before disabling so a write racing with disposal can see the flag.
