@@ -76,7 +76,7 @@ namespace Cyrilia.WhatsApp.Provider.Belritra
                 {
                     // Any status other than 202 is returned as a result, not thrown. The kind
                     // depends on the status alone.
-                    TemplateSubmitKind kind = IsRejected(statusCode.Value) ? TemplateSubmitKind.RejectedBeforeAcceptance : TemplateSubmitKind.UnknownAfterUpload; int? code = statusCode; string error = await ErrorCodeAsync(response, deadline.Token).ConfigureAwait(false);
+                    TemplateSubmitKind kind = IsRejected(statusCode.Value) ? TemplateSubmitKind.Rejected : TemplateSubmitKind.UnknownOutcome; int? code = statusCode; string error = await ErrorCodeAsync(response, deadline.Token).ConfigureAwait(false);
                     return new TemplateSubmitResult(kind, null, code, error, RetryAfter(response));
                 }
                 using JsonDocument document = await ReadObjectAsync(response, 64 * 1024, deadline.Token).ConfigureAwait(false);
@@ -91,7 +91,7 @@ namespace Cyrilia.WhatsApp.Provider.Belritra
             {
                 // With no status yet, the outcome is UnknownAfterUpload. A rejecting 4xx whose
                 // body could not be read still counts as rejected.
-                return new TemplateSubmitResult(statusCode.HasValue && IsRejected(statusCode.Value) ? TemplateSubmitKind.RejectedBeforeAcceptance : TemplateSubmitKind.UnknownAfterUpload,
+                return new TemplateSubmitResult(statusCode.HasValue && IsRejected(statusCode.Value) ? TemplateSubmitKind.Rejected : TemplateSubmitKind.UnknownOutcome,
                     null, statusCode, FailureCode(exception), null);
             }
         }

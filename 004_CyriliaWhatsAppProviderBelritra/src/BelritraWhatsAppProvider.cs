@@ -31,7 +31,7 @@ public sealed class BelritraWhatsAppProvider : IWhatsAppProvider, IWhatsAppProvi
 
     public Task<ProviderSendResult> SendTextAsync(ProviderTextSendRequest request, CancellationToken cancellationToken)
     {
-        Guard.NotNull(request);
+        Guard.NotNull(request, nameof(request));
         return SendCoreAsync("api/messaging/send", new SendTextPayload(
             RequireSessionReference(request.DeviceId),
             NormalizeChatId(request.Recipient, request.RecipientKind),
@@ -52,7 +52,7 @@ public sealed class BelritraWhatsAppProvider : IWhatsAppProvider, IWhatsAppProvi
 
     public Task<ProviderSendResult> SendFileAsync(ProviderFileSendRequest request, CancellationToken cancellationToken)
     {
-        Guard.NotNull(request);
+        Guard.NotNull(request, nameof(request));
         var contract = GetFileContract(request.FileName);
         return SendCoreAsync("api/messaging/send-file", new SendFilePayload(
             RequireSessionReference(request.DeviceId),
@@ -77,7 +77,7 @@ public sealed class BelritraWhatsAppProvider : IWhatsAppProvider, IWhatsAppProvi
             // Only the first 4096 bytes of the body are read. A longer duplicate-error body may be
             // cut off and then fail JSON parsing.
             var body = await BelritraHttpSupport.ReadBoundedBodyAsync(response, cancellationToken, 4096).ConfigureAwait(false);
-            // A 409 whose JSON body carries the duplicate code maps to InvalidRequest, so the same
+            // A 409 whose JSON body carries the duplicate code maps to PermanentFailure, so the same
             // content is not resent. Any other non-success status is classified from the status
             // code alone.
             if (!response.IsSuccessStatusCode)
@@ -104,10 +104,10 @@ public sealed class BelritraWhatsAppProvider : IWhatsAppProvider, IWhatsAppProvi
                     : new ProviderSendResult(false, ProviderResultClass.PermanentFailure, reference, "SEND_FAILED", ErrorText(sendResponse.ErrorMessage));
             return new ProviderSendResult(true, ProviderResultClass.Success, reference);
         }
-        catch (ProviderAuthenticationRequiredException ex) { return new(false, ProviderResultClass.NeedsLogin, null, "NO_TOKEN", ex.Message); }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return new(false, ProviderResultClass.RetryableFailure, null, "TIMEOUT", "Provider request timed out."); }
-        catch (HttpRequestException ex) { return new(false, ProviderResultClass.RetryableFailure, null, ex.GetType().Name, "Provider HTTP request failed."); }
-        catch (ArgumentException ex) { return new(false, ProviderResultClass.InvalidRequest, null, "INVALID_REQUEST", ex.Message); }
+        catch (ProviderAuthenticationRequiredException ex) { return new(false, ProviderResultClass.Unauthorized, null, "NO_TOKEN", ex.Message); }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return new(false, ProviderResultClass.TransientFailure, null, "TIMEOUT", "Provider request timed out."); }
+        catch (HttpRequestException ex) { return new(false, ProviderResultClass.TransientFailure, null, ex.GetType().Name, "Provider HTTP request failed."); }
+        catch (ArgumentException ex) { return new(false, ProviderResultClass.PermanentFailure, null, "INVALID_REQUEST", ex.Message); }
         catch (Exception ex) { return new(false, ProviderResultClass.PermanentFailure, null, ex.GetType().Name, "Provider adapter failed before a classified response was produced."); }
     }
 
@@ -145,7 +145,7 @@ public sealed class BelritraWhatsAppProvider : IWhatsAppProvider, IWhatsAppProvi
         };
     private static ProviderSendResult InvalidResponse(string message) => new(false, ProviderResultClass.PermanentFailure, null, "INVALID_RESPONSE", message);
     private static ProviderSendResult DuplicateRejected()
-        => new(false, ProviderResultClass.InvalidRequest, null, DuplicateMessageCode,
+        => new(false, ProviderResultClass.PermanentFailure, null, DuplicateMessageCode,
             "Belritra rejected duplicate message content; automatic retry is disabled.");
 
     private static bool IsDuplicateError(string body)
@@ -170,9 +170,9 @@ public sealed class BelritraWhatsAppProvider : IWhatsAppProvider, IWhatsAppProvi
     }
 
     /// <summary>
-    /// This returns without any HTTP call, classed as an invalid request.
+    /// This returns without any HTTP call, classed as a permanent failure.
     /// </summary>
-    private static ProviderSendResult Unsupported(string feature) => new(false, ProviderResultClass.InvalidRequest, null, "UNSUPPORTED_BY_BELRITRA_CONTRACT", feature + " are not present in the supplied Belritra client contract.");
+    private static ProviderSendResult Unsupported(string feature) => new(false, ProviderResultClass.PermanentFailure, null, "UNSUPPORTED_BY_BELRITRA_CONTRACT", feature + " are not present in the supplied Belritra client contract.");
     private static string ErrorText(string? text)
     {
         var safe = BelritraHttpSupport.SanitizeDiagnosticBody(text);
@@ -199,7 +199,7 @@ public static class TemplateRequestSerializer
 {
     public static byte[] SerializeUtf8(FrozenTemplateSendRequest input)
     {
-        Guard.NotNull(input);
+        Guard.NotNull(input, nameof(input));
         // The session must parse as a non-empty GUID, the revision must be at least 1, and Output
         // must be a defined enum member. Any failure is rejected with the same Invalid error.
         if (!Guid.TryParse(input.SessionId, out var session) || session == Guid.Empty || input.TemplateRevision < 1 || !Enum.IsDefined(typeof(ProviderTemplateOutputType), input.Output)) throw TemplateJson.Invalid();

@@ -30,6 +30,8 @@ public sealed record ProviderWhatsAppSession(
 /// <summary>Provider rejected a session operation.</summary>
 public sealed class ProviderSessionOperationException : Exception
 {
+    public ProviderSessionOperationException(int statusCode) : base($"Provider rejected the session operation (HTTP {statusCode}).") => StatusCode = statusCode;
+
     /// <summary>Provider response status code.</summary>
     public int StatusCode { get; }
 }

@@ -7,5 +7,5 @@ public sealed record ProviderSendResult(
     bool Success,
     ProviderResultClass Classification,
     string? ProviderReferenceId,
-    string? ErrorCode,
-    string? ErrorText);
+    string? ErrorCode = null,
+    string? ErrorText = null);
