@@ -29,7 +29,10 @@ internal static class MsiInstallation {
     public static string CreateArguments(string msiPath, string installRoot) {
         string productCode;
         productCode = ReadProductCode(msiPath);
-        bool repair = ShouldRepair(MsiQueryProductState(productCode));
+        return CreateArguments(msiPath, installRoot, ShouldRepair(MsiQueryProductState(productCode)));
+    }
+
+    internal static string CreateArguments(string msiPath, string installRoot, bool repair) {
         string arguments = $"/i \"{msiPath}\" /passive /norestart WIXUI_EXITDIALOGOPTIONALCHECKBOX=0 " +
             $"VELOPACK_INSTALLDIR=\"{installRoot}\"";
         // When the product is already installed, REINSTALL=ALL with mode "amus" makes the same

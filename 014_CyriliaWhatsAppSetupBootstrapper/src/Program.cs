@@ -17,28 +17,11 @@ internal static class Program {
             if (!Environment.Is64BitOperatingSystem) throw new InvalidOperationException("This installer requires Windows x64.");
 
             string installerDirectory = AppContext.BaseDirectory;
-            // Only the top directory is searched, and zero or several matches are both rejected so
-            // the package to install is never ambiguous.
-            string[] msiFiles = Directory.GetFiles(
-                installerDirectory, "EvreVex.Cyrilia.WhatsApp.*.msi", SearchOption.TopDirectoryOnly);
-            if (msiFiles.Length != 1)
-                throw new InvalidOperationException(
-                    "Exactly one matching MSI file must be placed next to the installer.");
-
-            string fresh = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                "EvreVex", "CyriliaWhatsApp");
-            string legacy = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                "EvreVex", "Cyrilia WhatsApp");
-            // An existing install is kept where its "current" folder already is; the spaced folder
-            // name is used only when the other has no "current" folder, and a fresh machine gets
-            // the unspaced one.
-            string installRoot = Directory.Exists(Path.Combine(fresh, "current")) ? fresh :
-                Directory.Exists(Path.Combine(legacy, "current")) ? legacy : fresh;
+            string msiFile = FindMsi(installerDirectory);
+            string installRoot = ChooseInstallRoot(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
             // The product code is read and its state checked before the Worker is stopped, so an
             // unreadable package fails without touching the running service.
-            string msiArguments = MsiInstallation.CreateArguments(msiFiles[0], installRoot);
+            string msiArguments = MsiInstallation.CreateArguments(msiFile, installRoot);
             InstallationWorkflow.Run(StopWorkerBeforeReplacingFiles, () => {
                 Console.WriteLine("Step 1/2: Installing Cyrilia WhatsApp files...");
                 return RunAndWait("msiexec.exe", msiArguments,
@@ -73,7 +56,27 @@ internal static class Program {
         }
     }
 
-    
+    internal static string FindMsi(string installerDirectory) {
+        // Only the top directory is searched, and zero or several matches are both rejected so
+        // the package to install is never ambiguous.
+        string[] msiFiles = Directory.GetFiles(
+            installerDirectory, "EvreVex.Cyrilia.WhatsApp.*.msi", SearchOption.TopDirectoryOnly);
+        if (msiFiles.Length != 1)
+            throw new InvalidOperationException(
+                "Exactly one matching MSI file must be placed next to the installer.");
+        return msiFiles[0];
+    }
+
+    internal static string ChooseInstallRoot(string programFiles) {
+        string fresh = Path.Combine(programFiles, "EvreVex", "CyriliaWhatsApp");
+        string legacy = Path.Combine(programFiles, "EvreVex", "Cyrilia WhatsApp");
+        // An existing install is kept where its "current" folder already is; the spaced folder
+        // name is used only when the other has no "current" folder, and a fresh machine gets
+        // the unspaced one.
+        return Directory.Exists(Path.Combine(fresh, "current")) ? fresh :
+            Directory.Exists(Path.Combine(legacy, "current")) ? legacy : fresh;
+    }
+
     /// <summary>
     /// A missing service is not an error, which lets first installs proceed.
     /// </summary>

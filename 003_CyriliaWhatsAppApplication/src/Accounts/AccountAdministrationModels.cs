@@ -1,4 +1,3 @@
-using Cyrilia.WhatsApp.Domain.Enums;
 using System;
 using System.Collections.Generic;
 namespace Cyrilia.WhatsApp.Application.Accounts;

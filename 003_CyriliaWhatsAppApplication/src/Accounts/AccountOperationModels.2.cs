@@ -1,4 +1,3 @@
-using Cyrilia.WhatsApp.Domain.Accounts;
 
 namespace Cyrilia.WhatsApp.Application.Accounts;
 

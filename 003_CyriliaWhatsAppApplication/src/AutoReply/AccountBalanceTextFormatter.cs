@@ -11,7 +11,7 @@ public static class AccountBalanceTextFormatter
 
     public static string Format(AccountBalanceSnapshot snapshot, MoneyFormatOptions? formatOptions = null)
     {
-        Guard.NotNull(snapshot);
+        Guard.NotNull(snapshot, nameof(snapshot));
 
         if (snapshot.Lines.Count == 0)
         {

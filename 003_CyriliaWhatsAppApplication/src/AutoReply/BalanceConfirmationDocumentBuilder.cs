@@ -17,7 +17,7 @@ public static class BalanceConfirmationDocumentBuilder
 
         var fields = new List<DocumentField>
         {
-            new("العميل", snapshot.AccountName, IsHeadline: true),
+            new("العميل", snapshot.AccountName, Emphasize: true),
             new("رقم الحساب", snapshot.AccountNumber ?? string.Empty),
             new("حتى يوم", snapshot.AsOfBusinessDate.ToString("dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture)),
         };
@@ -32,9 +32,9 @@ public static class BalanceConfirmationDocumentBuilder
             // The words are read from the absolute amount rounded with the same format options as
             // the columns.
             var statement = line.Amount < 0
-                ? $"عليكم {LegacyArabicNumberToWords.Read(MoneyTextFormatter.RoundAmount(Math.Abs(line.Amount), formatOptions), useMoneyPlusZeroQuirk: true)} {line.CurrencyName} لا غير"
+                ? $"عليكم {LegacyArabicNumberToWords.Read(MoneyTextFormatter.RoundAmount(Math.Abs(line.Amount), formatOptions))} {line.CurrencyName} لا غير"
                 : line.Amount > 0
-                    ? $"لكم {LegacyArabicNumberToWords.Read(MoneyTextFormatter.RoundAmount(Math.Abs(line.Amount), formatOptions), useMoneyPlusZeroQuirk: true)} {line.CurrencyName} لا غير"
+                    ? $"لكم {LegacyArabicNumberToWords.Read(MoneyTextFormatter.RoundAmount(Math.Abs(line.Amount), formatOptions))} {line.CurrencyName} لا غير"
                     : "صفر";
             // The cell order must match the table headers: currency, debit, credit, statement.
             return (IReadOnlyList<string>)new[] { line.CurrencyName, debit, credit, statement };
@@ -55,6 +55,6 @@ public static class BalanceConfirmationDocumentBuilder
                     ]),
             ],
             Tables: [new DocumentTable(["العملة", "مدين", "دائن", "البيان"], rows)],
-            FooterNote: string.IsNullOrWhiteSpace(confirmationMessage) ? null : confirmationMessage.Trim());
+            Footer: string.IsNullOrWhiteSpace(confirmationMessage) ? null : confirmationMessage.Trim());
     }
 }

@@ -39,7 +39,8 @@ public static class ExchangeRateDocumentBuilder
                         "التاريخ",
                         businessDate.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture))])
             ],
-            [table]);
+            [table],
+            null);
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using Cyrilia.WhatsApp.Application.Integration;
 using Cyrilia.WhatsApp.Application.Ports;
 using Cyrilia.WhatsApp.Compatibility;
-using Cyrilia.WhatsApp.Domain.Integration;
 using System.Text;
 
 namespace Cyrilia.WhatsApp.Application.AutoReply;
@@ -56,7 +55,7 @@ public sealed class HandleAccountBalanceAutoReplyUseCase
         }
 
         // Zero balances are left out unless the setting is on.
-        var includeZeroBalances = await _settings.GetBooleanAsync("AutoReply.IncludeZeroBalances", defaultValue: false, cancellationToken).ConfigureAwait(false);
+        var includeZeroBalances = await _settings.GetBooleanAsync("AutoReply.IncludeZeroBalances", fallback: false, cancellationToken).ConfigureAwait(false);
         var snapshot = await _balanceReader.ReadAsync(compatibility, exchangeAccountId, businessDate, includeZeroBalances, cancellationToken).ConfigureAwait(false);
         var moneyFormatOptions = await Formatting.MoneyFormatOptions.LoadAsync(_settings, cancellationToken).ConfigureAwait(false);
         return await CompleteTextAsync(request, AccountBalanceTextFormatter.Format(snapshot, moneyFormatOptions), cancellationToken).ConfigureAwait(false);

@@ -93,7 +93,7 @@ public sealed class HandleBalanceConfirmationAutoReplyUseCase
             ? null
             : (await this.bindings.ResolveAsync(
                 new TemplateProducerKey(
-                    TemplateProducerKind.AutoReply,
+                    TemplateProducerKind.AutoReplyCommand,
                     accountRequest.AutoReplyCommandId),
                 ManualTemplateDocumentKind.BalanceConfirmation,
                 cancellationToken).ConfigureAwait(false)).Binding;
@@ -133,7 +133,7 @@ public sealed class HandleBalanceConfirmationAutoReplyUseCase
             schema,
             accountId,
             businessDate,
-            includeZero: false,
+            includeZeroBalances: false,
             cancellationToken).ConfigureAwait(false);
 
         if (!balanceSnapshot.Lines.Any())

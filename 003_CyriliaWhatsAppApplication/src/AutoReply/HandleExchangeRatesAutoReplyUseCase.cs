@@ -46,7 +46,7 @@ public sealed class HandleExchangeRatesAutoReplyUseCase
         // image.
         TemplateDeliveryBinding? binding = _bindings is null
             ? null
-            : (await _bindings.ResolveAsync(new TemplateProducerKey(TemplateProducerKind.AutoReply, request.AutoReplyCommandId),
+            : (await _bindings.ResolveAsync(new TemplateProducerKey(TemplateProducerKind.AutoReplyCommand, request.AutoReplyCommandId),
                 ManualTemplateDocumentKind.ExchangeRates, cancellationToken).ConfigureAwait(false)).Binding;
         // A bound template is sent by the template path itself, so the "Send Files" feature check
         // applies only when no such binding exists.

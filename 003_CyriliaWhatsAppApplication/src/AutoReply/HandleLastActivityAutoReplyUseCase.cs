@@ -135,7 +135,7 @@ public sealed class HandleLastActivityAutoReplyUseCase
         byte[] idempotencyHash = Cyrilia.WhatsApp.Compatibility.CryptoCompat.Sha256(
             System.Text.Encoding.UTF8.GetBytes(idempotencyInput));
 
-        AutoReplyCompletionResult result = await queueStore.CompleteWithTextResponseAsync(
+        long result = await queueStore.CompleteWithTextResponseAsync(
             request,
             text,
             idempotencyHash,

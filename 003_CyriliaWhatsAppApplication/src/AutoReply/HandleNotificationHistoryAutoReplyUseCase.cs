@@ -24,7 +24,7 @@ public sealed class HandleNotificationHistoryAutoReplyUseCase
         // The request is rebound to the resolved account so the completion records which account
         // was answered.
         request = request with { NotificationAccountId = selection.Account.NotificationAccountId };
-        TemplateDeliveryBinding? binding = bindings is null ? null : (await bindings.ResolveAsync(new TemplateProducerKey(TemplateProducerKind.ManualReport, request.AutoReplyCommandId),ManualTemplateDocumentKind.NotificationLog,cancellationToken).ConfigureAwait(false)).Binding;
+        TemplateDeliveryBinding? binding = bindings is null ? null : (await bindings.ResolveAsync(new TemplateProducerKey(TemplateProducerKind.AutoReplyCommand, request.AutoReplyCommandId),ManualTemplateDocumentKind.NotificationLog,cancellationToken).ConfigureAwait(false)).Binding;
         // Template delivery needs no file-sending provider feature, which is why the feature check
         // below is skipped for it.
         bool templateDocument = binding is not null && binding.Method==DocumentDeliveryMethod.BelritraTemplate;

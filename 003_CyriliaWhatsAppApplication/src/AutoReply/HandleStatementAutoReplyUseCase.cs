@@ -99,7 +99,7 @@ public sealed class HandleStatementAutoReplyUseCase
         // The resolver is optional in the constructor; when it is absent no binding exists and
         // detailed statements always go through the file feature gate.
         TemplateDeliveryBinding? statementBinding = _bindings is null ? null
-            : (await _bindings.ResolveAsync(new TemplateProducerKey(TemplateProducerKind.AutoReply, request.AutoReplyCommandId), ManualTemplateDocumentKind.DetailedStatement, cancellationToken).ConfigureAwait(false)).Binding;
+            : (await _bindings.ResolveAsync(new TemplateProducerKey(TemplateProducerKind.AutoReplyCommand, request.AutoReplyCommandId), ManualTemplateDocumentKind.DetailedStatement, cancellationToken).ConfigureAwait(false)).Binding;
         // A template binding skips the "Send Files" feature check, because template delivery does
         // not send a rendered file.
         bool templateDelivery = statementBinding?.Method == DocumentDeliveryMethod.BelritraTemplate;

@@ -32,7 +32,7 @@ public sealed class HandleSystemAutoReplyUseCase
         string responseText;
         switch (request.HandlerKind)
         {
-            case AutoReplyHandlerKind.Static:
+            case AutoReplyHandlerKind.StaticText:
                 if (string.IsNullOrWhiteSpace(request.StaticText))
                 {
                     throw new InvalidOperationException("Static Auto Reply command has no response text.");

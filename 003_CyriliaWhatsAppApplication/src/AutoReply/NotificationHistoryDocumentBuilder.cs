@@ -35,7 +35,7 @@ public static class NotificationHistoryDocumentBuilder
                     new DocumentField("رقم الحساب", account.AccountNumber ?? account.ExchangeAccountId),
                     new DocumentField("من", startUtc.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)),
                     new DocumentField("إلى", endUtc.AddDays(-1).ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)),
-                    new DocumentField("عدد السجلات", snapshot.Items.Count.ToString(CultureInfo.InvariantCulture), BidirectionalContent: true)
+                    new DocumentField("عدد السجلات", snapshot.Items.Count.ToString(CultureInfo.InvariantCulture))
                 ])
             ],
             [

@@ -23,7 +23,7 @@ public static class ProviderIncomingMapper
         }
         // Local and Unspecified times are both converted by ToUniversalTime, which treats
         // Unspecified as local time.
-        return new IncomingMessageEnvelope(incoming.ProviderMessageId, incoming.ProviderConversationId, incoming.IsGroup ? IncomingConversationType.Group : IncomingConversationType.Personal, incoming.SenderAddress, sender.Success ? sender.E164 : null, incoming.GroupMemberAddress, groupMember, incoming.ReceiverDeviceAddress, incoming.Content ?? string.Empty, incoming.ReplyToProviderMessageId, incoming.ReceivedUtc.Kind == DateTimeKind.Utc ? incoming.ReceivedUtc : incoming.ReceivedUtc.ToUniversalTime(), incoming.ProviderEventId);
+        return new IncomingMessageEnvelope(incoming.ProviderMessageId, incoming.ProviderConversationId, incoming.IsGroup ? IncomingConversationType.Group : IncomingConversationType.Private, incoming.SenderAddress, sender.Success ? sender.E164 : null, incoming.GroupMemberAddress, groupMember, incoming.ReceiverDeviceAddress, incoming.Content ?? string.Empty, incoming.ReplyToProviderMessageId, incoming.ReceivedUtc.Kind == DateTimeKind.Utc ? incoming.ReceivedUtc : incoming.ReceivedUtc.ToUniversalTime(), incoming.ProviderEventId);
     }
     /// <summary>
     /// "123@x" gives "123"; a leading '@' (index 0) leaves the value unchanged.

@@ -53,3 +53,9 @@ public sealed class DailyEntriesScanUseCase
             NextCursor: cursor);
     }
 }
+
+public sealed record DailyEntriesScanResult(
+    int RowsInspected,
+    int InsertedCount,
+    int DuplicateCount,
+    DailyEntryCursor NextCursor);

@@ -30,7 +30,7 @@ public static class DailyEntryDeliveryPolicy
         {
             // Personal contacts take the account-level settings passed in, not any per-group
             // setting.
-            if (destination.RecipientType == RecipientType.WhatsAppContact)
+            if (destination.RecipientType == RecipientType.PrivatePhone)
                 decisions.Add(new(destination.RecipientType, destination.RecipientAddress,
                     showBalance, contentMode, renderFormat, null, "AccountOperationSetting", null));
             else
@@ -50,7 +50,7 @@ public static class DailyEntryDeliveryPolicy
         // Resolving to no destinations counts as blocked, not as an empty success.
         if (decisions.Count == 0) return Block("NoEnabledDailyEntryDestination");
         if (decisions.Any(x => !Enum.IsDefined(x.ContentMode) ||
-            !Enum.IsDefined(x.RenderFormat) || x.RenderFormat == RenderOutputFormat.None))
+            !Enum.IsDefined(x.RenderFormat)))
             return Block("InvalidDailyEntryContentPolicy");
         return new(decisions, null);
     }

@@ -1,5 +1,4 @@
 using Cyrilia.WhatsApp.Application.Ports;
-using Cyrilia.WhatsApp.Domain.Common;
 
 namespace Cyrilia.WhatsApp.Application.Messaging;
 

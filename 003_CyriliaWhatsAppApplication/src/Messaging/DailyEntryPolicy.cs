@@ -6,12 +6,12 @@ public sealed record DailyEntryDocumentRule(long Id, DailyEntryRuleScope Scope, 
 {
  public TemplateProducerKey Producer => new(TemplateProducerKind.DailyEntryRule, Id);
  public static DailyEntryDocumentRule New(DailyEntryRuleScope scope, long ownerId) =>
-  new(0, scope, ownerId, null, DailyEntryDirection.Either, true, TemplateDeliveryBinding.New(ManualTemplateDocumentKind.DailyEntryNotice));
+  new(0, scope, ownerId, null, DailyEntryDirection.Any, true, TemplateDeliveryBinding.New(ManualTemplateDocumentKind.DailyEntryNotice));
  public void Validate()
  {
   // Default rules must have owner 0; scoped rules need a positive owner.
   if (Id < 0 || !Enum.IsDefined(typeof(DailyEntryRuleScope), Scope) || !Enum.IsDefined(typeof(DailyEntryDirection), Direction) ||
-   (Scope == DailyEntryRuleScope.Default ? OwnerId != 0 : OwnerId <= 0) ||
+   (Scope == DailyEntryRuleScope.General ? OwnerId != 0 : OwnerId <= 0) ||
    Binding.DocumentType != ManualTemplateDocumentKind.DailyEntryNotice)
    throw new ArgumentException("Invalid DailyEntry rule.");
   Document?.Validate(); Binding.Validate(true);
@@ -27,13 +27,13 @@ public static class DailyEntryDocumentRuleResolver
   // Either is rejected here. The caller must supply a concrete direction, and a null group link is
   // allowed.
   document?.Validate(); if (accountId <= 0 || (groupLinkId is <= 0) || direction is not DailyEntryDirection.Positive and not DailyEntryDirection.Negative) throw new ArgumentException("Resolution requires an account and a nonzero direction.");
-  var matches = rules.Where(x => (x.Scope == DailyEntryRuleScope.Default && x.OwnerId == 0) ||
+  var matches = rules.Where(x => (x.Scope == DailyEntryRuleScope.General && x.OwnerId == 0) ||
     (x.Scope == DailyEntryRuleScope.Account && x.OwnerId == accountId) ||
     (x.Scope == DailyEntryRuleScope.GroupLink && groupLinkId == x.OwnerId))
    .Where(x => x.Document is null || x.Document == document)
-   .Where(x => x.Direction is DailyEntryDirection.Either || x.Direction == direction)
+   .Where(x => x.Direction is DailyEntryDirection.Any || x.Direction == direction)
    // GroupLink > Account > Default is intentional singleton inheritance, not destination concatenation.
-   .OrderByDescending(x => x.Scope).ThenByDescending(x => x.Document is not null).ThenByDescending(x => x.Direction is not DailyEntryDirection.Either).ToArray();
+   .OrderByDescending(x => x.Scope).ThenByDescending(x => x.Document is not null).ThenByDescending(x => x.Direction is not DailyEntryDirection.Any).ToArray();
   // With no match, Rule is null, so Disabled stays false.
   if (matches.Length == 0) return new(null, TemplateDeliveryBinding.Local(ManualTemplateDocumentKind.DailyEntryNotice), "InheritedLocalDailyEntryText");
   var first = matches[0];

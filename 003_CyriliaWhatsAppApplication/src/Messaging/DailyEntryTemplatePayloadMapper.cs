@@ -90,14 +90,14 @@ public static class DailyEntryTemplatePayloadMapper
     public static void ValidateContent(
         TemplateDeliveryBinding binding, TransferDeliveryContentMode mode)
     {
-        binding.Validate(requireAutomaticOutput: false);
+        binding.Validate();
         if (!Enum.IsDefined(mode))
             throw new ArgumentException("Invalid content mode.");
         // Text delivery needs no content mode check.
-        if (binding.Method == Cyrilia.WhatsApp.Domain.AccountOutboundDeliveryMethod.Text)
+        if (binding.Method == DocumentDeliveryMethod.LocalGeneration)
             return;
-        // Document output accepts only TextOnly mode.
-        if (binding.Output == Cyrilia.WhatsApp.Provider.Abstractions.ProviderTemplateOutputType.Document)
+        // Text output accepts only TextOnly mode.
+        if (binding.Output == Cyrilia.WhatsApp.Provider.Abstractions.ProviderTemplateOutputType.Text)
         {
             if (mode != TransferDeliveryContentMode.TextOnly)
                 throw new TemplateContentModeException(

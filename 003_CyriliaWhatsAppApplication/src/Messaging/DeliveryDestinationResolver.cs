@@ -11,8 +11,8 @@ public static class DeliveryDestinationResolver
         IEnumerable<string> enabledGroupIds,
         IEnumerable<string>? groupOnlyPrivateExceptions = null)
     {
-        Guard.NotNull(enabledPrivatePhones);
-        Guard.NotNull(enabledGroupIds);
+        Guard.NotNull(enabledPrivatePhones, nameof(enabledPrivatePhones));
+        Guard.NotNull(enabledGroupIds, nameof(enabledGroupIds));
         var privatePhones = Normalize(enabledPrivatePhones);
         var groupIds = Normalize(enabledGroupIds);
         // Normalized alike, so " 555 " matches "555"; null means none.
@@ -21,13 +21,13 @@ public static class DeliveryDestinationResolver
         var result = new List<ResolvedMessageDestination>();
         if (policy is DeliveryDestinationPolicy.PrivateOnly or DeliveryDestinationPolicy.PrivateAndGroup)
         {
-            result.AddRange(privatePhones.Select(x => new ResolvedMessageDestination(RecipientType.Phone, x)));
+            result.AddRange(privatePhones.Select(x => new ResolvedMessageDestination(RecipientType.PrivatePhone, x)));
         }
         else if (policy == DeliveryDestinationPolicy.GroupOnly)
         {
             // Exceptions only reach phones that are also enabled; matching is ordinal, after
             // trimming.
-            result.AddRange(privatePhones.Where(exceptions.Contains).Select(x => new ResolvedMessageDestination(RecipientType.Phone, x)));
+            result.AddRange(privatePhones.Where(exceptions.Contains).Select(x => new ResolvedMessageDestination(RecipientType.PrivatePhone, x)));
         }
 
         if (policy is DeliveryDestinationPolicy.GroupOnly or DeliveryDestinationPolicy.PrivateAndGroup)

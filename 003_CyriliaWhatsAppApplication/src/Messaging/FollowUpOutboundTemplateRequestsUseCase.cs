@@ -19,7 +19,7 @@ public sealed class FollowUpOutboundTemplateRequestsUseCase(IOutboundTemplateQue
                 // The submit call runs while the follow-up lease keeps being renewed. renewed is
                 // false if the lease was lost during the call.
                 var (renewed,submitted)=await TemplateLeaseOperation.RunAsync<TemplateSubmitResult>(lease,token=>store.RenewFollowUpLeaseAsync(row,lease,token),token=>SubmitOutboundTemplateUseCase.SubmitSafely(provider,row.Request,token),ct).ConfigureAwait(false);
-                var message=new ClaimedOutboundMessage(row.OutboundMessageId,Cyrilia.WhatsApp.Domain.Messaging.RecipientType.User,"","",null,null,row.LeaseToken,row.LeaseExpiresUtc,0,null,"Manual",null,null,null,null,Cyrilia.WhatsApp.Domain.Messaging.OutboundPayloadKind.Text,null,null,null);
+                var message=new ClaimedOutboundMessage(row.OutboundMessageId,Cyrilia.WhatsApp.Domain.Messaging.RecipientType.PrivatePhone,"","",null,null,row.LeaseToken,row.LeaseExpiresUtc,0,null,"Manual",null,null,null,null,Cyrilia.WhatsApp.Domain.Messaging.OutboundPayloadKind.Standard,null,null,null);
                 // Short-circuits so completion is attempted only when the lease held and the
                 // provider returned a result.
                 var completed=renewed&&submitted!=null&&await store.CompleteSubmissionAsync(message,submitted,ct).ConfigureAwait(false);

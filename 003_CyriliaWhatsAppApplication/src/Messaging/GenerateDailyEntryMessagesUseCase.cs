@@ -11,6 +11,38 @@ public sealed record GenerateDailyEntryMessagesResult(int EventsProcessed,int Me
 
 public sealed class GenerateDailyEntryMessagesUseCase(IDailyEntryMessageStore store,IDailyEntrySourceVerifier? sourceVerifier=null,RenderDailyEntryAttachmentsUseCase? attachments=null)
 {
+    public async Task<GenerateDailyEntryMessagesResult> ExecuteAsync(int batchSize,CancellationToken cancellationToken)
+    {
+        var contexts=await store.LoadPendingAsync(batchSize,cancellationToken).ConfigureAwait(false);
+        int processed=0,inserted=0,duplicates=0,skipped=0,blocked=0;
+        var reasons=new Dictionary<string,int>(StringComparer.Ordinal);
+        void Block(string reason){blocked++;reasons[reason]=reasons.GetValueOrDefault(reason)+1;}
+        foreach(var context in contexts)
+        {
+            cancellationToken.ThrowIfCancellationRequested();processed++;
+            // Skipped events are marked so they are not loaded again; blocked ones stay pending.
+            if(context.Disposition==DailyEntryGenerationDisposition.Skip){skipped++;await store.MarkEventGeneratedAsync(context.BusinessEventId,cancellationToken).ConfigureAwait(false);continue;}
+            if(context.Disposition==DailyEntryGenerationDisposition.Blocked||context.NotificationAccountId is not long accountId){Block(string.IsNullOrWhiteSpace(context.Reason)?"DailyEntryBlocked":context.Reason);continue;}
+            if(sourceVerifier is not null)
+            {
+                var check=await sourceVerifier.VerifySnapshotAsync(context.SnapshotPayload,cancellationToken).ConfigureAwait(false);
+                if(!check.Ready){Block(check.Reason??"DailyEntrySourceNotReady");continue;}
+            }
+            foreach(var destination in context.Destinations)
+            {
+                var policy=destination.Policy;
+                bool needsFile=destination.PreparedTemplate==null&&policy.ContentMode!=TransferDeliveryContentMode.TextOnly;
+                if(needsFile&&attachments==null){Block("DailyEntryRendererUnavailable");continue;}
+                var key=context.PlanId is Guid planId?CreateFrozenMessageKey(context.BusinessEventKey,planId,policy.RecipientType,policy.RecipientAddress):CreateMessageKey(context.BusinessEventKey,policy.RecipientType,policy.RecipientAddress,destination.MessageTemplateVersionId);
+                var attachment=needsFile?await attachments!.ExecuteAsync(context,destination,cancellationToken).ConfigureAwait(false):null;
+                var draft=new OutboundMessageDraft(context.BusinessEventId,accountId,destination.MessageTemplateVersionId,policy.RecipientType,policy.RecipientAddress,MessageText(context,destination),key,destination.PreparedTemplate,attachment);
+                if(await store.InsertIfNewAsync(draft,cancellationToken).ConfigureAwait(false))inserted++;else duplicates++;
+            }
+            await store.MarkEventGeneratedAsync(context.BusinessEventId,cancellationToken).ConfigureAwait(false);
+        }
+        return new(processed,inserted,duplicates,skipped,blocked,reasons);
+    }
+
     /// <summary>
     /// The text is empty when a prepared template exists or the content mode is FileOnly.
     /// </summary>

@@ -20,37 +20,46 @@ public sealed class GenerateTransferMessagesUseCase
     /// </summary>
     public async Task<GenerateTransferMessagesResult> ExecuteAsync(int batchSize, CancellationToken cancellationToken)
     {
-        IReadOnlyList<TransferGenerationContext> contexts = await store.ReadPendingAsync(batchSize, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<TransferGenerationContext> contexts = await store.LoadPendingAsync(batchSize, cancellationToken).ConfigureAwait(false);
         int processed = 0, inserted = 0, duplicates = 0, skipped = 0, blocked = 0;
         foreach (TransferGenerationContext context in contexts)
         {
             // Cancellation is checked once per event, so an event's destinations may be partly
             // inserted; a rerun finds those rows again by key.
             cancellationToken.ThrowIfCancellationRequested(); processed++;
-            EventTypeMapping? map = EventTypeMappings.Find(context.Snapshot.EventType);
-            if (map is null) { skipped++; continue; }
+            TransferGenerationSnapshot d = context.Snapshot;
+            TransferTemplateKind? kind = d.EventType switch { "TransferOutgoing" => TransferTemplateKind.Outgoing, "TransferDisbursed" => TransferTemplateKind.Disbursed, _ => null };
+            if (context.Disposition != TransferGenerationDisposition.Generate || kind is null || context.NotificationAccountId is not long accountId)
+            {
+                // Skipped events are marked so they are not loaded again; blocked ones stay pending.
+                if (context.Disposition == TransferGenerationDisposition.Blocked) { blocked++; continue; }
+                skipped++;
+                await store.MarkEventGeneratedAsync(context.BusinessEventId, cancellationToken).ConfigureAwait(false);
+                continue;
+            }
+            MoneyFormatOptions formatOptions = context.FormatOptions ?? MoneyFormatOptions.Default;
+            TransferTemplateValues values = new(context.CompanyName, d.AccountName ?? string.Empty, d.BusinessDate,
+                (kind == TransferTemplateKind.Outgoing ? d.ReceiverName : d.SenderName) ?? string.Empty,
+                d.Balance is { } balance ? TemplateFormatter.FormatLegacyBalance(balance, d.CurrencyName ?? string.Empty, formatOptions) : string.Empty,
+                d.PublicNumber ?? string.Empty, d.DisplayNumber, d.CurrencyName ?? string.Empty, d.Amount, d.SenderName ?? string.Empty,
+                d.ReceiverName ?? string.Empty, d.SourceName ?? string.Empty, d.Notes ?? string.Empty,
+                BuildCommissionText(d.Commission, d.CommissionCurrencyName, formatOptions) ?? string.Empty,
+                d.EnterTime?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty);
             foreach (TransferGenerationDestination destination in context.Destinations)
             {
+                if (string.IsNullOrWhiteSpace(destination.RecipientAddress)) { blocked++; continue; }
                 // The key leaves out the rendered text, so changed text under the same template
                 // version still matches the existing row.
-                byte[] key = CreateMessageKey(context.BusinessEventKey, destination.RecipientType, destination.Address, destination.TemplateVersionId);
-                string text;
-                try { text = TransferTemplateRenderer.Render(map.Kind, context.Snapshot, context.CompanyName, context.BalanceDisplayName, destination.IncludeBalance, destination.RenderFormat == DocumentRenderFormat.Pdf, context.FormatOptions); }
-                catch (InvalidOperationException) { blocked++; continue; }
-                TransferGenerationSnapshot d = context.Snapshot;
-                // This call is outside the try, so an ArgumentException from attachment
+                byte[] key = CreateMessageKey(context.BusinessEventKey, destination.RecipientType, destination.RecipientAddress, destination.MessageTemplateVersionId);
+                string text = TransferTemplateFormatter.Render(kind.Value, destination.TemplateText, values, destination.IncludeBalance, formatOptions: formatOptions);
+                // This call is outside any catch, so an ArgumentException from attachment
                 // preparation ends the whole batch.
-                TransferPreparedAttachment? attachment = await PrepareAttachmentAsync(context, destination, context.FormatOptions, cancellationToken).ConfigureAwait(false);
-                // Times are formatted in UTC; any state other than the two disbursement states
-                // reads as pending.
-                MessageGenerationRequest request = new(key, map.Scenario, destination.RecipientType, destination.Address, destination.ConversationRecipient, destination.TemplateCode, destination.TemplateVersionId,
-                    new Dictionary<string, object?> { ["ReceiptNumber"] = d.ReceiptNumber, ["TransferId"] = d.TransferId, ["EventType"] = d.EventType, ["EventName"] = map.ArabicEventName, ["TransferState"] = d.TransferState, ["DisbursementState"] = "CASH_DISBURSED".Equals(d.TransferState, StringComparison.OrdinalIgnoreCase) ? "مصروفة" : ("CASH_DISBURSED_REVERSED".Equals(d.TransferState, StringComparison.OrdinalIgnoreCase) ? "مسترجعة" : "في الانتظار"), ["ExecutedAtUtc"] = d.EventTimeUtc.UtcDateTime.ToString("yyyy-MM-dd HH:mm"), ["OutgoingCurrency"] = d.OutgoingCurrencyCode, ["OutgoingAmountText"] = TransferDisplayName.ForCurrency(d.OutgoingCurrencyCode), ["DisbursedCurrency"] = d.DisbursedCurrencyCode, ["DisbursedAmountText"] = TransferDisplayName.ForCurrency(d.DisbursedCurrencyCode), ["ProtectedPayeeDisplayName"] = d.ProtectedPayeeDisplayName, ["Amount"] = MoneyTextFormatter.Format(d.Amount, context.FormatOptions), ["Commission"] = MoneyTextFormatter.Format(d.Commission, context.FormatOptions), ["CommissionText"] = BuildCommissionText(d.Commission, d.CommissionCurrencyName, context.FormatOptions), ["DepartmentName"] = d.SourceDepartmentName, ["DepartmentText"] = string.IsNullOrWhiteSpace(d.SourceDepartmentName) ? null : "قسم التحويل: " + d.SourceDepartmentName.Trim(), ["AccountingDayDate"] = d.AccountingDayDate.ToDateTime(TimeOnly.MinValue).ToString("yyyy-MM-dd"), ["CompanyName"] = context.CompanyName, ["BalanceDisplayName"] = context.BalanceDisplayName, ["ManualWorkflow"] = destination.TemplateManualOnly ? "true" : "false" },
-                    text, TransferGenerationPolicy.FingerprintVersion, TransferGenerationPolicy.Fingerprint(d, destination, text), attachment?.Payload, TransferGenerationPolicy.ReceiptPolicyVersion);
-                // An event that needs a document and has its template listed is not queued as text
-                // alone when no attachment was produced.
-                if (map.HasDocument && attachment is null && context.Templates.Contains(destination.TemplateCode)) { blocked++; continue; }
-                if (await store.InsertMessageAsync(request, cancellationToken).ConfigureAwait(false)) inserted++; else duplicates++;
+                TransferPreparedAttachment? attachment = await PrepareAttachmentAsync(context, destination, formatOptions, cancellationToken).ConfigureAwait(false);
+                TransferOutboundMessageDraft draft = new(context.BusinessEventId, accountId, destination.MessageTemplateVersionId, destination.RecipientType,
+                    destination.RecipientAddress, text, key, destination.ContentMode, destination.RenderFormat, destination.IncludeBalance, null, context.WorkStamp, attachment);
+                if (await store.InsertIfNewAsync(draft, cancellationToken).ConfigureAwait(false)) inserted++; else duplicates++;
             }
+            await store.MarkEventGeneratedAsync(context.BusinessEventId, cancellationToken).ConfigureAwait(false);
         }
         return new(processed, inserted, duplicates, skipped, blocked);
     }

@@ -1,4 +1,3 @@
-using Cyrilia.WhatsApp.Domain.Common;
 
 namespace Cyrilia.WhatsApp.Application.Messaging;
 

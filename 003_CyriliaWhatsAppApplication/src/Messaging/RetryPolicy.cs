@@ -13,11 +13,11 @@ public static class RetryPolicyCalculator
     public static RetryDecision Decide(ProviderResultClass classification, int attemptNo, DateTime nowUtc, RetryPolicy policy)
     {
         if (classification == ProviderResultClass.Success) return new(OutboundMessageState.Sent, null);
-        // Only these five classes are retried. Every other non-success outcome fails permanently.
-        if (classification is not (ProviderResultClass.RetryableFailure or ProviderResultClass.RateLimited or ProviderResultClass.AuthenticationRequired or ProviderResultClass.SessionUnavailable or ProviderResultClass.BusinessPreconditionFailed))
-            return new(OutboundMessageState.FailedPermanent, null);
+        // Only these four classes are retried. Every other non-success outcome fails permanently.
+        if (classification is not (ProviderResultClass.TransientFailure or ProviderResultClass.RateLimited or ProviderResultClass.Unauthorized or ProviderResultClass.DeviceOffline))
+            return new(OutboundMessageState.Failed, null);
         // The attempt cap is checked before any delay is computed.
-        if (attemptNo >= policy.MaxAttempts) return new(OutboundMessageState.FailedTerminal, null);
+        if (attemptNo >= policy.MaxAttempts) return new(OutboundMessageState.DeadLetter, null);
         var exponent = Math.Max(0, attemptNo - 1);
         // With the defaults, attempts 1 to 4 wait 30, 120 and 480 seconds, then 1800 (1920
         // capped). Attempt 5 is terminal. Attempt numbers of 0 or less wait 30 seconds.

@@ -51,7 +51,7 @@ public sealed class SubmitOutboundTemplateUseCase
             // The provider key derives only from the request key, so each submission of this
             // message sends the same value.
             request = new FrozenTemplateSendRequest(sessionId.ToString("D"),
-                ProviderChatAddress.Normalize(message.RecipientAddress, message.RecipientType == RecipientType.Group ? ProviderRecipientKind.Group : ProviderRecipientKind.User),
+                ProviderChatAddress.Normalize(message.RecipientAddress, message.RecipientType == RecipientType.Group ? ProviderRecipientKind.Group : ProviderRecipientKind.Private),
                 payload.TemplateName, payload.RevisionNumber, payload.Output, payload.VariablesJson,
                 "cyrilia:" + requestKey.ToString("N"), message.ReplyToProviderMessageId);
         }
@@ -82,10 +82,10 @@ public sealed class SubmitOutboundTemplateUseCase
     {
         try { return await provider.SubmitAsync(request, ct).ConfigureAwait(false); }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-        catch (ProviderAuthenticationException) { return new(TemplateSubmitKind.Retryable, null, 401, "PROVIDER_AUTH_REQUIRED", null); }
+        catch (ProviderAuthenticationException) { return new(TemplateSubmitKind.UnknownOutcome, null, 401, "PROVIDER_AUTH_REQUIRED", null); }
         catch (ArgumentException) { return new(TemplateSubmitKind.Rejected, null, 400, "TEMPLATE_PAYLOAD_INVALID", null); }
-        catch (ProviderTemplateException ex) { return new(TemplateSubmitKind.Retryable, null, ex.HttpStatusCode, "PROVIDER_HTTP_ERROR", null); }
-        catch { return new(TemplateSubmitKind.Retryable, null, null, "PROVIDER_TRANSPORT_ERROR", null); }
+        catch (ProviderTemplateException ex) { return new(TemplateSubmitKind.UnknownOutcome, null, ex.HttpStatusCode, "PROVIDER_HTTP_ERROR", null); }
+        catch { return new(TemplateSubmitKind.UnknownOutcome, null, null, "PROVIDER_TRANSPORT_ERROR", null); }
     }
 
     private async Task<TemplateDispatchResult> RejectAsync(ClaimedOutboundMessage message, string code, CancellationToken ct)=>

@@ -6,10 +6,10 @@ using System.Security.Cryptography;
 public sealed record TemplateProducerKey(TemplateProducerKind Kind, long Id)
 {
     /// <summary>
-    /// Payment keys must carry Id 0. Every other kind needs a positive Id. An undefined kind is
+    /// TypeDefault keys must carry Id 0. Every other kind needs a positive Id. An undefined kind is
     /// rejected either way.
     /// </summary>
-    public void Validate() { if (!Enum.IsDefined(typeof(TemplateProducerKind), Kind) || (Kind == TemplateProducerKind.Payment ? Id != 0 : Id <= 0)) throw new ArgumentException("Invalid template producer key."); }
+    public void Validate() { if (!Enum.IsDefined(typeof(TemplateProducerKind), Kind) || (Kind == TemplateProducerKind.TypeDefault ? Id != 0 : Id <= 0)) throw new ArgumentException("Invalid template producer key."); }
 }
 
 public sealed record TemplateDeliveryBinding(ManualTemplateDocumentKind DocumentType, DocumentDeliveryMethod Method,
@@ -20,7 +20,7 @@ public sealed record TemplateDeliveryBinding(ManualTemplateDocumentKind Document
     public const string DailyEntryMappingV1 = "cyrilia-daily-entry-v1";
     public static string MappingFor(ManualTemplateDocumentKind type) => type == ManualTemplateDocumentKind.DailyEntryNotice ? DailyEntryMappingV1 : MappingV1;
     public static TemplateDeliveryBinding New(ManualTemplateDocumentKind type) => new(type, DocumentDeliveryMethod.BelritraTemplate, null, null, null, null);
-    public static TemplateDeliveryBinding Local(ManualTemplateDocumentKind type) => new(type, DocumentDeliveryMethod.Local, null, null, null, null);
+    public static TemplateDeliveryBinding Local(ManualTemplateDocumentKind type) => new(type, DocumentDeliveryMethod.LocalGeneration, null, null, null, null);
     /// <summary>
     /// This is exactly the state New creates, a template binding with nothing chosen yet.
     /// </summary>
@@ -30,7 +30,7 @@ public sealed record TemplateDeliveryBinding(ManualTemplateDocumentKind Document
     {
         if (!Enum.IsDefined(typeof(ManualTemplateDocumentKind), DocumentType) || !Enum.IsDefined(typeof(DocumentDeliveryMethod), Method)) throw new ArgumentException("Unknown document type or delivery method.");
         // Local delivery must hold no remote template, revision, output or mapping.
-        if (Method == DocumentDeliveryMethod.Local) { if (Template is not null || Revision is not null || Output is not null || MappingVersion is not null) throw new ArgumentException("Local delivery cannot retain a remote selection."); return; }
+        if (Method == DocumentDeliveryMethod.LocalGeneration) { if (Template is not null || Revision is not null || Output is not null || MappingVersion is not null) throw new ArgumentException("Local delivery cannot retain a remote selection."); return; }
         if (allowUnconfigured && IsUnconfigured) return;
         // Output must be Pdf or Image, except that DailyEntryNotice may also use Text.
         // MappingVersion must equal MappingFor(DocumentType), and the name must be non-blank and

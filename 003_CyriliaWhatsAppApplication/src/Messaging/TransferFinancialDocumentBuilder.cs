@@ -17,7 +17,7 @@ public static class TransferFinancialDocumentBuilder
         bool includeBalance,
         MoneyFormatOptions? formatOptions = null)
     {
-        Guard.NotNull(snapshot);
+        Guard.NotNull(snapshot, nameof(snapshot));
 
         // Only outgoing and disbursed transfers get a title. Any other event type fails here,
         // before any field is built.
@@ -35,13 +35,13 @@ public static class TransferFinancialDocumentBuilder
         // value rather than dropping the row.
         var fields = new List<DocumentField>
         {
-            new("الحساب", snapshot.AccountName, IsAccent: true),
+            new("الحساب", snapshot.AccountName, Emphasize: true),
             new("رقم الحساب", snapshot.AccountNumber ?? string.Empty),
             new(
                 "التاريخ",
                 snapshot.BusinessDate.ToString(
                     "dd-MM-yyyy", CultureInfo.InvariantCulture)),
-            new("المبلغ", amount, IsAccent: true),
+            new("المبلغ", amount, Emphasize: true),
             new("رقم الحوالة", snapshot.PublicNumber)
         };
 
@@ -117,7 +117,7 @@ public static class TransferFinancialDocumentBuilder
                     balance,
                     snapshot.CurrencyName,
                     formatOptions),
-                IsAccent: true));
+                Emphasize: true));
         }
 
         // A blank company name becomes null; any other name is trimmed. The document never has
@@ -131,6 +131,7 @@ public static class TransferFinancialDocumentBuilder
             {
                 new DocumentSection("بيانات الحوالة", fields)
             },
-            Array.Empty<DocumentTable>());
+            Array.Empty<DocumentTable>(),
+            null);
     }
 }

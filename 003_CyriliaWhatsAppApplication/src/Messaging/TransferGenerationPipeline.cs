@@ -1,4 +1,3 @@
-using Cyrilia.WhatsApp.Application.Media;
 
 namespace Cyrilia.WhatsApp.Application.Messaging;
 

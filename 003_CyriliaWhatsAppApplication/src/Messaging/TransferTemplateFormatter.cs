@@ -14,7 +14,7 @@ public static class TransferTemplateFormatter
         bool appendEnterTime = false,
         MoneyFormatOptions? formatOptions = null)
     {
-        Guard.NotNull(values);
+        Guard.NotNull(values, nameof(values));
 
         // A blank or whitespace-only template falls back to the fixed layout, so callers may pass
         // an empty template.

@@ -1,7 +1,6 @@
 using Cyrilia.WhatsApp.Application.AutoReply;
 using Cyrilia.WhatsApp.Application.Integration;
 using Cyrilia.WhatsApp.Compatibility;
-using Cyrilia.WhatsApp.Domain.Common;
 
 namespace Cyrilia.WhatsApp.Application.Ports;
 

@@ -7,3 +7,5 @@ public interface ICompanyProfileStore
 {
     Task<CompanyRuntimeProfile> LoadAsync(CancellationToken cancellationToken);
 }
+
+public sealed record CompanyRuntimeProfile(string DefaultCountryCallingCode);

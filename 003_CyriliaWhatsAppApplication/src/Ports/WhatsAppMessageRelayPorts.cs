@@ -1,7 +1,5 @@
 using Cyrilia.WhatsApp.Application;
 using Cyrilia.WhatsApp.Application.Accounts;
-using Cyrilia.WhatsApp.Application.InboundRelay;
-using Cyrilia.WhatsApp.Domain.Conversations;
 using Cyrilia.WhatsApp.Domain.Messaging;
 using Cyrilia.WhatsApp.Provider.Abstractions;
 

@@ -77,7 +77,7 @@ public static class DailyEntryDocumentBuilder
             new("التاريخ", Text("document_date")),
             new("الحساب", Text("account_name")),
             new("رقم الحساب", Text("account_number")),
-            new("المبلغ", amount, IsHighlighted: true),
+            new("المبلغ", amount, Emphasize: true),
             new("العملة", Text("currency_name")),
             new("البيان", Text("description"))
         };
@@ -95,7 +95,7 @@ public static class DailyEntryDocumentBuilder
         return new StructuredDocument(
             Text("notification_title"),
             company,
-            [new DocumentSection(Fields: fields)],
+            [new DocumentSection(string.Empty, fields)],
             [],
             "هذا الإشعار آلي ولا يحتاج ختمًا أو توقيعًا");
     }

@@ -38,3 +38,23 @@ public sealed record MessageReportMessageItem(
     OutboundMessageState State,
     int AttemptCount,
     string LastErrorCode);
+
+/// <summary>
+/// The end is exclusive.
+/// </summary>
+public sealed record MessageReportRequest(
+    DateTime FromUtc,
+    DateTime ToUtcExclusive,
+    string? Search,
+    OutboundMessageState? State,
+    int MaximumRows);
+
+public sealed record MessageReportSummary(
+    long Pending,
+    long Active,
+    long Sent,
+    long Failed,
+    long DeadLetter,
+    long Attempts,
+    long UniqueRecipients,
+    long Accounts);

@@ -26,7 +26,7 @@ public sealed class ScheduledFinancialTaskContentFactory(IExchangeSchemaProbe sc
         // was supplied; otherwise it stays null and the content is rendered locally or sent as
         // text.
         TemplateDeliveryBinding? binding = automaticKind is null || bindings is null ? null
-            : (await bindings.ResolveAsync(new TemplateProducerKey(TemplateProducerKind.Scheduler, execution.Job.ScheduledJobId),
+            : (await bindings.ResolveAsync(new TemplateProducerKey(TemplateProducerKind.ScheduledJob, execution.Job.ScheduledJobId),
                 automaticKind.Value, cancellationToken).ConfigureAwait(false)).Binding;
         // Remote delivery sends a prepared template instead of a file, so the Send Files feature
         // check is skipped whenever this is true.
@@ -139,9 +139,9 @@ public sealed class ScheduledFinancialTaskContentFactory(IExchangeSchemaProbe sc
         // The preview target leaves the account tokens empty, because rates belong to no account.
         return await RenderAsync(doc, Caption(execution,
             $"أسعار الصرف {execution.BusinessDate:dd-MM-yyyy}"), "exchange-rates",
-            RenderOutputFormat.Jpeg, "Scheduler.ExchangeRates", execution,
+            RenderOutputFormat.Png, "Scheduler.ExchangeRates", execution,
             new ScheduledTaskTarget(null, null, string.Empty, null,
-                Cyrilia.WhatsApp.Domain.Messaging.RecipientType.Preview, "preview", null), ct).ConfigureAwait(false);
+                default, "preview", null), ct).ConfigureAwait(false);
     }
 
     private static ScheduledTaskContent Remote(
@@ -167,7 +167,7 @@ public sealed class ScheduledFinancialTaskContentFactory(IExchangeSchemaProbe sc
         // The account name and number come from the snapshot, so template tokens show the
         // statement's account and not the caller's target.
         return await RenderAsync(document, caption, movedOnly ? "moved-detailed-statement" : "detailed-statement", RenderOutputFormat.Pdf,
-            movedOnly ? "Scheduler.DetailedMovedAccounts" : "Scheduler.DetailedStatement", execution, new ScheduledTaskTarget(null, exchangeAccountId, snapshot.AccountName, snapshot.AccountNumber, Cyrilia.WhatsApp.Domain.Messaging.RecipientType.Preview, "preview", null), ct).ConfigureAwait(false);
+            movedOnly ? "Scheduler.DetailedMovedAccounts" : "Scheduler.DetailedStatement", execution, new ScheduledTaskTarget(null, exchangeAccountId, snapshot.AccountName, snapshot.AccountNumber, default, "preview", null), ct).ConfigureAwait(false);
     }
 
     private async Task<ScheduledTaskContent> RenderAsync(StructuredDocument document, string caption, string stem, RenderOutputFormat format, string reportCode, ClaimedScheduledExecution execution, ScheduledTaskTarget target, CancellationToken ct)
@@ -196,7 +196,7 @@ public sealed class ScheduledFinancialTaskContentFactory(IExchangeSchemaProbe sc
         var rendered = await renderer.RenderAsync(report, options, ct).ConfigureAwait(false);
         // The file name takes the current UTC day, not the business date, so a late run for an
         // earlier date is stamped with the day it ran.
-        return new ScheduledTaskContent(caption, new ScheduledOutboundAttachment($"{stem}-{DateTime.UtcNow:yyyyMMdd}.{rendered.FileExtension.TrimStart('.')}", rendered.ContentType, rendered.Bytes, documentTemplateVersionId: versionId));
+        return new ScheduledTaskContent(caption, new ScheduledOutboundAttachment($"{stem}-{DateTime.UtcNow:yyyyMMdd}.{rendered.FileExtension.TrimStart('.')}", rendered.ContentType, rendered.Bytes, DocumentTemplateVersionId: versionId));
     }
 
     private async Task RequireFilesAsync(CancellationToken cancellationToken)

@@ -1,12 +1,7 @@
 using Cyrilia.WhatsApp.Application.Accounts;
 using Cyrilia.WhatsApp.Application.Messaging;
-using Cyrilia.WhatsApp.Application.Outbound;
-using Cyrilia.WhatsApp.Application.Reminders;
 using Cyrilia.WhatsApp.Compatibility;
-using Cyrilia.WhatsApp.Domain.Accounts;
-using Cyrilia.WhatsApp.Domain.Documents;
 using Cyrilia.WhatsApp.Domain.Messaging;
-using Cyrilia.WhatsApp.Domain.Scheduling;
 
 namespace Cyrilia.WhatsApp.Application.Scheduling;
 

@@ -20,7 +20,8 @@ public enum OperationalOperation : byte
     ManageDocuments,
     ManageProvider,
     ViewSourceExchangeRates,
-    ManagePublishedExchangeRates
+    ManagePublishedExchangeRates,
+    ManageWorkerService
 }
 
 public enum ApplicationUserRole : byte

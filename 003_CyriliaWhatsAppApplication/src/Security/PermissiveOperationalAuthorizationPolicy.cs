@@ -11,7 +11,7 @@ namespace Cyrilia.WhatsApp.Application.Security
         public static PermissiveOperationalAuthorizationPolicy Instance { get; } = new PermissiveOperationalAuthorizationPolicy();
         public OperationalAccessState Current { get; } = new OperationalAccessState(
             true,
-            ApplicationUserRole.SuperAdministrator,
+            ApplicationUserRole.Administrator,
             true,
             "DevelopmentBypass",
             "Compatibility default for independently constructed ViewModels.",

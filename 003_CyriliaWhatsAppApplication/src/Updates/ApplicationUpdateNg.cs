@@ -5,7 +5,10 @@ namespace Cyrilia.WhatsApp.Application.Updates;
 public enum ProductDatabaseBackupMode
 {
     Required,
-    External
+    External,
+    None,
+    ApplicationManaged = Required,
+    Disabled = None
 }
 
 public enum WorkerServiceState
@@ -15,7 +18,10 @@ public enum WorkerServiceState
     Running,
     StartPending,
     StopPending,
-    Other
+    Other,
+    Transitional,
+    Error,
+    Unknown = Other
 }
 
 public enum UpdateCompatibilityDisposition

@@ -61,3 +61,19 @@ public enum ApplicationUpdateStage
     Recovering,
     MaintenanceRequired
 }
+
+public sealed record ApplicationUpdateSnapshot(
+    ApplicationUpdateStage Stage,
+    string? CurrentVersion,
+    string? AvailableVersion,
+    string Message,
+    bool CanCheck,
+    bool CanDownload,
+    bool CanApply,
+    int? CurrentProductSchema,
+    int? MinProductSchema,
+    int? TargetProductSchema,
+    int DownloadProgress,
+    string Source,
+    string? Channel,
+    string? RuntimeLane);

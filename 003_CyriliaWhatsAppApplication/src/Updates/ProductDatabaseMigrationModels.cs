@@ -24,3 +24,10 @@ public sealed record ProductDatabaseBackupResult(
     string ManifestPath,
     string Sha256,
     DateTime CreatedUtc);
+
+public sealed record ProductDatabaseMigrationRequest(
+    string TargetApplicationVersion,
+    int CurrentProductSchema,
+    int TargetProductSchema,
+    string MigrationBundlePath,
+    bool RestartWorkerOnSuccess = false);

@@ -1,7 +1,6 @@
 namespace Cyrilia.WhatsApp.Application.Updates;
 
 using Cyrilia.WhatsApp.Compatibility;
-using Cyrilia.WhatsApp.Domain.Persistence;
 
 /// <summary>
 /// Compares the stored schema version with the policy's minimum and target. Checks run in order, so
