@@ -1,4 +1,3 @@
-using HandyControl.Tools.Extension;
 using Cyrilia.WhatsApp.Application.Conversations;
 using Cyrilia.WhatsApp.Application.Groups;
 using Cyrilia.WhatsApp.Desktop.Controls;
