@@ -51,7 +51,7 @@ public sealed class InstalledProductDatabaseUpgradeCoordinator
         var decision = UpdateCompatibilityEvaluator.Evaluate(before, policy);
         // Any disposition other than MigrationRequired returns without downloading a bundle or
         // migrating.
-        if (decision.Disposition != UpdateCompatibilityDisposition.MigrationRequired)
+        if (decision.Disposition != UpdateCompatibilityDisposition.DatabaseMigrationRequired)
             return new InstalledProductDatabaseUpgradeResult(policy, decision, null);
         var verifiedBundle = await _policySource.ForSource(_installedAssetsDirectory)
             .DownloadMigrationBundleAsync(policy, cancellationToken).ConfigureAwait(false);

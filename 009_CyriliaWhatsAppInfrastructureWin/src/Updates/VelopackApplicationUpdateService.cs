@@ -66,7 +66,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
         // bundle import can provide a source.
         Current = !string.IsNullOrWhiteSpace(_activeSource) && options.Enabled
             ? Snapshot(ApplicationUpdateStage.Idle, "جاهز لفحص التحديثات.", canCheck: true)
-            : Snapshot(ApplicationUpdateStage.Unavailable, "التحديث عبر الإنترنت غير مهيأ أو معطل. يمكنك استيراد حزمة محلية موقعة.");
+            : Snapshot(ApplicationUpdateStage.Disabled, "التحديث عبر الإنترنت غير مهيأ أو معطل. يمكنك استيراد حزمة محلية موقعة.");
     }
 
     public ApplicationUpdateSnapshot Current { get; private set; }
@@ -99,7 +99,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
     {
         if (!HasSource)
         {
-            return Set(Snapshot(ApplicationUpdateStage.Unavailable, "التحديث عبر الإنترنت غير مهيأ أو معطل. يمكنك استيراد حزمة محلية موقعة."));
+            return Set(Snapshot(ApplicationUpdateStage.Disabled, "التحديث عبر الإنترنت غير مهيأ أو معطل. يمكنك استيراد حزمة محلية موقعة."));
         }
 
         Set(Snapshot(ApplicationUpdateStage.Checking, "جارٍ الاتصال بمصدر التحديث والتحقق من أحدث إصدار..."));
@@ -111,7 +111,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
             if (!manager.IsInstalled)
             {
                 ClearPending();
-                return Set(Snapshot(ApplicationUpdateStage.IdentityMismatch, "التحديث متاح فقط من نسخة Cyrilia المثبتة بواسطة Velopack.", manager.CurrentVersion?.ToString()));
+                return Set(Snapshot(ApplicationUpdateStage.NotInstalled, "التحديث متاح فقط من نسخة Cyrilia المثبتة بواسطة Velopack.", manager.CurrentVersion?.ToString()));
             }
 
             var schema = await _schemaStateProvider.ReadAsync(cancellationToken).ConfigureAwait(false);
@@ -130,7 +130,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
             var decision = UpdateCompatibilityEvaluator.Evaluate(schema, policy);
             // Only these two dispositions block the update. Every other disposition, including a
             // required migration, may go on to download.
-            if (decision.Disposition is UpdateCompatibilityDisposition.AboveTarget or UpdateCompatibilityDisposition.BelowMinimum)
+            if (decision.Disposition is UpdateCompatibilityDisposition.BlockedUnsafeDowngrade or UpdateCompatibilityDisposition.BlockedSchemaTooOld)
             {
                 ClearPending();
                 return Set(CompatibilitySnapshot(decision, manager.CurrentVersion?.ToString(), targetVersion));
@@ -138,9 +138,9 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
 
             _pendingUpdate = update;
             _pendingPolicy = policy;
-            var requiresMigration = decision.Disposition == UpdateCompatibilityDisposition.RequiresMigration;
+            var requiresMigration = decision.Disposition == UpdateCompatibilityDisposition.DatabaseMigrationRequired;
             var available = Set(Snapshot(
-                requiresMigration ? ApplicationUpdateStage.MigrationRequired : ApplicationUpdateStage.Available,
+                requiresMigration ? ApplicationUpdateStage.DatabaseMigrationRequired : ApplicationUpdateStage.Available,
                 requiresMigration
                     ? $"الإصدار {targetVersion} يحتاج Product DB schema {policy.TargetProductSchema}. ستُنزل الحزمة وتُفحص أولًا، ثم تُرحّل القاعدة بعد تشغيل الإصدار الجديد وقبل تسجيل الدخول."
                     : $"يتوفر إصدار جديد {targetVersion}. التوقيع ومسار التشغيل وتوافق Product DB صحيحة.",
@@ -188,7 +188,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
             }
             var update = _pendingUpdate;
             var policy = _pendingPolicy;
-            // When AutoDownload is on, the check above has already downloaded. Its ReadyToApply
+            // When AutoDownload is on, the check above has already downloaded. Its ReadyToRestart
             // snapshot has CanDownload false, so it was returned above and never reaches this
             // point.
             if (update is null || policy is null) return Current;
@@ -197,7 +197,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
             // The pending update may come from an earlier check, so schema compatibility is
             // evaluated again before anything is downloaded.
             var decision = UpdateCompatibilityEvaluator.Evaluate(schema, policy);
-            if (decision.Disposition is UpdateCompatibilityDisposition.AboveTarget or UpdateCompatibilityDisposition.BelowMinimum)
+            if (decision.Disposition is UpdateCompatibilityDisposition.BlockedUnsafeDowngrade or UpdateCompatibilityDisposition.BlockedSchemaTooOld)
             {
                 ClearPending();
                 return Set(CompatibilitySnapshot(decision, manager.CurrentVersion?.ToString(), policy.Version));
@@ -207,7 +207,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
             // Progress callbacks replace only the percentage and message and keep every other
             // field of the Downloading snapshot.
             await manager.DownloadUpdatesAsync(update, progress => Set(Current with { DownloadProgress = progress, Message = $"جارٍ تنزيل الإصدار {policy.Version}: {progress}%" }), cancellationToken).ConfigureAwait(false);
-            Set(Current with { Stage = ApplicationUpdateStage.Verifying, Message = "اكتمل التنزيل. جارٍ التحقق من SHA-256 وهوية الحزمة...", DownloadProgress = 100 });
+            Set(Current with { Stage = ApplicationUpdateStage.VerifyingPackage, Message = "اكتمل التنزيل. جارٍ التحقق من SHA-256 وهوية الحزمة...", DownloadProgress = 100 });
             // The hash of the file on disk is always checked here, even when the feed gave no hash
             // in ValidateReleaseIdentity.
             await VerifyDownloadedPackageAsync(policy, cancellationToken).ConfigureAwait(false);
@@ -232,7 +232,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
                 UpdateRecoveryPhase.Downloaded,
                 DateTimeOffset.UtcNow));
             return Set(Snapshot(
-                ApplicationUpdateStage.ReadyToApply,
+                ApplicationUpdateStage.ReadyToRestart,
                 schema.CurrentVersion < policy.TargetProductSchema
                     ? $"تم التحقق من الإصدار {policy.Version} وحزمة الترحيل. سيُطبّق البرنامج أولًا ثم تُرحّل Product DB قبل تسجيل الدخول."
                     : $"تم تنزيل الإصدار {policy.Version} والتحقق من توقيعه وSHA-256. أصبح جاهزًا للتطبيق.",
@@ -257,7 +257,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
         if (_pendingUpdate is null || policy is null)
         {
             // Throws instead of returning a snapshot; callers must only offer apply after a
-            // ReadyToApply state.
+            // ReadyToRestart state.
             throw new InvalidOperationException("لا توجد حزمة Cyrilia محققة وجاهزة للتطبيق.");
         }
         var pending = manager.UpdatePendingRestart;
@@ -272,7 +272,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
         // changed since the download.
         var schema = await _schemaStateProvider.ReadAsync(cancellationToken).ConfigureAwait(false);
         var decision = UpdateCompatibilityEvaluator.Evaluate(schema, policy);
-        if (decision.Disposition is UpdateCompatibilityDisposition.AboveTarget or UpdateCompatibilityDisposition.BelowMinimum)
+        if (decision.Disposition is UpdateCompatibilityDisposition.BlockedUnsafeDowngrade or UpdateCompatibilityDisposition.BlockedSchemaTooOld)
         {
             ClearPending();
             return Set(CompatibilitySnapshot(decision, manager.CurrentVersion?.ToString(), policy.Version));
@@ -446,18 +446,18 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
 
     private ApplicationUpdateSnapshot CompatibilitySnapshot(UpdateCompatibilityDecision decision, string? currentVersion, string? targetVersion)
     {
-        var migration = decision.Disposition == UpdateCompatibilityDisposition.RequiresMigration;
+        var migration = decision.Disposition == UpdateCompatibilityDisposition.DatabaseMigrationRequired;
         var message = decision.Disposition switch
         {
-            UpdateCompatibilityDisposition.RequiresMigration => $"يتطلب الإصدار {targetVersion} ترقية Product DB من schema {decision.CurrentProductSchema} إلى {decision.TargetProductSchema}. ستُجهز الحزمة أولًا دون تغيير القاعدة الحالية.",
-            UpdateCompatibilityDisposition.BelowMinimum => $"تم حظر الإصدار {targetVersion}: Product DB schema {decision.CurrentProductSchema} أقدم من الحد الأدنى {decision.MinProductSchema}.",
-            UpdateCompatibilityDisposition.AboveTarget => $"تم حظر الإصدار {targetVersion}: Product DB schema {decision.CurrentProductSchema} أحدث من schema المستهدف {decision.TargetProductSchema}.",
+            UpdateCompatibilityDisposition.DatabaseMigrationRequired => $"يتطلب الإصدار {targetVersion} ترقية Product DB من schema {decision.CurrentProductSchema} إلى {decision.TargetProductSchema}. ستُجهز الحزمة أولًا دون تغيير القاعدة الحالية.",
+            UpdateCompatibilityDisposition.BlockedSchemaTooOld => $"تم حظر الإصدار {targetVersion}: Product DB schema {decision.CurrentProductSchema} أقدم من الحد الأدنى {decision.MinProductSchema}.",
+            UpdateCompatibilityDisposition.BlockedUnsafeDowngrade => $"تم حظر الإصدار {targetVersion}: Product DB schema {decision.CurrentProductSchema} أحدث من schema المستهدف {decision.TargetProductSchema}.",
             _ => decision.Message
         };
         // Download stays possible only for a required migration. Blocked dispositions leave just a
         // new check.
         return Snapshot(
-            migration ? ApplicationUpdateStage.MigrationRequired : ApplicationUpdateStage.IncompatibleSchema,
+            migration ? ApplicationUpdateStage.DatabaseMigrationRequired : ApplicationUpdateStage.CompatibilityBlocked,
             message, currentVersion, targetVersion, canCheck: true, canDownload: migration,
             currentProductSchema: decision.CurrentProductSchema, minProductSchema: decision.MinProductSchema, targetProductSchema: decision.TargetProductSchema);
     }
@@ -473,7 +473,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
             _ when ex.GetType().Name == "ChecksumFailedException" => "فشل التحقق من checksum الخاص بحزمة Velopack.",
             _ => ex.Message
         };
-        return Snapshot(ApplicationUpdateStage.RecoverableFailure, $"{prefix}: {detail}", canCheck: HasSource);
+        return Snapshot(ApplicationUpdateStage.Error, $"{prefix}: {detail}", canCheck: HasSource);
     }
 
     private void ClearPending()
@@ -503,7 +503,7 @@ public sealed class VelopackApplicationUpdateService : IApplicationUpdateService
         {
             // Failures and blocked schemas are logged as warnings; every other stage change is
             // logged as information.
-            if (snapshot.Stage is ApplicationUpdateStage.RecoverableFailure or ApplicationUpdateStage.IncompatibleSchema)
+            if (snapshot.Stage is ApplicationUpdateStage.Error or ApplicationUpdateStage.CompatibilityBlocked)
             {
                 _logger.LogWarning(
                     UpdateLogEvents.StageChanged,

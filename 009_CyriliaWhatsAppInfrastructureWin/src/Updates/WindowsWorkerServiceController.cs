@@ -119,7 +119,7 @@ public sealed class WindowsWorkerServiceController : IWorkerServiceController, I
             service.Refresh();
             if (service.Status == desired) return;
         }
-        throw new TimeoutException($"Windows service '{serviceName}' did not reach {desired} within {timeout}.");
+        throw new System.TimeoutException($"Windows service '{serviceName}' did not reach {desired} within {timeout}.");
     }
 
     private static WorkerServiceStatus StatusForReadFailure(Exception exception)
@@ -132,10 +132,10 @@ public sealed class WindowsWorkerServiceController : IWorkerServiceController, I
             {
                 5 => WorkerServiceStatus.AccessDenied,
                 1060 => WorkerServiceStatus.NotInstalled,
-                _ => WorkerServiceStatus.ControlManagerError
+                _ => WorkerServiceStatus.Unknown
             };
         }
-        return WorkerServiceStatus.ControlManagerError;
+        return WorkerServiceStatus.Unknown;
     }
     private static WorkerServiceStatus MapStatus(ServiceControllerStatus status) => status switch
     {
@@ -146,6 +146,6 @@ public sealed class WindowsWorkerServiceController : IWorkerServiceController, I
         ServiceControllerStatus.Paused => WorkerServiceStatus.Paused,
         ServiceControllerStatus.PausePending => WorkerServiceStatus.PausePending,
         ServiceControllerStatus.ContinuePending => WorkerServiceStatus.ContinuePending,
-        _ => WorkerServiceStatus.ControlManagerError
+        _ => WorkerServiceStatus.Unknown
     };
 }
