@@ -51,17 +51,17 @@ public sealed class AccountOperationActivationSource(
         // tblTransfers. Any other code/flavor pair throws.
         var (stream, sql) = operationCode switch
         {
-            "TransferOutgoing" when flavor == ExchangeSchemaFlavor.Production => (
+            "TransferOutgoing" when flavor == ExchangeSchemaFlavor.Companies => (
                 "TransfersReceiving:1", "SELECT ISNULL(MAX(ID), 0) FROM dbo.tblIncomingTransfers;"),
-            "TransferDisbursed" when flavor == ExchangeSchemaFlavor.Production => (
+            "TransferDisbursed" when flavor == ExchangeSchemaFlavor.Companies => (
                 "TransfersDelivering:1", "SELECT ISNULL(MAX(ID), 0) FROM dbo.tblOutgoingTransfers;"),
-            "TransferOutgoing" when flavor == ExchangeSchemaFlavor.Legacy => (
+            "TransferOutgoing" when flavor == ExchangeSchemaFlavor.Exchange => (
                 "TransfersReceiving:2", "SELECT ISNULL(MAX(ID), 0) FROM dbo.tblTransfers;"),
-            "TransferDisbursed" when flavor == ExchangeSchemaFlavor.Legacy => (
+            "TransferDisbursed" when flavor == ExchangeSchemaFlavor.Exchange => (
                 "TransfersDelivering:2", "SELECT ISNULL(MAX(ID), 0) FROM dbo.tblTransfers;"),
-            "IncomingTransferToAccount" when flavor == ExchangeSchemaFlavor.Legacy => (
+            "IncomingTransferToAccount" when flavor == ExchangeSchemaFlavor.Exchange => (
                 "TransfersIncoming:2", "SELECT ISNULL(MAX(ID), 0) FROM dbo.tblTransfers;"),
-            "AccountSettledTransfer" when flavor == ExchangeSchemaFlavor.Legacy => (
+            "AccountSettledTransfer" when flavor == ExchangeSchemaFlavor.Exchange => (
                 "TransfersExchangers:2", "SELECT ISNULL(MAX(ID), 0) FROM dbo.tblTransfers;"),
             "DailyEntry" => ("DailyEntry", "SELECT ISNULL(MAX(ID), 0) FROM dbo.tblEntriesDetails;"),
             _ => throw new InvalidOperationException("SOURCE_BOUNDARY_UNSUPPORTED"),

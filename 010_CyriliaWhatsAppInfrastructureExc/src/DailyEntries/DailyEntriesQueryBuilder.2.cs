@@ -17,15 +17,15 @@ internal static class DailyEntriesQueryBuilder
 
         // The Exchange layout has no detailed-account column. The legacy variant is rejected there
         // before the switch, which would otherwise route any Exchange request to BuildExchange.
-        if (request.SourceVariant == DailyEntrySourceVariant.DetailedAccountLegacy && request.SchemaFlavor != ExchangeSchemaFlavor.Companies)
+        if (request.SourceVariant == DailyEntrySourceVariant.DetailedAccount && request.SchemaFlavor != ExchangeSchemaFlavor.Companies)
         {
             throw new NotSupportedException("Legacy detailed-account DailyEntries source exists only for Companies schema.");
         }
 
         var sql = (request.SchemaFlavor, request.SourceVariant) switch
         {
-            (ExchangeSchemaFlavor.Companies, DailyEntrySourceVariant.Standard) => BuildCompaniesStandard(request, dialect),
-            (ExchangeSchemaFlavor.Companies, DailyEntrySourceVariant.DetailedAccountLegacy) => BuildCompaniesDetailed(request, dialect),
+            (ExchangeSchemaFlavor.Companies, DailyEntrySourceVariant.StandardAccount) => BuildCompaniesStandard(request, dialect),
+            (ExchangeSchemaFlavor.Companies, DailyEntrySourceVariant.DetailedAccount) => BuildCompaniesDetailed(request, dialect),
             (ExchangeSchemaFlavor.Exchange, _) => BuildExchange(request, dialect),
             _ => throw new ArgumentOutOfRangeException(nameof(request.SchemaFlavor))
         };
@@ -60,7 +60,7 @@ internal static class DailyEntriesQueryBuilder
         {
             // The detailed layout filters on DetailedAccountID, so the fragment to neutralise
             // depends on the source variant.
-            var idRef = request.SourceVariant == DailyEntrySourceVariant.DetailedAccountLegacy ? "entD.DetailedAccountID" : "entD.AccountID";
+            var idRef = request.SourceVariant == DailyEntrySourceVariant.DetailedAccount ? "entD.DetailedAccountID" : "entD.AccountID";
             var accountIndex = text.IndexOf("AND " + idRef + " IN", StringComparison.Ordinal);
             var accountEnd = text.IndexOf("\n", accountIndex, StringComparison.Ordinal);
             var accountLine = text.Substring(accountIndex, accountEnd - accountIndex);

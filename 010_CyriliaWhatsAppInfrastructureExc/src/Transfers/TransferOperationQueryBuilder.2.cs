@@ -15,7 +15,7 @@ internal static class TransferOperationQueryBuilder
         TransferOperationReadRequest request,
         ISqlCommandDialect dialect)
     {
-        Guard.NotNull(dialect);
+        Guard.NotNull(dialect, nameof(dialect));
         // Rejects batch sizes outside 1..1000 before any SQL is built, so the TOP value bound
         // later always stays within this range.
         if (request.BatchSize is < 1 or > 1000) throw new ArgumentOutOfRangeException(nameof(request.BatchSize));
@@ -23,10 +23,10 @@ internal static class TransferOperationQueryBuilder
         // than falling back to a different table layout.
         var raw = (request.Operation, request.SchemaFlavor) switch
         {
-            (TransferSourceOperation.Delivering, ExchangeSchemaFlavor.Companies) => BuildDeliveringCompanies(request, dialect),
-            (TransferSourceOperation.Delivering, ExchangeSchemaFlavor.Exchange) => BuildDeliveringExchange(request, dialect),
-            (TransferSourceOperation.Incoming, ExchangeSchemaFlavor.Exchange) => BuildIncomingExchange(request, dialect),
-            (TransferSourceOperation.Settled, ExchangeSchemaFlavor.Exchange) => BuildSettledExchange(request, dialect),
+            (TransferSourceOperation.TransfersDelivering, ExchangeSchemaFlavor.Companies) => BuildDeliveringCompanies(request, dialect),
+            (TransferSourceOperation.TransfersDelivering, ExchangeSchemaFlavor.Exchange) => BuildDeliveringExchange(request, dialect),
+            (TransferSourceOperation.TransfersIncoming, ExchangeSchemaFlavor.Exchange) => BuildIncomingExchange(request, dialect),
+            (TransferSourceOperation.TransfersExchangers, ExchangeSchemaFlavor.Exchange) => BuildSettledExchange(request, dialect),
             _ => throw new NotSupportedException($"{request.Operation} is not a legacy source for {request.SchemaFlavor} schema.")
         };
         // Command text and parameter order go through the rewrite together, so any markers it adds
@@ -34,7 +34,7 @@ internal static class TransferOperationQueryBuilder
         var rewritten = TransferReferenceQuery.Apply(
             raw.CommandText, raw.ParameterOrder, request.DocumentReference,
             request.EnabledAccountIds, dialect, request.Manual);
-        return new TransferOperationSql(rewritten.CommandText, rewritten.ParameterOrder);
+        return new TransferOperationSql(rewritten.Sql, rewritten.Parameters);
     }
 
     private static TransferOperationSql BuildDeliveringCompanies(

@@ -22,7 +22,7 @@ namespace Cyrilia.WhatsApp.Infrastructure.Exchange.Transfers
             TransfersReceivingSql sql;
             switch (request.SchemaFlavor)
             {
-                case ExchangeSchemaFlavor.Compatible:
+                case ExchangeSchemaFlavor.Companies:
                     sql = BuildCompanies(request, dialect);
                     break;
                 case ExchangeSchemaFlavor.Exchange:
