@@ -1,0 +1,48 @@
+using Cyrilia.WhatsApp.Application.AutoReply;
+using Cyrilia.WhatsApp.Application.Messaging;
+using Cyrilia.WhatsApp.Application.Ports;
+using Cyrilia.WhatsApp.Compatibility;
+using Cyrilia.WhatsApp.Domain.AutoReply;
+using Xunit;
+
+namespace Cyrilia.WhatsApp.Tests.Application;
+
+public class AutoReplyRoutingTests
+{
+    private sealed class Queue(ClaimedAutoReplyRequest request) : IAutoReplyRequestQueueStore
+    {
+        public List<(long Id, AutoReplyRequestState State)> Failed { get; } = [];
+        public Task<IReadOnlyList<ClaimedAutoReplyRequest>> ClaimAsync(string leaseOwner, TimeSpan leaseDuration, int batchSize, bool includeBusinessQueries, CancellationToken cancellationToken) => Task.FromResult<IReadOnlyList<ClaimedAutoReplyRequest>>([request]);
+        public Task<IReadOnlyList<ClaimedAutoReplyRequest>> ClaimByActionAsync(string leaseOwner, TimeSpan leaseDuration, int batchSize, string actionCode, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<long> CompleteWithTextResponseAsync(ClaimedAutoReplyRequest request, string messageText, byte[] outgoingIdempotencyKey, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<long> CompleteWithDocumentResponseAsync(ClaimedAutoReplyRequest request, AutoReplyDocumentResponse response, byte[] outgoingIdempotencyKey, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<long> CompleteWithTemplateResponseAsync(ClaimedAutoReplyRequest request, PreparedTemplateDelivery template, byte[] outgoingIdempotencyKey, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task FailAsync(long autoReplyRequestId, Guid leaseToken, AutoReplyRequestState nextState, DateTime availableUtc, string error, CancellationToken cancellationToken)
+        { Failed.Add((autoReplyRequestId, nextState)); return Task.CompletedTask; }
+        public Task<int> RecoverExpiredAsync(CancellationToken cancellationToken) => Task.FromResult(0);
+    }
+
+    private static ClaimedAutoReplyRequest Request(string action, AutoReplyHandlerKind kind = AutoReplyHandlerKind.BusinessQuery) =>
+        new(3, 1, 1, action, kind, "", null, "", "", 1, Guid.NewGuid(), IncomingConversationType.Private, "967712345678", "", "c", "m", "d");
+
+    [Theory]
+    [InlineData("System.Menu", typeof(HandleSystemAutoReplyUseCase))]
+    [InlineData("Account.Balance", typeof(HandleAccountBalanceAutoReplyUseCase))]
+    [InlineData("Account.BalanceConfirmation", typeof(HandleBalanceConfirmationAutoReplyUseCase))]
+    [InlineData("Statement.Detailed.Week", typeof(HandleStatementAutoReplyUseCase))]
+    [InlineData("Transfer.LastIncoming", typeof(HandleLastActivityAutoReplyUseCase))]
+    [InlineData("Currency.ExchangeRates", typeof(HandleExchangeRatesAutoReplyUseCase))]
+    [InlineData("Report.Outgoing.SpecificMonth", typeof(HandleNotificationHistoryAutoReplyUseCase))]
+    public void Action_code_picks_its_handler(string action, Type handler) =>
+        Assert.Equal(handler, ProcessAutoReplyRequestsUseCase.HandlerFor(Request(action)));
+
+    [Fact]
+    public async Task Unknown_action_is_dead_lettered()
+    {
+        var queue = new Queue(Request("Unknown.Action"));
+        var router = new ProcessAutoReplyRequestsUseCase(queue, null!, null!, null!, null!, null!, null!, null!);
+        var result = await router.ExecuteAsync("worker", TimeSpan.FromMinutes(1), 10, true, new BusinessDate(2025, 1, 1), CancellationToken.None);
+        Assert.Equal((3L, AutoReplyRequestState.DeadLetter), Assert.Single(queue.Failed));
+        Assert.Equal(new AutoReplyBatchResult(1, 0, 0, 1), result);
+    }
+}
