@@ -116,6 +116,11 @@ CREATE TABLE dbo.AccountWorkBinding (
     AccountSlotId tinyint NOT NULL,
     AccountId bigint NOT NULL,
     OperationId bigint NULL,
+    BindingRevision bigint NOT NULL,
+    SourceIdentity nvarchar(200) NULL,
+    SourceSchema nvarchar(200) NULL,
+    SourceAccountKey nvarchar(200) NULL,
+    OperationRevision bigint NULL,
     PRIMARY KEY (WorkKind, WorkId, AccountSlotId)
 );
 
@@ -353,7 +358,7 @@ CREATE TABLE dbo.BusinessEvent (
     EventType nvarchar(100) NOT NULL,
     SourceCode nvarchar(100) NULL,
     SourcePrimaryId nvarchar(200) NULL,
-    BusinessEventKey varbinary(32) NOT NULL,
+    BusinessEventKey varbinary(32) NOT NULL UNIQUE,
     BusinessDocumentSnapshotId bigint NULL,
     State tinyint NOT NULL,
     CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME()
@@ -450,6 +455,10 @@ CREATE TABLE dbo.OutboundMessage (
     RoutingBranchReference nvarchar(200) NULL,
     ResolvedWhatsAppDeviceId bigint NULL,
     ResolvedSenderDeviceAddress nvarchar(200) NULL,
+    ContentMode tinyint NULL,
+    RenderFormat tinyint NULL,
+    IncludeBalance bit NULL,
+    DeferredReason nvarchar(200) NULL,
     State tinyint NOT NULL,
     StateChangedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
     OutgoingIdempotencyKey varbinary(32) NOT NULL UNIQUE,
@@ -523,7 +532,9 @@ CREATE TABLE dbo.DeliveryAttempt (
     CompletedUtc datetime2(3) NULL,
     ResultClass tinyint NULL,
     ProviderReferenceId nvarchar(200) NULL,
-    ErrorCode nvarchar(100) NULL
+    ErrorCode nvarchar(100) NULL,
+    ErrorText nvarchar(1000) NULL,
+    DurationMs int NULL
 );
 
 CREATE TABLE dbo.OperatorAuditEvent (
@@ -559,7 +570,27 @@ CREATE TABLE dbo.WorkerHeartbeat (
 
 CREATE TABLE dbo.IncomingMessage (
     IncomingMessageId bigint IDENTITY PRIMARY KEY,
-    SenderAddress nvarchar(200) NOT NULL
+    ProviderMessageId nvarchar(200) NOT NULL UNIQUE,
+    ProviderEventId nvarchar(200) NULL,
+    ProviderConversationId nvarchar(200) NOT NULL,
+    ConversationType tinyint NOT NULL,
+    SenderAddress nvarchar(200) NOT NULL,
+    SenderNormalizedPhone nvarchar(50) NULL,
+    GroupMemberAddress nvarchar(200) NULL,
+    GroupMemberNormalizedPhone nvarchar(50) NULL,
+    ReceiverDeviceAddress nvarchar(200) NOT NULL,
+    MessageText nvarchar(max) NULL,
+    ReplyToProviderMessageId nvarchar(200) NULL,
+    ReceivedUtc datetime2(3) NOT NULL,
+    State tinyint NOT NULL DEFAULT 0,
+    AvailableUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
+    AttemptCount int NOT NULL DEFAULT 0,
+    LeaseOwner nvarchar(200) NULL,
+    LeaseToken uniqueidentifier NULL,
+    LeaseExpiresUtc datetime2(3) NULL,
+    LastError nvarchar(1000) NULL,
+    CompletedUtc datetime2(3) NULL,
+    CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME()
 );
 
 CREATE TABLE dbo.AutoReplyCommand (
@@ -593,9 +624,15 @@ CREATE TABLE dbo.AutoReplyRequest (
     IncomingMessageId bigint NOT NULL,
     AutoReplyCommandId bigint NOT NULL,
     NotificationAccountId bigint NULL,
+    ParsedCommandToken nvarchar(200) NULL,
+    RawArgumentsText nvarchar(max) NULL,
     State tinyint NOT NULL DEFAULT 0,
+    AvailableUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
     AttemptCount int NOT NULL DEFAULT 0,
+    LeaseOwner nvarchar(200) NULL,
+    LeaseToken uniqueidentifier NULL,
     LeaseExpiresUtc datetime2(3) NULL,
+    LastError nvarchar(1000) NULL,
     CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
     CompletedUtc datetime2(3) NULL,
     RowVer rowversion
@@ -610,13 +647,14 @@ CREATE TABLE dbo.AutoReplyRequestAccountCandidate (
 CREATE TABLE dbo.PublishedExchangeRate (
     PublishedExchangeRateId bigint IDENTITY PRIMARY KEY,
     CurrencyName nvarchar(100) NOT NULL,
-    BuyPrice decimal(19,4) NULL,
-    SellPrice decimal(19,4) NULL,
+    BuyPrice decimal(18,6) NULL,
+    SellPrice decimal(18,6) NULL,
     IsEnabled bit NOT NULL DEFAULT 1,
     DisplayOrder int NOT NULL DEFAULT 0,
     LegacyId bigint NULL,
     CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
-    UpdatedUtc datetime2(3) NULL
+    UpdatedUtc datetime2(3) NULL,
+    RowVer rowversion
 );
 
 CREATE TABLE dbo.ProviderAccount (
@@ -640,6 +678,8 @@ CREATE TABLE dbo.ProviderFeature (
 CREATE TABLE dbo.ProviderSession (
     ProviderSessionId bigint IDENTITY PRIMARY KEY,
     ProviderAccountId bigint NOT NULL,
+    ProtectedAccessToken varbinary(max) NULL,
+    ProtectedRefreshToken varbinary(max) NULL,
     TokenType nvarchar(50) NULL,
     Scope nvarchar(200) NULL,
     ExpiresUtc datetime2(3) NULL,
@@ -711,5 +751,53 @@ CREATE TABLE dbo.LegacyDeviceRouteIntent (
     IsResolved bit NOT NULL DEFAULT 0,
     ResolvedDeviceRouteId bigint NULL,
     CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
+    UpdatedUtc datetime2(3) NULL
+);
+
+CREATE TABLE dbo.ProviderRealtimeHealth (
+    ProviderCode nvarchar(50) NOT NULL PRIMARY KEY,
+    WorkerInstanceId uniqueidentifier NOT NULL,
+    State tinyint NOT NULL,
+    RetryAttempt bigint NOT NULL,
+    LastStateChangedUtc datetime2(3) NOT NULL,
+    LastConnectedUtc datetime2(3) NULL,
+    LastFailureUtc datetime2(3) NULL,
+    LastFailureCode nvarchar(100) NULL,
+    LastFailureType nvarchar(200) NULL,
+    UpdatedUtc datetime2(3) NOT NULL
+);
+
+CREATE TABLE dbo.ProviderRealtimeError (
+    ProviderRealtimeErrorId bigint IDENTITY PRIMARY KEY,
+    ProviderCode nvarchar(50) NOT NULL,
+    WorkerInstanceId uniqueidentifier NOT NULL,
+    State tinyint NOT NULL,
+    Attempt bigint NOT NULL,
+    ErrorCode nvarchar(100) NOT NULL,
+    FailureType nvarchar(200) NOT NULL,
+    DetailText nvarchar(1000) NULL,
+    CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME()
+);
+
+CREATE TABLE dbo.WhatsAppDevice (
+    WhatsAppDeviceId bigint IDENTITY PRIMARY KEY,
+    ProviderAccountId bigint NOT NULL,
+    ProviderSessionId uniqueidentifier NOT NULL,
+    SessionName nvarchar(200) NULL,
+    PhoneE164 nvarchar(50) NULL,
+    ProviderStatus nvarchar(50) NULL,
+    IsConnected bit NOT NULL DEFAULT 0,
+    LastRefreshedUtc datetime2(3) NULL,
+    UNIQUE (ProviderAccountId, ProviderSessionId)
+);
+
+CREATE TABLE dbo.WhatsAppDeviceRoute (
+    WhatsAppDeviceRouteId bigint IDENTITY PRIMARY KEY,
+    WhatsAppDeviceId bigint NOT NULL UNIQUE,
+    OperationCode nvarchar(100) NOT NULL DEFAULT N'*',
+    BranchScope nvarchar(100) NOT NULL DEFAULT N'*',
+    DestinationType tinyint NOT NULL DEFAULT 0,
+    Priority int NOT NULL DEFAULT 100,
+    IsEnabled bit NOT NULL DEFAULT 1,
     UpdatedUtc datetime2(3) NULL
 );

@@ -59,7 +59,7 @@ internal static class AccountDeletionGuard
         if(accountId is not null)
         {
             var actualAccountId=accountId.Value;
-            var stamp=await AccountWorkGuard.ReadAsync(connection,transaction,dialect,AccountWorkKind.Candidate,
+            var stamp=await AccountWorkGuard.ReadAsync(connection,transaction,dialect,AccountWorkKind.AutoReplyRequest,
                 requestId,actualAccountId,cancellationToken).ConfigureAwait(false);
             // With no stamp under the request and no bound account, the stamp recorded under the
             // candidate row's id is used instead.
@@ -69,12 +69,12 @@ internal static class AccountDeletionGuard
                     "SELECT AutoReplyRequestAccountCandidateId FROM dbo.AutoReplyRequestAccountCandidate\r\nWHERE AutoReplyRequestId = @Request AND NotificationAccountId = @Account;",
                     ("Request",DbType.Int64,requestId),("Account",DbType.Int64,actualAccountId));
                 if(await candidate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is {} v and not DBNull)
-                    stamp=await AccountWorkGuard.ReadAsync(connection,transaction,dialect,AccountWorkKind.Outbound,
+                    stamp=await AccountWorkGuard.ReadAsync(connection,transaction,dialect,AccountWorkKind.OutboundMessage,
                         Convert.ToInt64(v),actualAccountId,cancellationToken).ConfigureAwait(false);
             }
             stamp=await AccountWorkGuard.RequireDraftAsync(connection,transaction,dialect,actualAccountId,stamp,
                 cancellationToken).ConfigureAwait(false);
-            await AccountWorkGuard.RecordAsync(connection,transaction,dialect,AccountWorkKind.Candidate,requestId,
+            await AccountWorkGuard.RecordAsync(connection,transaction,dialect,AccountWorkKind.AutoReplyRequest,requestId,
                 stamp,cancellationToken).ConfigureAwait(false);
         }
         if(accountId is not null&&storedAccountId is null)

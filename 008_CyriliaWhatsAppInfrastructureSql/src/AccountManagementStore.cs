@@ -49,7 +49,7 @@ public sealed class AccountManagementStore(ISqlConnectionFactory factory,ISqlCom
   // Commits on success and on conflict alike, so the rejection audit row is kept even though the
   // account row is unchanged.
   transaction.Commit();
-  return succeeded?new(true,false,(byte[])version,NotificationAccountId:request.NotificationAccountId)
+  return succeeded?new(true,false,(byte[])version,null,request.NotificationAccountId)
    :AccountMutationResult.Conflict();
  }
  public async Task<AccountMutationResult> UpdateAccountAsync(UpdateNotificationAccountCommand request,
@@ -172,7 +172,7 @@ public sealed class AccountManagementStore(ISqlConnectionFactory factory,ISqlCom
    $"Enabled={request.IsEnabled};NumberPresent={number is not null};NamePresent={name is not null}",
    cancellationToken).ConfigureAwait(false);
   await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-  return new(true,false,(byte[])version,NotificationAccountId:request.NotificationAccountId);
+  return new(true,false,(byte[])version,null,request.NotificationAccountId);
  }
  public async Task<AccountMutationResult> CreatePhoneAsync(CreateAccountPhoneCommand x,CancellationToken ct){
   ValidatePhone(x.OriginalPhone,x.IsPrimary,x.IsEnabled);
@@ -236,7 +236,7 @@ public sealed class AccountManagementStore(ISqlConnectionFactory factory,ISqlCom
     await tx.RollbackAsync(ct).ConfigureAwait(false);
     return AccountMutationResult.Conflict();}
   await tx.CommitAsync(ct).ConfigureAwait(false);
-  return new(true,false,(byte[])result);
+  return new(true,false,(byte[])result,null);
  }
  public async Task<AccountMutationResult> DeletePhoneAsync(DeleteAccountPhoneCommand x,CancellationToken ct){
   ValidateRowVersion(x.RowVersion);
@@ -269,7 +269,7 @@ public sealed class AccountManagementStore(ISqlConnectionFactory factory,ISqlCom
   int affected=Convert.ToInt32(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false));
   if(affected!=1)return AccountMutationResult.Conflict();
   await tx.CommitAsync(ct).ConfigureAwait(false);
-  return new(true,false);
+  return new(true,false,null,null);
  }
  public async Task<AccountMutationResult> CreateOperationAsync(CreateAccountOperationCommand request,
  CancellationToken cancellationToken){
@@ -281,7 +281,7 @@ public sealed class AccountManagementStore(ISqlConnectionFactory factory,ISqlCom
   var captures=identityError is null&&request.IsEnabled
    ? await new AccountOperationActivationStore(factory,dialect,operationActivation).PrepareAsync(
     request.NotificationAccountId,cancellationToken:cancellationToken,
-    activatingOperationCode:request.OperationCode.Trim()).ConfigureAwait(false)
+    newOperationCode:request.OperationCode.Trim()).ConfigureAwait(false)
    : Array.Empty<AccountOperationActivationCapture>();
   // The DailyEntry match ignores case and surrounding spaces. The cutoff is read straight from the
   // source, without the pending-start count, because the setting is only being created here.
@@ -424,7 +424,7 @@ public sealed class AccountManagementStore(ISqlConnectionFactory factory,ISqlCom
   var rowVersion=await ReadOperationVersionAsync(connection,transaction,
    request.AccountOperationSettingId,cancellationToken).ConfigureAwait(false);
   transaction.Commit();
-  return new(true,false,rowVersion);
+  return new(true,false,rowVersion,null);
  }
  private async Task<byte[]> ReadOperationVersionAsync(System.Data.Common.DbConnection connection,
  System.Data.Common.DbTransaction transaction,long operationId,CancellationToken cancellationToken){
@@ -500,7 +500,7 @@ public sealed class AccountManagementStore(ISqlConnectionFactory factory,ISqlCom
     connection,transaction,dialect,groupId,cancellationToken).ConfigureAwait(false);
    if(error is not null)return AccountMutationResult.Reject(error);
   }
-  transaction.Commit();return new(true,false,version);
+  transaction.Commit();return new(true,false,version,null);
  }
  public async Task<AccountMutationResult> DeleteGroupLinkAsync(DeleteAccountGroupLinkCommand x,CancellationToken ct){
   ValidateRowVersion(x.RowVersion);
@@ -510,9 +510,9 @@ public sealed class AccountManagementStore(ISqlConnectionFactory factory,ISqlCom
   // Anything but exactly one deleted row means the version is stale or the link is gone.
   cmd.CommandText=$"DELETE dbo.AccountGroupLink WHERE AccountGroupLinkId={id} AND RowVer = {rv}; SELECT @@ROWCOUNT;";
   dialect.AddParameter(cmd,"Id",0,DbType.Int64,x.AccountGroupLinkId);dialect.AddParameter(cmd,"RowVer",1,DbType.Binary,x.RowVersion);
-  return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false))==1?new(true,false):AccountMutationResult.Conflict();
+  return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false))==1?new(true,false,null,null):AccountMutationResult.Conflict();
  }
- private async Task<AccountMutationResult> ExecuteUpdateAsync(string table,string key,long id,(string column,DbType type,object value)[] values,byte[] rowVersion,CancellationToken ct){ValidateRowVersion(rowVersion);await using var c=await factory.OpenAsync(ct).ConfigureAwait(false);await using var cmd=c.CreateCommand();var sets=new List<string>();int idx=0;foreach(var v in values){sets.Add($"{v.column}={dialect.Marker(v.column,idx)}");dialect.AddParameter(cmd,v.column,idx++,v.type,v.value);}string m=dialect.Marker("Id",idx),r=dialect.Marker("RowVer",idx+1);dialect.AddParameter(cmd,"Id",idx++,DbType.Int64,id);dialect.AddParameter(cmd,"RowVer",idx,DbType.Binary,rowVersion);cmd.CommandText=$"UPDATE {table} SET {string.Join(",",sets)} OUTPUT inserted.RowVer WHERE {key}={m} AND RowVer = {r};";var result=await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);return result is null or DBNull?AccountMutationResult.Conflict():new(true,false,(byte[])result);}
+ private async Task<AccountMutationResult> ExecuteUpdateAsync(string table,string key,long id,(string column,DbType type,object value)[] values,byte[] rowVersion,CancellationToken ct){ValidateRowVersion(rowVersion);await using var c=await factory.OpenAsync(ct).ConfigureAwait(false);await using var cmd=c.CreateCommand();var sets=new List<string>();int idx=0;foreach(var v in values){sets.Add($"{v.column}={dialect.Marker(v.column,idx)}");dialect.AddParameter(cmd,v.column,idx++,v.type,v.value);}string m=dialect.Marker("Id",idx),r=dialect.Marker("RowVer",idx+1);dialect.AddParameter(cmd,"Id",idx++,DbType.Int64,id);dialect.AddParameter(cmd,"RowVer",idx,DbType.Binary,rowVersion);cmd.CommandText=$"UPDATE {table} SET {string.Join(",",sets)} OUTPUT inserted.RowVer WHERE {key}={m} AND RowVer = {r};";var result=await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);return result is null or DBNull?AccountMutationResult.Conflict():new(true,false,(byte[])result,null);}
  private async Task LockAccountAsync(System.Data.Common.DbConnection c,System.Data.Common.DbTransaction? tx,long id,CancellationToken ct){await using var cmd=c.CreateCommand();cmd.Transaction=tx;string i=dialect.Marker("Id",0);cmd.CommandText="SELECT NotificationAccountId FROM dbo.NotificationAccount WITH(UPDLOCK,HOLDLOCK) WHERE NotificationAccountId="+i+";";dialect.AddParameter(cmd,"Id",0,DbType.Int64,id);if(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false)is null)throw new InvalidOperationException("Notification account does not exist.");}
  private async Task<long?> ResolvePhoneAccountAsync(System.Data.Common.DbConnection c,System.Data.Common.DbTransaction tx,long phoneId,byte[] rv,CancellationToken ct){
   await using var cmd=c.CreateCommand();cmd.Transaction=tx;

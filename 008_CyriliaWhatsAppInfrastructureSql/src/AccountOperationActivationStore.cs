@@ -17,10 +17,10 @@ internal sealed class AccountOperationActivationStore
     }
 
     internal async Task<IReadOnlyList<AccountOperationActivationCapture>> PrepareAsync(long accountId,
-                                                                                      long? operationId,
-                                                                                      string? newOperationCode,
-                                                                                      ExchangeAccountCandidate? relinkTarget,
-                                                                                      CancellationToken cancellationToken)
+                                                                                      long? operationId = null,
+                                                                                      string? newOperationCode = null,
+                                                                                      ExchangeAccountCandidate? relinkTarget = null,
+                                                                                      CancellationToken cancellationToken = default)
     {
         var selected = new List<(AccountBindingStamp Binding, long? OperationId, long Revision, string Code)>();
         // Without a new code, rows are the enabled operations, or only @Operation when given.

@@ -168,7 +168,7 @@ WHERE p.ProducerKind = {kind} AND l.WhatsAppGroupId = {group}
     AND l.AccountGroupLinkId = {link} AND a.DeletedUtc IS NULL
     AND {ActiveDailyEntryParentPredicate}
 ORDER BY p.ProducerId, p.DocumentType;";
-        dialect.AddParameter(command, "Kind", 0, DbType.Byte, (byte)TemplateProducerKind.AccountGroup);
+        dialect.AddParameter(command, "Kind", 0, DbType.Byte, (byte)TemplateProducerKind.GroupRule);
         dialect.AddParameter(command, "Group", 1, DbType.Int64, groupId);
         dialect.AddParameter(command, "Link", 2, DbType.Int64, linkId);
         using var reader = await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
@@ -176,7 +176,7 @@ ORDER BY p.ProducerId, p.DocumentType;";
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
         {
             result.Add(new TemplateProducerOption(
-                new TemplateProducerKey(TemplateProducerKind.AccountGroup, Convert.ToInt64(reader["ProducerId"])),
+                new TemplateProducerKey(TemplateProducerKind.GroupRule, Convert.ToInt64(reader["ProducerId"])),
                 (ManualTemplateDocumentKind)Convert.ToByte(reader["DocumentType"]),
                 Convert.ToString(reader["Name"]) ?? string.Empty, groupId));
         }
@@ -216,7 +216,7 @@ ORDER BY p.ProducerId, p.DocumentType;";
         }
         var kindOrdinal = command.Parameters.Count;
         var kind = dialect.Marker("Kind", kindOrdinal);
-        dialect.AddParameter(command, "Kind", kindOrdinal, DbType.Byte, (byte)TemplateProducerKind.AccountGroup);
+        dialect.AddParameter(command, "Kind", kindOrdinal, DbType.Byte, (byte)TemplateProducerKind.GroupRule);
         // ROW_NUMBER caps each link at 100 sources. OUTER APPLY keeps sources that have no
         // binding, with null binding columns. When both a producer-specific binding (kind 2) and
         // the default (kind 0, producer 0) exist, ORDER BY ProducerKind DESC selects the specific
@@ -259,7 +259,7 @@ ORDER BY s.AccountGroupLinkId DESC, s.SourceIndex;";
             var method = reader["DeliveryMethod"] is DBNull ? null : (DocumentDeliveryMethod?)Convert.ToByte(reader["DeliveryMethod"]);
             result.Add(new GroupAccountTemplateSummary(
                 Convert.ToInt64(reader["AccountGroupLinkId"]),
-                new TemplateProducerOption(new TemplateProducerKey(TemplateProducerKind.AccountGroup,
+                new TemplateProducerOption(new TemplateProducerKey(TemplateProducerKind.GroupRule,
                         Convert.ToInt64(reader["ProducerId"])),
                     (ManualTemplateDocumentKind)Convert.ToByte(reader["DocumentType"]),
                     Convert.ToString(reader["Name"]) ?? string.Empty, groupId),

@@ -5,7 +5,6 @@ using System.Data.Common;
 using Cyrilia.WhatsApp.Application.Groups;
 using Cyrilia.WhatsApp.Application.Ports;
 using Cyrilia.WhatsApp.Compatibility;
-using Cyrilia.WhatsApp.Domain.Groups;
 
 /// <summary>
 /// Keeps synced chat groups and their auto-reply members in SQL Server. Edits are checked against

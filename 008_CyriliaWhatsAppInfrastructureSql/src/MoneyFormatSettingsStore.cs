@@ -69,5 +69,5 @@ public sealed class MoneyFormatSettingsStore:IMoneyFormatSettingsStore
     /// <summary>
     /// Money-format edits require the template-editing permission.
     /// </summary>
-    private void DemandEdit(){if(!_authorization.Authorize(OperationalOperation.EditMessageTemplates).Allowed)throw new UnauthorizedAccessException("Template settings permission is required.");}
+    private void DemandEdit(){if(!_authorization.Authorize(OperationalOperation.ManageTemplates).Allowed)throw new UnauthorizedAccessException("Template settings permission is required.");}
 }

@@ -59,7 +59,7 @@ WHERE m.OutboundMessageId=@Id AND m.PayloadKind=1 AND m.State=1 AND m.LeaseToken
             if(!await reader.ReadAsync(cancellationToken).ConfigureAwait(false))return false;
             // Only RecipientType 2 maps to GroupId; every other value is treated as an
             // international phone.
-            prepared=JsonSerializer.Deserialize<PreparedTemplateDelivery>(reader.GetString(0))!;key=reader.GetGuid(1);phone=reader.GetString(2);kind=reader.GetByte(3)==2?ProviderRecipientKind.GroupId:ProviderRecipientKind.InternationalPhone;reply=reader.IsDBNull(4)?null:reader.GetString(4);sessionId=reader.IsDBNull(5)?null:reader.GetGuid(5);
+            prepared=JsonSerializer.Deserialize<PreparedTemplateDelivery>(reader.GetString(0))!;key=reader.GetGuid(1);phone=reader.GetString(2);kind=reader.GetByte(3)==2?ProviderRecipientKind.Group:ProviderRecipientKind.Private;reply=reader.IsDBNull(4)?null:reader.GetString(4);sessionId=reader.IsDBNull(5)?null:reader.GetGuid(5);
         }
         // A session already frozen on the row must equal the new one. The idempotency key is
         // "cyrilia:" plus RequestKey in "N" form, which is 32 hex digits with no hyphens.
@@ -83,7 +83,7 @@ INSERT dbo.DeliveryAttempt(OutboundMessageId,AttemptNo,StartedUtc)
         using DbConnection connection=await connectionFactory.OpenAsync(cancellationToken).ConfigureAwait(false);
         using var transaction=connection.BeginTransaction(IsolationLevel.Serializable);
         await AccountWorkGuard.EnterAsync(connection,transaction,commandDialect,cancellationToken).ConfigureAwait(false);
-        FrozenTemplateSendRequest? frozen=await LockAsync(connection,transaction,message.OutboundMessageId,message.LeaseToken,TemplateRequestPhase.Submitted,cancellationToken).ConfigureAwait(false);
+        FrozenTemplateSendRequest? frozen=await LockAsync(connection,transaction,message.OutboundMessageId,message.LeaseToken,TemplateRequestPhase.Submitting,cancellationToken).ConfigureAwait(false);
         if(frozen is null)return false;
         // An acceptance only counts with a non-empty RequestId and the same template revision that
         // was frozen.
@@ -176,10 +176,10 @@ SELECT @@ROWCOUNT;
         // COALESCE keeps the earlier values.
         bool success=result.RequestId==message.RequestId&&result.TemplateRevision==frozen.TemplateRevision;
         TemplateDeliveryDisposition disposition=TemplatePollSchedule.Classify(result,message.RequestId??Guid.Empty,frozen.TemplateRevision);
-        // Completed maps to 6 and Sent to 4; both end in Phase 3 and are not claimed again.
-        // Pending maps to 9 and everything else to 10, and both stay in Phase 2 until
+        // Failed maps to 6 and Sent to 4; both end in Phase 3 and are not claimed again.
+        // Waiting maps to 9 and everything else to 10, and both stay in Phase 2 until
         // nextCheckUtc.
-        byte state=disposition switch{TemplateDeliveryDisposition.Completed=>6,TemplateDeliveryDisposition.Sent=>4,TemplateDeliveryDisposition.Pending=>9,_=>10};
+        byte state=disposition switch{TemplateDeliveryDisposition.Failed=>6,TemplateDeliveryDisposition.Sent=>4,TemplateDeliveryDisposition.Waiting=>9,_=>10};
         bool terminal=state is 4 or 6;
         using DbCommand save=TemplateSql.Command(connection,transaction,commandDialect,"""
 UPDATE dbo.OutboundTemplateRequest SET Phase=@Phase,LastCheckedUtc=SYSUTCDATETIME(),NextCheckUtc=@Next,

@@ -17,4 +17,7 @@ public sealed record ProductDatabaseProvisioningState(
 
     /// <summary>True only when the connected SQL Server database contains no WhatsApp schema and no user tables.</summary>
     public bool IsEmpty => SchemaVersion is null && UserTableCount == 0;
+
+    /// <summary>True when dbo.ProductSchemaVersion records a schema version.</summary>
+    public bool IsRecognizedProductDatabase => SchemaVersion is not null;
 }

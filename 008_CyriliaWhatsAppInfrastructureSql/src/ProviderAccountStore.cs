@@ -23,7 +23,7 @@ public sealed class ProviderAccountStore : IProviderAccountStore
 
     public async Task<long> UpsertAsync(ProviderAccountMetadata metadata, CancellationToken cancellationToken)
     {
-        Guard.NotNull(metadata);
+        Guard.NotNull(metadata, nameof(metadata));
         var connection = await _connectionFactory.OpenAsync(cancellationToken).ConfigureAwait(false);
         try
         {

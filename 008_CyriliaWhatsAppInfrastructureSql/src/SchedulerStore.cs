@@ -95,7 +95,7 @@ public sealed class SchedulerStore : ISchedulerStore, ISchedulerManualRunStore
         // Holding the dispatch lock keeps a save from interleaving with a claim that is advancing
         // the same job.
         await LockDispatchAsync(connection,transaction,cancellationToken).ConfigureAwait(false);
-        if(x.IsEnabled && x.TargetKind==ScheduledTargetKind.Collection)
+        if(x.IsEnabled && x.TargetKind==ScheduledTargetKind.AccountCollection)
         {
             var governance=await AccountDependencyActivationGuard.ReadSchedulerErrorAsync(connection,transaction,_dialect,x.TargetReference,cancellationToken).ConfigureAwait(false);
             // Returning without commit leaves the transaction to be rolled back when it is
@@ -494,10 +494,10 @@ public sealed class SchedulerStore : ISchedulerStore, ISchedulerManualRunStore
         // unknown id.
         if(x.MisfireWindowSeconds<0||x.MisfireWindowSeconds>86400)throw new ArgumentException("Misfire window must be 0..86400 seconds.");
         _=TimeZoneInfo.FindSystemTimeZoneById(x.TimeZoneId);
-        // Only Settings targets may omit the reference, and Phone targets allow the private chat
+        // Only all-accounts targets may omit the reference, and Phone targets allow the private chat
         // destination only.
-        if(x.TargetKind!=ScheduledTargetKind.Settings&&string.IsNullOrWhiteSpace(x.TargetReference))throw new ArgumentException("Target reference is required.");
-        if(x.TargetKind==ScheduledTargetKind.Phone&&x.Destination!=ScheduledDestinationKind.PrivateChat)
+        if(x.TargetKind!=ScheduledTargetKind.AllAccounts&&string.IsNullOrWhiteSpace(x.TargetReference))throw new ArgumentException("Target reference is required.");
+        if(x.TargetKind==ScheduledTargetKind.PhoneNumber&&x.Destination!=ScheduledDestinationKind.PrivateOnly)
             throw new ArgumentException("A specific phone target supports private destination only.");
     }
     private static void ValidateDraft(ScheduledOutboundDraft x)

@@ -29,17 +29,17 @@ public sealed class SchedulerTaskDataStore : ISchedulerTargetResolver, ISchedule
     {
         // A phone target skips account lookup and ignores Destination. It yields one recipient
         // with no account, empty name and no work stamp.
-        if (job.TargetKind is ScheduledTargetKind.Phone)
+        if (job.TargetKind is ScheduledTargetKind.PhoneNumber)
         {
             string phone = NormalizePhone(job.TargetReference);
-            return [new ScheduledTaskTarget(null, null, "", null, RecipientType.Phone, phone, null)];
+            return [new ScheduledTaskTarget(null, null, "", null, RecipientType.PrivatePhone, phone, null)];
         }
         List<AccountHead> accounts = await LoadAccountsAsync(cancellationToken).ConfigureAwait(false);
         // Unknown target kinds resolve to no accounts, so the job gets an empty target list rather
         // than an error.
         accounts = job.TargetKind switch
         {
-            ScheduledTargetKind.Enterprise => accounts,
+            ScheduledTargetKind.AllAccounts => accounts,
             ScheduledTargetKind.Account => accounts.Where(x => MatchesAccount(x, job.TargetReference)).ToList(),
             ScheduledTargetKind.AccountCollection => await FilterCollectionAsync(accounts, job.TargetReference, cancellationToken).ConfigureAwait(false),
             _ => new List<AccountHead>()
@@ -49,9 +49,9 @@ public sealed class SchedulerTaskDataStore : ISchedulerTargetResolver, ISchedule
         {
             // With Both, an account's phones are added before its groups, which affects which
             // duplicate is kept first.
-            if (job.Destination is ScheduledDestinationKind.Phone or ScheduledDestinationKind.Both)
+            if (job.Destination is ScheduledDestinationKind.PrivateOnly or ScheduledDestinationKind.PrivateAndGroup)
                 result.AddRange(await LoadPhonesAsync(account, cancellationToken).ConfigureAwait(false));
-            if (job.Destination is ScheduledDestinationKind.Group or ScheduledDestinationKind.Both)
+            if (job.Destination is ScheduledDestinationKind.GroupOnly or ScheduledDestinationKind.PrivateAndGroup)
                 result.AddRange(await LoadGroupsAsync(account, cancellationToken).ConfigureAwait(false));
         }
         // Duplicates are keyed on recipient type and address, ignoring case, so the same number as
@@ -133,7 +133,7 @@ public sealed class SchedulerTaskDataStore : ISchedulerTargetResolver, ISchedule
             list.Add(new(Convert.ToInt64(reader["NotificationAccountId"]), long.TryParse(exchangeText, out long exchangeId) ? exchangeId : null,
                 exchangeText, Convert.ToString(reader[2]) ?? "", Convert.ToString(reader[3]) ?? "",
                 new AccountWorkStamp(new AccountBindingStamp(Convert.ToInt64(reader[0]), Convert.ToInt64(reader[4]),
-                reader.GetString(5), reader.GetString(6), reader.GetString(7)))));
+                reader.GetString(5), reader.GetString(6), reader.GetString(7)), null, null)));
         }
         return list;
     }
@@ -169,7 +169,7 @@ public sealed class SchedulerTaskDataStore : ISchedulerTargetResolver, ISchedule
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
             string value = Convert.ToString(reader[0])!;
-            if (!string.IsNullOrWhiteSpace(value)) list.Add(new(a.Id, a.ExchangeId, a.Name, a.Number, RecipientType.Phone, value, a.WorkStamp));
+            if (!string.IsNullOrWhiteSpace(value)) list.Add(new(a.Id, a.ExchangeId, a.Name, a.Number, RecipientType.PrivatePhone, value, a.WorkStamp));
         }
         return list;
     }

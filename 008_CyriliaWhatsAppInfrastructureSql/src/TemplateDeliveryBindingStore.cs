@@ -78,7 +78,7 @@ public sealed class TemplateDeliveryBindingStore(
         CancellationToken ct)
     {
         ValidateKey(key, binding.DocumentType);
-        binding.Validate(key.Kind is TemplateProducerKind.Default or TemplateProducerKind.DailyEntryRule);
+        binding.Validate(key.Kind is TemplateProducerKind.TypeDefault or TemplateProducerKind.DailyEntryRule);
         byte[]? expected = null;
         if (expectedRowVersion is not null)
         {
@@ -91,8 +91,8 @@ public sealed class TemplateDeliveryBindingStore(
         }
 
         await EnsureProducerAsync(c, tx, key, binding.DocumentType, ct);
-        if (binding.Method == DocumentDeliveryMethod.Transfer
-            && key.Kind is TemplateProducerKind.AccountOperation or TemplateProducerKind.AccountGroup)
+        if (binding.Method == DocumentDeliveryMethod.BelritraTemplate
+            && key.Kind is TemplateProducerKind.AccountOperation or TemplateProducerKind.GroupRule)
         {
             await using var mode = c.CreateCommand();
             mode.Transaction = tx;
@@ -195,7 +195,7 @@ public sealed class TemplateDeliveryBindingStore(
     private async Task EnsureProducerAsync(DbConnection c, DbTransaction? tx, TemplateProducerKey key, ManualTemplateDocumentKind type, CancellationToken ct)
     {
         // The default producer has no row in TemplateDeliveryProducer.
-        if (key.Kind == TemplateProducerKind.Default)
+        if (key.Kind == TemplateProducerKind.TypeDefault)
         {
             return;
         }

@@ -28,7 +28,7 @@ public sealed class TemplateProducerCatalogStore : ITemplateProducerCatalog
         search = search?.Trim() ?? "";
         // Manual documents are listed from the enum without a database call. Each one gets
         // producer id 0.
-        if (kind == TemplateProducerKind.ManualDocument)
+        if (kind == TemplateProducerKind.TypeDefault)
             return Enum.GetValues<ManualTemplateDocumentKind>()
                 .Select(t => new TemplateProducerOption(new TemplateProducerKey(kind, 0), t, "افتراضي النوع"))
                 .Where(x => x.DisplayName.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0)
@@ -37,7 +37,7 @@ public sealed class TemplateProducerCatalogStore : ITemplateProducerCatalog
         // every remaining kind.
         var (source, name) = kind switch
         {
-            TemplateProducerKind.DailyEntry => ("JOIN dbo.DailyEntryDocumentRule s ON s.DailyEntryRuleId=p.ProducerId " +
+            TemplateProducerKind.DailyEntryRule => ("JOIN dbo.DailyEntryDocumentRule s ON s.DailyEntryRuleId=p.ProducerId " +
                 "LEFT JOIN dbo.AccountGroupLink l ON s.ScopeKind=2 AND l.AccountGroupLinkId=s.OwnerId " +
                 "LEFT JOIN dbo.WhatsAppGroup g ON g.WhatsAppGroupId=l.WhatsAppGroupId " +
                 "LEFT JOIN dbo.NotificationAccount a ON a.NotificationAccountId=CASE WHEN s.ScopeKind=1 THEN s.OwnerId ELSE l.NotificationAccountId END",
@@ -45,26 +45,26 @@ public sealed class TemplateProducerCatalogStore : ITemplateProducerCatalog
             TemplateProducerKind.AccountOperation => ("JOIN dbo.AccountOperationSetting s ON s.AccountOperationSettingId=p.ProducerId " +
                 "JOIN dbo.NotificationAccount a ON a.NotificationAccountId=s.NotificationAccountId",
                 "a.AccountName+N' ('+COALESCE(a.AccountNumber,a.ExchangeAccountId)+N')'"),
-            TemplateProducerKind.AccountGroupDelivery => ("JOIN dbo.AccountGroupDeliverySetting s ON s.AccountGroupDeliverySettingId=p.ProducerId " +
+            TemplateProducerKind.GroupRule => ("JOIN dbo.AccountGroupDeliverySetting s ON s.AccountGroupDeliverySettingId=p.ProducerId " +
                 "JOIN dbo.AccountGroupLink l ON l.AccountGroupLinkId=s.AccountGroupLinkId " +
                 "JOIN dbo.WhatsAppGroup g ON g.WhatsAppGroupId=l.WhatsAppGroupId " +
                 "JOIN dbo.NotificationAccount a ON a.NotificationAccountId=l.NotificationAccountId",
                 "g.GroupName+N' / '+a.AccountName+N' ('+COALESCE(a.AccountNumber,a.ExchangeAccountId)+N')'"),
-            TemplateProducerKind.Task => ("JOIN dbo.ScheduledJob s ON s.ScheduledJobId=p.ProducerId", "s.DisplayName"),
+            TemplateProducerKind.ScheduledJob => ("JOIN dbo.ScheduledJob s ON s.ScheduledJobId=p.ProducerId", "s.DisplayName"),
             _ => ("JOIN dbo.AutoReplyCommand s ON s.AutoReplyCommandId=p.ProducerId", "s.ServiceName")
         };
         // Kinds without a group, account or link select typed NULLs, so every kind returns the
         // same columns for the reader.
-        var selectedGroup = kind is TemplateProducerKind.AccountGroupDelivery or TemplateProducerKind.DailyEntry
+        var selectedGroup = kind is TemplateProducerKind.GroupRule or TemplateProducerKind.DailyEntryRule
             ? "g.WhatsAppGroupId" : "CAST(NULL AS bigint)";
-        var selectedAccount = kind is TemplateProducerKind.AccountOperation or TemplateProducerKind.AccountGroupDelivery or TemplateProducerKind.DailyEntry
+        var selectedAccount = kind is TemplateProducerKind.AccountOperation or TemplateProducerKind.GroupRule or TemplateProducerKind.DailyEntryRule
             ? "a.NotificationAccountId" : "CAST(NULL AS bigint)";
-        var selectedLink = kind is TemplateProducerKind.AccountGroupDelivery or TemplateProducerKind.DailyEntry
+        var selectedLink = kind is TemplateProducerKind.GroupRule or TemplateProducerKind.DailyEntryRule
             ? "l.AccountGroupLinkId" : "CAST(NULL AS bigint)";
         // For daily entries the account is left-joined, so rules with no matching account also
         // pass this test.
         var activeAccount = kind is TemplateProducerKind.AccountOperation
-            or TemplateProducerKind.AccountGroupDelivery or TemplateProducerKind.DailyEntry
+            or TemplateProducerKind.GroupRule or TemplateProducerKind.DailyEntryRule
             ? " AND a.DeletedUtc IS NULL" : "";
         await using var connection = await connectionFactory.OpenAsync(ct).ConfigureAwait(false);
         await using var cmd = connection.CreateCommand();
