@@ -26,6 +26,7 @@ using Cyrilia.WhatsApp.Infrastructure.Exchange.ExchangeRates;
 using Cyrilia.WhatsApp.Infrastructure.Exchange.Transfers;
 using Cyrilia.WhatsApp.Infrastructure.SqlServer.Connections;
 using Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
+using Cyrilia.WhatsApp.Infrastructure.Windows;
 using Cyrilia.WhatsApp.Infrastructure.Windows.Security;
 using Cyrilia.WhatsApp.Infrastructure.Windows.Updates;
 using Cyrilia.WhatsApp.Observability;
@@ -555,7 +556,7 @@ namespace Cyrilia.WhatsApp.Desktop
             accountsViewModel.DailyEntryRules = new DailyEntryRulesViewModel(dailyRuleStore, dailyWorkspace, deliveryTemplateClient, authorization);
             groupsViewModel.DailyEntryRules = new DailyEntryRulesViewModel(dailyRuleStore, dailyWorkspace, deliveryTemplateClient, authorization);
             groupsViewModel.DailyEntryWorkspace = dailyWorkspace;
-            accountsViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.AccountStatement, OperationalOperation.TemplateDelivery);
+            accountsViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.AccountOperation, OperationalOperation.ManageTemplates);
             if (accountImportDialogs is WpfAccountImportDialogService setupDialogs)
             {
                 // The setup factory builds an AccountsViewModel around the store it is handed,
@@ -571,19 +572,19 @@ namespace Cyrilia.WhatsApp.Desktop
                         authorization)
                     {
                         LifecycleDialogs = lifecycleDialogs,
-                        DeliverySettings = CreateDeliverySettings(TemplateProducerKind.AccountStatement,
-                            OperationalOperation.TemplateDelivery),
+                        DeliverySettings = CreateDeliverySettings(TemplateProducerKind.AccountOperation,
+                            OperationalOperation.ManageTemplates),
                         DailyEntryRules = new DailyEntryRulesViewModel(dailyRuleStore, dailyWorkspace,
                             deliveryTemplateClient, authorization)
                     });
             }
 
-            groupsViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.GroupReminder, OperationalOperation.GroupTemplateDelivery);
-            schedulerViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.ManualSchedule, OperationalOperation.SchedulingExecution);
-            autoReplyViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.AutomatedService, OperationalOperation.AutomatedService);
-            templatesViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.Manual, OperationalOperation.OutboundSending);
+            groupsViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.GroupRule, OperationalOperation.ManageTemplates);
+            schedulerViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.ScheduledJob, OperationalOperation.ManageScheduler);
+            autoReplyViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.AutoReplyCommand, OperationalOperation.ManageAutoReply);
+            templatesViewModel.DeliverySettings = CreateDeliverySettings(TemplateProducerKind.TypeDefault, OperationalOperation.SendMessages);
             // EditorFactory maps each producer kind to the same operation used in the explicit
-            // assignments above. Any other kind, including Manual, maps to OutboundSending, so a
+            // assignments above. Any other kind, including TypeDefault, maps to SendMessages, so a
             // new kind needs an entry here and in those assignments.
             templatesViewModel.Workspace = new TemplateWorkspaceModel(
                 deliveryProducerCatalog,
@@ -593,11 +594,11 @@ namespace Cyrilia.WhatsApp.Desktop
             {
                 EditorFactory = kind => CreateDeliverySettings(kind, kind switch
                 {
-                    TemplateProducerKind.AccountStatement => OperationalOperation.TemplateDelivery,
-                    TemplateProducerKind.GroupReminder => OperationalOperation.GroupTemplateDelivery,
-                    TemplateProducerKind.ManualSchedule => OperationalOperation.SchedulingExecution,
-                    TemplateProducerKind.AutomatedService => OperationalOperation.AutomatedService,
-                    _ => OperationalOperation.OutboundSending
+                    TemplateProducerKind.AccountOperation => OperationalOperation.ManageTemplates,
+                    TemplateProducerKind.GroupRule => OperationalOperation.ManageTemplates,
+                    TemplateProducerKind.ScheduledJob => OperationalOperation.ManageScheduler,
+                    TemplateProducerKind.AutoReplyCommand => OperationalOperation.ManageAutoReply,
+                    _ => OperationalOperation.SendMessages
                 }),
                 DailyRulesFactory = () => new DailyEntryRulesViewModel(dailyRuleStore, dailyWorkspace,
                     deliveryTemplateClient, authorization)
@@ -730,7 +731,7 @@ namespace Cyrilia.WhatsApp.Desktop
             bool isAuthenticated)
             => new(
                 isAuthenticated,
-                isAuthenticated ? ApplicationUserRole.Operator : ApplicationUserRole.Unknown,
+                isAuthenticated ? ApplicationUserRole.Operator : ApplicationUserRole.None,
                 license.OperationalUseAllowed,
                 license.State.ToString(),
                 license.Message,
@@ -829,11 +830,11 @@ namespace Cyrilia.WhatsApp.Desktop
             string applicationVersion)
             => decision.Disposition switch
             {
-                UpdateCompatibilityDisposition.RequiresMigration =>
+                UpdateCompatibilityDisposition.DatabaseMigrationRequired =>
                     $"الإصدار {applicationVersion} يتطلب Product DB schema {decision.TargetProductSchema}، بينما القاعدة الحالية schema {decision.CurrentProductSchema}.\n\nلن يبدأ البرنامج قبل ترقية القاعدة بطريقة آمنة.",
-                UpdateCompatibilityDisposition.DatabaseOlderThanSupported =>
+                UpdateCompatibilityDisposition.BlockedSchemaTooOld =>
                     $"Product DB schema {decision.CurrentProductSchema} أقدم من الحد الأدنى {decision.MinProductSchema} الذي يدعمه الإصدار {applicationVersion}.",
-                UpdateCompatibilityDisposition.DatabaseNewerThanApplication =>
+                UpdateCompatibilityDisposition.BlockedUnsafeDowngrade =>
                     $"تم منع تشغيل إصدار أقدم على قاعدة أحدث. Product DB schema={decision.CurrentProductSchema}, أقصى schema للإصدار {applicationVersion} هو {decision.TargetProductSchema}.",
                 _ => decision.Message
             };

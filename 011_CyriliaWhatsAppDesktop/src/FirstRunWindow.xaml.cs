@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using Cyrilia.WhatsApp.Desktop.Presentation.Shell;
 using Cyrilia.WhatsApp.Desktop.Presentation.Startup;
 using Cyrilia.WhatsApp.Desktop.Services;
+using Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
 using Microsoft.Extensions.Logging;
 
 namespace Cyrilia.WhatsApp.Desktop;
@@ -27,6 +28,22 @@ public partial class FirstRunWindow
         FirstRunStateStore stateStore,
         ILogger<FirstRunWindow>? logger = null)
         : this(productConnectionString, reportPath, stateStore, logger, true)
+    {
+    }
+
+    public FirstRunWindow(
+        string productConnectionString,
+        string reportPath,
+        FirstRunStateStore stateStore,
+        ILogger<FirstRunWindow>? logger,
+        bool useReplacementPresentation)
+        : this(
+            new FirstRunSetupModel(new FirstRunSetupOperations(
+                productConnectionString,
+                reportPath,
+                stateStore,
+                (ILogger?)logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance)),
+            useReplacementPresentation)
     {
     }
 
@@ -54,7 +71,7 @@ public partial class FirstRunWindow
             Title = StartupText.Title;
             Width = Math.Min(1120, SystemParameters.WorkArea.Width);
             Height = Math.Min(760, SystemParameters.WorkArea.Height);
-            ReplacementWindowSizing.Configure(this, minWidth: 840, minHeight: 560);
+            ReplacementWindowSizing.Configure(this, minimumWidth: 840, minimumHeight: 560);
         }
 
         ConnectionInput.PasswordChanged += OnSourceChanged;

@@ -42,7 +42,7 @@ public partial class LoginWindow
             Title = StartupText.LoginTitle;
             Width = Math.Min(920, SystemParameters.WorkArea.Width);
             Height = Math.Min(680, SystemParameters.WorkArea.Height);
-            ReplacementWindowSizing.Configure(this, minWidth: 840, minHeight: 560);
+            ReplacementWindowSizing.Configure(this, minimumWidth: 840, minimumHeight: 560);
             // Only the replacement layout closes on Escape.
             KeyDown += (_, args) =>
             {

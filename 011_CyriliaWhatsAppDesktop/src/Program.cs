@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows;
 using Cyrilia.WhatsApp.Configuration;
-using Cyrilia.WhatsApp.Desktop.Migration;
 using Velopack;
 using Cyrilia.WhatsApp.Infrastructure.Windows;
 using Cyrilia.WhatsApp.Infrastructure.Windows.Updates;

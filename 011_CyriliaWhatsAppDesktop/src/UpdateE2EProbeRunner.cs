@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using Cyrilia.WhatsApp.Application.Updates;
 using Cyrilia.WhatsApp.Infrastructure.SqlServer.Connections;
 using Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
+using Cyrilia.WhatsApp.Infrastructure.Windows;
 using Cyrilia.WhatsApp.Infrastructure.Windows.Updates;
 using Velopack;
 
@@ -114,7 +115,7 @@ internal static class UpdateE2EProbeRunner
             schemaProvider,
             migrationRunner,
             worker,
-            mode: ProductDatabaseBackupMode.None);
+            backupMode: ProductDatabaseBackupMode.None);
         var service = new VelopackApplicationUpdateService(
             new VelopackUpdateOptions(true, marker.SourceDirectory, false, false),
             schemaProvider,

@@ -57,4 +57,9 @@ public sealed record MessageReportSummary(
     long DeadLetter,
     long Attempts,
     long UniqueRecipients,
-    long Accounts);
+    long Accounts,
+    long Created = 0,
+    long RetryScheduled = 0,
+    long Cancelled = 0,
+    long AwaitingProvider = 0,
+    long NeedsAttention = 0);

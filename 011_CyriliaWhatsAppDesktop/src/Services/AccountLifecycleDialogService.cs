@@ -28,14 +28,14 @@ public sealed class AccountLifecycleDialogService(
     {
         // Permission is checked before any account data is read; a denied request throws instead
         // of returning null.
-        if (!authorization.Authorize(OperationalOperation.AccountLifecycle).Allowed)
+        if (!authorization.Authorize(OperationalOperation.ManageAccounts).Allowed)
         {
             throw new UnauthorizedAccessException();
         }
         // checked makes an accountId of long.MaxValue throw OverflowException instead of wrapping.
         // Retired accounts are included in the lookup.
         var page = await accounts.ReadPageAsync(new AccountPageRequest(1, checked(accountId + 1),
-            AccountVisibility: AccountVisibility.ActiveAndRetired));
+            Visibility: AccountVisibility.All), default);
         // An account missing from the page reports PREVIEW_STALE; a duplicate id makes
         // SingleOrDefault throw.
         var item = page.SingleOrDefault(candidate => candidate.NotificationAccountId == accountId)

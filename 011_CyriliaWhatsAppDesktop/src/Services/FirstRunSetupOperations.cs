@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Cyrilia.WhatsApp.Desktop.Presentation.Startup;
 using Cyrilia.WhatsApp.Desktop.ViewModels;
 using Cyrilia.WhatsApp.Migration;
+using Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
 
 namespace Cyrilia.WhatsApp.Desktop.Services;
 
@@ -37,7 +38,7 @@ public sealed class FirstRunSetupOperations(
         var facade = new LegacyMigrationFacade(
             sourceConnection,
             _productConnection,
-            defaultDialingCode: "+967");
+            defaultCountryCallingCode: "+967");
         try
         {
             var summary = await facade.CreatePlanAsync(_reportPath, cancellationToken);

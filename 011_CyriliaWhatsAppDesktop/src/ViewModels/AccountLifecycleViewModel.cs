@@ -79,7 +79,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
             _logger = logger ?? NullLogger<AccountLifecycleViewModel>.Instance;
             // A deleted account offers only Restore, so the default action must come from the same
             // list as Actions below.
-            _selectedAction = account.DeletedUtc.HasValue ? nameof(AccountLifecycleAction.Restore) : nameof(AccountLifecycleAction.Refresh);
+            _selectedAction = account.DeletedUtc.HasValue ? nameof(AccountLifecycleAction.Restore) : nameof(AccountLifecycleAction.RefreshSourceData);
             // Seeded with the current permission so AuthorizationChanged reacts only to a real
             // grant or revoke, not to every event.
             _manageGranted = CanView;
@@ -87,7 +87,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
                 ? new[] { new KeyValuePair<string, string>(nameof(AccountLifecycleAction.Restore), "استعادة الحساب") }
                 : new[]
                 {
-                    new KeyValuePair<string, string>(nameof(AccountLifecycleAction.Refresh), "تحديث بيانات الحساب من المالي"),
+                    new KeyValuePair<string, string>(nameof(AccountLifecycleAction.RefreshSourceData), "تحديث بيانات الحساب من المالي"),
                     new KeyValuePair<string, string>(nameof(AccountLifecycleAction.Relink), "إعادة الربط بحساب من المالي"),
                     new KeyValuePair<string, string>("Remove", "إزالة عملية"),
                     new KeyValuePair<string, string>("RestoreOperation", "استعادة عملية"),
@@ -128,8 +128,8 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
         public AccountLifecyclePreview? Preview => _preview;
         public Guid? RequestId => _accountRequest?.RequestId ?? _operationRequest?.RequestId;
         public bool ApplyOutcomeUnknown => _applyOutcomeUnknown;
-        public bool CanView => !_disposed && _authorization.Authorize(OperationalOperation.ManageNotificationWorkflow).Allowed;
-        public bool CanCancelWithPermission => CanCancelPending && _authorization.Authorize(OperationalOperation.CancelNotificationDelivery).Allowed;
+        public bool CanView => !_disposed && _authorization.Authorize(OperationalOperation.ManageAccounts).Allowed;
+        public bool CanCancelWithPermission => CanCancelPending && _authorization.Authorize(OperationalOperation.SendMessages).Allowed;
         public bool IsInitialized { get; private set; }
         public bool SearchCompleted { get; private set; }
         public ExchangeAccountCandidate? PreviewSource { get; private set; }
@@ -226,7 +226,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
                 }
                 else if (action is "Copy" or "Move")
                 {
-                    var result = await _accounts.ReadPageAsync(new(100, null, search, null, AccountVisibility.ActiveOnly, null), _lifetime.Token);
+                    var result = await _accounts.ReadPageAsync(new(100, null, search, null, AccountVisibility.Active, null), _lifetime.Token);
                     if (selection != _selectionVersion || _disposed) return;
                     TargetAccounts.Clear();
                     // The current account is never offered as its own copy or move target.
@@ -304,7 +304,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
                     // Refresh re-reads the finance record by the account's stored source key.
                     // Relink uses the candidate picked in the search list. Restore sends no
                     // source.
-                    if (SelectedAction == nameof(AccountLifecycleAction.Refresh))
+                    if (SelectedAction == nameof(AccountLifecycleAction.RefreshSourceData))
                     {
                         var reader = _source ?? throw new InvalidOperationException("SOURCE_UNAVAILABLE");
                         var details = _details ?? throw new InvalidOperationException("PREVIEW_STALE");
@@ -320,7 +320,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
                         TargetSummary = $"الحالي: {_details?.AccountName} — {_details?.AccountNumber}\nمن المالي: {source.AccountName} — {source.AccountNumber}\nالمصدر: {source.SourceDisplayName}\nتبقى الهواتف وروابط المجموعات الحالية؛ راجعها في محرر الحساب عند الحاجة.";
                     }
                     // Any action other than Refresh or Relink reaches this branch only as Restore.
-                    _accountRequest = new(Guid.NewGuid(), SelectedAction switch { nameof(AccountLifecycleAction.Refresh) => AccountLifecycleAction.Refresh,
+                    _accountRequest = new(Guid.NewGuid(), SelectedAction switch { nameof(AccountLifecycleAction.RefreshSourceData) => AccountLifecycleAction.RefreshSourceData,
                         nameof(AccountLifecycleAction.Relink) => AccountLifecycleAction.Relink, _ => AccountLifecycleAction.Restore },
                         _account.NotificationAccountId, _details?.RowVersion ?? _account.RowVersion ?? throw new InvalidOperationException("PREVIEW_STALE"), source, PendingChoice!.Value,
                         IsRelink ? ActivationChoice : null, _operatorName, Reason.Trim());
@@ -379,13 +379,11 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
             {
                 // Account previews go to the lifecycle service. Operation previews go to the
                 // operation service with the operation request.
-                var result = preview.Kind == AccountLifecyclePreviewKind.Account && accountRequest is not null
-                    ? await _lifecycle.ApplyAsync(accountRequest, preview, _lifetime.Token)
-                    : await _operations.ApplyAsync(operationRequest!, preview, _lifetime.Token);
-                LastResult = result; LastResultRequestId = result.RequestId; LastResultPreviewId = result.PreviewId;
-                DesktopUxDiagnostics.RecordCompletion(preview.Kind == AccountLifecyclePreviewKind.Account
-                    ? WorkflowOperationKind.AccountLifecycle : WorkflowOperationKind.AccountOperationLifecycle,
-                    result.Outcome, result.MessageCode, _operatorName);
+                var result = accountRequest is not null
+                    ? await _lifecycle.ApplyAsync(accountRequest, preview.PreviewId, _lifetime.Token)
+                    : await _operations.ApplyAsync(operationRequest!, preview.PreviewId, _lifetime.Token);
+                LastResult = result; LastResultRequestId = accountRequest?.RequestId ?? operationRequest!.RequestId; LastResultPreviewId = preview.PreviewId;
+                _logger.LogInformation("Account lifecycle action {Action} completed. Succeeded={Succeeded} Code={Code}", SelectedAction, result.Succeeded, result.ErrorCode);
                 Completed?.Invoke(result);
             });
         }
@@ -399,7 +397,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
             {
                 // Permission is checked again at run time because it can be revoked after the
                 // command was enabled.
-                if (!_authorization.Authorize(OperationalOperation.ManageNotificationWorkflow).Allowed) throw new UnauthorizedAccessException();
+                if (!_authorization.Authorize(OperationalOperation.ManageAccounts).Allowed) throw new UnauthorizedAccessException();
                 await action();
             }
             catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
@@ -417,7 +415,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
         /// <summary>
         /// Every command also requires workflow-management permission, on top of its own condition.
         /// </summary>
-        private AsyncRelayCommand Command(Func<Task> action, Func<bool> canExecute) => new(action, () => canExecute() && _authorization.Authorize(OperationalOperation.ManageNotificationWorkflow).Allowed);
+        private AsyncRelayCommand Command(Func<Task> action, Func<bool> canExecute) => new(action, () => canExecute() && _authorization.Authorize(OperationalOperation.ManageAccounts).Allowed);
         private void AuthorizationChanged(object? sender, EventArgs arguments)
         {
             // Acts only when the permission actually flips. Either direction bumps the version,

@@ -76,11 +76,11 @@ public sealed class AccountTemplateDataViewModel : INotifyPropertyChanged
     public string KindLabel => Kind is { } kind
         ? ManualTemplateDataPreparer.Label(kind)
         : "اختر نسخة قالب مرتبطة ببيانات الحساب";
-    public bool NeedsReference => Kind is ManualTemplateDocumentKind.TransferPoster
-        or ManualTemplateDocumentKind.TransferReceiptRelease;
-    public bool NeedsStart => Kind is ManualTemplateDocumentKind.StatementAccount
-        or ManualTemplateDocumentKind.ScheduledReport;
-    public bool NeedsReportKind => Kind is ManualTemplateDocumentKind.ScheduledReport;
+    public bool NeedsReference => Kind is ManualTemplateDocumentKind.TransferOutgoing
+        or ManualTemplateDocumentKind.TransferDisbursed;
+    public bool NeedsStart => Kind is ManualTemplateDocumentKind.DetailedStatement
+        or ManualTemplateDocumentKind.NotificationLog;
+    public bool NeedsReportKind => Kind is ManualTemplateDocumentKind.NotificationLog;
     public IReadOnlyList<ManualReportKindOption> ReportKinds { get; } =
     [
         new("TransferOutgoing", "إرسال الحوالات"),

@@ -102,4 +102,15 @@ public sealed class AsyncRelayCommand : ICommand
     {
         RaiseCanExecuteChanged();
     }
+
+    /// <summary>
+    /// Unhooks the command from the policy so a disposed owner does not keep it alive.
+    /// </summary>
+    public void Dispose()
+    {
+        if (_authorization is not null)
+        {
+            _authorization.Changed -= OnAuthorizationChanged;
+        }
+    }
 }

@@ -7,4 +7,4 @@ public sealed record DailyEntryDirectionChoice(DailyEntryDirection Value,string 
 /// <summary>
 /// Any direction other than All or Positive falls through to the last label.
 /// </summary>
-public sealed record DailyEntryRuleRow(DailyEntryDocumentRule Rule,string Document,string Method,string Template,string Status){public string Direction=>Rule.Direction switch{DailyEntryDirection.All=>"الكل",DailyEntryDirection.Positive=>"موجب",_=>"سالب"};}
+public sealed record DailyEntryRuleRow(DailyEntryDocumentRule Rule,string Document,string Method,string Template,string Status){public string Direction=>Rule.Direction switch{DailyEntryDirection.Any=>"الكل",DailyEntryDirection.Positive=>"موجب",_=>"سالب"};}

@@ -39,7 +39,7 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
     private ProviderTemplateOutputType _output;
     private DailyEntryRuleRow? _row;
 
-    public string Title => _context?.Label ?? "تخصيص إرسال اليومية";
+    public string Title => _context?.DisplayName ?? "تخصيص إرسال اليومية";
     public DailyEntryRulesContext? Context => _open ? _context : null;
     public bool IsBusy => _busy || _saving;
     public bool IsLoaded => _open && _loaded;
@@ -89,7 +89,21 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
     public AsyncRelayCommand PreviewCommand { get; }
     public AsyncRelayCommand ReevaluateCommand { get; }
 
-    public async Task OpenAsync(DailyEntryRulesContext context, CancellationToken ct) {
+    public DailyEntryRulesViewModel(IDailyEntryDocumentRuleStore store, IDailyEntryRulesWorkspace workspace, IProviderTemplateClient client, IOperationalAuthorizationPolicy auth) {
+        _store = store; _workspace = workspace; _client = client; _auth = auth;
+        Directions = [new(DailyEntryDirection.Any, "الكل"), new(DailyEntryDirection.Positive, "موجب"), new(DailyEntryDirection.Negative, "سالب")];
+        Outputs = [ProviderTemplateOutputType.Pdf, ProviderTemplateOutputType.Image, ProviderTemplateOutputType.Text];
+        Methods = [new(DailyEntryRuleMethod.Inherit, "حسب الإعداد العام"), new(DailyEntryRuleMethod.Belritra, "Belritra"), new(DailyEntryRuleMethod.Local, "محلي")];
+        SaveCommand = new AsyncRelayCommand(() => SaveAsync(default), () => CanEdit);
+        RefreshCommand = new AsyncRelayCommand(() => _context is { } context ? OpenAsync(context, default) : Task.CompletedTask, () => _open && !IsBusy);
+        NewCommand = new RelayCommand(_ => NewRule(), _ => CanEdit);
+        TemplatesCommand = new AsyncRelayCommand(() => LoadTemplatesAsync(false, default), () => CanEdit);
+        MoreTemplatesCommand = new AsyncRelayCommand(() => LoadTemplatesAsync(true, default), () => CanEdit && HasMoreTemplates);
+        PreviewCommand = new AsyncRelayCommand(() => PreviewAsync(default), () => CanEdit && _operation is not null);
+        ReevaluateCommand = new AsyncRelayCommand(() => ReevaluateAsync(default), () => CanEdit && CanReevaluate);
+    }
+
+    public async Task OpenAsync(DailyEntryRulesContext context, CancellationToken ct = default) {
         // Ignored while saving. SaveAsync clears _saving before it reloads through here.
         if (_saving) return;
         int generation = ++_generation;
@@ -108,7 +122,7 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
             foreach (var rule in rules.Where(IsOwned)) {
                 Rules.Add(new(rule,
                     rule.Document is null ? "جميع المستندات" : workspace.Operations.FirstOrDefault(x => x.Document == rule.Document)?.DocumentName ?? rule.Document.DocumentKey,
-                    rule.Binding.Method == DocumentDeliveryMethod.Local ? "محلي" : "Belritra",
+                    rule.Binding.Method == DocumentDeliveryMethod.LocalGeneration ? "محلي" : "Belritra",
                     rule.Binding.Template?.DisplayName ?? "—",
                     !rule.IsEnabled ? "معطّلة" : rule.Binding.IsUnconfigured ? "تحتاج قالبًا" : "مهيأة"));
                 AddDocument(rule.Document, workspace.Operations.FirstOrDefault(x => x.Document == rule.Document)?.DocumentName ?? rule.Document?.DocumentKey);
@@ -126,7 +140,7 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
     private bool IsOwned(DailyEntryDocumentRule rule) {
         if (_context is null) return false;
         // A group link takes precedence over the account as the owner.
-        var scope = _context.GroupLinkId is not null ? DailyEntryRuleScope.Group : DailyEntryRuleScope.Account;
+        var scope = _context.GroupLinkId is not null ? DailyEntryRuleScope.GroupLink : DailyEntryRuleScope.Account;
         return rule.Scope == scope && rule.OwnerId == (_context.GroupLinkId ?? _context.AccountId);
     }
 
@@ -137,7 +151,7 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
 
     private void Reset() {
         _editing = null; _row = null; _operation = null; _document = null; _template = null; _revision = null;
-        _method = DailyEntryRuleMethod.Inherit; _direction = DailyEntryDirection.All; _enabled = true; _output = ProviderTemplateOutputType.Pdf;
+        _method = DailyEntryRuleMethod.Inherit; _direction = DailyEntryDirection.Any; _enabled = true; _output = ProviderTemplateOutputType.Pdf;
         InvalidatePreview(); Coverage = null; LastReview = null;
     }
 
@@ -145,12 +159,12 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
     /// A new rule starts as Belritra, unlike Reset's Inherit. The output format carries over from
     /// the previous form.
     /// </summary>
-    public void NewRule() { if (!CanEdit) return; _editing = null; _row = null; _document = Documents.FirstOrDefault(); _direction = DailyEntryDirection.All; _enabled = true; _method = DailyEntryRuleMethod.Belritra; _template = null; _revision = null; Error = null; Status = null; InvalidatePreview(); Notify(); }
+    public void NewRule() { if (!CanEdit) return; _editing = null; _row = null; _document = Documents.FirstOrDefault(); _direction = DailyEntryDirection.Any; _enabled = true; _method = DailyEntryRuleMethod.Belritra; _template = null; _revision = null; Error = null; Status = null; InvalidatePreview(); Notify(); }
 
     private void Edit(DailyEntryDocumentRule rule) {
         // Every rule's document was added during load, so this lookup finds its entry.
         _editing = rule; _document = Documents.FirstOrDefault(x => x.Key == rule.Document); _direction = rule.Direction; _enabled = rule.IsEnabled;
-        _method = rule.Binding.Method == DocumentDeliveryMethod.Local ? DailyEntryRuleMethod.Local : DailyEntryRuleMethod.Belritra;
+        _method = rule.Binding.Method == DocumentDeliveryMethod.LocalGeneration ? DailyEntryRuleMethod.Local : DailyEntryRuleMethod.Belritra;
         _template = rule.Binding.Template; _revision = rule.Binding.Revision; _output = rule.Binding.Output ?? ProviderTemplateOutputType.Pdf;
         // Keeps the rule's template selectable even when it is not on a loaded page.
         if (_template is not null && !Templates.Contains(_template)) Templates.Add(_template);
@@ -183,7 +197,7 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
             if (generation != _generation) return;
             // Validation runs before assignment, so an incompatible revision leaves _revision null
             // and RevisionLabel asks for a choice.
-            new TemplateDeliveryBinding(ManualTemplateDocumentKind.DailyReport, DocumentDeliveryMethod.Belritra, template, revision, _output, "cyrilia-daily-entry-v1").Validate(false);
+            new TemplateDeliveryBinding(ManualTemplateDocumentKind.DailyEntryNotice, DocumentDeliveryMethod.BelritraTemplate, template, revision, _output, "cyrilia-daily-entry-v1").Validate(false);
             _revision = revision;
         } catch (Exception ex) { if (generation == _generation) Error = SafeError(ex); } finally { if (generation == _generation) { _busy = false; Notify(); } }
     }
@@ -191,7 +205,7 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
     public async Task SaveAsync(CancellationToken ct) {
         if (!CanEdit || _context is null) return;
         // Permission is checked on every save, not when the form opens.
-        if (!_auth.Authorize(OperationalOperation.ManageMessageTemplates).Allowed) { Error = "ليس لديك صلاحية تعديل القوالب."; Notify(); return; }
+        if (!_auth.Authorize(OperationalOperation.ManageTemplates).Allowed) { Error = "ليس لديك صلاحية تعديل القوالب."; Notify(); return; }
         _saving = true; Error = null; Status = null; var context = _context; Notify();
         try {
             // An enabled Inherit rule is stored as no rule, so an existing one is deleted and a
@@ -200,11 +214,11 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
             if (_method == DailyEntryRuleMethod.Inherit && _enabled) { if (_editing is not null) await _store.DeleteAsync(_editing, ct); }
             else {
                 var binding = _method == DailyEntryRuleMethod.Belritra
-                    ? new TemplateDeliveryBinding(ManualTemplateDocumentKind.DailyReport, DocumentDeliveryMethod.Belritra, _template, _revision, _output, "cyrilia-daily-entry-v1")
-                    : TemplateDeliveryBinding.Local(ManualTemplateDocumentKind.DailyReport);
+                    ? new TemplateDeliveryBinding(ManualTemplateDocumentKind.DailyEntryNotice, DocumentDeliveryMethod.BelritraTemplate, _template, _revision, _output, "cyrilia-daily-entry-v1")
+                    : TemplateDeliveryBinding.Local(ManualTemplateDocumentKind.DailyEntryNotice);
                 // A disabled Belritra rule may be saved without a revision. It keeps its previous
                 // binding or gets a blank one.
-                if (!_enabled && _method == DailyEntryRuleMethod.Belritra && _revision is null) binding = _editing?.Binding ?? TemplateDeliveryBinding.New(ManualTemplateDocumentKind.DailyReport);
+                if (!_enabled && _method == DailyEntryRuleMethod.Belritra && _revision is null) binding = _editing?.Binding ?? TemplateDeliveryBinding.New(ManualTemplateDocumentKind.DailyEntryNotice);
                 binding.Validate(!_enabled);
                 // Enabled rules are rejected if the provider's current copy of the revision is not
                 // equal to the one held here.
@@ -213,7 +227,7 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
                     throw new TemplateBindingNotReadyException();
                 // New rules get the same scope and owner that IsOwned filters on, so they appear
                 // after the reload.
-                var row = (_editing ?? DailyEntryDocumentRule.New(context.GroupLinkId is null ? DailyEntryRuleScope.Account : DailyEntryRuleScope.Group, context.GroupLinkId ?? context.AccountId)) with { Document = _document?.Key, Direction = _direction, IsEnabled = _enabled, Binding = binding };
+                var row = (_editing ?? DailyEntryDocumentRule.New(context.GroupLinkId is null ? DailyEntryRuleScope.Account : DailyEntryRuleScope.GroupLink, context.GroupLinkId ?? context.AccountId)) with { Document = _document?.Key, Direction = _direction, IsEnabled = _enabled, Binding = binding };
                 await _store.SaveAsync(row, ct);
             }
             // OpenAsync clears Status, so Status is set after the reload.
@@ -236,7 +250,7 @@ public sealed class DailyEntryRulesViewModel : INotifyPropertyChanged {
 
     public async Task ReevaluateAsync(CancellationToken ct) {
         if (!CanEdit || !CanReevaluate || _operation is null || _context is null) return;
-        if (!_auth.Authorize(OperationalOperation.ManageMessageTemplates).Allowed) { Error = "ليس لديك صلاحية تعديل القوالب."; Notify(); return; }
+        if (!_auth.Authorize(OperationalOperation.ManageTemplates).Allowed) { Error = "ليس لديك صلاحية تعديل القوالب."; Notify(); return; }
         // Uses _saving, which blocks OpenAsync and Close until the call returns.
         _saving = true; Error = null; Notify();
         try { var changed = await _workspace.ReevaluateAsync(_context, _operation.EventId, ct); Status = changed ? "أصبحت العملية مؤهلة لإعادة الفحص لكل وجهاتها؛ لم يتم إرسال رسالة الآن." : "تغيرت حالة العملية أو لها خطة محفوظة؛ لم تتم إعادة التقييم."; InvalidatePreview(); }

@@ -53,11 +53,11 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
             () => LoadAsync(CancellationToken.None),
             () => CanRead && !IsBusy,
             _authorization,
-            OperationalOperation.MonitoringRead,
+            OperationalOperation.Diagnostics,
             decision => ErrorMessage = DesktopUiFailureReporter
                 .AuthorizationDenied(
                     _logger,
-                    OperationalOperation.MonitoringRead,
+                    OperationalOperation.Diagnostics,
                     decision).DisplayText);
     }
 
@@ -150,7 +150,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
     /// <summary>
     /// Loads once; OnAccessChanged clears _loaded so the next call reads again.
     /// </summary>
-    public async Task EnsureLoadedAsync(CancellationToken ct)
+    public async Task EnsureLoadedAsync(CancellationToken ct = default)
     {
         if (!_loaded)
         {
@@ -238,7 +238,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged
     private void OnPropertyChanged([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
-    public bool CanRead => _authorization.Authorize(OperationalOperation.MonitoringRead).Allowed;
+    public bool CanRead => _authorization.Authorize(OperationalOperation.Diagnostics).Allowed;
     public DateTime? LastReadLocal { get; private set; }
     private bool IsReadCurrent(long version) => CanRead && version == _accessVersion;
 

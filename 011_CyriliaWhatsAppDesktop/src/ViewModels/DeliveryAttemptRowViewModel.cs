@@ -21,11 +21,11 @@ public sealed class DeliveryAttemptRowViewModel
         ProviderResultClass.Accepted => "نجاح",
         ProviderResultClass.TransientFailure => "فشل مؤقت",
         ProviderResultClass.PermanentFailure => "فشل دائم",
-        ProviderResultClass.RecipientUnavailable => "المستلم غير متاح",
+        ProviderResultClass.RecipientUnreachable => "المستلم غير متاح",
         ProviderResultClass.Unauthorized => "غير مصرح",
-        ProviderResultClass.DependencyUnavailable => "الجهاز غير متصل",
+        ProviderResultClass.DeviceOffline => "الجهاز غير متصل",
         ProviderResultClass.RateLimited => ReplacementText.RateLimited,
-        ProviderResultClass.UnknownException => "فشل غير مصنف",
+        ProviderResultClass.UnknownFailure => "فشل غير مصنف",
         null => "قيد التنفيذ",
         _ => _item.ResultClass.ToString() ?? "—"
     };

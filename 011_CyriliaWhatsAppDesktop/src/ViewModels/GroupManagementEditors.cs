@@ -165,7 +165,7 @@ public sealed class GroupMemberEditor : INotifyPropertyChanged
             SaveAsync,
             () => !IsSaving,
             _authorization,
-            OperationalOperation.UpdateGroupMember,
+            OperationalOperation.ManageGroups,
             Deny);
     }
 
@@ -261,7 +261,7 @@ public sealed class GroupMemberEditor : INotifyPropertyChanged
     private void Deny(OperationalAuthorizationDecision decision)
         => Message = DesktopUiFailureReporter.AuthorizationDenied(
             _logger,
-            OperationalOperation.UpdateGroupMember,
+            OperationalOperation.ManageGroups,
             decision).DisplayText;
 
     public event PropertyChangedEventHandler? PropertyChanged;

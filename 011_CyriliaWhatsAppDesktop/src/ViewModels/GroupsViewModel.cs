@@ -100,17 +100,17 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
       // Every command is gated by the same operation, and a denial is routed to Deny.
       RefreshCommand = new AsyncRelayCommand(
           () => LoadAsync(default), () => !IsWorking, _authorization,
-          OperationalOperation.SelectBoundedEntityPageSize, Deny);
+          OperationalOperation.ManageGroups, Deny);
       SaveGroupCommand = new AsyncRelayCommand(
-          () => SaveGroupAsync(default), () => SelectedGroup != null && !IsWorking, _authorization, OperationalOperation.SelectBoundedEntityPageSize, Deny);
+          () => SaveGroupAsync(default), () => SelectedGroup != null && !IsWorking, _authorization, OperationalOperation.ManageGroups, Deny);
       AddMemberCommand = new AsyncRelayCommand(
-          () => AddMemberAsync(default), () => SelectedGroup != null && !IsWorking, _authorization, OperationalOperation.SelectBoundedEntityPageSize, Deny);
+          () => AddMemberAsync(default), () => SelectedGroup != null && !IsWorking, _authorization, OperationalOperation.ManageGroups, Deny);
       DeleteMemberCommand = new AsyncRelayCommand(
           async () => await DeleteMemberAsync(), () => SelectedMember != null && !IsWorking,
-          _authorization, OperationalOperation.SelectBoundedEntityPageSize, Deny);
+          _authorization, OperationalOperation.ManageGroups, Deny);
       SyncSelectedGroupCommand = new AsyncRelayCommand(
           () => SyncSelectedProviderGroupAsync(default), () => SelectedProviderGroup != null && !IsWorking,
-          _authorization, OperationalOperation.SelectBoundedEntityPageSize, Deny);
+          _authorization, OperationalOperation.ManageGroups, Deny);
       ClearProviderGroupFiltersCommand = new RelayCommand(
           _ => ClearProviderGroupFilters());
     }
@@ -327,7 +327,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
             set { _normalizedPhone = value ?? ""; OnPropertyChanged(nameof(NewNormalizedPhone)); }
         }
 
-        public async Task EnsureLoadedAsync(CancellationToken cancellationToken)
+        public async Task EnsureLoadedAsync(CancellationToken cancellationToken = default)
         {
             if (!_loaded)
                 await LoadAsync(cancellationToken).ConfigureAwait(true);
@@ -962,7 +962,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
         {
             ErrorMessage = DesktopUiFailureReporter.AuthorizationDenied(
                 _logger,
-                OperationalOperation.SelectBoundedEntityPageSize,
+                OperationalOperation.ManageGroups,
                 decision).DisplayText;
         }
 
@@ -1010,9 +1010,9 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
     private bool _dailyRulesGranted;
     private long? _memberContextId;
     private bool _presentationActive = true;
-    public bool CanView => _authorization.Authorize(OperationalOperation.SelectBoundedEntityPageSize).Allowed;
+    public bool CanView => _authorization.Authorize(OperationalOperation.ManageGroups).Allowed;
     public bool CanUseDailyRules => CanView &&
-      _authorization.Authorize(OperationalOperation.SaveLiveEditorialText).Allowed;
+      _authorization.Authorize(OperationalOperation.ManageTemplates).Allowed;
     public bool HasLoaded => _loaded;
     public bool IsLoadingMembers => _loadingMembers;
     public bool IsSavingMembers => _confirmingDelete || Members.Any(row => row.IsSaving);

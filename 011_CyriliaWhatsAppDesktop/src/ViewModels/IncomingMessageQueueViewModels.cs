@@ -27,7 +27,7 @@ public sealed class IncomingMessageDetailsViewModel
     /// Any value other than GroupChat shows as individual here, while the list row shows the enum
     /// name for unknown values.
     /// </summary>
-    public string ConversationTypeLabel => _details.ConversationType == IncomingConversationType.GroupChat
+    public string ConversationTypeLabel => _details.ConversationType == IncomingConversationType.Group
         ? "مجموعة"
         : "فردية";
     public string Sender => _details.SenderAddress;
@@ -81,8 +81,8 @@ public sealed class IncomingMessageRowViewModel
     public string ConversationId => Display(_item.ProviderConversationId);
     public string ConversationTypeLabel => _item.ConversationType switch
     {
-        IncomingConversationType.IndividualChat => "فردية",
-        IncomingConversationType.GroupChat => "مجموعة",
+        IncomingConversationType.Private => "فردية",
+        IncomingConversationType.Group => "مجموعة",
         _ => _item.ConversationType.ToString()
     };
     public string Sender => _item.SenderAddress;
@@ -124,8 +124,8 @@ internal static class IncomingMessageLabels
         return state switch
         {
             IncomingMessageState.Received => "محفوظة وتنتظر بدء المعالجة.",
-            IncomingMessageState.Processing => ReplacementText.IncomingClaimedReason,
-            IncomingMessageState.Acted => "تم التعرف على الأمر وإنشاء طلب الرد الآلي.",
+            IncomingMessageState.Claimed => ReplacementText.IncomingClaimedReason,
+            IncomingMessageState.RequestCreated => "تم التعرف على الأمر وإنشاء طلب الرد الآلي.",
             IncomingMessageState.Ignored => "تجاهلها النظام لأنها لا تطابق شروط الرد الآلي.",
             IncomingMessageState.Failed => "فشلت المعالجة بعد استنفاد المحاولات.",
             _ => "لا يوجد سبب إضافي مسجل."
@@ -138,8 +138,8 @@ internal static class IncomingMessageLabels
     public static string State(IncomingMessageState state) => state switch
     {
         IncomingMessageState.Received => "مستلمة",
-        IncomingMessageState.Processing => "قيد المعالجة",
-        IncomingMessageState.Acted => "تم إنشاء الطلب",
+        IncomingMessageState.Claimed => "قيد المعالجة",
+        IncomingMessageState.RequestCreated => "تم إنشاء الطلب",
         IncomingMessageState.Ignored => "متجاهلة",
         IncomingMessageState.Failed => "فشلت",
         _ => state.ToString()

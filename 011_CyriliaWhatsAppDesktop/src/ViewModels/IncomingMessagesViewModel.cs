@@ -73,25 +73,25 @@ public sealed class IncomingMessagesViewModel : INotifyPropertyChanged
             () => LoadFirstPageAsync(CancellationToken.None),
             () => !IsLoading && IsAvailable,
             _authorization,
-            OperationalOperation.ReadInbox,
+            OperationalOperation.ViewIncomingMessages,
             DenyRead);
         LoadMoreCommand = new AsyncRelayCommand(
             () => LoadMoreAsync(CancellationToken.None),
             () => !IsLoading && HasMore && IsAvailable,
             _authorization,
-            OperationalOperation.ReadInbox,
+            OperationalOperation.ViewIncomingMessages,
             DenyRead);
         LoadSelectedDetailsCommand = new AsyncRelayCommand(
             () => LoadSelectedDetailsAsync(CancellationToken.None),
             () => SelectedMessage is not null && !IsDetailsLoading && IsAvailable,
             _authorization,
-            OperationalOperation.ReadInbox,
+            OperationalOperation.ViewIncomingMessages,
             DenyRead);
         ApplyFiltersCommand = new AsyncRelayCommand(
             () => LoadFirstPageAsync(CancellationToken.None),
             () => !IsLoading && IsAvailable,
             _authorization,
-            OperationalOperation.ReadInbox,
+            OperationalOperation.ViewIncomingMessages,
             DenyRead);
         // Starting value, so the first Changed event is compared with the permission at
         // construction.
@@ -207,7 +207,7 @@ public sealed class IncomingMessagesViewModel : INotifyPropertyChanged
     public DateTime? FilterToDate { get => _filterToDate; set { _filterToDate = value; OnPropertyChanged(); } }
     public IncomingMessageStateFilterOption? SelectedStateFilter { get => _selectedStateFilter; set { _selectedStateFilter = value; OnPropertyChanged(); } }
 
-    public async Task EnsureLoadedAsync(CancellationToken cancellationToken)
+    public async Task EnsureLoadedAsync(CancellationToken cancellationToken = default)
     {
         // Does nothing once loaded. OnAccessChanged resets _hasLoaded, which lets this load again.
         if (!EnsureReadAccess() || _hasLoaded) return;
@@ -292,10 +292,10 @@ public sealed class IncomingMessagesViewModel : INotifyPropertyChanged
         }
     }
 
-    public async Task LoadSelectedDetailsAsync(CancellationToken cancellationToken)
+    public async Task LoadSelectedDetailsAsync(CancellationToken cancellationToken = default)
     {
         if (!EnsureReadAccess() || SelectedMessage is null || IsDetailsLoading) return;
-        var decision = _authorization.Authorize(OperationalOperation.ReadInbox);
+        var decision = _authorization.Authorize(OperationalOperation.ViewIncomingMessages);
         if (!decision.Allowed)
         {
             DenyRead(decision);
@@ -356,17 +356,17 @@ public sealed class IncomingMessagesViewModel : INotifyPropertyChanged
 
     private void DenyRead(OperationalAuthorizationDecision decision)
     {
-        ErrorMessage = DesktopUiFailureReporter.AuthorizationDenied(_logger, OperationalOperation.ReadInbox, decision).DisplayText;
+        ErrorMessage = DesktopUiFailureReporter.AuthorizationDenied(_logger, OperationalOperation.ViewIncomingMessages, decision).DisplayText;
     }
 
     public bool CanRead => IsAvailable
-        && _authorization.Authorize(OperationalOperation.ReadInbox).Allowed;
+        && _authorization.Authorize(OperationalOperation.ViewIncomingMessages).Allowed;
 
     private bool IsReadCurrent(long version) => CanRead && version == _accessVersion;
 
     private bool EnsureReadAccess()
     {
-        var decision = _authorization.Authorize(OperationalOperation.ReadInbox);
+        var decision = _authorization.Authorize(OperationalOperation.ViewIncomingMessages);
         if (!decision.Allowed)
         {
             DenyRead(decision);

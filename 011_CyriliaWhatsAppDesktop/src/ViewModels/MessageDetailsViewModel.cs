@@ -57,17 +57,17 @@ public sealed class MessageDetailsViewModel
     /// </summary>
     public string StateLabel => _details.State switch
     {
-        OutboundMessageState.Queued => "قيد الانتظار",
-        OutboundMessageState.Reserved => "محجوزة للإرسال",
+        OutboundMessageState.Pending => "قيد الانتظار",
+        OutboundMessageState.Claimed => "محجوزة للإرسال",
         OutboundMessageState.Preparing => "قيد التجهيز",
         OutboundMessageState.Sending => "جارٍ الإرسال",
         OutboundMessageState.Sent => "تم الإرسال",
         OutboundMessageState.RetryScheduled => "إعادة محاولة",
         OutboundMessageState.Failed => "فشل",
-        OutboundMessageState.Paused => "تحتاج تدخل",
+        OutboundMessageState.DeadLetter => "تحتاج تدخل",
         OutboundMessageState.Cancelled => "ملغاة",
-        OutboundMessageState.AwaitingTemplateOutcome => "بانتظار Belritra",
-        OutboundMessageState.Uncertain => "تحتاج تدخل",
+        OutboundMessageState.AwaitingProvider => "بانتظار Belritra",
+        OutboundMessageState.NeedsAttention => "تحتاج تدخل",
         _ => _details.State.ToString()
     };
     public DateTime CreatedLocal => _details.CreatedUtc.ToLocalTime();

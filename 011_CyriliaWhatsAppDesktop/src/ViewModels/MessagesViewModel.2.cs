@@ -80,7 +80,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     public ObservableCollection<MessageAttentionFilterOption> AttentionFilterOptions { get; } =
     [
         new(MessageAttentionFilter.All, "كل الرسائل"),
-        new(MessageAttentionFilter.NeedsAttention, "تحتاج متابعة"),
+        new(MessageAttentionFilter.Open, "تحتاج متابعة"),
         new(MessageAttentionFilter.Reviewed, "تمت المراجعة")
     ];
     public MessageAttentionFilterOption SelectedAttentionFilter
@@ -127,7 +127,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     {
         // Changing review state requires the SendMessage permission, the same operation the review
         // commands are bound to.
-        var readAuthorisation = _authorization.Authorize(OperationalOperation.SendMessage);
+        var readAuthorisation = _authorization.Authorize(OperationalOperation.SendMessages);
         if (!readAuthorisation.Allowed)
         {
             DenyReview(readAuthorisation);
@@ -179,7 +179,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     {
         ReviewError = DesktopUiFailureReporter.AuthorizationDenied(
             _logger,
-            OperationalOperation.SendMessage,
+            OperationalOperation.SendMessages,
             decision)
             .DisplayText;
         OnPropertyChanged(nameof(ReviewError));
@@ -202,13 +202,13 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     public AsyncRelayCommand? ComposerSendCommand { get; private set; }
     public AsyncRelayCommand? RefreshComposerCommand { get; private set; }
     public bool CanOpenComposer => !ComposerBusy && _authorization
-        .Authorize(OperationalOperation.SendMessage).Allowed;
+        .Authorize(OperationalOperation.SendMessages).Allowed;
     public bool HasTemplates => TemplateSend is not null;
     public bool ComposerBusy => _composerLoading || IsManualSending || (TemplateSend?.IsBusy ?? false);
     public bool HasPendingComposerAction => _pendingManual is not null || (TemplateSend?.HasPendingAction ?? false);
     public bool CanEditComposer => !ComposerBusy && !HasPendingComposerAction;
     public bool HasDurableComposerQueue => _outboundOperations is not null;
-    public bool CanAccessComposer => _authorization.Authorize(OperationalOperation.SendMessage).Allowed;
+    public bool CanAccessComposer => _authorization.Authorize(OperationalOperation.SendMessages).Allowed;
     public EnqueueManualCampaignResult? LastComposerResult { get; private set; }
     public AsyncRelayCommand? AbandonComposerCommand { get; private set; }
     /// <summary>
@@ -232,7 +232,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     {
         get
         {
-            var access = _authorization.Authorize(OperationalOperation.SendMessage);
+            var access = _authorization.Authorize(OperationalOperation.SendMessages);
             if (!access.Allowed) return access.UserMessage;
             if (_composerLoading) return "جارٍ تحميل خيارات الإرسال…";
             if (HasPendingComposerAction) return "أعد المحاولة لاستكمال نفس الرسالة.";
@@ -268,9 +268,9 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     {
         // Abandoning drops the pending command and its id; the next send builds a new request with
         // a new Guid.
-        AbandonComposerCommand = new(() => { _pendingManual = null; TemplateSend?.Abandon(); ManualSendError = null; LastComposerResult = null; NotifyComposer(); return Task.CompletedTask; }, () => HasPendingComposerAction && !ComposerBusy, _authorization, OperationalOperation.SendMessage, DenyWrite);
-        ComposerSendCommand = new(async () => { if (IsTemplateMode) await QueueTemplateAsync(); else await SendManualAsync(CancellationToken.None); NotifyComposer(); }, CanSendComposer, _authorization, OperationalOperation.SendMessage, DenyWrite);
-        RefreshComposerCommand = new(() => LoadComposerAsync(true, CancellationToken.None), () => CanEditComposer, _authorization, OperationalOperation.SendMessage, DenyWrite);
+        AbandonComposerCommand = new(() => { _pendingManual = null; TemplateSend?.Abandon(); ManualSendError = null; LastComposerResult = null; NotifyComposer(); return Task.CompletedTask; }, () => HasPendingComposerAction && !ComposerBusy, _authorization, OperationalOperation.SendMessages, DenyWrite);
+        ComposerSendCommand = new(async () => { if (IsTemplateMode) await QueueTemplateAsync(); else await SendManualAsync(CancellationToken.None); NotifyComposer(); }, CanSendComposer, _authorization, OperationalOperation.SendMessages, DenyWrite);
+        RefreshComposerCommand = new(() => LoadComposerAsync(true, CancellationToken.None), () => CanEditComposer, _authorization, OperationalOperation.SendMessages, DenyWrite);
         if (TemplateSend is not null)
         {
             TemplateSend.PropertyChanged += (_, _) => NotifyComposer();
@@ -278,13 +278,13 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
         }
         _authorization.Changed += (_, _) => NotifyComposer();
     }
-    public Task InitializeComposerAsync(CancellationToken ct) => LoadComposerAsync(false, ct);
+    public Task InitializeComposerAsync(CancellationToken ct = default) => LoadComposerAsync(false, ct);
     private async Task LoadComposerAsync(bool refresh, CancellationToken ct)
     {
         // Does nothing while the composer is busy or holds a pending action, so a reload cannot
         // replace the session under a retry.
         if (!CanEditComposer) return;
-        var access = _authorization.Authorize(OperationalOperation.SendMessage);
+        var access = _authorization.Authorize(OperationalOperation.SendMessages);
         if (!access.Allowed) { DenyWrite(access); return; }
         _composerLoading = true; NotifyComposer();
         try
@@ -345,14 +345,14 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
         _authorization = authorization ?? PermissiveOperationalAuthorizationPolicy.Instance;
         _attentionStore = attentionStore;
         MarkReviewedCommand = new AsyncRelayCommand(() => SetSelectedReviewAsync(true, CancellationToken.None),
-            () => CanSetSelectedReview(true), _authorization, OperationalOperation.SendMessage, DenyReview);
+            () => CanSetSelectedReview(true), _authorization, OperationalOperation.SendMessages, DenyReview);
         ReopenAttentionCommand = new AsyncRelayCommand(() => SetSelectedReviewAsync(false, CancellationToken.None),
-            () => CanSetSelectedReview(false), _authorization, OperationalOperation.SendMessage, DenyReview);
+            () => CanSetSelectedReview(false), _authorization, OperationalOperation.SendMessages, DenyReview);
         SelectedMessages.CollectionChanged += (_, _) => RaiseReviewCommands();
         BeginTemplateCopyCommand = new(() => { BeginTemplateCopy(); return Task.CompletedTask; },
-            CanBeginTemplateCopy, _authorization, OperationalOperation.SendMessage, DenyWrite);
+            CanBeginTemplateCopy, _authorization, OperationalOperation.SendMessages, DenyWrite);
         ConfirmTemplateCopyCommand = new(() => ConfirmTemplateCopyAsync(CancellationToken.None),
-            () => HasPendingCopy && !_isCreatingCopy, _authorization, OperationalOperation.SendMessage, DenyWrite);
+            () => HasPendingCopy && !_isCreatingCopy, _authorization, OperationalOperation.SendMessages, DenyWrite);
         // Cancel is disabled once a confirmation was attempted, so an unconfirmed copy can only be
         // confirmed again with the same action id.
         CancelTemplateCopyCommand = new(() => { CancelTemplateCopy(); return Task.CompletedTask; }, () => HasPendingCopy && !_isCreatingCopy && !_copyAttempted);
@@ -361,7 +361,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
         TemplateSend = templateClient is null || outboundOperations is null ? null : new(templateClient, outboundOperations, _authorization, accounts, templateDataPreparer);
         // A pending template action can be retried even with no session selected. A pending manual
         // command blocks template queueing.
-        QueueTemplateCommand = new(QueueTemplateAsync, () => _pendingManual is null && !IsManualSending && TemplateSend is { IsBusy: false } && (TemplateSend.HasPendingAction || SelectedManualSession is not null), _authorization, OperationalOperation.SendMessage, DenyWrite);
+        QueueTemplateCommand = new(QueueTemplateAsync, () => _pendingManual is null && !IsManualSending && TemplateSend is { IsBusy: false } && (TemplateSend.HasPendingAction || SelectedManualSession is not null), _authorization, OperationalOperation.SendMessages, DenyWrite);
         if (TemplateSend is not null) TemplateSend.PropertyChanged += (_, _) => QueueTemplateCommand.RaiseCanExecuteChanged();
         Incoming = new IncomingMessagesViewModel(incomingStore, _logger, _authorization);
         // A blank operator name falls back to "DesktopOperator".
@@ -374,25 +374,25 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
         // The first option, with a null state, means all states.
         _selectedStateFilter = StateFilterOptions[0];
         RefreshCommand = new AsyncRelayCommand(() => RefreshOutboxAsync(CancellationToken.None),
-            () => !IsLoading && !IsReviewBusy, _authorization, OperationalOperation.ReadMessages, DenyRead);
+            () => !IsLoading && !IsReviewBusy, _authorization, OperationalOperation.ViewOutboundMessages, DenyRead);
         LoadMoreCommand = new AsyncRelayCommand(() => LoadMoreAsync(CancellationToken.None),
-            () => !IsLoading && !IsReviewBusy && HasMore, _authorization, OperationalOperation.ReadMessages, DenyRead);
+            () => !IsLoading && !IsReviewBusy && HasMore, _authorization, OperationalOperation.ViewOutboundMessages, DenyRead);
         LoadSelectedDetailsCommand = new AsyncRelayCommand(() => LoadSelectedDetailsAsync(CancellationToken.None),
-            () => SelectedMessage is not null && !IsDetailsLoading, _authorization, OperationalOperation.ReadMessages, DenyRead);
+            () => SelectedMessage is not null && !IsDetailsLoading, _authorization, OperationalOperation.ViewOutboundMessages, DenyRead);
         SendManualCommand = new AsyncRelayCommand(() => SendManualAsync(CancellationToken.None), CanSendManual,
-            _authorization, OperationalOperation.SendMessage, DenyWrite);
+            _authorization, OperationalOperation.SendMessages, DenyWrite);
         SelectManualFileCommand = new AsyncRelayCommand(SelectManualFileAsync, () => CanEditManualDraft,
-            _authorization, OperationalOperation.SendMessage, DenyWrite);
+            _authorization, OperationalOperation.SendMessages, DenyWrite);
         ClearManualFileCommand = new AsyncRelayCommand(ClearManualFileAsync,
             () => CanEditManualDraft && _manualAttachmentBytes is not null,
-            _authorization, OperationalOperation.SendMessage, DenyWrite);
+            _authorization, OperationalOperation.SendMessages, DenyWrite);
         CancelSelectedCommand = new AsyncRelayCommand(() => CancelSelectedAsync(CancellationToken.None),
-            CanCancelSelected, _authorization, OperationalOperation.SendMessage, DenyWrite);
+            CanCancelSelected, _authorization, OperationalOperation.SendMessages, DenyWrite);
         ApplyFiltersCommand = new AsyncRelayCommand(() => LoadFirstPageAsync(CancellationToken.None),
-            () => !IsLoading && !IsReviewBusy, _authorization, OperationalOperation.ReadMessages, DenyRead);
+            () => !IsLoading && !IsReviewBusy, _authorization, OperationalOperation.ViewOutboundMessages, DenyRead);
         ExportRedactedCommand = new AsyncRelayCommand(ExportRedactedAsync,
             () => !IsLoading && Messages.Count > 0 && _outboundOperations is not null, _authorization,
-            OperationalOperation.SendMessage, DenyWrite);
+            OperationalOperation.SendMessages, DenyWrite);
         InitializeComposerCommands();
     }
     public MessageRowViewModel? SelectedMessage
@@ -524,7 +524,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     public DateTime? FilterToDate { get => _filterToDate; set { _filterToDate = value; OnPropertyChanged(); } }
     public MessageStateFilterOption? SelectedStateFilter { get => _selectedStateFilter; set { _selectedStateFilter = value; OnPropertyChanged(); } }
 
-    public async Task EnsureLoadedAsync(CancellationToken ct)
+    public async Task EnsureLoadedAsync(CancellationToken ct = default)
     {
         // Loads only until the first page has been read successfully; later calls do nothing.
         if (!_hasLoaded) await RefreshOutboxAsync(ct).ConfigureAwait(true);
@@ -594,7 +594,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
                 ManualOutboundAttachment? attachment = ManualSendAsVCard
                     ? new(ManualAttachmentKind.VCard, "contact.vcf", "text/vcard", [], ManualVCardName.Trim(), phone, string.IsNullOrWhiteSpace(ManualVCardWelcome) ? null : ManualVCardWelcome.Trim())
                     : _manualAttachmentBytes is not null && _manualAttachmentPath is not null
-                        ? new(ManualSendAsSticker ? ManualAttachmentKind.Sticker : ManualAttachmentKind.Document, Path.GetFileName(_manualAttachmentPath), InferContentType(_manualAttachmentPath), _manualAttachmentBytes)
+                        ? new(ManualSendAsSticker ? ManualAttachmentKind.Sticker : ManualAttachmentKind.File, Path.GetFileName(_manualAttachmentPath), InferContentType(_manualAttachmentPath), _manualAttachmentBytes)
                         : null;
                 // Reuse the pending command on retry instead of building a new one. Its Guid
                 // identifies the request, so a retry after an unconfirmed save resends the same
@@ -629,7 +629,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
                 // text; attachments and cards are not sent here. A fresh correlation id is used
                 // each time.
                 var recipient = recipients[0];
-                var result = await _diagnosticDirectSender.SendTextAsync(new(SelectedManualSession.Id.ToString("D"), recipient.RecipientType == RecipientType.Group ? ProviderRecipientKind.Group : ProviderRecipientKind.Phone, recipient.RecipientAddress, ManualText.Trim(), $"diagnostic-manual-{Guid.NewGuid():N}"), ct).ConfigureAwait(true);
+                var result = await _diagnosticDirectSender.SendTextAsync(new(SelectedManualSession.Id.ToString("D"), recipient.RecipientType == RecipientType.Group ? ProviderRecipientKind.Group : ProviderRecipientKind.Private, recipient.RecipientAddress, ManualText.Trim(), $"diagnostic-manual-{Guid.NewGuid():N}"), ct).ConfigureAwait(true);
                 ManualSendStatus = result.Success ? "نجح الإرسال التشخيصي المباشر." : null;
                 if (!result.Success) ManualSendError = $"فشل الإرسال التشخيصي ({SafeFailureCode(result.ErrorCode, result.Classification.ToString())}).";
             }
@@ -705,7 +705,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
             // Group ids are kept as typed after trimming, 1 to 250 characters, with no other
             // check.
             if (isGroup) { if (text.Length is > 0 and <= 250) targets.Add(new(RecipientType.Group, text, null)); continue; }
-            if (TryNormalizeRecipient(text, out var phone)) targets.Add(new(RecipientType.Phone, phone!, null));
+            if (TryNormalizeRecipient(text, out var phone)) targets.Add(new(RecipientType.PrivatePhone, phone!, null));
         }
         // Duplicates collapse case-insensitively, keeping the first spelling and the input order.
         return targets.GroupBy(x => x.RecipientAddress, StringComparer.OrdinalIgnoreCase).Select(x => x.First()).ToArray();
@@ -740,7 +740,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
             // The audit entry records the row count and whether filters were set, not the filter
             // values. The file is already written when this runs, so a failure here shows an error
             // although the export exists.
-            await _outboundOperations!.RecordRedactedExportAsync(_operatorName, Messages.Count, $"State={SelectedStateFilter!.Value?.ToString() ?? "All"};HasRecipientFilter={!string.IsNullOrWhiteSpace(FilterRecipient)};HasAccountFilter={!string.IsNullOrWhiteSpace(FilterAccount)}").ConfigureAwait(true);
+            await _outboundOperations!.RecordRedactedExportAsync(_operatorName, Messages.Count, $"State={SelectedStateFilter!.Value?.ToString() ?? "All"};HasRecipientFilter={!string.IsNullOrWhiteSpace(FilterRecipient)};HasAccountFilter={!string.IsNullOrWhiteSpace(FilterAccount)}", CancellationToken.None).ConfigureAwait(true);
             ManualSendStatus = string.Format(ReplacementText.MessagesExported, Messages.Count);
         }
         catch (Exception ex) { ManualSendError = "تعذر تصدير سجل الرسائل. تحقق من مسار الحفظ وصلاحية الوصول ثم حاول مرة أخرى."; LogFailure(ex, "ExportRedactedMessages"); }
@@ -841,7 +841,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
 
     private bool AuthorizeTemplateCopy()
     {
-        var decision = _authorization.Authorize(OperationalOperation.SendMessage);
+        var decision = _authorization.Authorize(OperationalOperation.SendMessages);
         if (decision.Allowed) return true;
         CopyError = decision.UserMessage; NotifyTemplateCopy(); return false;
     }
@@ -901,10 +901,10 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
         finally { IsLoading = false; }
     }
 
-    public async Task LoadSelectedDetailsAsync(CancellationToken ct)
+    public async Task LoadSelectedDetailsAsync(CancellationToken ct = default)
     {
         if (SelectedMessage is null) return;
-        var messageAuthorisation = _authorization.Authorize(OperationalOperation.ReadMessages);
+        var messageAuthorisation = _authorization.Authorize(OperationalOperation.ViewOutboundMessages);
         if (!messageAuthorisation.Allowed) { DenyRead(messageAuthorisation); return; }
         var id = SelectedMessage.Id;
         // Each details request takes a new version, and ResetDetails also bumps it. A response
@@ -989,7 +989,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     {
         ErrorMessage = DesktopUiFailureReporter.AuthorizationDenied(
             _logger,
-            OperationalOperation.ReadMessages,
+            OperationalOperation.ViewOutboundMessages,
             decision).DisplayText;
     }
 
@@ -997,7 +997,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     {
         ManualSendError = DesktopUiFailureReporter.AuthorizationDenied(
             _logger,
-            OperationalOperation.SendMessage,
+            OperationalOperation.SendMessages,
             decision).DisplayText;
     }
 
@@ -1019,17 +1019,17 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     /// </summary>
     private static string StateLabel(OutboundMessageState state) => state switch
     {
-        OutboundMessageState.PendingApproval => "قيد الانتظار",
-        OutboundMessageState.Leased => "محجوزة",
-        OutboundMessageState.PreparingDelivery => "قيد التجهيز",
+        OutboundMessageState.Pending => "قيد الانتظار",
+        OutboundMessageState.Claimed => "محجوزة",
+        OutboundMessageState.Preparing => "قيد التجهيز",
         OutboundMessageState.Sending => "جارٍ الإرسال",
         OutboundMessageState.Sent => "تم الإرسال",
         OutboundMessageState.RetryScheduled => "إعادة محاولة",
         OutboundMessageState.Failed => "فشل",
-        OutboundMessageState.NeedsOperator => "تحتاج تدخل",
+        OutboundMessageState.DeadLetter => "تحتاج تدخل",
         OutboundMessageState.Cancelled => "ملغاة",
-        OutboundMessageState.AwaitingProviderConfirmation => "بانتظار Belritra",
-        OutboundMessageState.AcceptanceUncertain => "تحتاج تدخل",
+        OutboundMessageState.AwaitingProvider => "بانتظار Belritra",
+        OutboundMessageState.NeedsAttention => "تحتاج تدخل",
         _ => state.ToString()
     };
 
@@ -1045,7 +1045,7 @@ public sealed class MessagesViewModel : INotifyPropertyChanged
     public ManualAttachmentKind? ComposerAttachmentKind => ManualSendAsVCard
         ? ManualAttachmentKind.VCard
         : _manualAttachmentBytes is not null && _manualAttachmentPath is not null
-            ? (ManualSendAsSticker ? ManualAttachmentKind.Sticker : ManualAttachmentKind.Document)
+            ? (ManualSendAsSticker ? ManualAttachmentKind.Sticker : ManualAttachmentKind.File)
             : null;
     /// <summary>
     /// While a manual command is pending this shows its targets, not a fresh parse of the recipient

@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
 using Cyrilia.WhatsApp.Application.Messages;
-using Cyrilia.WhatsApp.Desktop.Localization;
-using Cyrilia.WhatsApp.Desktop.Presentation.Helpers;
 using Cyrilia.WhatsApp.Desktop.Presentation.Resources;
-using Cyrilia.WhatsApp.Domain.Access;
 using Cyrilia.WhatsApp.Domain.Messaging;
 
 namespace Cyrilia.WhatsApp.Desktop.ViewModels;
@@ -57,8 +54,8 @@ public sealed class MessageRowViewModel
     /// </summary>
     public bool CanCancel => _item.TemplateProgress is not null
         ? _item.TemplateProgress.SubmitStartedUtc is null
-          && _item.State is OutboundMessageState.Pending or OutboundMessageState.Claimed or OutboundMessageState.Retry or OutboundMessageState.TemplateActionRequired
-        : _item.State is OutboundMessageState.Pending or OutboundMessageState.Prepared or OutboundMessageState.Retry;
+          && _item.State is OutboundMessageState.Pending or OutboundMessageState.Claimed or OutboundMessageState.RetryScheduled or OutboundMessageState.NeedsAttention
+        : _item.State is OutboundMessageState.Pending or OutboundMessageState.Preparing or OutboundMessageState.RetryScheduled;
 
     /// <summary>
     /// Values not listed here fall back to the enum name. ActionRequired and TemplateActionRequired
@@ -68,15 +65,15 @@ public sealed class MessageRowViewModel
     {
         OutboundMessageState.Pending => "قيد الانتظار",
         OutboundMessageState.Claimed => "محجوزة للإرسال",
-        OutboundMessageState.Prepared => "قيد التجهيز",
+        OutboundMessageState.Preparing => "قيد التجهيز",
         OutboundMessageState.Sending => "جارٍ الإرسال",
         OutboundMessageState.Sent => "تم الإرسال",
-        OutboundMessageState.Retry => "إعادة محاولة",
+        OutboundMessageState.RetryScheduled => "إعادة محاولة",
         OutboundMessageState.Failed => "فشل",
-        OutboundMessageState.ActionRequired => "تحتاج تدخل",
+        OutboundMessageState.DeadLetter => "تحتاج تدخل",
         OutboundMessageState.Cancelled => "ملغاة",
-        OutboundMessageState.AwaitingBelritraResult => "بانتظار Belritra",
-        OutboundMessageState.TemplateActionRequired => "تحتاج تدخل",
+        OutboundMessageState.AwaitingProvider => "بانتظار Belritra",
+        OutboundMessageState.NeedsAttention => "تحتاج تدخل",
         _ => _item.State.ToString()
     };
 
@@ -106,9 +103,9 @@ internal static class OutboundMessageLabels
         // uppercases codes, so "Belritra:DuplicateMessage" in the last error code reaches the same
         // text through the "BELRITRA:DUPLICATEMESSAGE" entry.
         if (progress?.SafeErrorCode == "Belritra:DuplicateMessage"
-            && (state is OutboundMessageState.Failed or OutboundMessageState.TemplateActionRequired))
+            && (state is OutboundMessageState.Failed or OutboundMessageState.NeedsAttention))
             return DuplicateReason;
-        if (state == OutboundMessageState.TemplateActionRequired)
+        if (state == OutboundMessageState.NeedsAttention)
         {
             // An HTTP status of 401 or 403 is checked before the error code, so it overrides
             // whatever SafeErrorCode holds.
@@ -135,11 +132,11 @@ internal static class OutboundMessageLabels
         // Without template progress, only AwaitingBelritraResult gets text here. Every other state
         // returns null so Reason supplies the label.
         if (progress is null)
-            return state == OutboundMessageState.AwaitingBelritraResult ? "بانتظار نتيجة Belritra؛ قبول الطلب لا يعني التسليم." : null;
+            return state == OutboundMessageState.AwaitingProvider ? "بانتظار نتيجة Belritra؛ قبول الطلب لا يعني التسليم." : null;
         // For template messages, Sent means delivery was confirmed, not just accepted as in the
         // generic text.
         if (state == OutboundMessageState.Sent) return "أكد Belritra التسليم بنجاح.";
-        return state != OutboundMessageState.AwaitingBelritraResult ? null : progress.PreparationStatus switch
+        return state != OutboundMessageState.AwaitingProvider ? null : progress.PreparationStatus switch
         {
             "PendingPreparation" => "قبل Belritra الطلب؛ بانتظار بدء تجهيز المستند.",
             "Preparing" => "يجهّز Belritra المستند حاليًا.",
@@ -165,19 +162,19 @@ internal static class OutboundMessageLabels
         // The pattern after "is" binds as one unit, so a mapped error text replaces the state text
         // only for Retry, Failed and ActionRequired. In any other state a stale error code is
         // ignored.
-        if (mapped is not null && state is OutboundMessageState.Retry or OutboundMessageState.Failed or OutboundMessageState.ActionRequired)
+        if (mapped is not null && state is OutboundMessageState.RetryScheduled or OutboundMessageState.Failed or OutboundMessageState.DeadLetter)
             return mapped;
 
         return state switch
         {
             OutboundMessageState.Pending => "بانتظار موعد الإرسال.",
             OutboundMessageState.Claimed => ReplacementText.MessageClaimedReason,
-            OutboundMessageState.Prepared => "يجري تجهيز النص أو المرفق للإرسال.",
+            OutboundMessageState.Preparing => "يجري تجهيز النص أو المرفق للإرسال.",
             OutboundMessageState.Sending => "يجري إرسالها إلى مزود WhatsApp.",
             OutboundMessageState.Sent => "قبل مزود WhatsApp الرسالة بنجاح.",
-            OutboundMessageState.Retry => "فشلت محاولة مؤقتًا وحدد النظام محاولة أخرى.",
+            OutboundMessageState.RetryScheduled => "فشلت محاولة مؤقتًا وحدد النظام محاولة أخرى.",
             OutboundMessageState.Failed => "فشل الإرسال ولم تكتمل العملية.",
-            OutboundMessageState.ActionRequired => "استنفدت محاولات الإرسال وتحتاج إلى تدخل.",
+            OutboundMessageState.DeadLetter => "استنفدت محاولات الإرسال وتحتاج إلى تدخل.",
             _ => "لا يوجد سبب إضافي مسجل."
         };
     }

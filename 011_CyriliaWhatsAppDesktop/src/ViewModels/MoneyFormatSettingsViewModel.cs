@@ -39,7 +39,7 @@ public sealed class MoneyFormatSettingsViewModel : INotifyPropertyChanged
         RefreshCommand = new AsyncRelayCommand(() => RefreshAsync(default), () => !IsBusy);
         // Save is enabled only when idle, after a successful load (_current) and with a valid
         // draft; the authorization policy and denial message are also passed in.
-        SaveCommand = new AsyncRelayCommand(() => SaveAsync(default), () => !IsBusy && _current && ValidationMessage is null, authorization, OperationalOperation.WhatsAppMoneyFormatEdit, _ => ErrorMessage = "لا تملك صلاحية تعديل تنسيق المبالغ.");
+        SaveCommand = new AsyncRelayCommand(() => SaveAsync(default), () => !IsBusy && _current && ValidationMessage is null, authorization, OperationalOperation.ManageTemplates, _ => ErrorMessage = "لا تملك صلاحية تعديل تنسيق المبالغ.");
     }
 
     public IReadOnlyList<KeyValuePair<string, string>> DecimalSeparators { get; } = [new(".", "نقطة (.)"), new(",", "فاصلة (,)")];
@@ -202,7 +202,7 @@ public sealed class MoneyFormatSettingsViewModel : INotifyPropertyChanged
     {
         // Repeats the command's check because SaveAsync is public and can be called without the
         // command.
-        if (!_authorization.Authorize(OperationalOperation.WhatsAppMoneyFormatEdit).Allowed)
+        if (!_authorization.Authorize(OperationalOperation.ManageTemplates).Allowed)
         {
             ErrorMessage = "لا تملك صلاحية تعديل تنسيق المبالغ.";
             return;

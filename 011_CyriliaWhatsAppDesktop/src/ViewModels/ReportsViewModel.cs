@@ -50,7 +50,7 @@ public sealed class ReportsViewModel : INotifyPropertyChanged
         _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<ReportsViewModel>.Instance;
         _authorization = authorization ?? PermissiveOperationalAuthorizationPolicy.Instance;
         _messageReader = messageReader;
-        _allowed = _authorization.Authorize(OperationalOperation.AccessAppShell).Allowed;
+        _allowed = _authorization.Authorize(OperationalOperation.Diagnostics).Allowed;
         StateOptions = new ObservableCollection<MessageReportStateOption>(
             new[] { new MessageReportStateOption(null, ReportsText.AllStates) }
                 .Concat(Enum.GetValues(typeof(OutboundMessageState)).Cast<OutboundMessageState>()
@@ -63,7 +63,7 @@ public sealed class ReportsViewModel : INotifyPropertyChanged
             () => LoadAsync(CancellationToken.None),
             () => CanView && !IsBusy && ValidationError is null,
             _authorization,
-            OperationalOperation.AccessAppShell);
+            OperationalOperation.Diagnostics);
         TodayCommand = new RelayCommand(_ => ApplyPreset(1), _ => CanView && !IsBusy);
         LastSevenDaysCommand = new RelayCommand(_ => ApplyPreset(7), _ => CanView && !IsBusy);
         LastThirtyDaysCommand = new RelayCommand(_ => ApplyPreset(30), _ => CanView && !IsBusy);
@@ -96,7 +96,7 @@ public sealed class ReportsViewModel : INotifyPropertyChanged
     public RelayCommand LastThirtyDaysCommand { get; }
     public RelayCommand ClearSearchCommand { get; }
     public MessageReportSummary? Summary => _snapshot?.Summary;
-    public bool CanView => _active && _authorization.Authorize(OperationalOperation.AccessAppShell).Allowed;
+    public bool CanView => _active && _authorization.Authorize(OperationalOperation.Diagnostics).Allowed;
     public bool IsLoaded => _loaded;
     public bool IsBusy => _isBusy;
     public string? ErrorMessage => _errorMessage;
@@ -132,7 +132,7 @@ public sealed class ReportsViewModel : INotifyPropertyChanged
     public string SecondaryMetricsText => Summary is { } s
         ? string.Format(ReportsText.ActivityFormat, s.Attempts, s.UniqueRecipients, s.Accounts)
         : "—";
-    public string ResultsText => string.Format(ReportsText.ResultsFormat, Messages.Count, _applied?.MaxRows ?? MaxRows);
+    public string ResultsText => string.Format(ReportsText.ResultsFormat, Messages.Count, _applied?.MaximumRows ?? MaxRows);
     public string ValidationErrorText => ValidationError ?? string.Empty;
 
     public string? ValidationError
@@ -192,7 +192,7 @@ public sealed class ReportsViewModel : INotifyPropertyChanged
             _snapshot = snapshot; _applied = request;
             // Taking one day off the exclusive end shows the inclusive To date the user picked.
             _appliedFilterText = string.Format(ReportsText.AppliedFormat, request.FromUtc.ToLocalTime(), request.ToUtcExclusive.ToLocalTime().AddDays(-1),
-                StateOptions.First(x => x.Value == request.State).Label, request.SearchText ?? ReportsText.NoSearch, request.MaxRows);
+                StateOptions.First(x => x.Value == request.State).Label, request.Search ?? ReportsText.NoSearch, request.MaximumRows);
             Replace(Timeline, snapshot.Timeline.Select(x => new MessageReportPeriodRow(x)));
             Replace(Operations, snapshot.Operations); Replace(Accounts, snapshot.Accounts); Replace(Errors, snapshot.Errors);
             Replace(Messages, snapshot.Messages.Select(x => new MessageReportMessageRow(x)));
@@ -248,7 +248,7 @@ public sealed class ReportsViewModel : INotifyPropertyChanged
 
     private void OnAccessChanged(object? sender, EventArgs args)
     {
-        bool allowed = _authorization.Authorize(OperationalOperation.AccessAppShell).Allowed;
+        bool allowed = _authorization.Authorize(OperationalOperation.Diagnostics).Allowed;
         if (_allowed != allowed)
         {
             // When the access result flips, all loaded data and the applied filter are dropped,
@@ -278,7 +278,7 @@ public sealed class ReportsViewModel : INotifyPropertyChanged
             CloseDetails(); _selectedMessage = value; OnPropertyChanged(); OpenDetailsCommand.RaiseCanExecuteChanged();
         }
     }
-    public bool CanReadDetails => CanView && _messageReader is not null && _authorization.Authorize(OperationalOperation.ReadMessageDetails).Allowed;
+    public bool CanReadDetails => CanView && _messageReader is not null && _authorization.Authorize(OperationalOperation.ViewOutboundMessages).Allowed;
     public MessageDetailsViewModel? Details { get; private set; }
     public bool HasDetailsContext { get; private set; }
     public bool IsDetailsBusy { get; private set; }

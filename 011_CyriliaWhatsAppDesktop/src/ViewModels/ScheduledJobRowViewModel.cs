@@ -8,7 +8,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels;
 /// </summary>
 public sealed class ScheduledJobRowViewModel
 {
-    private readonly ScheduledExecutionSummary? LatestExecution;
+    public ScheduledExecutionSummary? LatestExecution { get; }
 
     public ScheduledJobRowViewModel(
         ScheduledJobRecord source,
@@ -35,6 +35,11 @@ public sealed class ScheduledJobRowViewModel
         : "—";
     public string NextUtc => Source.NextRunUtc?.ToString("yyyy-MM-dd HH:mm:ss 'UTC'") ?? "—";
     public bool Enabled => Source.IsEnabled;
+    /// <summary>
+    /// False while the latest execution is still pending, running or waiting for a retry.
+    /// </summary>
+    public bool CanRequestRun => LatestExecution?.State is not (ScheduledExecutionState.Pending or ScheduledExecutionState.Claimed
+        or ScheduledExecutionState.Processing or ScheduledExecutionState.RetryScheduled);
     public string LastExecutionLocal => LatestExecution is null
         ? "—"
         : (LatestExecution.CompletedUtc ?? LatestExecution.StartedUtc ?? LatestExecution.DueUtc)
@@ -48,12 +53,12 @@ public sealed class ScheduledJobRowViewModel
     public string Outcome => LatestExecution?.State switch
     {
         ScheduledExecutionState.Pending => "بانتظار التنفيذ",
-        ScheduledExecutionState.Claiming => "قيد التنفيذ",
-        ScheduledExecutionState.Running => "قيد التنفيذ",
+        ScheduledExecutionState.Claimed => "قيد التنفيذ",
+        ScheduledExecutionState.Processing => "قيد التنفيذ",
         ScheduledExecutionState.Completed => $"اكتمل — {LatestExecution.OutboundCount} رسالة",
-        ScheduledExecutionState.RetryPending => "إعادة محاولة — " + (LatestExecution.ErrorCode ?? "خطأ مؤقت"),
+        ScheduledExecutionState.RetryScheduled => "إعادة محاولة — " + (LatestExecution.ErrorCode ?? "خطأ مؤقت"),
         ScheduledExecutionState.DeadLetter => "فشل نهائي — " + (LatestExecution.ErrorCode ?? "خطأ"),
-        ScheduledExecutionState.Missed => "تم تجاوز الموعد دون تنفيذ",
+        ScheduledExecutionState.Skipped => "تم تجاوز الموعد دون تنفيذ",
         _ => FriendlyStoredOutcome(Source.LastOutcome)
     };
 

@@ -50,11 +50,11 @@ public sealed class SchedulerCollectionsViewModel : INotifyPropertyChanged, Syst
         KeepCommand = new RelayCommand(_ => { PendingDiscard = false; Notify(); });
         UseCommand = new RelayCommand(_ => ConfirmSelection(_original!, false), _ => CanSwitch && _original is not null);
         DiscardCommand = new AsyncRelayCommand(async () => { PendingDiscard = false; if (_reloadPending) await LoadAsync(_id); else CloseCore(); }, () => PendingDiscard && !IsBusy);
-        SaveCommand = new AsyncRelayCommand(SaveAsync, () => CanSave, authorization, OperationalOperation.ManageSchedulingAccess);
+        SaveCommand = new AsyncRelayCommand(SaveAsync, () => CanSave, authorization, OperationalOperation.ManageScheduler);
         _authorization.Changed += AccessChanged;
     }
     public ICollectionView VisibleMembers { get; }
-    public bool CanManage => !_disposed && _authorization.Authorize(OperationalOperation.ManageSchedulingAccess).Allowed;
+    public bool CanManage => !_disposed && _authorization.Authorize(OperationalOperation.ManageScheduler).Allowed;
     public bool IsOpen { get; private set; }
     public bool IsBusy { get; private set; }
     public bool IsLoaded => _loaded;
@@ -105,8 +105,8 @@ public sealed class SchedulerCollectionsViewModel : INotifyPropertyChanged, Syst
         IsBusy = true; _loaded = false; Status = LoadError = null; Notify();
         try
         {
-            var catalogTask = _store.ReadCollectionsAsync();
-            var accountsTask = _store.ReadAccountTargetsAsync();
+            var catalogTask = _store.ReadCollectionsAsync(default);
+            var accountsTask = _store.ReadAccountTargetsAsync(default);
             // Both reads run at once. If either one fails, the catalog and members are cleared.
             await Task.WhenAll(catalogTask, accountsTask);
             if (!Current(epoch)) return;
@@ -154,7 +154,7 @@ public sealed class SchedulerCollectionsViewModel : INotifyPropertyChanged, Syst
         // retry. Any other exception leaves the outcome unknown and blocks further edits.
         try
         {
-            var result = await _store.SaveCollectionAsync(command);
+            var result = await _store.SaveCollectionAsync(command, default);
             // This is cleared before the epoch check, so a definite failure always frees the
             // retry, even when the result arrives after the editor has moved on.
             if (!result.Succeeded && creating) _unknownCreate = false;
@@ -169,7 +169,7 @@ public sealed class SchedulerCollectionsViewModel : INotifyPropertyChanged, Syst
             // Stays blocked unless the re-read below confirms the row and Fill resets it.
             _blocked = true;
             IReadOnlyList<SchedulerAccountCollectionRecord> rows;
-            try { rows = await _store.ReadCollectionsAsync(); }
+            try { rows = await _store.ReadCollectionsAsync(default); }
             catch (System.Exception ex) { if (Current(epoch)) { Status = SchedulerCollectionsText.SavedReloadFailed; _logger.LogWarning(ex, "Scheduler collection saved but catalog refresh failed"); } return; }
             if (!Current(epoch)) return;
             var saved = rows.SingleOrDefault(row => row.SchedulerAccountCollectionId == _id);

@@ -11,17 +11,17 @@ public static class SchedulerLabels
     /// </summary>
     public static string Describe(object value) => value switch
     {
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.PlatformBalanceAttestation => "مصادقة رصيد",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.PlatformPaymentRequest => "طلب سداد",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.DailyDetailedDocuments => "كشف تفصيلي نهاية اليوم",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.DailyPdfDocuments => "مستندات اليوم PDF",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.DetailedAccountStatement => "كشف حساب تفصيلي",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.DetailedMovingAccounts => "تفصيلي للحسابات المتحركة",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.SummaryMovingAccounts => "ملخص الحسابات المتحركة",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.SummaryAccountStatement => "كشف حساب ملخص",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.PlatformOutboundTransferCount => "عدد الحوالات الصادرة للوكلاء",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.BalanceConfirmation => "مصادقة رصيد",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.PaymentRequest => "طلب سداد",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.DetailedEndOfDayStatement => "كشف تفصيلي نهاية اليوم",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.DailyDocumentsPdf => "مستندات اليوم PDF",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.DetailedStatement => "كشف حساب تفصيلي",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.DetailedMovedAccounts => "تفصيلي للحسابات المتحركة",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.SummaryMovedAccounts => "ملخص الحسابات المتحركة",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.SummaryStatement => "كشف حساب ملخص",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.OutgoingTransferCountForAgents => "عدد الحوالات الصادرة للوكلاء",
         Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind.ExchangeRates => "أسعار الصرف",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduleRecurrenceKind.EveryDay => "كل يوم",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduleRecurrenceKind.Daily => "كل يوم",
         Cyrilia.WhatsApp.Application.Scheduling.ScheduleRecurrenceKind.Saturday => "كل سبت",
         Cyrilia.WhatsApp.Application.Scheduling.ScheduleRecurrenceKind.Sunday => "كل أحد",
         Cyrilia.WhatsApp.Application.Scheduling.ScheduleRecurrenceKind.Monday => "كل اثنين",
@@ -32,14 +32,14 @@ public static class SchedulerLabels
         Cyrilia.WhatsApp.Application.Scheduling.ScheduleRecurrenceKind.MonthStart => "بداية الشهر",
         Cyrilia.WhatsApp.Application.Scheduling.ScheduleRecurrenceKind.MonthEnd => "نهاية الشهر",
         Cyrilia.WhatsApp.Application.Scheduling.ScheduledTargetKind.AllAccounts => "جميع الحسابات",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTargetKind.SingleAccount => "حساب محدد",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTargetKind.AccountGroup => "مجموعة حسابات",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTargetKind.MaskedRecipientList => "رقم هاتف",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledDestinationKind.DirectAccount => "خاص فقط",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledDestinationKind.Group => "مجموعة واتساب فقط",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduledDestinationKind.Both => "خاص ومجموعة واتساب",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduleMisfirePolicy.DoNotRun => "تجاوز الموعد الفائت",
-        Cyrilia.WhatsApp.Application.Scheduling.ScheduleMisfirePolicy.RunWithinWindow => "تنفيذ خلال المهلة المسموحة",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTargetKind.Account => "حساب محدد",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTargetKind.AccountCollection => "مجموعة حسابات",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledTargetKind.PhoneNumber => "رقم هاتف",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledDestinationKind.PrivateOnly => "خاص فقط",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledDestinationKind.GroupOnly => "مجموعة واتساب فقط",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduledDestinationKind.PrivateAndGroup => "خاص ومجموعة واتساب",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduleMisfirePolicy.Skip => "تجاوز الموعد الفائت",
+        Cyrilia.WhatsApp.Application.Scheduling.ScheduleMisfirePolicy.RunImmediatelyWithinWindow => "تنفيذ خلال المهلة المسموحة",
         _ => value?.ToString() ?? ""
     };
 }
@@ -63,7 +63,7 @@ internal static class ReportsViewModelStateLabels
         Cyrilia.WhatsApp.Domain.Messaging.OutboundMessageState.DeadLetter => "متوقفة وتحتاج تدخلًا",
         Cyrilia.WhatsApp.Domain.Messaging.OutboundMessageState.Cancelled => "ملغاة",
         Cyrilia.WhatsApp.Domain.Messaging.OutboundMessageState.AwaitingProvider => "بانتظار Belritra",
-        Cyrilia.WhatsApp.Domain.Messaging.OutboundMessageState.AttentionNeeded => "تحتاج تدخل",
+        Cyrilia.WhatsApp.Domain.Messaging.OutboundMessageState.NeedsAttention => "تحتاج تدخل",
         _ => state.ToString()
     };
 }

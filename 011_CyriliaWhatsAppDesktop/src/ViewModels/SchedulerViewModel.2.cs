@@ -23,7 +23,7 @@ private ScheduledJobRowViewModel? _selected; private bool _isBusy; private long 
 private long? _editingId; private byte[]? _rowVersion;
 private string _displayName=""; private string _localTime="09:00"; private string _timeZone="Arab Standard Time"; private string _targetReference=""; private string _caption=""; private string _status="";
 private string _runtimeHealthTitle="جارٍ التحقق من حالة المجدول"; private string _runtimeHealthDetail="سيتم فحص الإعدادات وخدمة التشغيل عند تحميل الشاشة."; private string _runtimeHealthColor="#FF64748B"; private string? _runtimeErrorMessage;
-private ScheduledTaskKind _task=ScheduledTaskKind.WhatsAppTextMessage; private ScheduleRecurrenceKind _recurrence=ScheduleRecurrenceKind.Daily; private ScheduledTargetKind _target=ScheduledTargetKind.OwnerGroup; private ScheduledDestinationKind _destination=ScheduledDestinationKind.PrimaryAccount; private ScheduleMisfirePolicy _misfire=ScheduleMisfirePolicy.SkipAndSchedule; private int _misfireMinutes=15;
+private ScheduledTaskKind _task=ScheduledTaskKind.BalanceConfirmation; private ScheduleRecurrenceKind _recurrence=ScheduleRecurrenceKind.Daily; private ScheduledTargetKind _target=ScheduledTargetKind.AllAccounts; private ScheduledDestinationKind _destination=ScheduledDestinationKind.PrivateOnly; private ScheduleMisfirePolicy _misfire=ScheduleMisfirePolicy.Skip; private int _misfireMinutes=15;
 private SchedulerTargetOption? _selectedAccountTarget; private SchedulerAccountCollectionRecord? _selectedCollectionTarget;
 public SchedulerCollectionsViewModel CollectionEditor { get; }
 private void OnCollectionEditorChanged(object? sender,PropertyChangedEventArgs args){
@@ -54,18 +54,18 @@ Recurrences=new(Enum.GetValues(typeof(ScheduleRecurrenceKind)).Cast<ScheduleRecu
 TargetKinds=new(Enum.GetValues(typeof(ScheduledTargetKind)).Cast<ScheduledTargetKind>());
 Destinations=new(Enum.GetValues(typeof(ScheduledDestinationKind)).Cast<ScheduledDestinationKind>());
 MisfirePolicies=new(Enum.GetValues(typeof(ScheduleMisfirePolicy)).Cast<ScheduleMisfirePolicy>());
-RefreshCommand=new(LoadAsync,()=>CanEditEditor,_authorization,OperationalOperation.ManageSchedulerCollections,Deny);
-NewCommand=new(_=>New(),_=>CanEditEditor,_authorization,OperationalOperation.ManageSchedulerCollections,Deny);
-EditCommand=new(_=>Edit(),_=>Selected is not null&&CanEditEditor,_authorization,OperationalOperation.ManageSchedulerCollections,Deny);
-SaveCommand=new(SaveAsync,()=>CanEditEditor&&!string.IsNullOrWhiteSpace(DisplayName),_authorization,OperationalOperation.ManageSchedulerCollections,Deny);
-RunNowCommand=new(RunNowAsync,CanRunNow,_authorization,OperationalOperation.ManageSchedulerCollections,Deny);
+RefreshCommand=new(LoadAsync,()=>CanEditEditor,_authorization,OperationalOperation.ManageScheduler,Deny);
+NewCommand=new(_=>New(),_=>CanEditEditor,_authorization,OperationalOperation.ManageScheduler,Deny);
+EditCommand=new(_=>Edit(),_=>Selected is not null&&CanEditEditor,_authorization,OperationalOperation.ManageScheduler,Deny);
+SaveCommand=new(SaveAsync,()=>CanEditEditor&&!string.IsNullOrWhiteSpace(DisplayName),_authorization,OperationalOperation.ManageScheduler,Deny);
+RunNowCommand=new(RunNowAsync,CanRunNow,_authorization,OperationalOperation.ManageScheduler,Deny);
 _monitoringTimer=new(DispatcherPriority.Background) {Interval=TimeSpan.FromSeconds(15)};
 _monitoringTimer.Tick+=OnMonitoringTick;
 if(_worker is not null)_worker.PropertyChanged+=OnWorkerPropertyChanged;
 _authorization.Changed+=OnAuthorizationChanged;
 }
 public bool CanManage=>_authorization.Authorize(
-OperationalOperation.ManageSchedulerCollections).Allowed;
+OperationalOperation.ManageScheduler).Allowed;
 public bool IsLoading { get; private set; }
 public bool HasLoaded { get; private set; }
 public string?LoadError { get; private set; }
@@ -126,7 +126,7 @@ public bool IsBusy { get=>_isBusy; private set { _isBusy = value; OnPropertyChan
 /// Editing is blocked while busy and while the collection editor is open. OnCollectionEditorChanged
 /// re-raises the command states when that changes.
 /// </summary>
-public bool CanEditEditor=>!IsBusy&&!CollectionEditor.IsOpen;public bool IsAccountTarget=>SelectedTargetKind==ScheduledTargetKind.LocalAccount;public bool IsCollectionTarget=>SelectedTargetKind==ScheduledTargetKind.Collection;public bool IsPhoneTarget=>SelectedTargetKind==ScheduledTargetKind.InternationalPhone;
+public bool CanEditEditor=>!IsBusy&&!CollectionEditor.IsOpen;public bool IsAccountTarget=>SelectedTargetKind==ScheduledTargetKind.Account;public bool IsCollectionTarget=>SelectedTargetKind==ScheduledTargetKind.AccountCollection;public bool IsPhoneTarget=>SelectedTargetKind==ScheduledTargetKind.PhoneNumber;
 public string ScheduleSummary=>SchedulerLabels.Describe(SelectedRecurrence)+" — "+TimeZone;
 public string SavedTargetDescription=>
 !string.IsNullOrWhiteSpace(TargetReference)
@@ -178,8 +178,8 @@ public string RuntimeHealthColor { get=>_runtimeHealthColor; private set { if(_r
 /// against the new kind. A reference entered for one kind is never carried over to another.
 /// </summary>
 public string? RuntimeErrorMessage { get=>_runtimeErrorMessage; private set { if(_runtimeErrorMessage==value)return; _runtimeErrorMessage=value; OnPropertyChanged(); } }public bool IsEnabled { get=>_isEnabled; set { _isEnabled = value; OnPropertyChanged(); } }public Cyrilia.WhatsApp.Application.Scheduling.ScheduledTaskKind SelectedTask { get=>_task; set { _task = value; OnPropertyChanged(); } }public Cyrilia.WhatsApp.Application.Scheduling.ScheduleRecurrenceKind SelectedRecurrence { get=>_recurrence; set { _recurrence = value; OnPropertyChanged(); OnPropertyChanged(nameof(ScheduleSummary)); } }public Cyrilia.WhatsApp.Application.Scheduling.ScheduledTargetKind SelectedTargetKind { get=>_target; set { if(_target==value)return;_target=value;TargetReference=""; OnPropertyChanged();OnPropertyChanged(nameof(TargetReferenceHint));OnPropertyChanged(nameof(IsAccountTarget));OnPropertyChanged(nameof(IsCollectionTarget));OnPropertyChanged(nameof(IsPhoneTarget)); } }public Cyrilia.WhatsApp.Application.Scheduling.ScheduledDestinationKind SelectedDestination { get=>_destination; set { _destination = value; OnPropertyChanged(); } }public Cyrilia.WhatsApp.Application.Scheduling.ScheduleMisfirePolicy SelectedMisfirePolicy { get=>_misfire; set { _misfire = value; OnPropertyChanged(); } }public int MisfireWindowMinutes { get=>_misfireMinutes; set { _misfireMinutes = value; OnPropertyChanged(); } }
-public string TargetReferenceHint=>SelectedTargetKind switch {ScheduledTargetKind.OwnerGroup=> "لا يلزم مرجع", ScheduledTargetKind.LocalAccount=> ReplacementText.TaskIdentifierHint,ScheduledTargetKind.Collection=> "رقم مجموعة الحسابات", ScheduledTargetKind.InternationalPhone=> "رقم دولي", _=> "مرجع الهدف"};
-public async Task EnsureLoadedAsync(CancellationToken ct)
+public string TargetReferenceHint=>SelectedTargetKind switch {ScheduledTargetKind.AllAccounts=> "لا يلزم مرجع", ScheduledTargetKind.Account=> ReplacementText.TaskIdentifierHint,ScheduledTargetKind.AccountCollection=> "رقم مجموعة الحسابات", ScheduledTargetKind.PhoneNumber=> "رقم دولي", _=> "مرجع الهدف"};
+public async Task EnsureLoadedAsync(CancellationToken ct = default)
 {
 // The timer starts on the first call only. Later calls load again only when no jobs are listed,
 // which includes after an empty result.
@@ -203,12 +203,12 @@ IsBusy=true;IsLoading=true;LoadError=null;OnPropertyChanged(null);Status="";
 try{
 // All reads start before the single wait, so they run together. Awaiting the finished tasks
 // afterwards only unwraps results or rethrows.
-var jobsTask=_store.ReadJobsAsync();
-var executionsTask=_store.ReadLatestExecutionsAsync();
-var accountsTask=_store.ReadAccountTargetsAsync();
-var collectionsTask=_store.ReadCollectionsAsync();
+var jobsTask=_store.ReadJobsAsync(default);
+var executionsTask=_store.ReadLatestExecutionsAsync(default);
+var accountsTask=_store.ReadAccountTargetsAsync(default);
+var collectionsTask=_store.ReadCollectionsAsync(default);
 // Without a settings reader the scheduler counts as enabled for the health display.
-var enabledTask=_settings is null?Task.FromResult(true):_settings.GetBooleanAsync("Scheduler.IsEnabled",false);
+var enabledTask=_settings is null?Task.FromResult(true):_settings.GetBooleanAsync("Scheduler.IsEnabled",false,default);
 // Resuming on the captured context keeps the collection updates on the UI thread.
 await Task.WhenAll(jobsTask,executionsTask,accountsTask,collectionsTask,enabledTask).ConfigureAwait(true);
 if(accessGeneration!=_accessGeneration||!CanManage)return;
@@ -246,7 +246,7 @@ finally{IsLoading=false;IsBusy=false;OnPropertyChanged(null);}
 private bool CanRunNow()=>CanEditEditor&&Selected is {CanRequestRun:true}&&_store is ISchedulerManualRunStore&&_serviceStatus is not null;
 private async Task RunNowAsync(){
 if(!CanRunNow())return;
-var selected=Selected!;var access=_authorization.Authorize(OperationalOperation.ManageSchedulerCollections);if(!access.Allowed){Deny(access);return;}IsBusy=true;
+var selected=Selected!;var access=_authorization.Authorize(OperationalOperation.ManageScheduler);if(!access.Allowed){Deny(access);return;}IsBusy=true;
 try{
 if(!await _dialogs.ConfirmAsync(
 "تنفيذ المهمة الآن",
@@ -256,18 +256,18 @@ $"تنفيذ «{selected.Name}» مرة واحدة الآن؟\nالهدف: {sele
 // Without a settings reader a manual run is refused, while the load path treats the scheduler as
 // enabled.
 if(_settings is null||
-!await _settings.GetBooleanAsync("Scheduler.IsEnabled",false)
+!await _settings.GetBooleanAsync("Scheduler.IsEnabled",false,default)
 .ConfigureAwait(true)){
 Status="المجدول متوقف من الإعدادات. فعّله أولًا ثم أعد المحاولة.";
 return;}
-var serviceStatus=await _serviceStatus!.ReadStatusAsync()
+var serviceStatus=await _serviceStatus!.ReadStatusAsync(default)
 .ConfigureAwait(true);
 if(serviceStatus.Status!=WorkerServiceStatus.Running)
 {Status=ReplacementText.TaskServiceRequired;return;}
 // Permission is checked again because the dialog, the settings read and the service query all
 // awaited, and access may have changed in between.
 access=_authorization.Authorize(
-OperationalOperation.ManageSchedulerCollections);
+OperationalOperation.ManageScheduler);
 if(!access.Allowed){Deny(access);return;}
 // The request id is kept until the store returns a result. A retry after an exception therefore
 // reuses the same Guid for this job instead of creating a second one.
@@ -275,7 +275,7 @@ if(!_pendingManualRequests.TryGetValue(selected.Id,out var requestId))
 _pendingManualRequests[selected.Id]=requestId=Guid.NewGuid();
 var manualStore=(ISchedulerManualRunStore)_store;
 var result=await manualStore.RequestRunNowAsync(
-selected.Id,selected.Source.RowVersion,requestId,_operator)
+selected.Id,selected.Source.RowVersion,requestId,_operator,default)
 .ConfigureAwait(true);
 // Removed after any returned result, success or error code. Only a thrown call leaves the id in
 // place for the next attempt.
@@ -298,7 +298,7 @@ _=>"تعذر طلب تنفيذ المهمة. حدّث القائمة ثم أعد
 }catch(Exception ex){
 Status=ReplacementText.TaskUncertainRun;LogFailure(ex,"RequestScheduledRun");
 }finally{IsBusy=false;}}
-private void New(){_editingId=null;_rowVersion=null;DisplayName="";LocalTime="09:00";TimeZone="Arab Standard Time";SelectedTask=ScheduledTaskKind.WhatsAppTextMessage;SelectedRecurrence=ScheduleRecurrenceKind.Daily;SelectedTargetKind=ScheduledTargetKind.OwnerGroup;TargetReference="";SelectedDestination=ScheduledDestinationKind.PrimaryAccount;Caption="";SelectedMisfirePolicy=ScheduleMisfirePolicy.SkipAndSchedule;MisfireWindowMinutes=15;IsEnabled=true;Status=ReplacementText.TaskNewStatus;OnPropertyChanged(nameof(EditingJobId));}
+private void New(){_editingId=null;_rowVersion=null;DisplayName="";LocalTime="09:00";TimeZone="Arab Standard Time";SelectedTask=ScheduledTaskKind.BalanceConfirmation;SelectedRecurrence=ScheduleRecurrenceKind.Daily;SelectedTargetKind=ScheduledTargetKind.AllAccounts;TargetReference="";SelectedDestination=ScheduledDestinationKind.PrivateOnly;Caption="";SelectedMisfirePolicy=ScheduleMisfirePolicy.Skip;MisfireWindowMinutes=15;IsEnabled=true;Status=ReplacementText.TaskNewStatus;OnPropertyChanged(nameof(EditingJobId));}
 /// <summary>
 /// Integer division drops leftover seconds: a 90-second window shows as 1 minute and is saved back
 /// as 60 seconds. Time is shown as two-digit fields, so 7:05 becomes "07:05".
@@ -315,11 +315,11 @@ Status=ReplacementText.TaskActiveLock;return;}
 // Owner group needs no reference; every other kind does. The time must parse to less than one day,
 // and seconds are kept ("09:30:15"). Grace is 0 to 1440 minutes and is sent as seconds, so 15
 // becomes 900.
-if(SelectedTargetKind!=ScheduledTargetKind.OwnerGroup&&string.IsNullOrWhiteSpace(TargetReference))
+if(SelectedTargetKind!=ScheduledTargetKind.AllAccounts&&string.IsNullOrWhiteSpace(TargetReference))
 {Status="اختر الحساب أو المجموعة، أو أدخل رقم الهاتف المطلوب.";return;}if(!TimeSpan.TryParse(LocalTime,CultureInfo.InvariantCulture,out var time)||time<TimeSpan.Zero||time>=TimeSpan.FromDays(1)){Status="الوقت غير صالح. استخدم HH:mm.";return;}var grace=MisfireWindowMinutes;if(grace is <0 or >1440){Status=ReplacementText.TaskGraceInvalid;return;}IsBusy=true;try{
 // A null row version marks a new job. An existing job sends the version read when editing began,
 // so the store can report a concurrent change.
-var result=await _store.SaveJobAsync(new SaveScheduledJobCommand(_editingId,DisplayName,SelectedTask,SelectedRecurrence,new TimeOfDay(time.Hours,time.Minutes,time.Seconds),TimeZone,SelectedTargetKind,string.IsNullOrWhiteSpace(TargetReference)?null:TargetReference,SelectedDestination,string.IsNullOrWhiteSpace(Caption)?null:Caption,SelectedMisfirePolicy,MisfireWindowMinutes*60,IsEnabled,_operator,_rowVersion)).ConfigureAwait(true);
+var result=await _store.SaveJobAsync(new SaveScheduledJobCommand(_editingId,DisplayName,SelectedTask,SelectedRecurrence,new TimeOfDay(time.Hours,time.Minutes,time.Seconds),TimeZone,SelectedTargetKind,string.IsNullOrWhiteSpace(TargetReference)?null:TargetReference,SelectedDestination,string.IsNullOrWhiteSpace(Caption)?null:Caption,SelectedMisfirePolicy,MisfireWindowMinutes*60,IsEnabled,_operator,_rowVersion),default).ConfigureAwait(true);
 if(resetVersion!=_editorResetVersion||!CanManage)return;
 if(result.ConcurrencyConflict){Status=ReplacementText.TaskChanged;return;}
 if(!result.Succeeded){Status=result.ErrorCode=="EXECUTION_ACTIVE"?"لا يمكن تعديل المهمة أثناء وجود تنفيذ معلّق أو جارٍ. انتظر انتهاءه ثم أعد المحاولة.":ReplacementText.TaskNotSaved;return;}
@@ -341,16 +341,16 @@ private void LogFailure(Exception exception,string operation)=>Status =DesktopUi
 /// skipped runs, then the enabled-job check. Worker states not listed give an empty title and fall
 /// through.
 /// </summary>
-private void UpdateRuntimeHealth(){if(_schedulerEnabled is false){SetRuntimeHealth("المجدول متوقف من الإعدادات",ReplacementText.SchedulerDisabledAdvice,"#FFDC2626","المجدول متوقف من الإعدادات ولن تُنفذ المهام المجدولة.");return;}if(_worker is not null){var act=_worker.HealthState switch{WorkerHealthState.Delayed=>("خدمة التشغيل متأخرة",ReplacementText.SchedulerDelayedAdvice,"#FFD97706"),WorkerHealthState.Unresponsive=>("المجدول لا يستجيب",ReplacementText.SchedulerNoResponseAdvice,"#FFDC2626"),WorkerHealthState.Stopped=>("المجدول متوقف",ReplacementText.SchedulerStoppedAdvice,"#FFDC2626"),WorkerHealthState.NotInstalled=>("المجدول غير متاح",ReplacementText.SchedulerNotInstalledAdvice,"#FFDC2626"),WorkerHealthState.DatabaseUnavailable=>("تعذر التحقق من المجدول",ReplacementText.SchedulerDbUnavailableAdvice,"#FFEA580C"),_=>((string)null,"","")};if(!string.IsNullOrWhiteSpace(act.Item1)){SetRuntimeHealth(act.Item1,act.Item2,act.Item3,act.Item2);return;}}
-var failed=_latestExecutions.FirstOrDefault(x=>x.State==ScheduledExecutionState.Failed);if(failed is not null){var code=string.IsNullOrWhiteSpace(failed.ErrorCode)?"SCHEDULE_FAILED":failed.ErrorCode;SetRuntimeHealth("فشل نهائي في مهمة مجدولة",$"توقفت المهمة #{failed.ScheduledJobId} بعد استنفاد المحاولات. رمز الخطأ: {code}.","#FFDC2626",$"فشل نهائي في المهمة المجدولة #{failed.ScheduledJobId}. رمز الخطأ: {code}.");return;}
-var waiting=_latestExecutions.FirstOrDefault(x=>x.State==ScheduledExecutionState.Retry);if(waiting is not null){SetRuntimeHealth("مهمة بانتظار إعادة المحاولة",$"تعذر تنفيذ المهمة #{waiting.ScheduledJobId} مؤقتًا وستتم إعادة المحاولة تلقائيًا.","#FFD97706",$"المهمة المجدولة #{waiting.ScheduledJobId} بانتظار إعادة المحاولة بعد فشل مؤقت.");return;}
+private void UpdateRuntimeHealth(){if(_schedulerEnabled is false){SetRuntimeHealth("المجدول متوقف من الإعدادات",ReplacementText.SchedulerDisabledAdvice,"#FFDC2626","المجدول متوقف من الإعدادات ولن تُنفذ المهام المجدولة.");return;}if(_worker is not null){var act=_worker.HealthState switch{WorkerHealthState.Degraded=>("خدمة التشغيل متأخرة",ReplacementText.SchedulerDelayedAdvice,"#FFD97706"),WorkerHealthState.Unresponsive=>("المجدول لا يستجيب",ReplacementText.SchedulerNoResponseAdvice,"#FFDC2626"),WorkerHealthState.Stopped=>("المجدول متوقف",ReplacementText.SchedulerStoppedAdvice,"#FFDC2626"),WorkerHealthState.NotInstalled=>("المجدول غير متاح",ReplacementText.SchedulerNotInstalledAdvice,"#FFDC2626"),WorkerHealthState.DatabaseUnavailable=>("تعذر التحقق من المجدول",ReplacementText.SchedulerDbUnavailableAdvice,"#FFEA580C"),_=>((string)null,"","")};if(!string.IsNullOrWhiteSpace(act.Item1)){SetRuntimeHealth(act.Item1,act.Item2,act.Item3,act.Item2);return;}}
+var failed=_latestExecutions.FirstOrDefault(x=>x.State==ScheduledExecutionState.DeadLetter);if(failed is not null){var code=string.IsNullOrWhiteSpace(failed.ErrorCode)?"SCHEDULE_FAILED":failed.ErrorCode;SetRuntimeHealth("فشل نهائي في مهمة مجدولة",$"توقفت المهمة #{failed.ScheduledJobId} بعد استنفاد المحاولات. رمز الخطأ: {code}.","#FFDC2626",$"فشل نهائي في المهمة المجدولة #{failed.ScheduledJobId}. رمز الخطأ: {code}.");return;}
+var waiting=_latestExecutions.FirstOrDefault(x=>x.State==ScheduledExecutionState.RetryScheduled);if(waiting is not null){SetRuntimeHealth("مهمة بانتظار إعادة المحاولة",$"تعذر تنفيذ المهمة #{waiting.ScheduledJobId} مؤقتًا وستتم إعادة المحاولة تلقائيًا.","#FFD97706",$"المهمة المجدولة #{waiting.ScheduledJobId} بانتظار إعادة المحاولة بعد فشل مؤقت.");return;}
 var skipped=_latestExecutions.FirstOrDefault(x=>x.State==ScheduledExecutionState.Skipped);if(skipped is not null){SetRuntimeHealth("تم تجاوز موعد مجدول",$"لم تُنفذ المهمة #{skipped.ScheduledJobId} لأن موعدها فات وفق سياسة تجاوز المواعيد. راجع وقت التشغيل والمهلة.","#FFD97706",$"تم تجاوز موعد المهمة المجدولة #{skipped.ScheduledJobId} دون تنفيذها.");return;}
 var enabled=Jobs.Where(x=>x.Enabled).ToArray();
 // With jobs enabled, the earliest NextRunUtc is shown. The error message stays null both here and
 // in the no-jobs case.
 if(enabled.Length==0){SetRuntimeHealth("لا توجد مهام مجدولة مفعّلة","خدمة المجدول جاهزة، لكن لن يحدث تنفيذ حتى تفعيل مهمة واحدة على الأقل.","#FFD97706",null);return;}var next=enabled.OrderBy(x=>x.Source.NextRunUtc).First();SetRuntimeHealth("المجدول يعمل بصورة سليمة",string.Format(ReplacementText.SchedulerReadyAdvice,next.NextLocal),"#FF16A34A",null);}
 private void SetRuntimeHealth(string title,string detail,string color,string? error){RuntimeHealthTitle=title;RuntimeHealthDetail=detail;RuntimeHealthColor=color;RuntimeErrorMessage=error;}
-private void Deny(OperationalAuthorizationDecision decision) =>Status =DesktopUiFailureReporter.AuthorizationDenied(_logger,OperationalOperation.ManageSchedulerCollections,decision).DisplayText;
+private void Deny(OperationalAuthorizationDecision decision) =>Status =DesktopUiFailureReporter.AuthorizationDenied(_logger,OperationalOperation.ManageScheduler,decision).DisplayText;
 /// <summary>
 /// Unhooks every handler attached in the constructor and stops the timer, so the editor, the worker
 /// and the policy no longer call into this instance.

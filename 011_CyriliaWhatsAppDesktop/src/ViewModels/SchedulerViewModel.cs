@@ -3,7 +3,6 @@ using System.ComponentModel;
 
 namespace Cyrilia.WhatsApp.Desktop.ViewModels
 {
-    public sealed record RouteDestinationOption(byte Value, string Label);
     public sealed class SchedulerCollectionMemberChoice : INotifyPropertyChanged
     {
         private readonly Func<bool> _canEdit; private bool _selected;

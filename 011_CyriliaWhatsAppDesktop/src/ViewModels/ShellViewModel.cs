@@ -32,7 +32,9 @@ public sealed class ShellViewModel : INotifyPropertyChanged
         string? operatorName = null,
         IOperationalAuthorizationPolicy? authorization = null,
         ILogger<ShellViewModel>? logger = null,
-        PublishedExchangeRatesViewModel? sourceExchangeRates = null)
+        PublishedExchangeRatesViewModel? sourceExchangeRates = null,
+        OutboxActionsViewModel? outboxActions = null,
+        SourceHealthViewModel? sourceHealth = null)
     {
         Dashboard = dashboard;
         Reports = reports;
@@ -46,6 +48,8 @@ public sealed class ShellViewModel : INotifyPropertyChanged
         Provider = provider;
         Settings = settings;
         Updates = updates;
+        OutboxActions = outboxActions!;
+        SourceHealth = sourceHealth!;
         _authorization = authorization ?? PermissiveOperationalAuthorizationPolicy.Instance;
         _logger = logger ?? NullLogger<ShellViewModel>.Instance;
         SourceExchangeRates = sourceExchangeRates ?? new PublishedExchangeRatesViewModel(
@@ -62,9 +66,9 @@ public sealed class ShellViewModel : INotifyPropertyChanged
         ObserveError("التقارير والإحصائيات", Reports, nameof(Reports.ErrorMessage), () => Reports.ErrorMessage);
         // Sources passed false here do not re-announce a message that clears and then returns
         // unchanged. Only different text raises the notice again.
-        ObserveError("حالة Worker", Dashboard.Worker, nameof(WorkerViewModel.ErrorMessage), () => Dashboard.Worker.ErrorMessage, false);
-        ObserveError("استقبال الرسائل", Dashboard.SignalR, nameof(SignalRViewModel.ErrorMessage), () => Dashboard.SignalR.ErrorMessage, false);
-        ObserveError("حالة الإرسال", Dashboard.Sending, nameof(SendingStatusViewModel.ErrorMessage), () => Dashboard.Sending.ErrorMessage, false);
+        ObserveError("حالة Worker", Dashboard.Worker, nameof(WorkerMonitoringViewModel.ErrorMessage), () => Dashboard.Worker.ErrorMessage, false);
+        ObserveError("استقبال الرسائل", Dashboard.SignalR, nameof(SignalRMonitoringViewModel.ErrorMessage), () => Dashboard.SignalR.ErrorMessage, false);
+        ObserveError("حالة الإرسال", Dashboard.Sending, nameof(OutboundSendingMonitoringViewModel.ErrorMessage), () => Dashboard.Sending.ErrorMessage, false);
         ObserveError("حسابات العملاء", Accounts, nameof(AccountsViewModel.ErrorMessage), () => Accounts.ErrorMessage);
         ObserveError("أسعار الصرف", SourceExchangeRates, nameof(PublishedExchangeRatesViewModel.ErrorMessage), () => SourceExchangeRates.ErrorMessage);
         ObserveError("تفاصيل الحساب", Accounts, nameof(AccountsViewModel.DetailsErrorMessage), () => Accounts.DetailsErrorMessage);
@@ -88,9 +92,9 @@ public sealed class ShellViewModel : INotifyPropertyChanged
         ObserveError("التحديثات", Updates, nameof(UpdateViewModel.State), () =>
         {
             var stage = Updates.State.Stage;
-            return stage is Application.Updates.ApplicationUpdateStage.Failed
-                or Application.Updates.ApplicationUpdateStage.Unsupported
-                or Application.Updates.ApplicationUpdateStage.OperationalUseBlocked
+            return stage is Application.Updates.ApplicationUpdateStage.Error
+                or Application.Updates.ApplicationUpdateStage.NotInstalled
+                or Application.Updates.ApplicationUpdateStage.CompatibilityBlocked
                 ? Updates.Message
                 : null;
         });
@@ -108,6 +112,8 @@ public sealed class ShellViewModel : INotifyPropertyChanged
     public ProviderViewModel Provider { get; }
     public SettingsViewModel Settings { get; }
     public UpdateViewModel Updates { get; }
+    public OutboxActionsViewModel OutboxActions { get; }
+    public SourceHealthViewModel SourceHealth { get; }
     public string OperatorDisplayName { get; }
     public RelayCommand NavigateCommand { get; }
     public RelayCommand DismissErrorCommand { get; }
@@ -248,16 +254,16 @@ public sealed class ShellViewModel : INotifyPropertyChanged
         // started without awaiting, and the shell never observes these tasks.
         Section = section;
         if (section == ShellSection.Dashboard) _ = Dashboard.EnsureLoadedAsync();
-        else if (section == ShellSection.Reports) _ = Reports.EnsureLoadedAsync();
+        else if (section == ShellSection.Reports) _ = Reports.EnsureLoadedAsync(CancellationToken.None);
         else if (section == ShellSection.Accounts) _ = Accounts.EnsureLoadedAsync();
         else if (section == ShellSection.SourceExchangeRates) _ = SourceExchangeRates.EnsureLoadedAsync();
         else if (section == ShellSection.Messages) _ = Messages.EnsureLoadedAsync();
         else if (section == ShellSection.IncomingMessages) _ = Messages.Incoming.EnsureLoadedAsync();
-        else if (section == ShellSection.Templates) _ = Templates.EnsureLoadedAsync();
+        else if (section == ShellSection.Templates) _ = Templates.EnsureLoadedAsync(CancellationToken.None);
         else if (section == ShellSection.AutoReply) _ = AutoReply.EnsureLoadedAsync();
         else if (section == ShellSection.Scheduler) _ = Scheduler.EnsureLoadedAsync();
         else if (section == ShellSection.Documents) _ = Documents.EnsureLoadedAsync();
-        else if (section == ShellSection.Groups) _ = Groups.EnsureLoadedAsync();
+        else if (section == ShellSection.Groups) _ = Groups.EnsureLoadedAsync(CancellationToken.None);
         else if (section == ShellSection.Provider) _ = Provider.EnsureLoadedAsync();
         else if (section == ShellSection.Settings) _ = Settings.EnsureLoadedAsync(CancellationToken.None);
     }
@@ -273,18 +279,18 @@ public sealed class ShellViewModel : INotifyPropertyChanged
         // Read-only diagnostics remain available when license use or public
         // update authorization is unavailable.
         ShellSection.Dashboard or ShellSection.Reports or ShellSection.Settings
-            => OperationalOperation.RuntimeDiagnostics,
-        ShellSection.Accounts => OperationalOperation.AccountManagement,
-        ShellSection.Messages => OperationalOperation.ManualSend,
-        ShellSection.IncomingMessages => OperationalOperation.IncomingReceive,
-        ShellSection.Templates => OperationalOperation.TemplateManagement,
-        ShellSection.AutoReply => OperationalOperation.AutoReplyManagement,
-        ShellSection.Groups => OperationalOperation.GroupManagement,
-        ShellSection.Scheduler => OperationalOperation.ScheduleView,
-        ShellSection.Documents => OperationalOperation.DocumentManagement,
-        ShellSection.Provider => OperationalOperation.BelritraAdmin,
-        ShellSection.SourceExchangeRates => OperationalOperation.SourceExchangeRatePublish,
-        _ => OperationalOperation.RuntimeDiagnostics
+            => OperationalOperation.Diagnostics,
+        ShellSection.Accounts => OperationalOperation.ManageAccounts,
+        ShellSection.Messages => OperationalOperation.SendMessages,
+        ShellSection.IncomingMessages => OperationalOperation.ViewIncomingMessages,
+        ShellSection.Templates => OperationalOperation.ManageTemplates,
+        ShellSection.AutoReply => OperationalOperation.ManageAutoReply,
+        ShellSection.Groups => OperationalOperation.ManageGroups,
+        ShellSection.Scheduler => OperationalOperation.ManageScheduler,
+        ShellSection.Documents => OperationalOperation.ManageDocuments,
+        ShellSection.Provider => OperationalOperation.ManageProvider,
+        ShellSection.SourceExchangeRates => OperationalOperation.ManagePublishedExchangeRates,
+        _ => OperationalOperation.Diagnostics
     };
 
     private void OnAuthorizationChanged(object? sender, EventArgs e)

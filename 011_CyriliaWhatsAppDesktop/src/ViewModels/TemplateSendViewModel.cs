@@ -47,9 +47,9 @@ public sealed class TemplateSendViewModel : INotifyPropertyChanged
         _authorization.Changed += HandleAuthorizationChanged;
         if (accounts is not null && dataPreparer is not null)
             AccountData = new AccountTemplateDataViewModel(accounts, dataPreparer, () => CanEdit);
-        LoadCommand = new AsyncRelayCommand(() => LoadAsync(default), () => CanEdit, _authorization, OperationalOperation.ManualMessageSend);
-        LoadMoreCommand = new AsyncRelayCommand(() => LoadMoreAsync(default), () => CanEdit && HasMore, _authorization, OperationalOperation.ManualMessageSend);
-        SelectRevisionCommand = new AsyncRelayCommand(() => SelectedTemplate?.PublishedRevisionId is { } revision ? SelectRevisionAsync(SelectedTemplate.Id, revision, default) : Task.CompletedTask, () => CanEdit, _authorization, OperationalOperation.ManualMessageSend);
+        LoadCommand = new AsyncRelayCommand(() => LoadAsync(default), () => CanEdit, _authorization, OperationalOperation.SendMessages);
+        LoadMoreCommand = new AsyncRelayCommand(() => LoadMoreAsync(default), () => CanEdit && HasMore, _authorization, OperationalOperation.SendMessages);
+        SelectRevisionCommand = new AsyncRelayCommand(() => SelectedTemplate?.PublishedRevisionId is { } revision ? SelectRevisionAsync(SelectedTemplate.Id, revision, default) : Task.CompletedTask, () => CanEdit, _authorization, OperationalOperation.SendMessages);
         // Abandon is not tied to the send permission, so a pending save can be released even after
         // access is withdrawn.
         AbandonCommand = new AsyncRelayCommand(() => { Abandon(); return Task.CompletedTask; }, () => !_busy && _pending is not null);
@@ -92,7 +92,7 @@ public sealed class TemplateSendViewModel : INotifyPropertyChanged
         set { if (!CanEdit) return; _output = value; AccountData?.SetTemplate(_selectedTemplate, _revision, value); Changed(); }
     }
     public bool HasMore => _hasMore;
-    public bool CanEdit => !_busy && _pending is null && _authorization.Authorize(OperationalOperation.ManualMessageSend).Allowed;
+    public bool CanEdit => !_busy && _pending is null && _authorization.Authorize(OperationalOperation.SendMessages).Allowed;
     public PreparedTemplateDelivery? PendingDelivery => _pending?.Template;
     public bool HasPendingAction => _pending is not null;
     public bool IsBusy => _busy;
@@ -105,7 +105,7 @@ public sealed class TemplateSendViewModel : INotifyPropertyChanged
     public async Task InitializeAsync(CancellationToken ct)
     {
         if (!CanEdit) return;
-        var authorization = _authorization.Authorize(OperationalOperation.ManualMessageSend);
+        var authorization = _authorization.Authorize(OperationalOperation.SendMessages);
         if (!authorization.Allowed)
         {
             _error = authorization.UserMessage;
@@ -246,7 +246,7 @@ public sealed class TemplateSendViewModel : INotifyPropertyChanged
         // CanEdit is not checked here, because it is false while a save is pending, and the retry
         // must still run.
         if (_busy) return null;
-        var authorization = _authorization.Authorize(OperationalOperation.ManualMessageSend);
+        var authorization = _authorization.Authorize(OperationalOperation.SendMessages);
         if (!authorization.Allowed)
         {
             _error = authorization.UserMessage;
@@ -283,7 +283,7 @@ public sealed class TemplateSendViewModel : INotifyPropertyChanged
             var result = await _queue.EnqueueManualCampaignAsync(_pending, ct);
             // The pending command is cleared only after the store returns a result.
             _pending = null;
-            AccountData?.Invalidate(preserveInputs: false);
+            AccountData?.Invalidate(prepareAutomatically: false);
             _status = $"حُفظت {result.InsertedMessages} رسالة في الصادر، الحملة {result.OutboundCampaignId}. لم يُؤكد التسليم بعد.";
             return result;
         }
@@ -292,7 +292,7 @@ public sealed class TemplateSendViewModel : INotifyPropertyChanged
             // A deleted account cannot be retried, so the pending command is dropped rather than
             // kept for retry.
             _pending = null;
-            AccountData?.Invalidate(preserveInputs: false);
+            AccountData?.Invalidate(prepareAutomatically: false);
             _error = "تم حذف حساب العميل؛ لم تُحفظ رسالة جديدة. حدّث قائمة الحسابات واختر حسابًا متاحًا.";
             return null;
         }
@@ -311,7 +311,7 @@ public sealed class TemplateSendViewModel : INotifyPropertyChanged
         if (_busy) return;
         // Unlike a successful save, abandoning keeps the account inputs, so the operator can check
         // the outbound queue and resubmit without re-entering them.
-        _pending = null; _error = null; AccountData?.Invalidate(preserveInputs: true);
+        _pending = null; _error = null; AccountData?.Invalidate(prepareAutomatically: true);
         _status = "تم التخلي عن إعادة المحاولة؛ تحقق من الصادر قبل إنشاء حملة أخرى، فقد تكون السابقة حُفظت.";
         Notify();
     }

@@ -44,13 +44,13 @@ public sealed class TemplatesViewModel : INotifyPropertyChanged
     {
         _store = store; _accounts = accounts; _logger = logger ?? NullLogger<TemplatesViewModel>.Instance; _authorization = authorization ?? PermissiveOperationalAuthorizationPolicy.Instance;
         RefreshCommand = new(() => LoadAsync(CancellationToken.None), () => CanView && !IsBusy, _authorization,
-            OperationalOperation.ConfigurationRead, Deny);
+            OperationalOperation.ManageTemplates, Deny);
         CreateTemplateCommand = new(() => CreateTemplateAsync(CancellationToken.None), () => CanView && !IsBusy, _authorization,
-            OperationalOperation.ConfigurationRead, Deny);
+            OperationalOperation.ManageTemplates, Deny);
         CreateVersionCommand = new(() => CreateVersionAsync(CancellationToken.None), () => CanView && SelectedTemplate is not null && !IsBusy,
-            _authorization, OperationalOperation.ConfigurationRead, Deny);
+            _authorization, OperationalOperation.ManageTemplates, Deny);
         AssignCommand = new(() => AssignAsync(CancellationToken.None), () => CanView && SelectedVersion is not null && SelectedOperation is not null && !IsBusy,
-            _authorization, OperationalOperation.ConfigurationRead, Deny);
+            _authorization, OperationalOperation.ManageTemplates, Deny);
         Operations = new(TemplateOperationCatalog.All);
         System.ComponentModel.PropertyChangedEventManager.AddHandler(
             Cyrilia.WhatsApp.Desktop.Services.MoneyDisplaySettings.Current,
@@ -78,7 +78,7 @@ public sealed class TemplatesViewModel : INotifyPropertyChanged
         set => SelectTemplateAsync(value, CancellationToken.None);
     }
 
-    public async Task SelectTemplateAsync(MessageTemplateListItem? value, CancellationToken cancellationToken)
+    public async Task SelectTemplateAsync(MessageTemplateListItem? value, CancellationToken cancellationToken = default)
     {
         if (ReferenceEquals(_selectedTemplate, value) || (value is not null && !CanView)) return;
         _selectedTemplate = value;
@@ -105,7 +105,7 @@ public sealed class TemplatesViewModel : INotifyPropertyChanged
     public int Priority { get => _priority; set { _priority = value; OnPropertyChanged(); } }
     public async Task<bool> LoadHistoricalVersionAsync(MessageTemplateSnapshot snapshot, CancellationToken ct)
     {
-        if (IsBusy || !_authorization.Authorize(OperationalOperation.ConfigurationRead).Allowed ||
+        if (IsBusy || !_authorization.Authorize(OperationalOperation.ManageTemplates).Allowed ||
             snapshot.LocalVersionId is not { } versionId)
             return false;
         var access = AccessVersion;
@@ -146,12 +146,12 @@ public sealed class TemplatesViewModel : INotifyPropertyChanged
             await EnsureLocalTemplatesLoadedAsync(ct);
     }
 
-    public async Task EnsureLocalTemplatesLoadedAsync(CancellationToken ct)
+    public async Task EnsureLocalTemplatesLoadedAsync(CancellationToken ct = default)
     {
         if (!_loaded) await LoadAsync(ct);
     }
 
-    public Task ReloadLocalTemplatesAsync(CancellationToken cancellationToken)
+    public Task ReloadLocalTemplatesAsync(CancellationToken cancellationToken = default)
         => LoadAsync(cancellationToken);
 
     public void BeginLocalEditor(bool create)
@@ -310,7 +310,7 @@ public sealed class TemplatesViewModel : INotifyPropertyChanged
     }
 
     private void Deny(OperationalAuthorizationDecision decision)
-        => ErrorMessage = DesktopUiFailureReporter.AuthorizationDenied(_logger, OperationalOperation.ConfigurationRead, decision).DisplayText;
+        => ErrorMessage = DesktopUiFailureReporter.AuthorizationDenied(_logger, OperationalOperation.ManageTemplates, decision).DisplayText;
 
     private void Failure(Exception exception, string reasonCode, string message, string action)
         => ErrorMessage = DesktopUiFailureReporter.Capture(_logger, exception, "Templates", reasonCode, message, action).DisplayText;
@@ -320,7 +320,7 @@ public sealed class TemplatesViewModel : INotifyPropertyChanged
 
     public long AccessVersion { get; private set; }
     public long AuthorizationVersion { get; private set; }
-    public bool CanView => _presentationActive && _authorization.Authorize(OperationalOperation.ConfigurationRead).Allowed;
+    public bool CanView => _presentationActive && _authorization.Authorize(OperationalOperation.ManageTemplates).Allowed;
     public bool UseReplacementPresentation { get; set; }
     public TemplateWorkspaceModel? Workspace { get; set; }
     public int AssignmentSaveVersion { get; private set; }
@@ -337,13 +337,13 @@ public sealed class TemplatesViewModel : INotifyPropertyChanged
     private bool _accessAllowed = false, _presentationActive = true;
     private void WatchPresentationAccess()
     {
-        _accessAllowed = _authorization.Authorize(OperationalOperation.ConfigurationRead).Allowed;
+        _accessAllowed = _authorization.Authorize(OperationalOperation.ManageTemplates).Allowed;
         RefreshCommand.CanExecuteChanged += PresentationAccessChanged;
     }
 
     private void PresentationAccessChanged(object? sender, EventArgs args)
     {
-        var allowed = _authorization.Authorize(OperationalOperation.ConfigurationRead).Allowed;
+        var allowed = _authorization.Authorize(OperationalOperation.ManageTemplates).Allowed;
         if (allowed == _accessAllowed) return;
         _accessAllowed = allowed;
         AccessVersion++;

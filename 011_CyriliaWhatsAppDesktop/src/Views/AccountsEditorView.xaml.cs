@@ -84,7 +84,7 @@ public partial class AccountsEditorView : UserControl
         await ContextualTemplateDialog.ShowAsync(
             this,
             editor,
-            new(Application.Messaging.TemplateProducerKind.RegularOperation, operation.AccountOperationSettingId),
+            new(Application.Messaging.TemplateProducerKind.AccountOperation, operation.AccountOperationSettingId),
             $"قالب إرسال العملية — {operation.OperationCode}");
     }
 

@@ -88,7 +88,7 @@ public sealed class ContextBindingSession : INotifyPropertyChanged, IDisposable
     public bool IsInherited => Editor?.HasLoadedBinding == true &&
                                Editor.RowVersion is null &&
                                (Editor.SelectedSource is null ||
-                                Editor.SelectedSource.Key.Kind != TemplateBindingProducerKinds.Default);
+                                Editor.SelectedSource.Key.Kind != Cyrilia.WhatsApp.Application.Messaging.TemplateProducerKind.TypeDefault);
     public bool ShowCustomize => IsInherited && !_customized;
     public bool CanEditFields => !IsBusy && !PendingDiscard && Editor?.HasLoadedBinding == true &&
         (!IsInherited || _customized);

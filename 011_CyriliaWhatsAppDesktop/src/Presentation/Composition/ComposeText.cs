@@ -118,4 +118,13 @@ public static class ComposeText
     public static string Sender => Get(nameof(Sender));
     public static string RevisionIdentity => Get(nameof(RevisionIdentity));
     public static string PlainNotice => Get(nameof(PlainNotice));
+    public static string Recipients => Get(nameof(Recipients));
+    public static string ExcelHint => Get(nameof(ExcelHint));
+    public static string ExcelTitle => Get(nameof(ExcelTitle));
+    public static string Inputs => Get(nameof(Inputs));
+    public static string ManualValues => Get(nameof(ManualValues));
+    public static string New => Get(nameof(New));
+    public static string Reference => Get(nameof(Reference));
+    public static string Technical => Get(nameof(Technical));
+    public static string AccountAppliedByType => Get(nameof(AccountAppliedByType));
 }

@@ -63,6 +63,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Customers
         /// clock, which must return UTC.
         /// </summary>
         public bool IsExpired => Model.Preview is { } p && p.ExpiresUtc <= _utcNow() && !IsUnknown;
+        public bool CanPreview => CanEditInputs && Model.PreviewCommand.CanExecute(null);
         public bool CanConfirm => Model.CanView && Model.CanApply && !IsExpired && !PendingClose && !HasResult;
         public bool NeedsLoad => Model.CanView && !Model.IsInitialized && !Model.IsBusy && !IsUnknown;
         public bool IsSourceScope => !_targetScope;

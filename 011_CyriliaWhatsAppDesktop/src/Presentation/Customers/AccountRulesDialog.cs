@@ -46,7 +46,7 @@ public static class AccountRulesDialog
         // Unhooks both handlers before closing the model, so no late change reaches a closed
         // window.
         window.Closed += (_, _) => { accounts.PropertyChanged -= accountChanged; model.PropertyChanged -= accountChanged; model.Close(); };
-        window.Loaded += async (_, _) => await model.OpenAsync(context);
+        window.Loaded += async (_, _) => await model.OpenAsync(context, default);
         window.ShowDialog();
     }
 }

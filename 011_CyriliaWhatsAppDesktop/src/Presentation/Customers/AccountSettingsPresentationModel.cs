@@ -504,7 +504,7 @@ public sealed class AccountSettingsPresentationModel : INotifyPropertyChanged, I
                 // " · Welcome · v3 · " + Output.
                 BindingSummary = effective == null
                     ? ReplacementText.BindingUnconfigured
-                    : owned + " · " + (effective.Binding.Method == DocumentDeliveryMethod.Template
+                    : owned + " · " + (effective.Binding.Method == DocumentDeliveryMethod.BelritraTemplate
                         ? effective.Binding.Template?.Name + " · v" + effective.Binding.Revision?.RevisionNumber
                           + " · " + effective.Binding.Output
                         : ReplacementText.BindingLocal);

@@ -59,8 +59,8 @@ public sealed partial class AccountSetupPresentationModel :
             OpenExistingAsync,
             () => CanInteract &&
                 Source.SelectedAccount is { ExistingNotificationAccountId:
-                    not null, Status: AccountImportStatus.Ready or
-                        AccountImportStatus.AlreadyImported });
+                    not null, Status: AccountImportStatus.New or
+                        AccountImportStatus.Existing });
         OpenProfileCommand = new RelayCommand(
             _ => { Step = 5; Notify(); },
             _ => CanAccess && !IsBusy && Profile.IsProfileOpen);
@@ -94,6 +94,7 @@ public sealed partial class AccountSetupPresentationModel :
     public bool HasNext => Step is 0 or 2 or 3;
     public bool PendingClose { get; private set; }
     public bool HasLoaded { get; private set; }
+    public bool HasSavedAccount => Source.ImportedAccountId is not null;
     /// <summary>
     /// An open profile counts as a change even with no edits.
     /// </summary>
@@ -203,7 +204,7 @@ public sealed partial class AccountSetupPresentationModel :
         // reconciliation.
         _identityConfirmed = false;
         long access = Source.AccessVersion;
-        AccountDetails? details = await _reader.ReadDetailsAsync(id);
+        AccountDetails? details = await _reader.ReadDetailsAsync(id, default);
         // Access may have changed while the read was awaited. Discard the result without touching
         // Step or Error.
         if (!CanAccess || access != Source.AccessVersion) return;
@@ -220,7 +221,7 @@ public sealed partial class AccountSetupPresentationModel :
             details.Groups.Count(group =>
                 group.LinkEnabled && group.GroupEnabled),
             details.Operations.Count(operation =>
-                operation.IsEnabled)))
+                operation.IsEnabled), null))
         { RowVersion = details.RowVersion };
         await Profile.OpenAsync(row);
         // The profile load is a separate read, so its identity is checked again before the step
@@ -294,14 +295,14 @@ public sealed partial class AccountSetupPresentationModel :
             if (Source.IsOutcomeUncertain && Source.PendingCandidate is {} candidate)
             {
                 IReadOnlyList<AccountImportPreviewItem> preview =
-                    await _imports.PreviewAsync([candidate]);
+                    await _imports.PreviewAsync([candidate], default);
                 // Anything other than exactly one preview row counts as unconfirmed.
                 AccountImportPreviewItem? row = preview.Count == 1 ? preview[0] : null;
                 if (!CanAccess || access != Source.AccessVersion)
                     return;
                 // Adopt the existing record only when the preview reports an exact existing match
                 // for the same pending candidate.
-                if (row is { Status: AccountImportStatus.AlreadyImported,
+                if (row is { Status: AccountImportStatus.Existing,
                         ExistingNotificationAccountId: { } imported,
                         ReasonCode: "EXISTING_MATCH" } &&
                     row.Candidate == candidate)
@@ -327,7 +328,7 @@ public sealed partial class AccountSetupPresentationModel :
             {
                 // Read before reconciling, since reconciling may change the pending state.
                 bool phone = _guard.IsPhonePending;
-                if (await _guard.ReconcileAsync() && CanAccess &&
+                if (await _guard.ReconcileAsync(default) && CanAccess &&
                     access == Source.AccessVersion)
                 {
                     // No loaded details means nothing to refresh.

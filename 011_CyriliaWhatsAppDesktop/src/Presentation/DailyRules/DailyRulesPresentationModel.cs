@@ -55,14 +55,14 @@ public sealed class DailyRulesPresentationModel : INotifyPropertyChanged, System
             // With no saved rule, any value other than the defaults (no method, enabled, no
             // document, outgoing) counts as an edit.
             if (persisted is null)
-                return Model.Method != DailyEntryRuleMethod.None
+                return Model.Method != DailyEntryRuleMethod.Inherit
                     || !Model.IsRuleEnabled
                     || Model.SelectedDocument?.Key is not null
-                    || Model.Direction != MessageDirection.Outgoing;
+                    || Model.Direction != DailyEntryDirection.Any;
             // Every delivery method other than Belritra maps to Device.
-            var method = persisted.Binding.Method == DocumentDeliveryMethod.Belritra
+            var method = persisted.Binding.Method == DocumentDeliveryMethod.BelritraTemplate
                 ? DailyEntryRuleMethod.Belritra
-                : DailyEntryRuleMethod.Device;
+                : DailyEntryRuleMethod.Local;
             if (Model.SelectedDocument?.Key != persisted.Document ||
                 Model.Direction != persisted.Direction ||
                 Model.IsRuleEnabled != persisted.IsEnabled ||
@@ -73,7 +73,7 @@ public sealed class DailyRulesPresentationModel : INotifyPropertyChanged, System
             return Model.IsBelritra &&
                 (Model.SelectedTemplate?.Id != persisted.Binding.Template?.Id ||
                     Model.SelectedTemplate?.PublishedRevisionId != persisted.Binding.Revision?.Id ||
-                    Model.Output != (persisted.Binding.Output ?? Provider.Abstractions.ProviderTemplateOutputType.Image));
+                    Model.Output != (persisted.Binding.Output ?? Cyrilia.WhatsApp.Provider.Abstractions.ProviderTemplateOutputType.Image));
         }
     }
 

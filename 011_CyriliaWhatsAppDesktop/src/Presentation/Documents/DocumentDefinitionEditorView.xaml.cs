@@ -3,7 +3,6 @@ using Cyrilia.WhatsApp.Desktop.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Cyrilia.WhatsApp.Desktop.Presentation.Diagnostics;
 
 namespace Cyrilia.WhatsApp.Desktop.Presentation.Documents;
 

@@ -1,12 +1,5 @@
-using Cyrilia.WhatsApp.Application.Interaction;
-using Cyrilia.WhatsApp.Application.Migration;
 using Cyrilia.WhatsApp.Application.Rendering;
-using Cyrilia.WhatsApp.Domain.Authorization;
-using Cyrilia.WhatsApp.Domain.Rendering;
-using Cyrilia.WhatsApp.Infrastructure.Rendering;
 using Cyrilia.WhatsApp.Desktop.ViewModels;
-using Cyrilia.WhatsApp.Desktop.Presentation.Commands;
-using Cyrilia.WhatsApp.Desktop.Presentation.Diagnostics;
 using System.ComponentModel;
 using System.Globalization;
 using System.Text.Json;

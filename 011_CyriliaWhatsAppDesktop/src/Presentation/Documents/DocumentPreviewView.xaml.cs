@@ -2,7 +2,6 @@ using Cyrilia.WhatsApp.Application.Rendering;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using Cyrilia.WhatsApp.Desktop.Presentation.Diagnostics;
 
 namespace Cyrilia.WhatsApp.Desktop.Presentation.Documents;
 

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using HandyControl.Controls;
-using Cyrilia.WhatsApp.Desktop.Presentation.Diagnostics;
 using Cyrilia.WhatsApp.Desktop.Presentation.Shell;
 
 namespace Cyrilia.WhatsApp.Desktop.Presentation.Documents;

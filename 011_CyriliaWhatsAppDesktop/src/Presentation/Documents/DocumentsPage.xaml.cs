@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Cyrilia.WhatsApp.Desktop.Presentation.Diagnostics;
 
 namespace Cyrilia.WhatsApp.Desktop.Presentation.Documents;
 

@@ -101,9 +101,9 @@ public sealed class GroupAccountLinksModel : INotifyPropertyChanged, IDisposable
     /// and after Dispose.
     /// </summary>
     public bool CanView => _active && _group is not null
-        && _authorization.Authorize(OperationalOperation.GroupsView).Allowed
-        && _authorization.Authorize(OperationalOperation.TemplatesView).Allowed;
-    public bool CanManage => CanView && _authorization.Authorize(OperationalOperation.GroupsManageAccounts).Allowed;
+        && _authorization.Authorize(OperationalOperation.ManageGroups).Allowed
+        && _authorization.Authorize(OperationalOperation.ManageTemplates).Allowed;
+    public bool CanManage => CanView && _authorization.Authorize(OperationalOperation.ManageAccounts).Allowed;
     public bool CanInteract => CanView && !IsBusy && InteractionAllowed();
     public bool CanEdit => CanInteract && CanManage && !ReconciliationRequired;
     /// <summary>
@@ -347,7 +347,7 @@ public sealed class GroupAccountLinksModel : INotifyPropertyChanged, IDisposable
             // marks every owned row as failed.
             if (summaries.Any(value => !ids.Contains(value.AccountGroupLinkId) ||
                 value.Source.WhatsAppGroupId != groupId || value.Source.Key.Kind !=
-                    Cyrilia.WhatsApp.Application.Messaging.TemplateProducerKind.Group || value.Source.Key.Id <= 0))
+                    Cyrilia.WhatsApp.Application.Messaging.TemplateProducerKind.GroupRule || value.Source.Key.Id <= 0))
                 throw new InvalidDataException("Group summary source scope changed.");
             foreach (var request in requests.Where(request => Owns(request.Row)))
             {

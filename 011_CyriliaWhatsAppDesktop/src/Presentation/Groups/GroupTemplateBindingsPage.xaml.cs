@@ -44,7 +44,7 @@ public sealed class GroupTemplateSourceItem : INotifyPropertyChanged
     /// </summary>
     public string Summary => Value.Method is null
         ? ReplacementText.BindingUnconfigured
-        : $"{(Value.IsInherited ? ReplacementText.BindingInherited : ReplacementText.BindingOwn)} · {(Value.Method == DocumentDeliveryMethod.Belritra ? $"{ReplacementText.GR08Belritra} · {string.Format(CultureInfo.CurrentCulture, ReplacementText.GR08SavedTemplate, Value.TemplateName ?? ReplacementText.BindingUnconfigured, Value.RevisionNumber?.ToString(CultureInfo.CurrentCulture) ?? "—", (Value.Output?.ToString() ?? "—"))}" : ReplacementText.BindingLocal)}";
+        : $"{(Value.IsInherited ? ReplacementText.BindingInherited : ReplacementText.BindingOwn)} · {(Value.Method == DocumentDeliveryMethod.BelritraTemplate ? $"{ReplacementText.GR08Belritra} · {string.Format(CultureInfo.CurrentCulture, ReplacementText.GR08SavedTemplate, Value.TemplateName ?? ReplacementText.BindingUnconfigured, Value.RevisionNumber?.ToString(CultureInfo.CurrentCulture) ?? "—", (Value.Output?.ToString() ?? "—"))}" : ReplacementText.BindingLocal)}";
     public bool IsDisabled => !Value.IsEnabled;
     /// <summary>
     /// A null TemplateId or RevisionId leaves an empty part between the separators.

@@ -282,7 +282,7 @@ public partial class GroupsPage : UserControl
             rules.Close();
         };
         // Rules load once the window is up, and only for the context that was confirmed.
-        window.Loaded += async (_, _) => await rules.OpenAsync(context);
+        window.Loaded += async (_, _) => await rules.OpenAsync(context, default);
         try
         {
             window.ShowDialog();

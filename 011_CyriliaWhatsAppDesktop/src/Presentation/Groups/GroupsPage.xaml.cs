@@ -1,6 +1,4 @@
-using Cyrilia.WhatsApp.Application.Conversations;
 using Cyrilia.WhatsApp.Application.Groups;
-using Cyrilia.WhatsApp.Desktop.Controls;
 using Cyrilia.WhatsApp.Desktop.Presentation.Resources;
 using Cyrilia.WhatsApp.Desktop.ViewModels;
 using System;

@@ -1,4 +1,3 @@
-using Cyrilia.WhatsApp.Desktop.Controls;
 using System.Windows.Controls;
 
 namespace Cyrilia.WhatsApp.Desktop.Presentation.Inbox;

@@ -1,4 +1,3 @@
-using Cyrilia.WhatsApp.Desktop.Controls;
 using Cyrilia.WhatsApp.Desktop.ViewModels;
 using System;
 using System.Windows;

@@ -105,7 +105,7 @@ public sealed class OutboxPresentationModel : INotifyPropertyChanged, IDisposabl
     public int AllCount => Model.Messages.Count;
     public int InterventionCount => Model.Messages.Count(IsInterventionRow);
     public int FailedCount => Model.Messages.Count(row => row.State == OutboundMessageState.Failed);
-    public int RetryCount => Model.Messages.Count(row => row.State == OutboundMessageState.WaitingRetry);
+    public int RetryCount => Model.Messages.Count(row => row.State == OutboundMessageState.RetryScheduled);
     public int ReviewCount => Model.Messages.Count(row => row.Attention is { IsReviewed: false });
     /// <summary>
     /// With messages present, this means the filters hide them all. With none, it follows
@@ -125,8 +125,8 @@ public sealed class OutboxPresentationModel : INotifyPropertyChanged, IDisposabl
     public string CancellationExplanation => Model.SelectedMessage switch
     {
         { CanCancel: true } => ReplacementText.CanCancelHint,
-        { State: OutboundMessageState.CancelledByUser } => ReplacementText.AlreadyCancelled,
-        { State: OutboundMessageState.Sent or OutboundMessageState.Failed or OutboundMessageState.FailedPermanently } => ReplacementText.FinalCancellation,
+        { State: OutboundMessageState.Cancelled } => ReplacementText.AlreadyCancelled,
+        { State: OutboundMessageState.Sent or OutboundMessageState.Failed or OutboundMessageState.DeadLetter } => ReplacementText.FinalCancellation,
         not null => ReplacementText.CannotRecall,
         _ => string.Empty,
     };
@@ -151,7 +151,7 @@ public sealed class OutboxPresentationModel : INotifyPropertyChanged, IDisposabl
     }
 
     private static bool IsInterventionRow(MessageRowViewModel row) =>
-        row.State is OutboundMessageState.FailedPermanently or OutboundMessageState.Expired;
+        row.State is OutboundMessageState.DeadLetter or OutboundMessageState.NeedsAttention;
 
     private bool Matches(object value)
     {
@@ -175,7 +175,7 @@ public sealed class OutboxPresentationModel : INotifyPropertyChanged, IDisposabl
         {
             "intervention" => IsInterventionRow(row),
             "failed" => row.State == OutboundMessageState.Failed,
-            "retry" => row.State == OutboundMessageState.WaitingRetry,
+            "retry" => row.State == OutboundMessageState.RetryScheduled,
             "review" => row.Attention is { IsReviewed: false },
             _ => true,
         };

@@ -166,9 +166,9 @@ public sealed class OverviewPresentationModel : INotifyPropertyChanged, IDisposa
         DashboardSnapshot? s = Model?.Snapshot;
         ReplaceIfChanged(Followups, s is null ? [] :
         [
-            new OverviewFollowUpRow(OverviewText.Awaiting, s.AwaitingProviderInShift.ToString("N0"), OverviewText.AwaitingWhy, nameof(RootScreen.Messages)),
-            new OverviewFollowUpRow(OverviewText.OpenFailed, Count(s.OpenFailedInShift), OverviewText.ReviewWhy, nameof(RootScreen.Messages)),
-            new OverviewFollowUpRow(OverviewText.OpenStopped, Count(s.OpenDeadLetterInShift), OverviewText.StoppedWhy, nameof(RootScreen.Messages)),
+            new OverviewFollowUpRow(OverviewText.Awaiting, s.AwaitingProviderInShift.ToString("N0"), OverviewText.AwaitingWhy, nameof(ShellSection.Messages)),
+            new OverviewFollowUpRow(OverviewText.OpenFailed, Count(s.OpenFailedInShift), OverviewText.ReviewWhy, nameof(ShellSection.Messages)),
+            new OverviewFollowUpRow(OverviewText.OpenStopped, Count(s.OpenDeadLetterInShift), OverviewText.StoppedWhy, nameof(ShellSection.Messages)),
         ]);
         ReplaceIfChanged(Hours, s?.Hours.Select(hour => new OverviewHourRow(Local(hour.HourUtc), hour.Created, hour.Sent, hour.Failed)) ?? []);
         ReplaceIfChanged(Events, s?.RecentDiagnostics.Select(item => new SystemDiagnosticEventRow(

@@ -1,6 +1,4 @@
 using System;
-using Cyrilia.WhatsApp.Application.Abstractions;
-using Cyrilia.WhatsApp.Application.Operations;
 using Cyrilia.WhatsApp.Desktop.ViewModels;
 
 namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider;

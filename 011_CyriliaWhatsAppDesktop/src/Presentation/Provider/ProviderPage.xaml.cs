@@ -22,6 +22,7 @@ public partial class ProviderPage : System.Windows.Controls.UserControl
         // the page keeps the view model.
         Presentation = dashboard is null ? null : new(dashboard);
         ((System.Windows.Controls.Grid)Content).DataContext = Presentation;
+        ((FrameworkElement)RouteEditor.Content).DataContext = Presentation is null ? null : new ProviderRouteEditorModel(Presentation);
     }
     private async void OnLoaded(object sender, RoutedEventArgs args)
     {

@@ -69,7 +69,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     public bool CanSelectSessions => Model.CanView && Model.IsLoaded && Model.CatalogError is null;
     public bool IsLoadingCatalog => Model.IsBusy && !Model.IsLoaded;
     public bool NoAccount => Model.IsLoaded && Model.Snapshot is null && Model.CatalogError is null;
-    public bool AuthenticationRequired => Model.IsLoaded && Model.Snapshot is { HasActiveAuthentication: false };
+    public bool AuthenticationRequired => Model.IsLoaded && Model.Snapshot is { HasActiveSession: false };
     public bool EmptySessions => Model.IsLoaded && Model.CanUseWhatsAppSessions && Model.WhatsAppSessions.Count == 0 && Model.CatalogError is null;
     public bool EmptyRoutes => Model.IsLoaded && Model.HasDeviceCatalog && Model.DeviceRoutes.Count == 0 && Model.CatalogError is null;
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Cyrilia.WhatsApp.Desktop.ViewModels;
-using Cyrilia.WhatsApp.Domain.Routing;
 
 namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider;
 

@@ -47,7 +47,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider
             // Permission is checked again on every click, not only when the dialog opens. A
             // refused attempt still clears the typed password.
             if (_model.IsBusy || _lifetime.IsCancellationRequested ||
-                !_authorization.Authorize(OperationalOperation.ChangeProviderAccount).Allowed)
+                !_authorization.Authorize(OperationalOperation.ManageProvider).Allowed)
             {
                 PasswordInput.Clear();
                 return;
@@ -79,7 +79,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider
 
         private void OnAuthorizationChanged(object sender, EventArgs args)
         {
-            if (_authorization.Authorize(OperationalOperation.ChangeProviderAccount).Allowed) return;
+            if (_authorization.Authorize(OperationalOperation.ManageProvider).Allowed) return;
             _revoked = true;
             PasswordInput.Clear();
             _lifetime.Cancel();

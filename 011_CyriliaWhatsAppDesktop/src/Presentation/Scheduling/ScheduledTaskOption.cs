@@ -19,10 +19,10 @@ public sealed class ScheduledTaskOption
     /// </summary>
     public int GroupOrder => Kind switch
     {
-        ScheduledTaskKind.ArabicDues or ScheduledTaskKind.ChileDues or ScheduledTaskKind.FinanceStatement => 0,
-        ScheduledTaskKind.CashReceipt or ScheduledTaskKind.DeliveryOutstanding => 1,
-        ScheduledTaskKind.ArabicBalances or ScheduledTaskKind.ChileBalances => 2,
-        ScheduledTaskKind.ForgottenDeliveryNumber or ScheduledTaskKind.ApprovalCompensation => 3,
+        ScheduledTaskKind.DetailedEndOfDayStatement or ScheduledTaskKind.DetailedStatement or ScheduledTaskKind.SummaryStatement => 0,
+        ScheduledTaskKind.DetailedMovedAccounts or ScheduledTaskKind.SummaryMovedAccounts => 1,
+        ScheduledTaskKind.BalanceConfirmation or ScheduledTaskKind.PaymentRequest => 2,
+        ScheduledTaskKind.DailyDocumentsPdf or ScheduledTaskKind.OutgoingTransferCountForAgents => 3,
         _ => 4,
     };
 

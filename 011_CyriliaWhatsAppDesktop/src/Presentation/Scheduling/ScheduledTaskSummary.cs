@@ -38,7 +38,7 @@ public sealed class ScheduledTaskSummary : INotifyPropertyChanged
             var reference = Row.Source.TargetReference ?? "";
             // A saved-account reference shows as name and number only when it parses to a local id
             // and that account is loaded; otherwise the raw reference stays.
-            if (Row.Source.TargetKind == ScheduledTargetKind.SavedAccount && ScheduledAccountReference.TryGetLocalAccountId(reference, out var id))
+            if (Row.Source.TargetKind == ScheduledTargetKind.Account && ScheduledAccountReference.TryGetLocalAccountId(reference, out var id))
             {
                 var account = _model.Accounts.FirstOrDefault(item => item.NotificationAccountId == id);
                 reference = account is null ? reference : $"{account.AccountName} · {account.AccountNumber}";

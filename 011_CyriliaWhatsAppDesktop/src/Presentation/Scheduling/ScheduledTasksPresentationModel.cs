@@ -30,9 +30,9 @@ public sealed partial class ScheduledTasksPresentationModel : INotifyPropertyCha
         TaskOptions = Enum.GetValues(typeof(ScheduledTaskKind)).Cast<ScheduledTaskKind>()
             .Select(kind => new ScheduledTaskOption(kind))
             .OrderBy(option => option.GroupOrder)
-            .ThenBy(option => option.Kind is ScheduledTaskKind.EmailRetryReporting ? 0
-                : option.Kind is ScheduledTaskKind.SqlRetryReporting ? 1
-                : option.Kind is ScheduledTaskKind.ReportCutoff ? 2
+            .ThenBy(option => option.Kind is ScheduledTaskKind.DetailedStatement ? 0
+                : option.Kind is ScheduledTaskKind.SummaryStatement ? 1
+                : option.Kind is ScheduledTaskKind.DetailedEndOfDayStatement ? 2
                 : (int)option.Kind)
             .ToArray();
         RecurrenceGroups =
@@ -217,6 +217,8 @@ public sealed partial class ScheduledTasksPresentationModel : INotifyPropertyCha
     }
     public bool HasSelection => Selected is not null && !Model.IsLoading && Model.LoadError is null;
     public bool IsNewTask => !HasSavedTask;
+    public bool HasSavedTask => Model.EditingJobId.HasValue;
+    public bool SupportsTemplateBinding => AutomaticTemplateDelivery.ScheduledType(Model.SelectedTask) is not null;
     public string EditorTitle => !HasSavedTask
         ? ReplacementText.NewTask
         : !string.IsNullOrWhiteSpace(Model.DisplayName) ? Model.DisplayName : ReplacementText.EditTask;
@@ -336,7 +338,7 @@ public sealed partial class ScheduledTasksPresentationModel : INotifyPropertyCha
         {
             var editor = Model.DeliverySettings ?? throw new InvalidOperationException();
             var sources = await editor.ReadProducerSourcesAsync(
-                new TemplateProducerKey(TemplateProducerKind.ScheduledTask, taskId));
+                new TemplateProducerKey(TemplateProducerKind.ScheduledJob, taskId));
             // A stale result is dropped without touching the error; the finally block still clears
             // the loading flag.
             if (generation != _bindingGeneration || !Model.CanManage || Model.EditingJobId != taskId ||
@@ -410,7 +412,7 @@ public sealed partial class ScheduledTasksPresentationModel : INotifyPropertyCha
         Notify();
         try
         {
-            var sources = await editor.ReadProducerSourcesAsync(new(TemplateProducerKind.ScheduledTask, taskId));
+            var sources = await editor.ReadProducerSourcesAsync(new(TemplateProducerKind.ScheduledJob, taskId));
             // The message is never displayed; the catch block replaces it with the generic summary
             // failure text.
             if (sources.Count != 1) throw new InvalidOperationException(sources.Count == 0

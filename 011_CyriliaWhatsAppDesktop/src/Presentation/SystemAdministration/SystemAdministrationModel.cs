@@ -90,19 +90,19 @@ public sealed class SystemAdministrationModel : INotifyPropertyChanged, IDisposa
         ApplicationUpdateStage.Idle => SystemText.UpdateIdle,
         ApplicationUpdateStage.Checking => SystemText.UpdateChecking,
         ApplicationUpdateStage.UpToDate => SystemText.UpdateUpToDate,
-        ApplicationUpdateStage.UpdateAvailable => SystemText.UpdateAvailable,
+        ApplicationUpdateStage.Available => SystemText.UpdateAvailable,
         ApplicationUpdateStage.Downloading => SystemText.UpdateDownloading,
-        ApplicationUpdateStage.ReadyToInstall => SystemText.UpdateReady,
+        ApplicationUpdateStage.ReadyToRestart => SystemText.UpdateReady,
         ApplicationUpdateStage.NotInstalled => SystemText.UpdateNotInstalled,
-        ApplicationUpdateStage.Failed => SystemText.UpdateError,
+        ApplicationUpdateStage.Error => SystemText.UpdateError,
         ApplicationUpdateStage.CompatibilityBlocked => SystemText.UpdateCompatibilityBlocked,
-        ApplicationUpdateStage.MigrationRequired => SystemText.UpdateMigrationRequired,
-        ApplicationUpdateStage.MigrationPreparing => SystemText.UpdateMigrationPreparing,
-        ApplicationUpdateStage.Migrating => SystemText.UpdateMigrating,
-        ApplicationUpdateStage.Verifying => SystemText.UpdateVerifying,
-        ApplicationUpdateStage.ImportingSettings => SystemText.UpdateImporting,
-        ApplicationUpdateStage.RecoveryRequired => SystemText.UpdateRecovering,
-        ApplicationUpdateStage.SessionMaintenance => SystemText.UpdateMaintenance,
+        ApplicationUpdateStage.DatabaseMigrationRequired => SystemText.UpdateMigrationRequired,
+        ApplicationUpdateStage.DatabaseMigrationPreparing => SystemText.UpdateMigrationPreparing,
+        ApplicationUpdateStage.DatabaseMigrating => SystemText.UpdateMigrating,
+        ApplicationUpdateStage.VerifyingPackage => SystemText.UpdateVerifying,
+        ApplicationUpdateStage.ImportingOfflineBundle => SystemText.UpdateImporting,
+        ApplicationUpdateStage.Recovering => SystemText.UpdateRecovering,
+        ApplicationUpdateStage.MaintenanceRequired => SystemText.UpdateMaintenance,
         _ => SystemText.Unknown
     };
     /// <summary>
@@ -113,7 +113,7 @@ public sealed class SystemAdministrationModel : INotifyPropertyChanged, IDisposa
     /// While a migration is required, Prepare database is offered instead of Download.
     /// </summary>
     public bool CanDownloadPackage => (Updates?.State.CanDownload ?? false) && !NeedsDatabasePreparation;
-    public bool NeedsDatabasePreparation => Updates?.State.Stage == ApplicationUpdateStage.MigrationRequired;
+    public bool NeedsDatabasePreparation => Updates?.State.Stage == ApplicationUpdateStage.DatabaseMigrationRequired;
     public RelayCommand RefreshCommand { get; }
     public RelayCommand AskStopCommand { get; }
     public RelayCommand AskRestartCommand { get; }

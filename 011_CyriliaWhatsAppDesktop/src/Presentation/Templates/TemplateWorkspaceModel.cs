@@ -35,7 +35,7 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
     public ObservableCollection<TemplateCatalogRow> Customizations { get; } = new();
     private readonly Dictionary<TemplateProducerKind, int> _customSkips = new();
     private readonly HashSet<TemplateProducerKind> _customMore = new();
-    private static readonly TemplateProducerKind[] ScopeKinds = new[] { TemplateProducerKind.WhatsAppContact, TemplateProducerKind.WhatsAppGroup, TemplateProducerKind.MissedCalls, TemplateProducerKind.ClosingReport, TemplateProducerKind.IncompleteData };
+    private static readonly TemplateProducerKind[] ScopeKinds = new[] { TemplateProducerKind.AccountOperation, TemplateProducerKind.GroupRule, TemplateProducerKind.ScheduledJob, TemplateProducerKind.AutoReplyCommand, TemplateProducerKind.DailyEntryRule };
     private TemplateProducerKind? _appliedKind;
     private string? _appliedSearch;
 
@@ -59,25 +59,22 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
         // A null link id passes this check, because a lifted comparison with null is false, and is
         // authorized as a default-template change below. A link id that is present must be
         // positive.
-        if (source.Key.Kind == TemplateProducerKind.AccountGroupLink &&
+        if (source.Key.Kind == TemplateProducerKind.GroupRule &&
             (!(source.NotificationAccountId > 0) || source.AccountGroupLinkId <= 0))
             return false;
         OperationalOperation operation = source.Key.Kind switch
         {
-            TemplateProducerKind.ClosingReport => OperationalOperation.ChangeClosingReportTemplate,
-            TemplateProducerKind.MissedCalls => OperationalOperation.ChangeDefaultTemplate,
-            TemplateProducerKind.IncompleteData => OperationalOperation.ChangeIncompleteDataTemplate,
-            TemplateProducerKind.WhatsAppContact => OperationalOperation.ChangeContactConversationTemplate,
-            TemplateProducerKind.WhatsAppGroup => OperationalOperation.ChangeGroupConversationTemplate,
-            TemplateProducerKind.AccountGroupLink => source.AccountGroupLinkId.HasValue ? OperationalOperation.ChangeGroupConversationTemplate : OperationalOperation.ChangeDefaultTemplate,
+            TemplateProducerKind.TypeDefault or TemplateProducerKind.AccountOperation or TemplateProducerKind.GroupRule or TemplateProducerKind.DailyEntryRule => OperationalOperation.ManageTemplates,
+            TemplateProducerKind.ScheduledJob => OperationalOperation.ManageScheduler,
+            TemplateProducerKind.AutoReplyCommand => OperationalOperation.ManageAutoReply,
             _ => throw new ArgumentOutOfRangeException(nameof(source))
         };
-        // Editing also requires CanView, so it needs attachment and the contact-conversation
+        // Editing also requires CanView, so it needs attachment and the template management
         // permission as well.
         return CanView && _authorization.Authorize(operation).Allowed;
     }
 
-    public async Task RefreshSavedRowAsync(TemplateProducerOption source, CancellationToken cancellationToken)
+    public async Task RefreshSavedRowAsync(TemplateProducerOption source, CancellationToken cancellationToken = default)
     {
         if (!CanView) return;
         int lifetime = _lifetime;
@@ -93,7 +90,7 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
         {
             if (Current(lifetime))
             {
-                if (source.Key.Kind == TemplateProducerKind.WhatsAppContact) DefaultsError = ReadError(exception);
+                if (source.Key.Kind == TemplateProducerKind.TypeDefault) DefaultsError = ReadError(exception);
                 else CustomizationsError = ReadError(exception);
                 Notify();
             }
@@ -101,9 +98,9 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
-    /// Viewing any part of the workspace depends on the contact-conversation template permission.
+    /// Viewing any part of the workspace depends on the template management permission.
     /// </summary>
-    public bool CanView => _attached && _authorization.Authorize(OperationalOperation.ChangeContactConversationTemplate).Allowed;
+    public bool CanView => _attached && _authorization.Authorize(OperationalOperation.ManageTemplates).Allowed;
     public bool IsAttached => _attached;
     public bool IsDefaultsLoading { get; private set; }
     public bool IsPublishedLoading { get; private set; }
@@ -132,7 +129,7 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
     /// Loads only once per lifetime. AuthorizationChanged clears DefaultsLoaded, so the next call
     /// reloads.
     /// </summary>
-    public Task EnsureDefaultsAsync(CancellationToken cancellationToken) => DefaultsLoaded ? Task.CompletedTask : LoadDefaultsAsync(cancellationToken);
+    public Task EnsureDefaultsAsync(CancellationToken cancellationToken = default) => DefaultsLoaded ? Task.CompletedTask : LoadDefaultsAsync(cancellationToken);
     /// <summary>
     /// A result may be applied only while the workspace is still viewable and no authorization
     /// change or Dispose has happened since the load started.
@@ -170,7 +167,7 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
         // after the reset.
         AuthorizationChanged(this, EventArgs.Empty);
     }
-    public async Task LoadCustomizationsAsync(TemplateProducerKind? kind, string search, bool more, CancellationToken cancellationToken)
+    public async Task LoadCustomizationsAsync(TemplateProducerKind? kind, string search, bool more = false, CancellationToken cancellationToken = default)
     {
         search = search?.Trim() ?? string.Empty;
         if (!CanView || IsCustomizationsLoading) return;
@@ -241,17 +238,17 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    public async Task LoadDefaultsAsync(CancellationToken cancellationToken)
+    public async Task LoadDefaultsAsync(CancellationToken cancellationToken = default)
     {
         if (!CanView || IsDefaultsLoading) return;
         int lifetime = _lifetime, version = ++_defaultsVersion;
         IsDefaultsLoading = true; DefaultsError = null; Notify();
         try
         {
-            // One row for each ManualTemplateDocumentKind value, all under WhatsAppContact id 0.
+            // One row for each ManualTemplateDocumentKind value, all under TypeDefault id 0.
             // Unlike customizations, rows without a saved binding are kept.
             TemplateProducerOption[] sources = System.Enum.GetValues(typeof(ManualTemplateDocumentKind)).Cast<ManualTemplateDocumentKind>()
-                .Select(type => new TemplateProducerOption(new TemplateProducerKey(TemplateProducerKind.WhatsAppContact, 0), type, ManualTemplateDataPreparer.Label(type))).ToArray();
+                .Select(type => new TemplateProducerOption(new TemplateProducerKey(TemplateProducerKind.TypeDefault, 0), type, ManualTemplateDataPreparer.Label(type))).ToArray();
             IReadOnlyList<StoredTemplateDeliveryBinding> saved = await _bindings.ReadSavedBindingsAsync(sources, cancellationToken);
             if (!Current(lifetime) || version != _defaultsVersion) return;
             TemplateCatalogRow[] rows = sources.Select(source => new TemplateCatalogRow(source,
@@ -263,7 +260,7 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
         catch (Exception exception) { if (Current(lifetime) && version == _defaultsVersion) DefaultsError = ReadError(exception); }
         finally { if (Current(lifetime) && version == _defaultsVersion) { IsDefaultsLoading = false; Notify(); } }
     }
-    public async Task LoadPublishedAsync(bool more, CancellationToken cancellationToken)
+    public async Task LoadPublishedAsync(bool more, CancellationToken cancellationToken = default)
     {
         if (!CanView || IsPublishedLoading || (more && !HasMorePublished)) return;
         int lifetime = _lifetime, version = ++_publishedVersion;
@@ -289,7 +286,7 @@ public sealed class TemplateWorkspaceModel : INotifyPropertyChanged, IDisposable
         catch (Exception exception) { if (Current(lifetime) && version == _publishedVersion) PublishedError = ReadError(exception); }
         finally { if (Current(lifetime) && version == _publishedVersion) { IsPublishedLoading = false; Notify(); } }
     }
-    public async Task ReadPublishedDetailsAsync(ProviderTemplateItem item, CancellationToken cancellationToken)
+    public async Task ReadPublishedDetailsAsync(ProviderTemplateItem item, CancellationToken cancellationToken = default)
     {
         // Only items still in the list are read. The revision id is captured before the await, so
         // it can be checked against the reply.

@@ -12,7 +12,15 @@ using Cyrilia.WhatsApp.Desktop.Presentation.Automation;
 using Cyrilia.WhatsApp.Desktop.ViewModels;
 using Cyrilia.WhatsApp.Provider.Abstractions;
 namespace Cyrilia.WhatsApp.Desktop.Presentation.Templates { public sealed class TemplatesPresentationModel:INotifyPropertyChanged,IDisposable { private bool _attached; private long _authorizationVersion; private Func<Task> _pending; private TemplatesTab _tab; private TemplateCatalogRow _selectedRow; private ContextBindingSession _binding; private int _saveVersion; private readonly Dictionary<TemplateProducerKind,TemplateBindingEditorViewModel> _editors; private TemplateScopeChoice _scope;
+public TemplatesPresentationModel(TemplatesViewModel model){Model=model;Workspace=model.Workspace!;_editors=new();Search=string.Empty;Local=new TemplateLocalSession(model,RequestAsync,()=>CanInteract);
+Tabs=new[]{new TemplateTabChoice(TemplatesTab.Defaults,TemplatesText.Defaults),new(TemplatesTab.Published,TemplatesText.Published),new(TemplatesTab.Customizations,TemplatesText.Customizations),new(TemplatesTab.LocalTexts,TemplatesText.LocalTexts)};
+Scopes=new[]{new TemplateScopeChoice(null,TemplatesText.AllScopes),CreateScope(TemplateProducerKind.AccountOperation),CreateScope(TemplateProducerKind.GroupRule),CreateScope(TemplateProducerKind.ScheduledJob),CreateScope(TemplateProducerKind.AutoReplyCommand),CreateScope(TemplateProducerKind.DailyEntryRule)};_scope=Scopes[0];
+RefreshCommand=new(RequestRefreshAsync,CanRefresh);MorePublishedCommand=new(LoadMorePublishedAsync,CanLoadMorePublished);MoreCustomizationsCommand=new(LoadMoreCustomizationsAsync,CanLoadMoreCustomizations);SearchCommand=new(RequestSearchAsync,CanSearch);NewLocalCommand=new(RequestNewLocalAsync,CanNewLocal);
+OpenRowCommand=new(OpenRow,CanOpenRow);CloseBindingCommand=new(RequestCloseBindingAsync,CanCloseBinding);UsePublicationCommand=new(UsePublicationAsync,CanUsePublication);KeepCommand=new(Keep);DiscardCommand=new(DiscardAsync,CanDiscard);}
 public TemplatesViewModel Model {get;}
+public TemplatesViewModel Templates=>Model;
+public System.Windows.Visibility BindingVisibility=>HasBinding?System.Windows.Visibility.Visible:System.Windows.Visibility.Collapsed;
+public System.Windows.Visibility DiscardVisibility=>PendingDiscard?System.Windows.Visibility.Visible:System.Windows.Visibility.Collapsed;
 public TemplateWorkspaceModel Workspace {get;}
 public TemplateLocalSession Local {get;}
 public IReadOnlyList<TemplateTabChoice> Tabs {get;}
@@ -77,7 +85,7 @@ public Task OpenRowAsync(TemplateCatalogRow row) {if(!(IsDefaults?Workspace.Defa
 return RequestAsync(async()=>{await CloseBindingAsync();ActionError=null;_selectedRow=row;
 // Daily-return rows open the rules view instead of a binding editor. Without a positive account id
 // or a rules factory, nothing opens.
-if(row.Source.Key.Kind==TemplateProducerKind.DailyReturn) {if(row.Source.NotificationAccountId is >0 and var accountId&&Workspace.DailyRulesFactory!=null) {RulesOpen=true;Notify();RulesRequested?.Invoke(row.Source);}return;}
+if(row.Source.Key.Kind==TemplateProducerKind.DailyEntryRule) {if(row.Source.NotificationAccountId is >0 and var accountId&&Workspace.DailyRulesFactory!=null) {RulesOpen=true;Notify();RulesRequested?.Invoke(row.Source);}return;}
 // One editor is kept per producer kind and reused across rows. A null from the factory leaves
 // nothing open.
 if(!_editors.TryGetValue(row.Source.Key.Kind,out var editor)) {editor=Workspace.EditorFactory?.Invoke(row.Source.Key.Kind);if(editor!=null)_editors.Add(row.Source.Key.Kind,editor);}if(editor==null)return;

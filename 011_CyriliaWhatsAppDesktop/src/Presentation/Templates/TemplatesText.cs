@@ -128,12 +128,12 @@ public static class TemplatesText
     /// </summary>
     public static string ScopeLabel(TemplateProducerKind kind) => kind switch
     {
-        TemplateProducerKind.Fallback => Defaults,
+        TemplateProducerKind.TypeDefault => Defaults,
         TemplateProducerKind.AccountOperation => AccountOperation,
         TemplateProducerKind.GroupRule => GroupRule,
         TemplateProducerKind.ScheduledJob => ScheduledJob,
-        TemplateProducerKind.AutoReply => AutoReply,
-        TemplateProducerKind.DailyRule => DailyRule,
+        TemplateProducerKind.AutoReplyCommand => AutoReply,
+        TemplateProducerKind.DailyEntryRule => DailyRule,
         _ => kind.ToString()
     };
 }

@@ -59,7 +59,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider.Onboarding
                 {
                     if (UseInlineJourney)
                     {
-                        await model.OpenAsync(activationIntent: true).ConfigureAwait(true);
+                        await model.OpenAsync(inline: true).ConfigureAwait(true);
                     }
                     else
                     {

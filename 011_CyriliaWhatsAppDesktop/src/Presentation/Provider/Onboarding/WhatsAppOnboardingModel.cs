@@ -132,7 +132,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider.Onboarding
             get
             {
                 if (!_source.CanView) return OnboardingText.NoPermission;
-                if (_source.AuthenticationExpired || _source.Snapshot?.HasActiveAuthentication == false) return OnboardingText.SignInRequired;
+                if (_source.AuthenticationExpired || _source.Snapshot?.HasActiveSession == false) return OnboardingText.SignInRequired;
                 if (_source.CatalogError != null) return OnboardingText.ReadFailed;
                 if (!_source.IsLoaded) return OnboardingText.Checking;
                 if (_source.Snapshot == null) return OnboardingText.SetupRequired;
@@ -159,7 +159,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider.Onboarding
         {
             get
             {
-                if (_source.AuthenticationExpired || _source.Snapshot?.HasActiveAuthentication == false) return ProviderText.SignIn;
+                if (_source.AuthenticationExpired || _source.Snapshot?.HasActiveSession == false) return ProviderText.SignIn;
                 if (!Ready) return OnboardingText.Retry;
                 if (_unresolved) return OnboardingText.VerifyAction;
                 return _source.WhatsAppSessions.Count == 0 ? OnboardingText.Link : OnboardingText.Continue;
@@ -190,7 +190,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider.Onboarding
         {
             if (!CanAct)
                 return false;
-            if (_source.AuthenticationExpired || _source.Snapshot?.HasActiveAuthentication == false)
+            if (_source.AuthenticationExpired || _source.Snapshot?.HasActiveSession == false)
             {
                 if (_source.ReauthenticateCommand.CanExecute(null)) _source.ReauthenticateCommand.Execute(null);
                 return false;
@@ -276,7 +276,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Provider.Onboarding
                 _unresolved = false;
                 if (_open) await ShowSessionAsync(created).ConfigureAwait(true);
             }
-            else if (result.State is ProviderSessionCreationState.NotDelivered or ProviderSessionCreationState.Rejected)
+            else if (result.State is ProviderSessionCreationState.NotIssued or ProviderSessionCreationState.Rejected)
             {
                 _unresolved = false;
                 if (_open) Step = WhatsAppOnboardingStep.Unavailable;
