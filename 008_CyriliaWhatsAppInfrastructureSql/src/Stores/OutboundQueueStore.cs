@@ -11,7 +11,8 @@ namespace Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
 
 /// <summary>
 /// Lease queue over dbo.OutboundMessage. A claim takes ready Pending/RetryScheduled rows to Claimed
-/// and counts the attempt; every later write requires the claim's live lease token.
+/// and counts the attempt (a file message waits for its attachment); every later write requires the
+/// claim's live lease token.
 /// </summary>
 public sealed class OutboundQueueStore(ISqlConnectionFactory connectionFactory, ISqlCommandDialect dialect) : IOutboundQueueStore
 {
@@ -26,6 +27,8 @@ DECLARE @Claimed TABLE(Id bigint);
 WITH due AS (
     SELECT TOP (@Batch) * FROM dbo.OutboundMessage WITH (UPDLOCK, READPAST, ROWLOCK)
     WHERE State IN (0, 5) AND (AvailableUtc IS NULL OR AvailableUtc <= @Now)
+        AND NOT (ISNULL(ContentMode, 2) IN (0, 1) AND NOT EXISTS (SELECT 1 FROM dbo.OutboundAttachment x
+            WHERE x.OutboundMessageId = dbo.OutboundMessage.OutboundMessageId))
     ORDER BY ISNULL(AvailableUtc, CreatedUtc), OutboundMessageId
 ) UPDATE due SET State = 1, StateChangedUtc = @Now, AttemptCount = AttemptCount + 1, LeaseOwner = @Owner, LeaseToken = NEWID(),
     LeaseExpiresUtc = DATEADD(second, @Seconds, @Now)
