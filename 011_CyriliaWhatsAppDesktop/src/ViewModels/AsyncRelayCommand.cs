@@ -9,7 +9,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels;
 /// ICommand that runs an async task, disabled while a run is in progress and whenever the optional
 /// condition or the permission check says no.
 /// </summary>
-public sealed class AsyncRelayCommand : ICommand
+public sealed class AsyncRelayCommand : ICommand, IDisposable
 {
     private readonly Func<Task> _execute;
     private readonly Func<bool>? _canExecute;

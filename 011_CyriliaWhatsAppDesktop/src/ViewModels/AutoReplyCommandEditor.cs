@@ -50,7 +50,7 @@ public sealed class AutoReplyCommandEditor:INotifyPropertyChanged
  /// UI thread for the property updates.
  /// </summary>
  private async Task SaveAsync(){var validation=AutoReplyProcessingNotice.ValidationError(ProcessingNoticeEnabled,ProcessingNoticeText);if(validation is not null){Message=validation;return;}IsSaving=true;Message=null;try
-{var result=await _store.UpdateCommandAsync(new UpdateAutoReplyCommandCommand(Item.AutoReplyCommandId,IsActive,TextReply,_rowVersion){ProcessingNoticeEnabled=ProcessingNoticeEnabled,ProcessingNoticeText=ProcessingNoticeText}).ConfigureAwait(true);
+{var result=await _store.UpdateCommandAsync(new UpdateAutoReplyCommandCommand(Item.AutoReplyCommandId,IsActive,TextReply,_rowVersion){ProcessingNoticeEnabled=ProcessingNoticeEnabled,ProcessingNoticeText=ProcessingNoticeText},default).ConfigureAwait(true);
  // A conflict disables saving for the rest of this editor's life, since only reopening reads a
  // newer row version. A plain failure keeps the old version for a retry. Success keeps the new
  // version for the next save.

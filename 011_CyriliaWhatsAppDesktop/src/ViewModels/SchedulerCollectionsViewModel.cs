@@ -96,7 +96,7 @@ public sealed class SchedulerCollectionsViewModel : INotifyPropertyChanged, Syst
     public AsyncRelayCommand SaveCommand { get; }
     public event System.Action<SchedulerAccountCollectionRecord>? SelectionConfirmed;
     public event PropertyChangedEventHandler? PropertyChanged;
-    public async Task OpenAsync(long? id) { if (!CanManage || IsBusy) return; IsOpen = true; PendingDiscard = false; await LoadAsync(id); }
+    public async Task OpenAsync(long? id = null) { if (!CanManage || IsBusy) return; IsOpen = true; PendingDiscard = false; await LoadAsync(id); }
     private async Task LoadAsync(long? id)
     {
         // Incrementing the epoch makes any earlier load or save stale. Only the current operation

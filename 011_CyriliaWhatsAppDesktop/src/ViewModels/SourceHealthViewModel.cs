@@ -36,7 +36,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
                 this.CheckAsync,
                 () => probe is not null && !this.IsBusy,
                 authorization,
-                OperationalOperation.ReplySourceViewing);
+                OperationalOperation.Diagnostics);
             // A permission change bumps the generation so an in-flight check cannot overwrite the
             // reset summary, and clears the last check time.
             authorization.Changed += (_, _) =>
@@ -66,7 +66,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
         /// Gets a value indicating whether the current operator can see the section.
         /// </summary>
         public bool CanView =>
-            this.authorization.Authorize(OperationalOperation.ReplySourceViewing).Allowed;
+            this.authorization.Authorize(OperationalOperation.Diagnostics).Allowed;
 
         /// <summary>
         /// Gets a value indicating whether the probe is busy.

@@ -415,6 +415,23 @@ public static class ReplacementText
     public static string TaskBreadcrumb => Get(nameof(TaskBreadcrumb));
     public static string BindingNotApplicable => Get(nameof(BindingNotApplicable));
     public static string BindingCustomize => Get(nameof(BindingCustomize));
+    public static string Close => Get(nameof(Close));
+    public static string Save => Get(nameof(Save));
+    public static string Enabled => Get(nameof(Enabled));
+    public static string Default => Get(nameof(Default));
+    public static string CustomizeThisContext => Get(nameof(CustomizeThisContext));
+    public static string RevertChanges => Get(nameof(RevertChanges));
+    public static string KeepEditingBinding => Get(nameof(KeepEditingBinding));
+    public static string DiscardContextChanges => Get(nameof(DiscardContextChanges));
+    public static string InheritedContextTemplate => Get(nameof(InheritedContextTemplate));
+    public static string BindingIntentualMetadata => Get(nameof(BindingIntentualMetadata));
+    public static string BindingUnsupportedBetaScope => Get(nameof(BindingUnsupportedBetaScope));
+    public static string ResetBinding => Get(nameof(ResetBinding));
+    public static string BindingConflict => Get(nameof(BindingConflict));
+    public static string RehydrateDraft => Get(nameof(RehydrateDraft));
+    public static string TestBindingValue => Get(nameof(TestBindingValue));
+    public static string ReplacePublished => Get(nameof(ReplacePublished));
+    public static string RollbackBinding => Get(nameof(RollbackBinding));
     public static string TaskActivation => Get(nameof(TaskActivation));
 
     /// <summary>
@@ -472,6 +489,22 @@ public static class ReplacementText
     public static string RatesImportConfirm => Get(nameof(RatesImportConfirm));
     public static string RatesReviewStep => Get(nameof(RatesReviewStep));
     public static string RatesSelectStep => Get(nameof(RatesSelectStep));
+    public static string PublishedExchangeRates => Get(nameof(PublishedExchangeRates));
+    public static string SearchPlaceholder => Get(nameof(SearchPlaceholder));
+    public static string Import => Get(nameof(Import));
+    public static string Rollback => Get(nameof(Rollback));
+    public static string Key => Get(nameof(Key));
+    public static string Value => Get(nameof(Value));
+    public static string Edit => Get(nameof(Edit));
+    public static string Delete => Get(nameof(Delete));
+    public static string CreateRate => Get(nameof(CreateRate));
+    public static string TestRateParsing => Get(nameof(TestRateParsing));
+    public static string SubmitAcceptAndUse => Get(nameof(SubmitAcceptAndUse));
+    public static string UseWithoutSave => Get(nameof(UseWithoutSave));
+    public static string RatesImportTitle => Get(nameof(RatesImportTitle));
+    public static string Currency => Get(nameof(Currency));
+    public static string ObservedAt => Get(nameof(ObservedAt));
+    public static string ImportTarget => Get(nameof(ImportTarget));
 
     /// <summary>
     /// Account* texts. Several names differ only by a suffix, such as AccountLegacy and

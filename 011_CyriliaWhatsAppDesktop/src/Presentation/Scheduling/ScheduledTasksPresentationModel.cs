@@ -145,7 +145,7 @@ public sealed partial class ScheduledTasksPresentationModel : INotifyPropertyCha
     public bool IsTemplateSummaryLoading { get; private set; }
     public bool HasBindingError => !string.IsNullOrWhiteSpace(BindingError);
     public bool HasBindingSummaryError => !string.IsNullOrWhiteSpace(BindingSummaryError);
-    public bool IsLocalBinding => Model.DeliverySettings?.Method == DocumentDeliveryMethod.Local;
+    public bool IsLocalBinding => Model.DeliverySettings?.Method == DocumentDeliveryMethod.LocalGeneration;
     public IReadOnlyList<string> RecurrenceGroups { get; }
     public IReadOnlyList<ScheduleRecurrenceKind> Weekdays { get; }
     public bool IsWeekly => Weekdays.Contains(Model.SelectedRecurrence);
@@ -426,7 +426,7 @@ public sealed partial class ScheduledTasksPresentationModel : INotifyPropertyCha
             var inherited = assigned?.Producer == sources[0].Key;
             BindingSummary = assigned is null ? ReplacementText.BindingUnconfigured :
                 (inherited ? ReplacementText.BindingOwn : ReplacementText.BindingInherited) + " · " +
-                (assigned.Binding.Method == DocumentDeliveryMethod.Local
+                (assigned.Binding.Method == DocumentDeliveryMethod.LocalGeneration
                     ? ReplacementText.BindingLocal : (assigned.Binding.Template?.Name ?? ReplacementText.BindingUnconfigured) +
                     " · v" + assigned.Binding.Revision?.RevisionNumber + " · " + assigned.Binding.Output);
         }

@@ -1,0 +1,335 @@
+using System.Data.Common;
+using Cyrilia.WhatsApp.Application.Accounts;
+using Cyrilia.WhatsApp.Application.AutoReply;
+using Cyrilia.WhatsApp.Application.Diagnostics;
+using Cyrilia.WhatsApp.Application.Integration;
+using Cyrilia.WhatsApp.Application.Messaging;
+using Cyrilia.WhatsApp.Application.Ports;
+using Cyrilia.WhatsApp.Application.Rendering;
+using Cyrilia.WhatsApp.Application.Security;
+using Cyrilia.WhatsApp.Application.Updates;
+using Cyrilia.WhatsApp.Compatibility;
+using Cyrilia.WhatsApp.Configuration;
+using Cyrilia.WhatsApp.Infrastructure.Exchange.Accounts;
+using Cyrilia.WhatsApp.Infrastructure.Exchange.AutoReply;
+using Cyrilia.WhatsApp.Infrastructure.Exchange.Compatibility;
+using Cyrilia.WhatsApp.Infrastructure.Exchange.DailyEntries;
+using Cyrilia.WhatsApp.Infrastructure.Exchange.Transfers;
+using Cyrilia.WhatsApp.Infrastructure.SqlServer.Connections;
+using Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
+using Cyrilia.WhatsApp.Infrastructure.Windows;
+using Cyrilia.WhatsApp.Infrastructure.Windows.Security;
+using Cyrilia.WhatsApp.Observability;
+using Cyrilia.WhatsApp.Provider.Abstractions;
+using Cyrilia.WhatsApp.Provider.Belritra;
+using Cyrilia.WhatsApp.Provider.Fake;
+using Cyrilia.WhatsApp.Rendering;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.WindowsServices;
+using Microsoft.Extensions.Logging;
+using Serilog;
+using Serilog.Extensions.Logging;
+
+namespace Cyrilia.WhatsApp.Worker;
+
+internal static class Program
+{
+    private const int BatchSize = 100;
+    private static readonly TimeSpan WorkInterval = TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan LeaseDuration = TimeSpan.FromMinutes(2);
+
+    /// <summary>
+    /// Exit codes follow the ProductDbInstaller: 2 configuration missing, 3 schema not safe,
+    /// 4 Product DB unreachable or unreadable.
+    /// </summary>
+    public static async Task<int> Main(string[] args)
+    {
+        // A Windows service must name its data root with --data-root; a console run may use
+        // CYRILIA_DATA_ROOT.
+        string? dataRoot = args.SkipWhile(arg => arg != "--data-root").Skip(1).FirstOrDefault();
+        CyriliaProgramPaths paths = CyriliaProgramPaths.Resolve(dataRoot, WindowsServiceHelpers.IsWindowsService());
+        DotEnvBootstrap.LoadForApplication(paths.ConfigDirectory, paths.IsVelopackInstalled);
+        using LoggingRuntime logging = CyriliaLogging.Start("Worker", paths.RootDirectory);
+        using var loggerFactory = new SerilogLoggerFactory(logging.Logger);
+        Microsoft.Extensions.Logging.ILogger logger = loggerFactory.CreateLogger("Cyrilia.WhatsApp.Worker");
+        string? productDb = Setting("CYRILIA_PRODUCT_DB");
+        if (productDb is null)
+        {
+            logger.LogError("CYRILIA_PRODUCT_DB is not configured in the system environment or .env file; the Worker does not start.");
+            return 2;
+        }
+
+        string driver = (Environment.GetEnvironmentVariable("CYRILIA_SQL_DRIVER") ?? "SqlClient").Trim();
+        (ISqlConnectionFactory factory, ISqlCommandDialect dialect) = CreateSqlAccess(productDb, driver);
+        string serviceName = Setting("CYRILIA_WORKER_SERVICE_NAME") ?? "Cyrilia.WhatsApp.Worker";
+        return await RunAsync(
+            cancellationToken => WorkerProductSchemaGuard.EvaluateAsync(factory, cancellationToken),
+            () =>
+            {
+                HostApplicationBuilder builder = Host.CreateApplicationBuilder(args);
+                builder.Services.AddWindowsService(options => options.ServiceName = serviceName);
+                builder.Logging.ClearProviders().AddSerilog(logging.Logger);
+                foreach (WorkerLoop loop in CreateLoops(factory, dialect, driver, serviceName, loggerFactory))
+                {
+                    builder.Services.AddSingleton<IHostedService>(loop);
+                }
+                return builder.Build();
+            },
+            logger).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The host, and with it every loop, is created only after the schema guard calls the Product
+    /// DB safe.
+    /// </summary>
+    internal static async Task<int> RunAsync(
+        Func<CancellationToken, Task<UpdateCompatibilityDecision>> checkSchema,
+        Func<IHost> createHost,
+        Microsoft.Extensions.Logging.ILogger logger)
+    {
+        UpdateCompatibilityDecision decision;
+        try
+        {
+            decision = await checkSchema(CancellationToken.None).ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            logger.LogError(exception, "The Product database can't be reached or its schema can't be read; the Worker does not start.");
+            return 4;
+        }
+
+        if (!decision.IsSafe)
+        {
+            logger.LogError("Product DB schema is not safe for this Worker ({Disposition}): {Reason} The Worker does not start.", decision.Disposition, decision.Message);
+            return 3;
+        }
+
+        logger.LogInformation("{Reason}", decision.Message);
+        using IHost host = createHost();
+        await host.RunAsync().ConfigureAwait(false);
+        return 0;
+    }
+
+    private static List<WorkerLoop> CreateLoops(
+        ISqlConnectionFactory factory,
+        ISqlCommandDialect dialect,
+        string driver,
+        string serviceName,
+        ILoggerFactory loggerFactory)
+    {
+        Microsoft.Extensions.Logging.ILogger logger = loggerFactory.CreateLogger("Cyrilia.WhatsApp.Worker");
+        var health = new WorkerRuntimeHealthStore(factory, dialect);
+        var identity = new WorkerHeartbeatIdentity(
+            serviceName,
+            Guid.NewGuid(),
+            Environment.MachineName,
+            Environment.ProcessId,
+            typeof(Program).Assembly.GetName().Version?.ToString() ?? "0.0.0.0");
+        List<WorkerLoop> loops =
+        [
+            new("Heartbeat", HeartbeatInterval, ct => health.PublishHeartbeatAsync(identity, ct), logger,
+                ct => health.MarkStoppedAsync(serviceName, identity.InstanceId, ct))
+        ];
+
+        // Sending goes through the provider that CYRILIA_PROVIDER_MODE names.
+        string leaseOwner = serviceName + ":" + identity.InstanceId.ToString("N");
+        IWhatsAppProvider provider;
+        IProviderTemplateClient? templateClient = null;
+        switch (Setting("CYRILIA_PROVIDER_MODE") ?? "Fake")
+        {
+            case var mode when mode.Equals("Fake", StringComparison.OrdinalIgnoreCase):
+                provider = new FakeWhatsAppProvider();
+                break;
+            case var mode when mode.Equals("Belritra", StringComparison.OrdinalIgnoreCase):
+                HttpClient http = BelritraHttpClientFactory.Create(Flag("CYRILIA_BELRITRA_ACCEPT_ANY_CERTIFICATE"));
+                var endpoints = new ProductDbProviderEndpointSource(new ProviderAccountStore(factory, dialect));
+                var tokens = new ProviderSessionAccessTokenSource(new ProviderSessionStore(factory, dialect, new WindowsDpapiMachineSecretProtector()));
+                provider = new DynamicBelritraWhatsAppProvider(http, endpoints, tokens);
+                templateClient = new DynamicBelritraTemplateClient(http, endpoints, tokens);
+                break;
+            default:
+                throw new InvalidOperationException("CYRILIA_PROVIDER_MODE must be Fake or Belritra.");
+        }
+
+        var outbound = new OutboundQueueStore(factory, dialect);
+        var router = new WhatsAppDeviceRouter(factory, dialect);
+        var templateQueue = new OutboundTemplateQueueStore(factory, dialect);
+        SubmitOutboundTemplateUseCase? templates = templateClient is null
+            ? null
+            : new SubmitOutboundTemplateUseCase(templateQueue, outbound, templateClient, new TemplateExecutionOptions(LeaseDuration), router);
+        var dispatch = new DispatchOutboundMessagesUseCase(outbound, provider,
+            new OutboundDispatchOptions(Flag("CYRILIA_ENABLE_TRANSFER_LIVE_SEND"), RetryPolicy.Default), router, templates,
+            loggerFactory.CreateLogger<DispatchOutboundMessagesUseCase>());
+        loops.Add(new("OutboundDispatch", WorkInterval, ct => dispatch.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, ct), logger));
+        var requests = new AutoReplyRequestQueueStore(factory, dialect);
+        var incoming = new IncomingMessageQueueStore(factory, dialect);
+        loops.Add(new("LeaseRecovery", WorkInterval, async ct =>
+        {
+            await outbound.RecoverExpiredLeasesAsync(ct).ConfigureAwait(false);
+            await templateQueue.RecoverExpiredAsync(ct).ConfigureAwait(false);
+            await incoming.RecoverExpiredAsync(ct).ConfigureAwait(false);
+            await requests.RecoverExpiredAsync(ct).ConfigureAwait(false);
+        }, logger));
+        if (templateClient is not null)
+        {
+            var followUp = new FollowUpOutboundTemplateRequestsUseCase(templateQueue, templateClient);
+            loops.Add(new("TemplateFollowUp", WorkInterval, ct => followUp.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, ct), logger));
+        }
+
+        var renderer = new SkiaStructuredDocumentRenderer();
+        var documents = new VersionedDocumentRenderer(new DocumentTemplateManagementStore(factory, dialect), renderer);
+        if (Flag("CYRILIA_ENABLE_TRANSFER_GENERATION"))
+        {
+            var transfers = new TransferGenerationPipeline(
+                new GenerateTransferMessagesUseCase(new TransferMessageStore(factory, dialect), renderer),
+                new RenderTransferAttachmentsUseCase(new TransferAttachmentStore(factory, dialect), renderer));
+            var dailyEntries = new GenerateDailyEntryMessagesUseCase(
+                new DailyEntryMessageStore(factory, dialect),
+                attachments: new RenderDailyEntryAttachmentsUseCase(documents));
+            loops.Add(new("TransferGeneration", WorkInterval, ct => transfers.ExecuteAsync(BatchSize, ct), logger));
+            loops.Add(new("DailyEntryGeneration", WorkInterval, ct => dailyEntries.ExecuteAsync(BatchSize, ct), logger));
+        }
+
+        string? exchangeDb = Setting("CYRILIA_EXCHANGE_DB");
+        if (exchangeDb is null)
+        {
+            logger.LogWarning("CYRILIA_EXCHANGE_DB is not configured; the Exchange source scans do not run.");
+            return loops;
+        }
+
+        (ISqlConnectionFactory exchangeFactory, ISqlCommandDialect exchangeDialect) = CreateSqlAccess(exchangeDb, driver);
+        var probe = new ExchangeSchemaProbe(exchangeFactory, exchangeDialect);
+        var ingest = new BusinessEventIngestStore(factory, dialect);
+        // Only rows dated from the day the Worker started are scanned, so a first run does not
+        // notify the whole accounting history.
+        DateTime scanFrom = DateTime.Today;
+        // Auto-reply requests are answered from the Exchange database.
+        var selection = new AutoReplyAccountSelectionService(new AutoReplyAccountCandidateStore(factory, dialect),
+            new ExchangeAccountCatalogReader(exchangeFactory, exchangeDialect));
+        var settings = new ProductSettingReader(factory, dialect);
+        var features = new AlwaysEnabledProviderFeatureSource();
+        var bindings = new TemplateDeliveryBindingResolver(new TemplateDeliveryBindingStore(factory, dialect));
+        var autoReplies = new ProcessAutoReplyRequestsUseCase(
+            requests,
+            new HandleSystemAutoReplyUseCase(new AutoReplyCatalogStore(factory, dialect), requests, new NotificationActivationStore(factory, dialect)),
+            new HandleAccountBalanceAutoReplyUseCase(selection, new AccountBalanceSourceReader(exchangeFactory, exchangeDialect), probe, settings, requests),
+            new HandleBalanceConfirmationAutoReplyUseCase(selection, new AccountBalanceSourceReader(exchangeFactory, exchangeDialect), probe, documents, features, settings, requests, bindings),
+            new HandleStatementAutoReplyUseCase(selection, new AccountStatementSourceReader(exchangeFactory, exchangeDialect), probe, documents, features, settings, requests, bindings),
+            new HandleLastActivityAutoReplyUseCase(selection, new LastAccountActivitySourceReader(exchangeFactory, exchangeDialect), probe, requests, settings),
+            new HandleExchangeRatesAutoReplyUseCase(new PublishedExchangeRateStore(factory), documents, features, settings, requests, bindings),
+            new HandleNotificationHistoryAutoReplyUseCase(selection, new NotificationHistoryReportSource(factory, dialect), documents, features, settings, requests, bindings),
+            loggerFactory.CreateLogger<ProcessAutoReplyRequestsUseCase>());
+        loops.Add(new("AutoReplyRequests", WorkInterval,
+            ct => autoReplies.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, true, BusinessDate.FromDateTime(DateTime.Today), ct), logger));
+
+        if (Flag("CYRILIA_ENABLE_DAILY_ENTRIES_SCAN", true))
+        {
+            var runtime = new DailyEntriesRuntimeStore(factory, dialect);
+            var scan = new DailyEntriesScanUseCase(new DailyEntriesSourceReader(exchangeFactory, exchangeDialect), ingest);
+            loops.Add(new("DailyEntriesScan", WorkInterval, async ct =>
+            {
+                (ExchangeSchemaFlavor flavor, ExchangeSchemaCompatibility schema) = await ProbeAsync(probe, ct).ConfigureAwait(false);
+                DailyEntrySourceVariant[] variants = schema.SupportsDetailedAccounts
+                    ? [DailyEntrySourceVariant.StandardAccount, DailyEntrySourceVariant.DetailedAccount]
+                    : [DailyEntrySourceVariant.StandardAccount];
+                foreach (DailyEntrySourceVariant variant in variants)
+                {
+                    DailyEntriesSourceState state = await runtime.LoadSourceStateAsync(flavor, variant, ct).ConfigureAwait(false);
+                    // The source SQL needs at least one account in its IN list.
+                    if (state.EnabledAccountIds.Count == 0) continue;
+                    await scan.ExecuteAsync(new DailyEntryReadRequest(flavor, variant, state.Cursor, scanFrom, state.EnabledAccountIds,
+                        state.ScanAllDocuments, state.AllowedDocumentIds, state.AllowedDocumentNames, BatchSize), ct).ConfigureAwait(false);
+                }
+            }, logger));
+        }
+
+        if (Flag("CYRILIA_ENABLE_TRANSFER_SHADOW_SCAN"))
+        {
+            var runtime = new TransferRuntimeStore(factory, dialect);
+            var receiving = new TransfersReceivingScanUseCase(
+                new TransfersReceivingSourceReader(exchangeFactory, exchangeDialect), ingest, new TransferReviewStore(factory, dialect));
+            var operations = new TransferOperationScanUseCase(new TransferOperationSourceReader(exchangeFactory, exchangeDialect), ingest);
+            loops.Add(new("TransfersReceivingScan", WorkInterval, async ct =>
+            {
+                (ExchangeSchemaFlavor flavor, ExchangeSchemaCompatibility schema) = await ProbeAsync(probe, ct).ConfigureAwait(false);
+                if (!schema.SupportsTransfersReceiving) return;
+                string identity = await SourceIdentityAsync(exchangeFactory, ct).ConfigureAwait(false);
+                TransferSourceState state = await runtime.LoadAsync(CursorCode(TransferReceivingCandidate.SourceCode, identity, flavor),
+                    TransferReceivingCandidate.EventType, false, ct).ConfigureAwait(false);
+                if (state.EnabledAccountIds.Count == 0) return;
+                await receiving.ExecuteAsync(new TransferReceivingReadRequest(flavor, state.CursorTransferId, scanFrom, state.EnabledAccountIds, BatchSize,
+                    state.UseIncomingCurrencyInExchange, state.ReferenceExpressRequired, state.AllowMissingSyncReference, DateTime.Today.Year)
+                    { SourceIdentity = identity }, ct).ConfigureAwait(false);
+            }, logger));
+            loops.Add(new("TransferOperationScan", WorkInterval, async ct =>
+            {
+                (ExchangeSchemaFlavor flavor, ExchangeSchemaCompatibility schema) = await ProbeAsync(probe, ct).ConfigureAwait(false);
+                string identity = await SourceIdentityAsync(exchangeFactory, ct).ConfigureAwait(false);
+                foreach ((TransferSourceOperation operation, bool supported) in new[]
+                {
+                    (TransferSourceOperation.TransfersDelivering, schema.SupportsTransfersDelivering),
+                    (TransferSourceOperation.TransfersIncoming, schema.SupportsTransfersIncoming),
+                    (TransferSourceOperation.TransfersExchangers, schema.SupportsAccountSettledTransfers)
+                })
+                {
+                    if (!supported) continue;
+                    TransferSourceState state = await runtime.LoadAsync(CursorCode(operation.SourceCode(), identity, flavor), operation.EventType(), true, ct).ConfigureAwait(false);
+                    if (state.EnabledAccountIds.Count == 0) continue;
+                    await operations.ExecuteAsync(new TransferOperationReadRequest(operation, flavor, state.CursorTransferId, scanFrom, state.EnabledAccountIds,
+                        state.ScanAllDocuments, state.AllowedDocumentNames, BatchSize, state.UseIncomingCurrencyInExchange), ct).ConfigureAwait(false);
+                }
+            }, logger));
+        }
+
+        return loops;
+    }
+
+    private static async Task<(ExchangeSchemaFlavor Flavor, ExchangeSchemaCompatibility Schema)> ProbeAsync(IExchangeSchemaProbe probe, CancellationToken cancellationToken)
+    {
+        ExchangeSchemaCompatibility schema = await probe.ProbeAsync(cancellationToken).ConfigureAwait(false);
+        return schema.IsCompatible && schema.SchemaFlavor is ExchangeSchemaFlavor flavor
+            ? (flavor, schema)
+            : throw new InvalidOperationException("The Exchange database schema is not compatible: " + string.Join(", ", schema.MissingObjects.Concat(schema.MissingColumns)));
+    }
+
+    /// <summary>
+    /// The transfer readers tag rows with this identity of the Exchange database, and the ingest
+    /// store keeps their cursor under the scoped code built from it.
+    /// </summary>
+    private static async Task<string> SourceIdentityAsync(ISqlConnectionFactory exchangeFactory, CancellationToken cancellationToken)
+    {
+        await using DbConnection connection = await exchangeFactory.OpenAsync(cancellationToken).ConfigureAwait(false);
+        return AccountSourceIdentity.Derive(connection.DataSource, connection.Database, AccountSourceIdentity.AccountSchema);
+    }
+
+    private static string CursorCode(string sourceCode, string identity, ExchangeSchemaFlavor flavor)
+        => TransferSourceScope.CursorCode(sourceCode, identity, sourceCode + ":" + (byte)flavor);
+
+    /// <summary>
+    /// SqlClient unless CYRILIA_SQL_DRIVER says Odbc, matched ignoring case.
+    /// </summary>
+    private static (ISqlConnectionFactory Factory, ISqlCommandDialect Dialect) CreateSqlAccess(string connectionString, string driver)
+        => driver.Equals("SqlClient", StringComparison.OrdinalIgnoreCase)
+            ? (new SqlClientConnectionFactory(connectionString), new NamedSqlCommandDialect())
+            : driver.Equals("Odbc", StringComparison.OrdinalIgnoreCase)
+                ? (new OdbcConnectionFactory(connectionString), new PositionalOdbcCommandDialect())
+                : throw new InvalidOperationException("CYRILIA_SQL_DRIVER must be set to SqlClient or Odbc.");
+
+    private static string? Setting(string name)
+    {
+        string? value = Environment.GetEnvironmentVariable(name)?.Trim();
+        return string.IsNullOrEmpty(value) ? null : value;
+    }
+
+    /// <summary>
+    /// Read as the Desktop's settings page reads it: true, 1, yes or on in any case; blank gives
+    /// the fallback.
+    /// </summary>
+    private static bool Flag(string name, bool fallback = false)
+    {
+        string? value = Setting(name);
+        return value is null ? fallback : value.ToLowerInvariant() is "true" or "1" or "yes" or "on";
+    }
+}
