@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using Cyrilia.WhatsApp.Application.Integration;
 using Cyrilia.WhatsApp.Application.Ports;
 using Cyrilia.WhatsApp.Domain.Messaging;
 using Cyrilia.WhatsApp.Provider.Abstractions;
@@ -26,9 +27,10 @@ public sealed class DispatchOutboundMessagesUseCase
     private readonly IWhatsAppDeviceRouter? router;
     private readonly SubmitOutboundTemplateUseCase? templates;
     private readonly ILogger logger;
+    private readonly IDailyEntryDispatchGuard? dailyEntries;
 
-    public DispatchOutboundMessagesUseCase(IOutboundQueueStore queue, IWhatsAppProvider provider, OutboundDispatchOptions options, IWhatsAppDeviceRouter? router = null, SubmitOutboundTemplateUseCase? templates = null, ILogger<DispatchOutboundMessagesUseCase>? logger = null)
-    { this.queue = queue; this.provider = provider; this.options = options; this.router = router; this.templates = templates; this.logger = logger ?? NullLogger<DispatchOutboundMessagesUseCase>.Instance; }
+    public DispatchOutboundMessagesUseCase(IOutboundQueueStore queue, IWhatsAppProvider provider, OutboundDispatchOptions options, IWhatsAppDeviceRouter? router = null, SubmitOutboundTemplateUseCase? templates = null, ILogger<DispatchOutboundMessagesUseCase>? logger = null, IDailyEntryDispatchGuard? dailyEntries = null)
+    { this.queue = queue; this.provider = provider; this.options = options; this.router = router; this.templates = templates; this.logger = logger ?? NullLogger<DispatchOutboundMessagesUseCase>.Instance; this.dailyEntries = dailyEntries; }
 
     public async Task<DispatchBatchResult> ExecuteAsync(string leaseOwner, TimeSpan leaseDuration, int batchSize, CancellationToken ct)
     {
@@ -38,7 +40,20 @@ public sealed class DispatchOutboundMessagesUseCase
         {
             ct.ThrowIfCancellationRequested();
             logger.LogDebug(OutboundSendLogEvents.MessageSelected, "Outbound message selected. OutboundMessageId={OutboundMessageId} AttemptNo={AttemptNo}", message.OutboundMessageId, message.AttemptNo);
-            if (message.PayloadKind == OutboundPayloadKind.Template)
+            // A daily-entry message's source is checked again first: one not yet posted waits, one no
+            // longer eligible is stored as a permanent failure without a provider call.
+            string? refused = null;
+            if (dailyEntries is not null && message.RoutingOperationCode == "DailyEntry")
+            {
+                DailyEntrySourceCheck check = await dailyEntries.CheckAsync(message.OutboundMessageId, ct).ConfigureAwait(false);
+                if (!check.Ready && check.Retry)
+                {
+                    if (await dailyEntries.DeferAsync(message, check.Reason ?? "DailyEntryNotReady", ct).ConfigureAwait(false)) retry++; else lost++;
+                    continue;
+                }
+                if (!check.Ready) refused = check.Reason ?? "DailyEntryNotReady";
+            }
+            if (message.PayloadKind == OutboundPayloadKind.Template && refused is null)
             {
                 if (templates is null)
                 {
@@ -49,7 +64,7 @@ public sealed class DispatchOutboundMessagesUseCase
                 sent += submitted.Sent; failed += submitted.Failed + submitted.NeedsAttention; lost += submitted.LeaseLost;
                 continue;
             }
-            switch (await SendOneAsync(message, leaseDuration, ct).ConfigureAwait(false))
+            switch (await SendOneAsync(message, leaseDuration, refused, ct).ConfigureAwait(false))
             {
                 case OutboundMessageState.Sent: sent++; break;
                 case OutboundMessageState.RetryScheduled: retry++; break;
@@ -66,13 +81,15 @@ public sealed class DispatchOutboundMessagesUseCase
     /// <summary>
     /// Returns the state stored for the message, or null when its lease was lost.
     /// </summary>
-    private async Task<OutboundMessageState?> SendOneAsync(ClaimedOutboundMessage message, TimeSpan lease, CancellationToken ct)
+    private async Task<OutboundMessageState?> SendOneAsync(ClaimedOutboundMessage message, TimeSpan lease, string? refused, CancellationToken ct)
     {
         var attempt = await queue.StartAttemptAsync(message, ct).ConfigureAwait(false);
         logger.LogDebug(OutboundSendLogEvents.AttemptStarted, "Send attempt started. OutboundMessageId={OutboundMessageId} AttemptNo={AttemptNo}", message.OutboundMessageId, attempt.AttemptNo);
         var watch = Stopwatch.StartNew();
         ProviderSendResult result;
-        if (!options.TransferLiveSendEnabled && message.RoutingOperationCode is "TransferOutgoing" or "TransferDisbursed")
+        if (refused is not null)
+            result = new(false, ProviderResultClass.PermanentFailure, null, refused);
+        else if (!options.TransferLiveSendEnabled && message.RoutingOperationCode is "TransferOutgoing" or "TransferDisbursed")
             result = new(false, ProviderResultClass.PermanentFailure, null, "TRANSFER_LIVE_SEND_DISABLED");
         else
         {

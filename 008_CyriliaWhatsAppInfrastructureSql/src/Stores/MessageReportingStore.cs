@@ -43,10 +43,14 @@ SELECT SUM(CASE WHEN State IN (0, 5) THEN 1 ELSE 0 END) Pending, SUM(CASE WHEN S
     SUM(CASE WHEN State = 4 THEN 1 ELSE 0 END) Sent, SUM(CASE WHEN State = 6 THEN 1 ELSE 0 END) Failed,
     SUM(CASE WHEN State IN (7, 10) THEN 1 ELSE 0 END) DeadLetter,
     (SELECT COUNT_BIG(*) FROM dbo.DeliveryAttempt d JOIN Scope s ON s.OutboundMessageId = d.OutboundMessageId) Attempts,
-    COUNT_BIG(DISTINCT RecipientAddress) UniqueRecipients, COUNT_BIG(DISTINCT NotificationAccountId) Accounts
+    COUNT_BIG(DISTINCT RecipientAddress) UniqueRecipients, COUNT_BIG(DISTINCT NotificationAccountId) Accounts,
+    COUNT_BIG(*) Created, SUM(CASE WHEN State = 5 THEN 1 ELSE 0 END) RetryScheduled, SUM(CASE WHEN State = 8 THEN 1 ELSE 0 END) Cancelled,
+    SUM(CASE WHEN State = 9 THEN 1 ELSE 0 END) AwaitingProvider, SUM(CASE WHEN State IN (7, 10) THEN 1 ELSE 0 END) NeedsAttention
 FROM Scope;
 """, r => new MessageReportSummary(r.Long("Pending") ?? 0, r.Long("Active") ?? 0, r.Long("Sent") ?? 0, r.Long("Failed") ?? 0,
-            r.Long("DeadLetter") ?? 0, r.Long("Attempts") ?? 0, r.Long("UniqueRecipients") ?? 0, r.Long("Accounts") ?? 0),
+            r.Long("DeadLetter") ?? 0, r.Long("Attempts") ?? 0, r.Long("UniqueRecipients") ?? 0, r.Long("Accounts") ?? 0,
+            r.Long("Created") ?? 0, r.Long("RetryScheduled") ?? 0, r.Long("Cancelled") ?? 0, r.Long("AwaitingProvider") ?? 0,
+            r.Long("NeedsAttention") ?? 0),
             cancellationToken, p).ConfigureAwait(false))[0];
         var timeline = await StoreSql.ListAsync(c, null, dialect, Scope + """
 SELECT DATEADD(day, DATEDIFF(day, 0, CreatedUtc), 0) PeriodUtc, COUNT_BIG(*) Created,

@@ -6,10 +6,12 @@ using Cyrilia.WhatsApp.Application.Integration;
 using Cyrilia.WhatsApp.Application.Messaging;
 using Cyrilia.WhatsApp.Application.Ports;
 using Cyrilia.WhatsApp.Application.Rendering;
+using Cyrilia.WhatsApp.Application.Scheduling;
 using Cyrilia.WhatsApp.Application.Security;
 using Cyrilia.WhatsApp.Application.Updates;
 using Cyrilia.WhatsApp.Compatibility;
 using Cyrilia.WhatsApp.Configuration;
+using Cyrilia.WhatsApp.Domain.Messaging;
 using Cyrilia.WhatsApp.Infrastructure.Exchange.Accounts;
 using Cyrilia.WhatsApp.Infrastructure.Exchange.AutoReply;
 using Cyrilia.WhatsApp.Infrastructure.Exchange.Compatibility;
@@ -148,6 +150,8 @@ internal static class Program
                 var tokens = new ProviderSessionAccessTokenSource(new ProviderSessionStore(factory, dialect, new WindowsDpapiMachineSecretProtector()));
                 provider = new DynamicBelritraWhatsAppProvider(http, endpoints, tokens);
                 templateClient = new DynamicBelritraTemplateClient(http, endpoints, tokens);
+                if (Flag("CYRILIA_ENABLE_PROVIDER_LIVE_CONNECTION"))
+                    loops.Add(CreateIncomingLoop(factory, dialect, endpoints, tokens, identity, loggerFactory, logger));
                 break;
             default:
                 throw new InvalidOperationException("CYRILIA_PROVIDER_MODE must be Fake or Belritra.");
@@ -161,7 +165,7 @@ internal static class Program
             : new SubmitOutboundTemplateUseCase(templateQueue, outbound, templateClient, new TemplateExecutionOptions(LeaseDuration), router);
         var dispatch = new DispatchOutboundMessagesUseCase(outbound, provider,
             new OutboundDispatchOptions(Flag("CYRILIA_ENABLE_TRANSFER_LIVE_SEND"), RetryPolicy.Default), router, templates,
-            loggerFactory.CreateLogger<DispatchOutboundMessagesUseCase>());
+            loggerFactory.CreateLogger<DispatchOutboundMessagesUseCase>(), new DailyEntryDispatchGuard(factory, dialect));
         loops.Add(new("OutboundDispatch", WorkInterval, ct => dispatch.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, ct), logger));
         var requests = new AutoReplyRequestQueueStore(factory, dialect);
         var incoming = new IncomingMessageQueueStore(factory, dialect);
@@ -172,6 +176,23 @@ internal static class Program
             await incoming.RecoverExpiredAsync(ct).ConfigureAwait(false);
             await requests.RecoverExpiredAsync(ct).ConfigureAwait(false);
         }, logger));
+        // Persisted incoming messages become auto-reply requests; a failing message is retried on
+        // the outbound retry policy by its attempt count, then failed for good.
+        var processIncoming = new ProcessIncomingMessageUseCase(new AutoReplyCatalogStore(factory, dialect), new AutoReplyAccountResolver(factory, dialect), incoming);
+        loops.Add(new("IncomingMessages", WorkInterval, async ct =>
+        {
+            foreach (ClaimedIncomingMessage message in await incoming.ClaimAsync(leaseOwner, LeaseDuration, BatchSize, ct).ConfigureAwait(false))
+            {
+                try { await processIncoming.ExecuteAsync(message, ct).ConfigureAwait(false); }
+                catch (Exception exception) when (!ct.IsCancellationRequested)
+                {
+                    logger.LogWarning(exception, "Incoming message {IncomingMessageId} could not be processed.", message.IncomingMessageId);
+                    var decision = RetryPolicyCalculator.Decide(ProviderResultClass.TransientFailure, message.AttemptCount, DateTime.UtcNow, RetryPolicy.Default);
+                    await incoming.FailAsync(message.IncomingMessageId, message.LeaseToken, decision.NextState != OutboundMessageState.DeadLetter,
+                        decision.NextAvailableUtc ?? DateTime.UtcNow, exception.Message, ct).ConfigureAwait(false);
+                }
+            }
+        }, logger));
         if (templateClient is not null)
         {
             var followUp = new FollowUpOutboundTemplateRequestsUseCase(templateQueue, templateClient);
@@ -179,14 +200,15 @@ internal static class Program
         }
 
         var renderer = new SkiaStructuredDocumentRenderer();
-        var documents = new VersionedDocumentRenderer(new DocumentTemplateManagementStore(factory, dialect), renderer);
+        var templateStore = new DocumentTemplateManagementStore(factory, dialect);
+        var documents = new VersionedDocumentRenderer(templateStore, renderer);
         if (Flag("CYRILIA_ENABLE_TRANSFER_GENERATION"))
         {
             var transfers = new TransferGenerationPipeline(
                 new GenerateTransferMessagesUseCase(new TransferMessageStore(factory, dialect), renderer),
                 new RenderTransferAttachmentsUseCase(new TransferAttachmentStore(factory, dialect), renderer));
             var dailyEntries = new GenerateDailyEntryMessagesUseCase(
-                new DailyEntryMessageStore(factory, dialect),
+                new DailyEntryMessageStore(factory, dialect), new DailyEntrySourceVerifier(factory, dialect),
                 attachments: new RenderDailyEntryAttachmentsUseCase(documents));
             loops.Add(new("TransferGeneration", WorkInterval, ct => transfers.ExecuteAsync(BatchSize, ct), logger));
             loops.Add(new("DailyEntryGeneration", WorkInterval, ct => dailyEntries.ExecuteAsync(BatchSize, ct), logger));
@@ -223,6 +245,19 @@ internal static class Program
             loggerFactory.CreateLogger<ProcessAutoReplyRequestsUseCase>());
         loops.Add(new("AutoReplyRequests", WorkInterval,
             ct => autoReplies.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, true, BusinessDate.FromDateTime(DateTime.Today), ct), logger));
+        var tasks = new SchedulerTaskDataStore(factory, dialect);
+        var scheduler = new ScheduledJobExecutioner(new SchedulerStore(factory, dialect), new ScheduledTaskCatalogHandler(tasks,
+            new ScheduledFinancialTaskContentFactory(probe, new AccountBalanceSourceReader(exchangeFactory, exchangeDialect),
+                new AccountStatementSourceReader(exchangeFactory, exchangeDialect), new PublishedExchangeRateStore(factory), settings, features, tasks,
+                templateStore, renderer, bindings, new ExchangeAccountCatalogReader(exchangeFactory, exchangeDialect))),
+            loggerFactory.CreateLogger<ScheduledJobExecutioner>());
+        // Scheduled jobs run only while Scheduler.IsEnabled (dbo.ProductSetting) is on, as the
+        // Desktop's scheduler page tells the operator.
+        loops.Add(new("Scheduler", WorkInterval, async ct =>
+        {
+            if (await settings.GetBooleanAsync("Scheduler.IsEnabled", false, ct).ConfigureAwait(false))
+                await scheduler.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, ct).ConfigureAwait(false);
+        }, logger));
 
         if (Flag("CYRILIA_ENABLE_DAILY_ENTRIES_SCAN", true))
         {
@@ -284,6 +319,39 @@ internal static class Program
         }
 
         return loops;
+    }
+
+    /// <summary>
+    /// Listens to the Belritra hub at the active account's address, storing each delivery before it
+    /// is acknowledged; one that can't be stored is released for redelivery. A pass ends when the
+    /// connection closes, and the next one connects again.
+    /// </summary>
+    private static WorkerLoop CreateIncomingLoop(ISqlConnectionFactory factory, ISqlCommandDialect dialect, IProviderEndpointSource endpoints,
+        IProviderAccessTokenSource tokens, WorkerHeartbeatIdentity identity, ILoggerFactory loggerFactory, Microsoft.Extensions.Logging.ILogger logger)
+    {
+        var persist = new PersistIncomingMessageUseCase(new IncomingMessageStore(factory, dialect));
+        var company = new CompanyProfileStore(factory, dialect);
+        var health = new ProviderRealtimeHealthPublisher(new ProviderRealtimeHealthStore(factory, dialect), identity, logger);
+        BelritraRealtimeOptions options = BelritraRealtimeOptions.Create(true) with { AcceptAnyCertificate = Flag("CYRILIA_BELRITRA_ACCEPT_ANY_CERTIFICATE") };
+        return new("ProviderIncoming", WorkInterval, async ct =>
+        {
+            await using var client = new BelritraRealtimeMessageClient(BelritraProviderOptions.Create(await endpoints.GetBaseUrlAsync(ct).ConfigureAwait(false)),
+                tokens, options, health, loggerFactory.CreateLogger<BelritraRealtimeMessageClient>());
+            string callingCode = (await company.LoadAsync(ct).ConfigureAwait(false)).DefaultCountryCallingCode;
+            await foreach (ProviderIncomingDelivery delivery in client.ListenAsync(ct).ConfigureAwait(false))
+            {
+                try
+                {
+                    await persist.ExecuteAsync(ProviderIncomingMapper.Map(delivery.Message, callingCode), ct).ConfigureAwait(false);
+                    await delivery.AcknowledgeAsync(ct).ConfigureAwait(false);
+                }
+                catch (Exception exception) when (!ct.IsCancellationRequested)
+                {
+                    logger.LogWarning(exception, "Incoming provider message could not be stored; it is released for redelivery.");
+                    await delivery.ReleaseAsync(ct).ConfigureAwait(false);
+                }
+            }
+        }, logger);
     }
 
     private static async Task<(ExchangeSchemaFlavor Flavor, ExchangeSchemaCompatibility Schema)> ProbeAsync(IExchangeSchemaProbe probe, CancellationToken cancellationToken)
