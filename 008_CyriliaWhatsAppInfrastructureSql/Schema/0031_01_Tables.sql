@@ -224,7 +224,7 @@ CREATE TABLE dbo.TemplateAssignment (
 
 CREATE TABLE dbo.DocumentTemplate (
     DocumentTemplateId bigint IDENTITY PRIMARY KEY,
-    TemplateCode nvarchar(100) NOT NULL,
+    TemplateCode nvarchar(120) NOT NULL,
     DisplayName nvarchar(250) NULL,
     IsEnabled bit NOT NULL DEFAULT 1,
     CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
@@ -247,7 +247,7 @@ CREATE TABLE dbo.DocumentTemplateVersion (
 
 CREATE TABLE dbo.DocumentTemplateAssignment (
     DocumentTemplateAssignmentId bigint IDENTITY PRIMARY KEY,
-    ReportCode nvarchar(100) NOT NULL,
+    ReportCode nvarchar(120) NOT NULL,
     DocumentTemplateVersionId bigint NOT NULL,
     UpdatedBy nvarchar(250) NULL,
     UpdatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME()
