@@ -723,15 +723,16 @@ namespace Cyrilia.WhatsApp.Desktop
         }
 
         /// <summary>
-        /// The Operator role is granted only to an authenticated user, and everyone else gets
-        /// Unknown. Features are copied into an array for the state.
+        /// The signed-in user (the provider account's sign-in is the only one) gets Administrator,
+        /// which every Manage* operation requires; everyone else gets None. Features are copied
+        /// into an array for the state.
         /// </summary>
         private static OperationalAccessState CreateOperationalAccessState(
             ProductLicenseSnapshot license,
             bool isAuthenticated)
             => new(
                 isAuthenticated,
-                isAuthenticated ? ApplicationUserRole.Operator : ApplicationUserRole.None,
+                isAuthenticated ? ApplicationUserRole.Administrator : ApplicationUserRole.None,
                 license.OperationalUseAllowed,
                 license.State.ToString(),
                 license.Message,
