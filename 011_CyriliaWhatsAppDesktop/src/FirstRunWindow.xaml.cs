@@ -164,6 +164,7 @@ public partial class FirstRunWindow
             new[] { _model.Status, _model.Error, _model.SummaryText, _model.PlanDetails }
                 .Where(value => !string.IsNullOrWhiteSpace(value))
                 .Distinct());
+        _replacement?.Show(_model);
     }
 
     private void OnClosing(object? sender, CancelEventArgs args)

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -15,6 +16,33 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.Startup
         /// reads the source connection text through this control.
         /// </summary>
         internal PasswordBox SourceInput => SourceConnectionInput;
+
+        /// <summary>
+        /// The owner calls this on every model change. Blank lines are dropped and a status that
+        /// only repeats the summary is shown once.
+        /// </summary>
+        internal void Show(FirstRunSetupModel model)
+        {
+            SourceConnectionInput.IsEnabled = model.CanEditSource;
+            ScanButton.IsEnabled = model.CanPlan;
+            ApplySetupButton.IsEnabled = model.CanApply;
+            SkipSetupButton.IsEnabled = model.CanSkip;
+            RecheckSetupButton.IsEnabled = model.CanReadOutcome;
+            RecheckSetupButton.Visibility = model.HasUncertainOutcome ? Visibility.Visible : Visibility.Collapsed;
+            ContinueSetupButton.IsEnabled = model.CanContinue;
+            SetupSummary.Text = string.Join(
+                System.Environment.NewLine,
+                new[]
+                {
+                    model.HasDistinctStatus ? model.Status : null,
+                    model.HasDetailedResult ? model.ResultCounts : model.SummaryText,
+                    model.PlanDetails
+                }.Where(value => !string.IsNullOrWhiteSpace(value)));
+            ResultIdentity.Text = model.HasDetailedResult
+                ? StartupText.RunIdentity + ": " + model.Result.MigrationRunId
+                : string.Empty;
+            SetupError.Text = model.Error ?? string.Empty;
+        }
 
         public event RoutedEventHandler ScanRequested;
         public event RoutedEventHandler ApplyRequested;
