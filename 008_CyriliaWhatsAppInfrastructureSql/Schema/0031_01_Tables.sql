@@ -18,9 +18,9 @@ CREATE TABLE dbo.CompanyProfile (
 
 CREATE TABLE dbo.NotificationAccount (
     NotificationAccountId bigint IDENTITY PRIMARY KEY,
-    SourceIdentity nvarchar(200) NULL,
-    SourceSchema nvarchar(200) NULL,
-    SourceAccountKey nvarchar(200) NULL,
+    SourceIdentity nvarchar(200) NOT NULL,
+    SourceSchema nvarchar(200) NOT NULL,
+    SourceAccountKey nvarchar(200) NOT NULL,
     ExchangeAccountId nvarchar(100) NULL,
     AccountNumber nvarchar(100) NULL,
     AccountName nvarchar(250) NULL,
@@ -157,7 +157,7 @@ CREATE TABLE dbo.WhatsAppGroup (
     IsEnabled bit NOT NULL DEFAULT 0,
     AutoReplyPolicy tinyint NOT NULL DEFAULT 0,
     CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
-    UpdatedUtc datetime2(3) NULL,
+    UpdatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
     RowVer rowversion
 );
 
@@ -268,7 +268,8 @@ CREATE TABLE dbo.TemplateDeliveryBinding (
     ManifestJson nvarchar(max) NULL,
     UpdatedUtc datetime2(3) NULL,
     RowVer rowversion,
-    PRIMARY KEY (ProducerKind, ProducerId, DocumentType)
+    PRIMARY KEY (ProducerKind, ProducerId, DocumentType),
+    CHECK (TemplateId IS NULL OR (SchemaJson IS NOT NULL AND ManifestJson IS NOT NULL))
 );
 
 CREATE TABLE dbo.DailyEntryDocumentRule (
@@ -604,7 +605,7 @@ CREATE TABLE dbo.AutoReplyCommand (
     ProcessingNoticeEnabled bit NOT NULL DEFAULT 0,
     ProcessingNoticeText nvarchar(max) NULL,
     CreatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
-    UpdatedUtc datetime2(3) NULL,
+    UpdatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
     RowVer rowversion
 );
 
@@ -665,7 +666,7 @@ CREATE TABLE dbo.ProviderAccount (
     CustomerId nvarchar(100) NULL,
     CompanyName nvarchar(250) NULL,
     IsEnabled bit NOT NULL DEFAULT 1,
-    UpdatedUtc datetime2(3) NULL,
+    UpdatedUtc datetime2(3) NOT NULL DEFAULT SYSUTCDATETIME(),
     RowVer rowversion
 );
 

@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Cyrilia.WhatsApp.Application.AutoReply;
+using Cyrilia.WhatsApp.Domain.AutoReply;
 using Xunit;
 
 namespace Cyrilia.WhatsApp.Tests.Schema;
@@ -35,6 +37,22 @@ public class ProductSchemaBundleTests
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\bdbo\.(\w+)").Select(m => m.Groups[1].Value))
             .Where(n => !n.StartsWith("tbl", StringComparison.Ordinal)).ToHashSet();
         Assert.Empty(named.Except(created));
+    }
+
+    [Fact]
+    public void Bundle_seeds_the_routed_auto_reply_commands_and_turns_the_scheduler_on()
+    {
+        var scripts = string.Join("\n", ReadBundle(Path.Combine(SchemaDir, "cyrilia-product-schema-31.zip")).Values);
+        var insert = Regex.Match(scripts, @"INSERT dbo\.AutoReplyCommand\([^;]+;").Value;
+        var commands = Regex.Matches(insert, @"\(N'([\w.]+)', N'[^']+', (\d), SYSUTCDATETIME\(\)\)")
+            .ToDictionary(m => m.Groups[1].Value, m => (AutoReplyHandlerKind)byte.Parse(m.Groups[2].Value));
+        Assert.Equal(AutoReplyHandlerKind.System, commands["System.Menu"]);
+        Assert.Empty(new[] { "Account.Balance", "Account.BalanceConfirmation", "Account.LastTransaction", "Currency.ExchangeRates",
+            "Transfer.LastIncoming", "Transfer.LastOutgoing", "Notification.Activate" }.Except(commands.Keys));
+        // Every seeded command reaches a handler, so none of its requests is dead-lettered as unknown.
+        Assert.All(commands, c => Assert.NotNull(ProcessAutoReplyRequestsUseCase.HandlerFor(new ClaimedAutoReplyRequest(1, 1, 1, c.Key, c.Value,
+            "", null, "", "", 0, Guid.NewGuid(), IncomingConversationType.Private, "", "", "", "", ""))));
+        Assert.Contains("(N'Scheduler.IsEnabled', N'true', SYSUTCDATETIME())", scripts);
     }
 
     private static Dictionary<string, string> ReadBundle(string path)
