@@ -268,8 +268,7 @@ CREATE TABLE dbo.TemplateDeliveryBinding (
     ManifestJson nvarchar(max) NULL,
     UpdatedUtc datetime2(3) NULL,
     RowVer rowversion,
-    PRIMARY KEY (ProducerKind, ProducerId, DocumentType),
-    CHECK (TemplateId IS NULL OR (SchemaJson IS NOT NULL AND ManifestJson IS NOT NULL))
+    PRIMARY KEY (ProducerKind, ProducerId, DocumentType)
 );
 
 CREATE TABLE dbo.DailyEntryDocumentRule (
