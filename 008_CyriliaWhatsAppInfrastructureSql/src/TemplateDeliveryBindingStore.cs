@@ -69,6 +69,35 @@ public sealed class TemplateDeliveryBindingStore(
         return result;
     }
 
+    public async Task ResetAsync(
+        TemplateProducerKey key,
+        ManualTemplateDocumentKind type,
+        string expectedRowVersion,
+        CancellationToken ct)
+    {
+        ValidateKey(key, type);
+        // Rule bindings belong to their rule, as in SaveAsync.
+        if (key.Kind == TemplateProducerKind.DailyEntryRule)
+        {
+            throw new ArgumentException("Save the rule and binding atomically through DailyEntryDocumentRuleStore.");
+        }
+
+        var expected = Convert.FromBase64String(expectedRowVersion);
+        await using var c = await factory.OpenAsync(ct);
+        await using var tx = c.BeginTransaction(IsolationLevel.Serializable);
+        await AccountWorkGuard.EnterAsync(c, tx, dialect, ct, false);
+        await using var cmd = c.CreateCommand();
+        cmd.Transaction = tx;
+        cmd.CommandText = $"DELETE dbo.TemplateDeliveryBinding WHERE ProducerKind={P(cmd,DbType.Byte,(byte)key.Kind)} AND ProducerId={P(cmd,DbType.Int64,key.Id)} AND DocumentType={P(cmd,DbType.Byte,(byte)type)} AND RowVer={P(cmd,DbType.Binary,expected)};";
+        // Zero rows means the binding changed or vanished since it was read.
+        if (await cmd.ExecuteNonQueryAsync(ct) != 1)
+        {
+            throw new TemplateBindingConcurrencyException();
+        }
+
+        tx.Commit();
+    }
+
     internal async Task<StoredTemplateDeliveryBinding?> SaveInTransactionAsync(
         DbConnection c,
         DbTransaction tx,

@@ -515,7 +515,8 @@ namespace Cyrilia.WhatsApp.Desktop
                 new SkiaStructuredDocumentRenderer(),
                 loginViewModel.UserName,
                 _loggerFactory.CreateLogger<DocumentsViewModel>(),
-                authorization);
+                authorization,
+                new ProductSettingReader(factory, dialect));
             var groupsViewModel = new GroupsViewModel(
                 new GroupManagementStore(factory, dialect),
                 providerClient,

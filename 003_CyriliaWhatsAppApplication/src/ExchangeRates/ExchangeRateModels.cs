@@ -19,17 +19,22 @@ public sealed record ImportPublishedExchangeRate(
     decimal? BuyPrice,
     decimal? SellPrice)
 {
-    public static ImportPublishedExchangeRate FromSource(SourceExchangeRate source)
-    {
-        // Each currency falls back from name to code to id, and a nameless branch to its id, e.g.
-        // "USD / 7 — فرع 3".
-        var label = $"{Label(source.SourceCurrencyName, source.SourceCurrencyCode, source.SourceCurrencyId)} / {
-            Label(source.TargetCurrencyName, source.TargetCurrencyCode, source.TargetCurrencyId)} — {
-            source.BranchName ?? (source.BranchId is null
-                ? "عام"
-                : "فرع " + source.BranchId.Value.ToString(CultureInfo.InvariantCulture))}";
-        return new ImportPublishedExchangeRate(label, source.BuyPrice, source.SellPrice);
-    }
+    public static ImportPublishedExchangeRate FromSource(SourceExchangeRate source) =>
+        new($"{PairLabel(source)} — {BranchLabel(source)}", source.BuyPrice, source.SellPrice);
+
+    /// <summary>
+    /// Each currency falls back from name to code to id, e.g. "USD / 7".
+    /// </summary>
+    public static string PairLabel(SourceExchangeRate source) =>
+        $"{Label(source.SourceCurrencyName, source.SourceCurrencyCode, source.SourceCurrencyId)} / {
+            Label(source.TargetCurrencyName, source.TargetCurrencyCode, source.TargetCurrencyId)}";
+
+    /// <summary>
+    /// A nameless branch falls back to its id, e.g. "فرع 3"; a rate without a branch is general.
+    /// </summary>
+    public static string BranchLabel(SourceExchangeRate source) =>
+        !string.IsNullOrWhiteSpace(source.BranchName) ? source.BranchName
+            : source.BranchId is null ? "عام" : "فرع " + source.BranchId.Value.ToString(CultureInfo.InvariantCulture);
 
     public void Validate()
     {

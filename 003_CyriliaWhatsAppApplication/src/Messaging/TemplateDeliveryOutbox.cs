@@ -22,6 +22,19 @@ public sealed record TemplateDeliveryBinding(ManualTemplateDocumentKind Document
     public static TemplateDeliveryBinding New(ManualTemplateDocumentKind type) => new(type, DocumentDeliveryMethod.BelritraTemplate, null, null, null, null);
     public static TemplateDeliveryBinding Local(ManualTemplateDocumentKind type) => new(type, DocumentDeliveryMethod.LocalGeneration, null, null, null, null);
     /// <summary>
+    /// The output a newly pinned revision is bound with: the current one while the revision's
+    /// manifest still enables it, else the first it enables of Pdf, Image and (daily-entry notices
+    /// only) Text; null when it enables none of them.
+    /// </summary>
+    public static ProviderTemplateOutputType? OutputFor(ManualTemplateDocumentKind type, ProviderTemplateItem template, ProviderTemplateRevision revision, ProviderTemplateOutputType? current) =>
+        new[] { current, ProviderTemplateOutputType.Pdf, ProviderTemplateOutputType.Image, ProviderTemplateOutputType.Text }.FirstOrDefault(output =>
+            output is { } value && (value != ProviderTemplateOutputType.Text || type == ManualTemplateDocumentKind.DailyEntryNotice) && Enables(template, revision, value));
+    private static bool Enables(ProviderTemplateItem template, ProviderTemplateRevision revision, ProviderTemplateOutputType output)
+    {
+        try { TemplateVariablesInputValidator.ValidateSelection(template, revision, output); return true; }
+        catch (Exception exception) when (exception is ArgumentException or System.Text.Json.JsonException) { return false; }
+    }
+    /// <summary>
     /// This is exactly the state New creates, a template binding with nothing chosen yet.
     /// </summary>
     public bool IsUnconfigured => Method == DocumentDeliveryMethod.BelritraTemplate && Template is null && Revision is null && Output is null && MappingVersion is null;

@@ -12,9 +12,15 @@ public interface IPublishedExchangeRateManagementStore
     /// </summary>
     Task<IReadOnlyList<PublishedExchangeRateItem>> ReadAsync(CancellationToken ct);
     /// <summary>
-    /// Imports a rate on behalf of the operator.
+    /// Imports a rate on behalf of the operator; a name an existing rate already has gives
+    /// RATE_ALREADY_EXISTS.
     /// </summary>
     Task<PublishedExchangeRateMutation> ImportAsync(ImportPublishedExchangeRate rate, string operatorName, CancellationToken ct);
+    /// <summary>
+    /// Replaces the name and prices of a rate under the row-version check; a name another rate
+    /// already has gives RATE_ALREADY_EXISTS.
+    /// </summary>
+    Task<PublishedExchangeRateMutation> UpdateAsync(long id, byte[] rowVersion, ImportPublishedExchangeRate rate, string operatorName, CancellationToken ct);
     /// <summary>
     /// rowVersion must match the stored row, so a concurrent edit is rejected rather than
     /// overwritten.

@@ -25,4 +25,14 @@ public interface ITemplateDeliveryBindingStore
         TemplateDeliveryBinding binding,
         string expectedRowVersion,
         CancellationToken ct);
+
+    /// <summary>
+    /// Removes the producer's own binding, so it inherits the type default again; expectedRowVersion
+    /// must match the stored version.
+    /// </summary>
+    Task ResetAsync(
+        TemplateProducerKey key,
+        ManualTemplateDocumentKind type,
+        string expectedRowVersion,
+        CancellationToken ct);
 }

@@ -29,6 +29,7 @@ public sealed class DocumentsViewModel : INotifyPropertyChanged
     private readonly string _userName;
     private readonly ILogger<DocumentsViewModel> _logger;
     private readonly IOperationalAuthorizationPolicy _authorization;
+    private readonly IProductSettingReader? _settings;
     private bool _loaded, _busy, _active = true, _allowed;
     private byte[]? _editingRowVersion;
     private string _templateCode = "", _displayName = "", _reportCode = "", _definitionText = "", _changeNotes = "";
@@ -37,9 +38,9 @@ public sealed class DocumentsViewModel : INotifyPropertyChanged
     private ImageSource? _previewImage;
 
     public DocumentsViewModel(IDocumentTemplateManagementStore store, IDocumentRenderer renderer, string userName,
-        ILogger<DocumentsViewModel>? logger = null, IOperationalAuthorizationPolicy? authorization = null)
+        ILogger<DocumentsViewModel>? logger = null, IOperationalAuthorizationPolicy? authorization = null, IProductSettingReader? settings = null)
     {
-        _store = store; _renderer = renderer; _userName = userName;
+        _store = store; _renderer = renderer; _userName = userName; _settings = settings;
         _logger = logger ?? NullLogger<DocumentsViewModel>.Instance;
         _authorization = authorization ?? PermissiveOperationalAuthorizationPolicy.Instance;
         _allowed = _authorization.Authorize(OperationalOperation.ManageDocuments).Allowed;
@@ -148,7 +149,8 @@ public sealed class DocumentsViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Renders the draft definition over sample values through the document renderer, always as PNG.
+    /// Renders the draft definition over sample values through the document renderer, always as PNG;
+    /// the company name is the one generation uses (the Company.DisplayName product setting).
     /// </summary>
     private async Task PreviewAsync(CancellationToken cancellationToken)
     {
@@ -159,9 +161,10 @@ public sealed class DocumentsViewModel : INotifyPropertyChanged
             var design = DocumentDesignerDefinitionCodec.ParseAndValidate(DefinitionText);
             var sample = new StructuredDocument(DisplayName, ReportCode,
                 [new DocumentSection(ReportCode, [new DocumentField("AccountName", "—"), new DocumentField("AccountNumber", "—")])], [], null);
+            var company = _settings is null ? null : await _settings.GetStringAsync("Company.DisplayName", cancellationToken).ConfigureAwait(true);
             var values = new Dictionary<string, string>
             {
-                ["CompanyName"] = "Cyrilia", ["BusinessDate"] = DateTime.Today.ToString("yyyy-MM-dd"),
+                ["CompanyName"] = company ?? "", ["BusinessDate"] = DateTime.Today.ToString("yyyy-MM-dd"),
                 ["AccountName"] = "—", ["AccountNumber"] = "—", ["Caption"] = DisplayName
             };
             var rendered = await _renderer.RenderAsync(DocumentDesignerDefinitionCodec.Apply(design, sample, values),

@@ -27,7 +27,7 @@ public sealed class PublishedExchangeRatesViewModel : INotifyPropertyChanged
     private readonly ILogger<PublishedExchangeRatesViewModel> _logger;
     private readonly string _operator;
     private IReadOnlyList<PublishedExchangeRateItem> _snapshot = Array.Empty<PublishedExchangeRateItem>();
-    private PublishedExchangeRateItem? _selected;
+    private PublishedExchangeRateItem? _selected, _editing;
     private bool _busy, _loaded, _current;
     private long _readGeneration;
     private string _search = "", _error = "", _notice = "", _draft = "";
@@ -54,10 +54,10 @@ public sealed class PublishedExchangeRatesViewModel : INotifyPropertyChanged
         ToggleCommand = new AsyncRelayCommand(() => ToggleAsync(default), CanMutate, _authorization, OperationalOperation.ManagePublishedExchangeRates, Denied);
         DeleteCommand = new AsyncRelayCommand(() => DeleteAsync(default), CanMutate, _authorization, OperationalOperation.ManagePublishedExchangeRates, Denied);
         CreateCommand = new AsyncRelayCommand(() => CreateAsync(default), () => !IsBusy && _store is not null && !string.IsNullOrWhiteSpace(DraftText), _authorization, OperationalOperation.ManagePublishedExchangeRates, Denied);
-        EditSelectedCommand = new RelayCommand(_ => DraftText = Line(SelectedRate!), _ => SelectedRate is not null);
+        EditSelectedCommand = new RelayCommand(_ => { DraftText = Line(SelectedRate!); _editing = SelectedRate; }, _ => SelectedRate is not null);
         TestCommand = new RelayCommand(_ => CheckDraft(true));
         ErrorCheckCommand = new LabeledCommand("فحص الأخطاء", new RelayCommand(_ => CheckDraft(false)));
-        ResetCommand = new LabeledCommand("مسح المسودة", new RelayCommand(_ => { DraftText = ""; ValidationMessage = null; }));
+        ResetCommand = new LabeledCommand("مسح المسودة", new RelayCommand(_ => { DraftText = ""; _editing = null; ValidationMessage = null; }));
         ExportCommand = new LabeledCommand("تصدير", new RelayCommand(_ => Export()));
         // Reads the stored list again and puts it in the draft, one "name;buy;sell" line per rate.
         ReadCommand = new LabeledCommand("قراءة الأسعار الحالية", new AsyncRelayCommand(() => RunAsync(OperationalOperation.ManagePublishedExchangeRates, async () =>
@@ -65,6 +65,7 @@ public sealed class PublishedExchangeRatesViewModel : INotifyPropertyChanged
             if (_store is null) return;
             await ReloadAsync(SelectedRate?.Id, default);
             DraftText = string.Join(Environment.NewLine, _snapshot.Select(Line));
+            _editing = null;
         }), () => _store is not null, _authorization, OperationalOperation.ManagePublishedExchangeRates, Denied));
         // When read permission is revoked, this drops the loaded rows and bumps the read
         // generation, so a read already in flight is discarded instead of refilling the list.
@@ -179,19 +180,25 @@ public sealed class PublishedExchangeRatesViewModel : INotifyPropertyChanged
         });
     }
     /// <summary>
-    /// Imports each draft line in order and stops at the first refused one; the list is then reread.
+    /// Saves each draft line in order and stops at the first refused one; the list is then reread.
+    /// A one-line draft begun with Edit updates the edited rate, a line naming a loaded rate updates
+    /// that rate (unchanged ones are skipped), and any other line is imported as a new rate.
     /// </summary>
     public Task CreateAsync(CancellationToken ct) => RunAsync(OperationalOperation.ManagePublishedExchangeRates, async () =>
     {
         if (_store is null) return;
         PublishedExchangeRateMutation? result = null;
-        foreach (var rate in ParseDraft())
+        var rates = ParseDraft();
+        foreach (var rate in rates)
         {
-            result = await _store.ImportAsync(rate, _operator, ct);
+            var target = _editing is { } edited && rates.Count == 1 ? edited : _snapshot.FirstOrDefault(x => x.CurrencyName == rate.CurrencyName);
+            if (target is not null && target.CurrencyName == rate.CurrencyName && target.BuyPrice == rate.BuyPrice && target.SellPrice == rate.SellPrice) continue;
+            result = target is null ? await _store.ImportAsync(rate, _operator, ct)
+                : await _store.UpdateAsync(target.Id, target.RowVersion, rate, _operator, ct);
             if (!result.Succeeded) break;
         }
         if (result is null) return;
-        if (result.Succeeded) DraftText = "";
+        if (result.Succeeded) { DraftText = ""; _editing = null; }
         await FinishAsync(result, "تم حفظ الأسعار وتفعيلها للإرسال.", ct);
     });
     private void CheckDraft(bool showLines)

@@ -99,8 +99,8 @@ public sealed class SourceExchangeRatesViewModel : INotifyPropertyChanged
 
 public sealed record SourceExchangeRateRow(SourceExchangeRate Rate, string ObservedText)
 {
-    public string Provider => string.IsNullOrWhiteSpace(Rate.BranchName) ? "عام" : Rate.BranchName;
-    public string Currency => $"{Rate.SourceCurrencyCode}/{Rate.TargetCurrencyCode}";
+    public string Provider => ImportPublishedExchangeRate.BranchLabel(Rate);
+    public string Currency => ImportPublishedExchangeRate.PairLabel(Rate);
     public string RateText => $"{Rate.BuyPrice?.ToString(CultureInfo.InvariantCulture) ?? "—"} / {Rate.SellPrice?.ToString(CultureInfo.InvariantCulture) ?? "—"}";
 }
 

@@ -26,9 +26,12 @@ public sealed class ContextBindingSession : INotifyPropertyChanged, IDisposable
     /// flyout.
     /// </summary>
     private bool _reloadPending;
+    private string? _error;
+    private int _saveVersion;
     public ContextBindingSession(TemplateBindingEditorViewModel editor)
     {
         Editor = editor;
+        _saveVersion = editor?.SaveVersion ?? 0;
         // Close is disabled while the discard prompt shows, so the prompt must be answered with
         // Keep or Discard.
         CloseCommand = new RelayCommand(_ => Close(), _ => !IsBusy && !PendingDiscard);
@@ -77,7 +80,8 @@ public sealed class ContextBindingSession : INotifyPropertyChanged, IDisposable
     public AsyncRelayCommand ReloadCommand { get; }
     public bool IsOpen { get; private set; }
     public bool IsLoading { get; private set; }
-    public string? Error { get; private set; }
+    /// <summary>The session's own failure, else the editor's (a failed save, pin or test).</summary>
+    public string? Error => _error ?? Editor?.Error;
     public bool PendingDiscard { get; private set; }
     public bool IsBusy => IsLoading || Editor?.IsBusy == true;
     public bool CanUseEditor => !PendingDiscard;
@@ -104,7 +108,7 @@ public sealed class ContextBindingSession : INotifyPropertyChanged, IDisposable
         _source = source;
         _customized = false;
         _reloadPending = false;
-        Error = null;
+        _error = null;
         IsOpen = IsLoading = true;
         Notify();
         try
@@ -113,7 +117,7 @@ public sealed class ContextBindingSession : INotifyPropertyChanged, IDisposable
             // because the generation matches.
             if (Editor is null)
             {
-                Error = ReplacementText.BindingSummaryFailed;
+                _error = ReplacementText.BindingSummaryFailed;
                 return;
             }
             await Editor.OpenEditorAsync(source);
@@ -123,7 +127,7 @@ public sealed class ContextBindingSession : INotifyPropertyChanged, IDisposable
             // Only the latest call may report its failure; an older call's exception is dropped.
             if (generation == _generation)
             {
-                Error = ReplacementText.BindingSummaryFailed;
+                _error = ReplacementText.BindingSummaryFailed;
             }
         }
         finally
@@ -187,7 +191,12 @@ public sealed class ContextBindingSession : INotifyPropertyChanged, IDisposable
     private void OnEditorChanged(object? sender, PropertyChangedEventArgs args)
     {
         // Editor changes feed IsBusy, IsDirty, IsInherited and CanEditFields, so everything is
-        // raised again.
+        // raised again. A save or reset ends a customization: the binding is then the stored one.
+        if (Editor is not null && Editor.SaveVersion != _saveVersion)
+        {
+            _saveVersion = Editor.SaveVersion;
+            _customized = false;
+        }
         Notify();
     }
     public void Dispose()
