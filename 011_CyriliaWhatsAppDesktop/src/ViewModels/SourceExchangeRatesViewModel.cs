@@ -67,6 +67,8 @@ public sealed class SourceExchangeRatesViewModel : INotifyPropertyChanged
         try
         {
             var rates = await _reader.ReadAsync(ct).ConfigureAwait(true);
+            // The source holds no time of its own for a rate: every row shows when the list was read
+            // (the column is headed "وقت القراءة").
             var observed = DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
             SourceRates.Clear();
             foreach (var rate in rates) SourceRates.Add(new SourceExchangeRateRow(rate, observed));
