@@ -89,6 +89,28 @@ public static class CyriliaTemplatePayloadMapper
             ["documents"] = documents.Select(x => new { document_type = x.EventType, document_number = x.SourcePrimaryId, created_time = x.CreatedUtc.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture) }).ToArray()
         });
 
+    /// <summary>A transfer notice; the balance is sent only when the destination shows it, and the
+    /// caption carries the message text when the content mode sends text with the file.</summary>
+    public static PreparedTemplateDelivery Transfer(TemplateDeliveryBinding binding, TransferGenerationSnapshot snapshot, TransferTemplateValues values,
+        bool includeBalance, string caption)
+    {
+        var fields = new Dictionary<string, object?>(Account(snapshot.AccountName, snapshot.AccountNumber, BusinessDate.FromDateTime(snapshot.BusinessDate)))
+        {
+            ["notification_title"] = ManualTemplateDataPreparer.Label(binding.DocumentType),
+            ["document_number"] = values.PublicOrReferenceNumber,
+            ["amount"] = snapshot.Amount,
+            ["currency_name"] = values.CurrencyName,
+            ["sender_name"] = values.SenderName,
+            ["receiver_name"] = values.ReceiverName,
+            ["source_name"] = values.SourceName,
+            ["transfer_service"] = values.TransferServiceText,
+            ["description"] = values.Notes,
+            ["message_caption"] = caption
+        };
+        if (includeBalance) fields["balance_text"] = values.BalanceText;
+        return Freeze(binding, binding.DocumentType, fields);
+    }
+
     private static Dictionary<string, object?> Account(string? name, string? number, BusinessDate date) => new()
     {
         ["account_name"] = name ?? string.Empty,

@@ -23,6 +23,12 @@ public sealed record DailyEntrySourceDocumentKey(
             throw new ArgumentException("Companies document key must be its canonical ID.");
     }
 
+    /// <summary>The source document of a daily-entry row; null unless the row names its source
+    /// identity, schema and document id.</summary>
+    public static DailyEntrySourceDocumentKey? Of(DailyEntryCandidate entry) =>
+        entry is { SourceIdentity: { } identity, SchemaFlavor: { } schema, SourceDocumentId: { } documentId }
+            ? new(identity, schema, documentId.ToString(CultureInfo.InvariantCulture)) : null;
+
     /// <summary>
     /// Serializes the whole record, so a change to any field or to its JSON shape changes the
     /// SHA-256 fingerprint.

@@ -52,11 +52,27 @@ public sealed class GenerateTransferMessagesUseCase
                 // version still matches the existing row.
                 byte[] key = CreateMessageKey(context.BusinessEventKey, destination.RecipientType, destination.RecipientAddress, destination.MessageTemplateVersionId);
                 string text = TransferTemplateFormatter.Render(kind.Value, destination.TemplateText, values, destination.IncludeBalance, formatOptions: formatOptions);
+                // A provider-template binding queues the template, which carries the document and,
+                // with text and file, the text as its caption; a content mode it does not fit
+                // blocks the destination.
+                PreparedTemplateDelivery? template = null;
+                if (destination.DeliveryBinding is { Method: DocumentDeliveryMethod.BelritraTemplate } binding)
+                {
+                    try { TemplateTransferContent.Validate(binding, destination.ContentMode); }
+                    catch (TemplateContentModeException) { blocked++; continue; }
+                    template = CyriliaTemplatePayloadMapper.Transfer(binding, d, values, destination.IncludeBalance,
+                        destination.ContentMode == TransferDeliveryContentMode.TextAndFile ? text : string.Empty);
+                }
                 // This call is outside any catch, so an ArgumentException from attachment
                 // preparation ends the whole batch.
-                TransferPreparedAttachment? attachment = await PrepareAttachmentAsync(context, destination, formatOptions, cancellationToken).ConfigureAwait(false);
+                TransferPreparedAttachment? attachment = template is null
+                    ? await PrepareAttachmentAsync(context, destination, formatOptions, cancellationToken).ConfigureAwait(false) : null;
+                // A destination whose content mode needs a document is not queued as text alone when
+                // no attachment was produced.
+                if (template is null && attachment is null && destination.ContentMode != TransferDeliveryContentMode.TextOnly) { blocked++; continue; }
                 TransferOutboundMessageDraft draft = new(context.BusinessEventId, accountId, destination.MessageTemplateVersionId, destination.RecipientType,
-                    destination.RecipientAddress, text, key, destination.ContentMode, destination.RenderFormat, destination.IncludeBalance, null, context.WorkStamp, attachment);
+                    destination.RecipientAddress, template is null ? text : string.Empty, key, destination.ContentMode, destination.RenderFormat,
+                    destination.IncludeBalance, template, context.WorkStamp, attachment);
                 if (await store.InsertIfNewAsync(draft, cancellationToken).ConfigureAwait(false)) inserted++; else duplicates++;
             }
             await store.MarkEventGeneratedAsync(context.BusinessEventId, cancellationToken).ConfigureAwait(false);
@@ -77,7 +93,8 @@ public sealed class GenerateTransferMessagesUseCase
         if (destination.ContentMode == TransferDeliveryContentMode.TextOnly) return null;
         if (renderer is null)
         {
-            // Without a renderer, only default formatting may continue without an attachment.
+            // Without a renderer, default formatting gives no attachment (the caller then blocks the
+            // destination); any other formatting throws.
             if (formatOptions != MoneyFormatOptions.Default) throw new ArgumentException("Configured transfer formatting requires atomic attachment preparation.");
             return null;
         }

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Cyrilia.WhatsApp.Application.Messaging;
 using Cyrilia.WhatsApp.Application.Ports;
+using Cyrilia.WhatsApp.Application.Rendering;
 using Cyrilia.WhatsApp.Domain.Messaging;
 
 namespace Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
@@ -8,6 +9,8 @@ namespace Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
 /// <summary>
 /// Pending daily-entry events with the destinations of their account ("DailyEntry" operation). An
 /// event whose account has no enabled setting is skipped; no template or no destination blocks it.
+/// Each destination is filled from its daily-entry rule (DailyEntryDestinationPlanner) with the
+/// local DailyEntryNotice.v1 design.
 /// </summary>
 public sealed class DailyEntryMessageStore(ISqlConnectionFactory connectionFactory, ISqlCommandDialect dialect) : IDailyEntryMessageStore
 {
@@ -16,7 +19,13 @@ public sealed class DailyEntryMessageStore(ISqlConnectionFactory connectionFacto
         var (company, options) = await GenerationSql.SettingsAsync(connectionFactory, dialect, cancellationToken).ConfigureAwait(false);
         await using var connection = await connectionFactory.OpenAsync(cancellationToken).ConfigureAwait(false);
         var contexts = new List<DailyEntryGenerationContext>();
-        foreach (var e in await GenerationSql.PendingAsync(connection, dialect, "N'DailyEntry'", batchSize, cancellationToken).ConfigureAwait(false))
+        var rules = new DailyEntryDocumentRuleStore(connectionFactory, dialect);
+        ResolvedDocumentTemplate? design = null;
+        var pending = await GenerationSql.PendingAsync(connection, dialect, "N'DailyEntry'", batchSize, cancellationToken).ConfigureAwait(false);
+        if (pending.Count > 0)
+            design = await new DocumentTemplateManagementStore(connectionFactory, dialect).ResolveAsync(connection, null, DailyEntryDocumentBuilder.ReportCode,
+                cancellationToken).ConfigureAwait(false);
+        foreach (var e in pending)
         {
             var account = await GenerationSql.AccountAsync(connection, dialect, ReadAccountId(e.Payload), "DailyEntry", cancellationToken).ConfigureAwait(false);
             var resolution = account is null ? null : DailyEntryDeliveryPolicy.Resolve(account.Policy, account.Phones, account.ShowBalance,
@@ -26,9 +35,18 @@ public sealed class DailyEntryMessageStore(ISqlConnectionFactory connectionFacto
                 : account.TemplateVersionId is null ? (DailyEntryGenerationDisposition.Blocked, "MessageTemplateMissing")
                 : resolution!.BlockedReason is { } blocked ? (DailyEntryGenerationDisposition.Blocked, blocked)
                 : (DailyEntryGenerationDisposition.Generate, "");
-            var destinations = disposition != DailyEntryGenerationDisposition.Generate ? [] : resolution!.Destinations
-                .Select(x => new DailyEntryGenerationDestination(x, account!.TemplateVersionId!.Value, account.TemplateText ?? "")).ToArray();
-            contexts.Add(new(e.Id, e.Key, e.Payload, disposition, reason, account?.AccountId, destinations, company, FormatOptions: options));
+            // Each destination takes the daily-entry rule of its account or group link.
+            var destinations = new List<DailyEntryGenerationDestination>();
+            foreach (var policy in disposition == DailyEntryGenerationDisposition.Generate ? resolution!.Destinations : [])
+            {
+                var plan = DailyEntryDestinationPlanner.Plan(policy, account!.AccountId,
+                    await rules.ReadCore(connection, null, account.AccountId, policy.GroupLinkId, null, cancellationToken).ConfigureAwait(false),
+                    e.Payload, account.TemplateVersionId!.Value, account.TemplateText ?? "", design, company, options);
+                if (plan.BlockedReason is not null) { (disposition, reason) = (DailyEntryGenerationDisposition.Blocked, plan.BlockedReason); break; }
+                if (plan.Destination is not null) destinations.Add(plan.Destination);
+            }
+            contexts.Add(new(e.Id, e.Key, e.Payload, disposition, reason, account?.AccountId,
+                disposition == DailyEntryGenerationDisposition.Generate ? destinations : [], company, FormatOptions: options));
         }
         return contexts;
     }

@@ -72,9 +72,7 @@ SELECT 1;
     {
         using var document = JsonDocument.Parse(payload);
         var entry = document.RootElement.GetProperty("DailyEntry").Deserialize<DailyEntryCandidate>()!;
-        return new(eventId, entry is { SourceIdentity: { } identity, SchemaFlavor: { } schema, SourceDocumentId: { } documentId }
-            ? new DailyEntrySourceDocumentKey(identity, schema, documentId.ToString(CultureInfo.InvariantCulture))
-            : null, entry.DocumentName);
+        return new(eventId, DailyEntrySourceDocumentKey.Of(entry), entry.DocumentName);
     }
 
     private void Demand(OperationalOperation operation)

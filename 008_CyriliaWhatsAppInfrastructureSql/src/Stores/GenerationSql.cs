@@ -12,7 +12,7 @@ namespace Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
 /// What message generation needs about the account an event belongs to: its enabled operation
 /// setting, enabled phones (by the phone selection mode), enabled groups and the message template.
 /// </summary>
-internal sealed record GenerationAccount(long AccountId, bool ShowBalance, DeliveryDestinationPolicy Policy, TransferDeliveryContentMode ContentMode,
+internal sealed record GenerationAccount(long AccountId, long SettingId, bool ShowBalance, DeliveryDestinationPolicy Policy, TransferDeliveryContentMode ContentMode,
     RenderOutputFormat RenderFormat, IReadOnlyList<string> Phones, IReadOnlyList<(long GroupId, long LinkId, string Address)> Groups,
     long? TemplateVersionId, string? TemplateText);
 
@@ -39,12 +39,12 @@ WHERE e.State = 0 AND e.EventType IN ({types}) ORDER BY e.BusinessEventId;
         CancellationToken ct)
     {
         var setting = (await StoreSql.ListAsync(c, null, d, """
-SELECT TOP (1) a.NotificationAccountId, o.ShowBalance, o.PhoneSelectionMode, o.DestinationPolicy, o.ContentMode, o.RenderFormat
+SELECT TOP (1) a.NotificationAccountId, o.AccountOperationSettingId, o.ShowBalance, o.PhoneSelectionMode, o.DestinationPolicy, o.ContentMode, o.RenderFormat
 FROM dbo.NotificationAccount a JOIN dbo.AccountOperationSetting o ON o.NotificationAccountId = a.NotificationAccountId
 WHERE TRY_CONVERT(bigint, a.ExchangeAccountId) = @Exchange AND a.IsEnabled = 1 AND a.DeletedUtc IS NULL
     AND o.OperationCode = @Operation AND o.IsEnabled = 1 AND o.DeletedUtc IS NULL
 ORDER BY a.NotificationAccountId;
-""", r => (Id: r.Long("NotificationAccountId")!.Value, Balance: r.Bool("ShowBalance"), Mode: r.Byte("PhoneSelectionMode")!.Value,
+""", r => (Id: r.Long("NotificationAccountId")!.Value, Setting: r.Long("AccountOperationSettingId")!.Value, Balance: r.Bool("ShowBalance"), Mode: r.Byte("PhoneSelectionMode")!.Value,
             Policy: (DeliveryDestinationPolicy)r.Byte("DestinationPolicy")!.Value, Content: (TransferDeliveryContentMode)r.Byte("ContentMode")!.Value,
             Format: (RenderOutputFormat)(r.Byte("RenderFormat") ?? (byte)RenderOutputFormat.Png)), ct,
             ("Exchange", DbType.Int64, exchangeAccountId), ("Operation", DbType.String, operation)).ConfigureAwait(false)).ToArray();
@@ -70,7 +70,7 @@ WHERE t.OperationCode = @Operation AND t.IsEnabled = 1 AND t.WhatsAppGroupId IS 
 ORDER BY CASE WHEN t.NotificationAccountId IS NULL THEN 1 ELSE 0 END, t.Priority DESC, t.TemplateAssignmentId DESC;
 """, r => (Id: r.Long("MessageTemplateVersionId"), Text: r.Str("TemplateText")), ct, ("Operation", DbType.String, operation),
             ("Account", DbType.Int64, s.Id)).ConfigureAwait(false)).FirstOrDefault();
-        return new(s.Id, s.Balance, s.Policy, s.Content, s.Format, phones, groups, template.Id, template.Text);
+        return new(s.Id, s.Setting, s.Balance, s.Policy, s.Content, s.Format, phones, groups, template.Id, template.Text);
     }
 
     /// <summary>Queues one generated message unless its idempotency key exists; records the account

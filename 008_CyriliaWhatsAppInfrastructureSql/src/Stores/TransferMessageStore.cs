@@ -7,7 +7,8 @@ namespace Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
 
 /// <summary>
 /// Pending transfer events with the destinations of their account. An event whose account has no
-/// enabled setting for the operation is skipped; one without a message template is blocked.
+/// enabled setting for the operation is skipped; one without a message template is blocked. No
+/// saved (or only an unconfigured) template binding leaves the local text and file.
 /// </summary>
 public sealed class TransferMessageStore(ISqlConnectionFactory connectionFactory, ISqlCommandDialect dialect) : ITransferMessageStore
 {
@@ -16,6 +17,7 @@ public sealed class TransferMessageStore(ISqlConnectionFactory connectionFactory
         var (company, options) = await GenerationSql.SettingsAsync(connectionFactory, dialect, cancellationToken).ConfigureAwait(false);
         await using var connection = await connectionFactory.OpenAsync(cancellationToken).ConfigureAwait(false);
         var contexts = new List<TransferGenerationContext>();
+        var bindings = new TemplateDeliveryBindingResolver(new TemplateDeliveryBindingStore(connectionFactory, dialect));
         foreach (var e in await GenerationSql.PendingAsync(connection, dialect, "N'TransferOutgoing', N'TransferDisbursed'", batchSize, cancellationToken).ConfigureAwait(false))
         {
             var snapshot = ReadSnapshot(e.Type, e.Payload);
@@ -23,10 +25,19 @@ public sealed class TransferMessageStore(ISqlConnectionFactory connectionFactory
             var (disposition, reason) = account is null ? (TransferGenerationDisposition.Skip, "AccountOperationNotEnabled")
                 : account.TemplateVersionId is null ? (TransferGenerationDisposition.Blocked, "MessageTemplateMissing")
                 : (TransferGenerationDisposition.Generate, "");
+            // The operation's template delivery binding, when one is saved, goes with every destination.
+            TemplateDeliveryBinding? binding = null;
+            if (disposition == TransferGenerationDisposition.Generate)
+                try
+                {
+                    binding = (await bindings.ResolveAsync(new(TemplateProducerKind.AccountOperation, account!.SettingId),
+                        Enum.Parse<ManualTemplateDocumentKind>(e.Type), cancellationToken).ConfigureAwait(false)).Binding;
+                }
+                catch (TemplateBindingNotReadyException) { }
             var destinations = disposition != TransferGenerationDisposition.Generate ? [] :
                 DeliveryDestinationResolver.Resolve(account!.Policy, account.Phones, account.Groups.Select(x => x.Address))
                     .Select(x => new TransferGenerationDestination(account.TemplateVersionId!.Value, account.TemplateText ?? "", x.RecipientType,
-                        x.RecipientAddress, account.ShowBalance, account.ContentMode, account.RenderFormat)).ToArray();
+                        x.RecipientAddress, account.ShowBalance, account.ContentMode, account.RenderFormat, binding)).ToArray();
             contexts.Add(new(e.Id, e.Key, disposition, reason, account?.AccountId, snapshot, destinations, company, null, options));
         }
         return contexts;
@@ -51,7 +62,8 @@ public sealed class TransferMessageStore(ISqlConnectionFactory connectionFactory
 }
 
 /// <summary>
-/// Transfer messages queued with a file content mode but no attachment yet. Completion adds the
+/// Transfer messages queued with a file content mode but no attachment yet (a provider template
+/// carries its own document). Completion adds the
 /// attachment once; a message that already has one gives false.
 /// </summary>
 public sealed class TransferAttachmentStore(ISqlConnectionFactory connectionFactory, ISqlCommandDialect dialect) : ITransferAttachmentStore
@@ -67,7 +79,7 @@ SELECT TOP (@Batch) m.OutboundMessageId, e.EventType, s.PayloadText, m.IncludeBa
 FROM dbo.OutboundMessage m
 JOIN dbo.BusinessEvent e ON e.BusinessEventId = m.BusinessEventId AND e.EventType IN (N'TransferOutgoing', N'TransferDisbursed')
 JOIN dbo.BusinessDocumentSnapshot s ON s.BusinessDocumentSnapshotId = e.BusinessDocumentSnapshotId
-WHERE m.State = 0 AND m.ContentMode IN (0, 1) AND NOT EXISTS (SELECT 1 FROM dbo.OutboundAttachment a WHERE a.OutboundMessageId = m.OutboundMessageId)
+WHERE m.State = 0 AND m.ContentMode IN (0, 1) AND m.PayloadKind = 0 AND NOT EXISTS (SELECT 1 FROM dbo.OutboundAttachment a WHERE a.OutboundMessageId = m.OutboundMessageId)
 ORDER BY m.OutboundMessageId;
 """, r => new TransferAttachmentRenderContext(r.Long("OutboundMessageId")!.Value, r.Long("DocumentTemplateVersionId") ?? 0,
             TransferMessageStore.ReadSnapshot(r.Str("EventType")!, r.Str("PayloadText")!), company, r.Bool("IncludeBalance"),

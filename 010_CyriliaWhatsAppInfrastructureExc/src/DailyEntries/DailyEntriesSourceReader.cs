@@ -7,11 +7,19 @@ namespace Cyrilia.WhatsApp.Infrastructure.Exchange.DailyEntries;
 
 /// <summary>
 /// Runs the DailyEntriesQueryBuilder page and maps its rows. Values are bound in the builder's
-/// marker order: batch, scan date, cursors, accounts, documents, activation pairs, ceiling.
+/// marker order: batch, scan date, cursors, accounts, documents, activation pairs, ceiling. As the
+/// observation source its boundary is the highest journal detail id of the source.
 /// </summary>
 public sealed class DailyEntriesSourceReader(ISqlConnectionFactory factory, ISqlCommandDialect dialect)
-    : IDailyEntriesSourceReader
+    : IDailyEntryObservationSource
 {
+    public async Task<DailyEntrySourceBoundary> ReadBoundaryAsync(CancellationToken ct)
+    {
+        var ceiling = await new DailyEntryActivationSource(factory).ReadLatestDetailIdAsync(ct).ConfigureAwait(false);
+        using var connection = await factory.OpenAsync(ct).ConfigureAwait(false);
+        return new(SourceIdentity(connection), ceiling);
+    }
+
     public async Task<IReadOnlyList<DailyEntryCandidate>> ReadBatchAsync(
         DailyEntryReadRequest request,
         CancellationToken cancellationToken)

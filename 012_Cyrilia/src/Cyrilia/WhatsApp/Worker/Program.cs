@@ -262,8 +262,12 @@ internal static class Program
         if (Flag("CYRILIA_ENABLE_DAILY_ENTRIES_SCAN", true))
         {
             var runtime = new DailyEntriesRuntimeStore(factory, dialect);
-            var scan = new DailyEntriesScanUseCase(new DailyEntriesSourceReader(exchangeFactory, exchangeDialect), ingest);
-            loops.Add(new("DailyEntriesScan", WorkInterval, async ct =>
+            var reader = new DailyEntriesSourceReader(exchangeFactory, exchangeDialect);
+            var scan = new DailyEntriesScanUseCase(reader, ingest);
+            // The observation cycle pages through the same sources, recording what the check
+            // before sending reads.
+            var observation = new DailyEntryObservationCycleUseCase(reader, new DailyEntryObservationStore(factory, dialect));
+            async Task EachSourceAsync(Func<DailyEntryReadRequest, Task> run, CancellationToken ct)
             {
                 (ExchangeSchemaFlavor flavor, ExchangeSchemaCompatibility schema) = await ProbeAsync(probe, ct).ConfigureAwait(false);
                 DailyEntrySourceVariant[] variants = schema.SupportsDetailedAccounts
@@ -274,10 +278,12 @@ internal static class Program
                     DailyEntriesSourceState state = await runtime.LoadSourceStateAsync(flavor, variant, ct).ConfigureAwait(false);
                     // The source SQL needs at least one account in its IN list.
                     if (state.EnabledAccountIds.Count == 0) continue;
-                    await scan.ExecuteAsync(new DailyEntryReadRequest(flavor, variant, state.Cursor, scanFrom, state.EnabledAccountIds,
-                        state.ScanAllDocuments, state.AllowedDocumentIds, state.AllowedDocumentNames, BatchSize), ct).ConfigureAwait(false);
+                    await run(new DailyEntryReadRequest(flavor, variant, state.Cursor, scanFrom, state.EnabledAccountIds,
+                        state.ScanAllDocuments, state.AllowedDocumentIds, state.AllowedDocumentNames, BatchSize)).ConfigureAwait(false);
                 }
-            }, logger));
+            }
+            loops.Add(new("DailyEntriesScan", WorkInterval, ct => EachSourceAsync(request => scan.ExecuteAsync(request, ct), ct), logger));
+            loops.Add(new("DailyEntryObservation", WorkInterval, ct => EachSourceAsync(request => observation.ExecuteAsync(request, ct), ct), logger));
         }
 
         if (Flag("CYRILIA_ENABLE_TRANSFER_SHADOW_SCAN"))
