@@ -45,7 +45,8 @@ public sealed class TransferMessageStore(ISqlConnectionFactory connectionFactory
 
     public Task<bool> InsertIfNewAsync(TransferOutboundMessageDraft draft, CancellationToken cancellationToken) =>
         GenerationSql.InsertAsync(connectionFactory, dialect, draft.BusinessEventId, draft.NotificationAccountId, draft.MessageTemplateVersionId,
-            draft.RecipientType, draft.RecipientAddress, draft.ContentMode == TransferDeliveryContentMode.FileOnly ? null : draft.MessageText,
+            draft.RecipientType, draft.RecipientAddress,
+            draft.ContentMode == TransferDeliveryContentMode.FileOnly || string.IsNullOrEmpty(draft.MessageText) ? null : draft.MessageText,
             draft.OutgoingIdempotencyKey, draft.ContentMode, draft.RenderFormat, draft.IncludeBalance, draft.WorkStamp, draft.Template,
             draft.Attachment is { } a ? (a.FileName, a.Document, a.ContentHash, null) : null, cancellationToken);
 
