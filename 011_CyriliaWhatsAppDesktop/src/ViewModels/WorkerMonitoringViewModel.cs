@@ -96,8 +96,9 @@ public sealed class WorkerMonitoringViewModel : INotifyPropertyChanged, IDisposa
                 failure = "WORKER_HEARTBEAT_READ_FAILED";
                 _logger.LogWarning(ex, "Worker heartbeat read failed.");
             }
+            // The Worker beats every 30 s: degraded after two missed beats.
             Snapshot = WorkerHealthEvaluator.Evaluate(service, heartbeat, available, DateTime.UtcNow,
-                TimeSpan.FromSeconds(30), TimeSpan.FromMinutes(2), failure);
+                TimeSpan.FromSeconds(60), TimeSpan.FromMinutes(2), failure);
             ErrorMessage = null;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
