@@ -793,11 +793,12 @@ CREATE TABLE dbo.WhatsAppDevice (
 
 CREATE TABLE dbo.WhatsAppDeviceRoute (
     WhatsAppDeviceRouteId bigint IDENTITY PRIMARY KEY,
-    WhatsAppDeviceId bigint NOT NULL UNIQUE,
+    WhatsAppDeviceId bigint NOT NULL,
     OperationCode nvarchar(100) NOT NULL DEFAULT N'*',
     BranchScope nvarchar(100) NOT NULL DEFAULT N'*',
     DestinationType tinyint NOT NULL DEFAULT 0,
     Priority int NOT NULL DEFAULT 100,
     IsEnabled bit NOT NULL DEFAULT 1,
-    UpdatedUtc datetime2(3) NULL
+    UpdatedUtc datetime2(3) NULL,
+    RowVer rowversion
 );

@@ -20,8 +20,16 @@ public interface IWhatsAppDeviceCatalogStore
         long providerAccountId,
         CancellationToken cancellationToken);
 
-    /// <summary>Compare-and-sets the operational routing fields. Locally preserved Id/AccountId remain immutable.</summary>
-    Task SaveRouteAsync(
+    /// <summary>Compare-and-sets the operational routing fields. Locally preserved Id/AccountId remain immutable.
+    /// False when the route changed or went elsewhere, or another route of the account has the same key.</summary>
+    Task<bool> SaveRouteAsync(
         SaveWhatsAppDeviceRouteCommand command,
+        CancellationToken cancellationToken);
+
+    /// <summary>False when the route changed or went elsewhere.</summary>
+    Task<bool> DeleteRouteAsync(
+        long providerAccountId,
+        long deviceRouteId,
+        byte[] rowVersion,
         CancellationToken cancellationToken);
 }

@@ -10,5 +10,8 @@ namespace Cyrilia.WhatsApp.Application.Ports
     /// Stored-row shape: the session id is a Guid and the destination a raw byte, unlike the
     /// request and resolution.
     /// </summary>
-    public sealed record WhatsAppDeviceRouteRow(long DeviceRouteId,Guid ProviderSessionId,string SessionName,string SenderAddress,string OperationCode,string BranchScope,byte DestinationType,int Priority,bool IsEnabled,bool IsConnected);
+    public sealed record WhatsAppDeviceRouteRow(long DeviceRouteId,Guid ProviderSessionId,string SessionName,string SenderAddress,string OperationCode,string BranchScope,byte DestinationType,int Priority,bool IsEnabled,bool IsConnected,byte[] RowVersion)
+    {
+        public string AvailabilityText => !IsEnabled ? "معطّل" : IsConnected ? "متصل" : "غير متصل";
+    }
 }

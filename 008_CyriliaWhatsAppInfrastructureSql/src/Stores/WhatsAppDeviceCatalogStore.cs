@@ -5,9 +5,10 @@ using Cyrilia.WhatsApp.Provider.Abstractions;
 namespace Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
 
 /// <summary>
-/// One dbo.WhatsAppDevice row per provider session, with one route (dbo.WhatsAppDeviceRoute) that
-/// starts as "*" / "*" / any destination / priority 100. Sessions missing from a synchronization are
-/// kept but marked disconnected.
+/// One dbo.WhatsAppDevice row per provider session; a new device gets one route (dbo.WhatsAppDeviceRoute)
+/// "*" / "*" / any destination / priority 100, and operators add, move and delete routes. Sessions
+/// missing from a synchronization are kept but marked disconnected. No two routes of an account share
+/// operation, branch, destination and priority.
 /// </summary>
 public sealed class WhatsAppDeviceCatalogStore(ISqlConnectionFactory connectionFactory, ISqlCommandDialect dialect) : IWhatsAppDeviceCatalogStore
 {
@@ -26,12 +27,11 @@ UPDATE dbo.WhatsAppDevice SET SessionName = @Name, PhoneE164 = @Phone, ProviderS
     LastRefreshedUtc = SYSUTCDATETIME()
 WHERE ProviderAccountId = @Account AND ProviderSessionId = @Session;
 IF @@ROWCOUNT = 0
+BEGIN
     INSERT dbo.WhatsAppDevice(ProviderAccountId, ProviderSessionId, SessionName, PhoneE164, ProviderStatus, IsConnected, LastRefreshedUtc)
     VALUES(@Account, @Session, @Name, @Phone, @Status, @Connected, SYSUTCDATETIME());
-INSERT dbo.WhatsAppDeviceRoute(WhatsAppDeviceId)
-SELECT d.WhatsAppDeviceId FROM dbo.WhatsAppDevice d
-WHERE d.ProviderAccountId = @Account AND d.ProviderSessionId = @Session
-    AND NOT EXISTS (SELECT 1 FROM dbo.WhatsAppDeviceRoute r WHERE r.WhatsAppDeviceId = d.WhatsAppDeviceId);
+    INSERT dbo.WhatsAppDeviceRoute(WhatsAppDeviceId) VALUES(SCOPE_IDENTITY());
+END
 """, cancellationToken, ("Account", DbType.Int64, providerAccountId), ("Session", DbType.Guid, session.Id),
                 ("Name", DbType.String, session.Name), ("Phone", DbType.String, session.PhoneNumber), ("Status", DbType.String, session.Status),
                 ("Connected", DbType.Boolean, session.IsActive)).ConfigureAwait(false);
@@ -41,20 +41,46 @@ WHERE d.ProviderAccountId = @Account AND d.ProviderSessionId = @Session
     public async Task<IReadOnlyList<WhatsAppDeviceRouteRow>> ReadRoutesAsync(long providerAccountId, CancellationToken cancellationToken) =>
         await StoreSql.ListAsync(connectionFactory, dialect, """
 SELECT r.WhatsAppDeviceRouteId, d.ProviderSessionId, d.SessionName, d.PhoneE164, r.OperationCode, r.BranchScope, r.DestinationType,
-    r.Priority, r.IsEnabled, d.IsConnected
+    r.Priority, r.IsEnabled, d.IsConnected, r.RowVer
 FROM dbo.WhatsAppDevice d JOIN dbo.WhatsAppDeviceRoute r ON r.WhatsAppDeviceId = d.WhatsAppDeviceId
 WHERE d.ProviderAccountId = @Account AND d.LastRefreshedUtc IS NOT NULL
 ORDER BY r.Priority, r.WhatsAppDeviceRouteId;
 """, r => new WhatsAppDeviceRouteRow(r.Long("WhatsAppDeviceRouteId")!.Value, r.Guid("ProviderSessionId")!.Value, r.Str("SessionName") ?? "",
             r.Str("PhoneE164") ?? "", r.Str("OperationCode")!, r.Str("BranchScope")!, r.Byte("DestinationType")!.Value, r.Int("Priority")!.Value,
-            r.Bool("IsEnabled"), r.Bool("IsConnected")), cancellationToken, ("Account", DbType.Int64, providerAccountId)).ConfigureAwait(false);
+            r.Bool("IsEnabled"), r.Bool("IsConnected"), r.Bytes("RowVer")!), cancellationToken, ("Account", DbType.Int64, providerAccountId)).ConfigureAwait(false);
 
-    public Task SaveRouteAsync(SaveWhatsAppDeviceRouteCommand command, CancellationToken cancellationToken) =>
-        StoreSql.ExecuteAsync(connectionFactory, dialect, """
-UPDATE r SET OperationCode = @Operation, BranchScope = @Branch, DestinationType = @Destination, Priority = @Priority, UpdatedUtc = SYSUTCDATETIME()
-FROM dbo.WhatsAppDeviceRoute r JOIN dbo.WhatsAppDevice d ON d.WhatsAppDeviceId = r.WhatsAppDeviceId
-WHERE d.ProviderAccountId = @Account AND d.ProviderSessionId = @Session;
-""", cancellationToken, ("Operation", DbType.String, command.OperationCode.Trim()), ("Branch", DbType.String, command.BranchScope.Trim()),
+    public async Task<bool> SaveRouteAsync(SaveWhatsAppDeviceRouteCommand command, CancellationToken cancellationToken) =>
+        await StoreSql.ExecuteAsync(connectionFactory, dialect, command.DeviceRouteId is null ? """
+INSERT dbo.WhatsAppDeviceRoute(WhatsAppDeviceId, OperationCode, BranchScope, DestinationType, Priority, UpdatedUtc)
+SELECT d.WhatsAppDeviceId, @Operation, @Branch, @Destination, @Priority, SYSUTCDATETIME()
+FROM dbo.WhatsAppDevice d
+WHERE d.ProviderAccountId = @Account AND d.ProviderSessionId = @Session
+
+""" + SameKeyAbsent : """
+UPDATE r SET WhatsAppDeviceId = d.WhatsAppDeviceId, OperationCode = @Operation, BranchScope = @Branch, DestinationType = @Destination,
+    Priority = @Priority, UpdatedUtc = SYSUTCDATETIME()
+FROM dbo.WhatsAppDeviceRoute r
+JOIN dbo.WhatsAppDevice o ON o.WhatsAppDeviceId = r.WhatsAppDeviceId AND o.ProviderAccountId = @Account
+JOIN dbo.WhatsAppDevice d ON d.ProviderAccountId = @Account AND d.ProviderSessionId = @Session
+WHERE r.WhatsAppDeviceRouteId = @Route AND r.RowVer = @RowVer
+
+""" + SameKeyAbsent, cancellationToken, ("Operation", DbType.String, command.OperationCode.Trim()), ("Branch", DbType.String, command.BranchScope.Trim()),
             ("Destination", DbType.Byte, command.DestinationType), ("Priority", DbType.Int32, command.Priority),
-            ("Account", DbType.Int64, command.ProviderAccountId), ("Session", DbType.Guid, command.ProviderSessionId));
+            ("Account", DbType.Int64, command.ProviderAccountId), ("Session", DbType.Guid, command.ProviderSessionId),
+            ("Route", DbType.Int64, command.DeviceRouteId ?? 0), ("RowVer", DbType.Binary, command.RowVersion)).ConfigureAwait(false) == 1;
+
+    public async Task<bool> DeleteRouteAsync(long providerAccountId, long deviceRouteId, byte[] rowVersion, CancellationToken cancellationToken) =>
+        await StoreSql.ExecuteAsync(connectionFactory, dialect, """
+DELETE r FROM dbo.WhatsAppDeviceRoute r
+JOIN dbo.WhatsAppDevice d ON d.WhatsAppDeviceId = r.WhatsAppDeviceId AND d.ProviderAccountId = @Account
+WHERE r.WhatsAppDeviceRouteId = @Route AND r.RowVer = @RowVer;
+""", cancellationToken, ("Account", DbType.Int64, providerAccountId), ("Route", DbType.Int64, deviceRouteId),
+            ("RowVer", DbType.Binary, rowVersion)).ConfigureAwait(false) == 1;
+
+    // Another route of the account with the same key; @Route is 0 for a new route.
+    private const string SameKeyAbsent = """
+    AND NOT EXISTS (SELECT 1 FROM dbo.WhatsAppDeviceRoute x JOIN dbo.WhatsAppDevice xd ON xd.WhatsAppDeviceId = x.WhatsAppDeviceId
+        WHERE xd.ProviderAccountId = @Account AND x.WhatsAppDeviceRouteId <> @Route AND x.OperationCode = @Operation
+            AND x.BranchScope = @Branch AND x.DestinationType = @Destination AND x.Priority = @Priority);
+""";
 }

@@ -27,6 +27,7 @@ public sealed class ProviderRouteEditorModel : INotifyPropertyChanged
     public RouteDestinationOption SelectedDestinationOption { get => Model.SelectedRouteDestination; set => Model.SelectedRouteDestination = value; }
     public string Priority { get => _presentation.PriorityText; set => _presentation.PriorityText = value; }
     public IEnumerable<ProviderWhatsAppSession> TargetOptions => Model.WhatsAppSessions;
+    public bool NoUsableTargets => Model.WhatsAppSessions.Count == 0;
     public ProviderWhatsAppSession? SelectedTarget
     {
         get => Model.WhatsAppSessions.FirstOrDefault(session => session.Id == _presentation.RouteTargetId);

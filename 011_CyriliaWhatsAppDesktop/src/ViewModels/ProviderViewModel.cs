@@ -16,6 +16,7 @@ using Cyrilia.WhatsApp.Application.Provider;
 using Cyrilia.WhatsApp.Application.Security;
 using Cyrilia.WhatsApp.Desktop.Presentation.Provider;
 using Cyrilia.WhatsApp.Desktop.Presentation.Provider.Onboarding;
+using Cyrilia.WhatsApp.Desktop.Presentation.Resources;
 using Cyrilia.WhatsApp.Desktop.Services;
 using Cyrilia.WhatsApp.Provider.Abstractions;
 using Cyrilia.WhatsApp.Provider.Belritra;
@@ -78,6 +79,7 @@ public sealed class ProviderViewModel : INotifyPropertyChanged
         CreateWhatsAppSessionCommand = Command(CreateSessionAsync, () => CanMutate && CanUseWhatsAppSessions && !AuthenticationExpired);
         ReauthenticateCommand = Command(ReauthenticateAsync, () => CanView && !IsBusy && Snapshot is not null && Reauthentication is not null);
         DisconnectCommand = Command(DisconnectAsync, () => CanMutate && Snapshot is { HasActiveSession: true });
+        DeleteSessionCommand = Command(DeleteSessionAsync, () => CanMutate && CanUseWhatsAppSessions && SelectedWhatsAppSession is not null);
         _authorization.Changed += (_, _) => Notify();
         Onboarding = new WhatsAppOnboardingModel(this);
     }
@@ -121,6 +123,7 @@ public sealed class ProviderViewModel : INotifyPropertyChanged
     public AsyncRelayCommand CreateWhatsAppSessionCommand { get; }
     public AsyncRelayCommand ReauthenticateCommand { get; }
     public AsyncRelayCommand DisconnectCommand { get; }
+    public AsyncRelayCommand DeleteSessionCommand { get; }
     public event EventHandler<ProviderQrDisplayEventArgs>? QrDisplayRequested;
 
     public Task EnsureLoadedAsync(CancellationToken ct = default) => _loaded ? Task.CompletedTask : LoadAsync(ct);
@@ -260,16 +263,49 @@ public sealed class ProviderViewModel : INotifyPropertyChanged
         return ct => _sessions.Create(baseUrl).IsConnectedAsync(id, ct);
     }
 
-    public async Task SaveRouteForSessionAsync(Guid sessionId, CancellationToken ct)
+    /// <summary>
+    /// Adds a route, or with an existing route updates that one (checked against its row version).
+    /// </summary>
+    public async Task SaveRouteForSessionAsync(Guid sessionId, CancellationToken ct, WhatsAppDeviceRouteRow? route = null)
     {
         if (!CanSaveRouteFor(sessionId) || Snapshot is not { } snapshot) return;
         await RunAsync("Provider.SaveRoute", "PROVIDER_ROUTE_SAVE_FAILED", "تعذر حفظ مسار الإرسال.", async () =>
         {
-            await _devices.SaveRouteAsync(new SaveWhatsAppDeviceRouteCommand(snapshot.ProviderAccountId, sessionId,
-                RouteOperationCode.Trim(), RouteBranchScope.Trim(), SelectedRouteDestination.Value, RoutePriority), ct).ConfigureAwait(true);
+            if (!await _devices.SaveRouteAsync(new SaveWhatsAppDeviceRouteCommand(snapshot.ProviderAccountId, sessionId,
+                RouteOperationCode.Trim(), RouteBranchScope.Trim(), SelectedRouteDestination.Value, RoutePriority,
+                route?.DeviceRouteId, route?.RowVersion), ct).ConfigureAwait(true))
+                throw new InvalidOperationException(RouteConflict);
             RouteSaveVersion++;
         }).ConfigureAwait(true);
         await LoadAsync(ct).ConfigureAwait(true);
+    }
+
+    public async Task DeleteRouteAsync(WhatsAppDeviceRouteRow route)
+    {
+        if (!CanMutate || Snapshot is not { } snapshot
+            || !await _dialogs.ConfirmAsync(ProviderText.Routes, "سيُحذف مسار الإرسال المحدد.").ConfigureAwait(true))
+            return;
+        await RunAsync("Provider.DeleteRoute", "PROVIDER_ROUTE_DELETE_FAILED", "تعذر حذف مسار الإرسال.", async () =>
+        {
+            if (!await _devices.DeleteRouteAsync(snapshot.ProviderAccountId, route.DeviceRouteId, route.RowVersion, CancellationToken.None).ConfigureAwait(true))
+                throw new InvalidOperationException(RouteConflict);
+        }).ConfigureAwait(true);
+        await LoadAsync(CancellationToken.None).ConfigureAwait(true);
+    }
+
+    private const string RouteConflict = "تغيّر المسار من مكان آخر أو يوجد مسار بالمفتاح نفسه؛ حدّث الصفحة ثم أعد المحاولة.";
+
+    private async Task DeleteSessionAsync()
+    {
+        if (Snapshot is not { } snapshot || SelectedWhatsAppSession is not { } session
+            || !await _dialogs.ConfirmAsync(ProviderText.DeleteSession, ReplacementText.ProviderDeleteSessionPrompt).ConfigureAwait(true))
+            return;
+        await RunAsync("Provider.DeleteSession", "PROVIDER_SESSION_DELETE_FAILED", "تعذر حذف جلسة WhatsApp.", async () =>
+        {
+            if (!await _sessions.Create(snapshot.BaseUrl).DeleteAsync(session.Id.ToString("D"), CancellationToken.None).ConfigureAwait(true))
+                throw new InvalidOperationException("لم يحذف المزود جلسة WhatsApp؛ حدّث القائمة ثم أعد المحاولة.");
+        }).ConfigureAwait(true);
+        await LoadAsync(CancellationToken.None).ConfigureAwait(true);
     }
 
     private async Task ReauthenticateAsync()
@@ -331,7 +367,7 @@ public sealed class ProviderViewModel : INotifyPropertyChanged
     private void Notify()
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
-        foreach (var command in new[] { RefreshCommand, SaveCommand, CreateWhatsAppSessionCommand, ReauthenticateCommand, DisconnectCommand })
+        foreach (var command in new[] { RefreshCommand, SaveCommand, CreateWhatsAppSessionCommand, ReauthenticateCommand, DisconnectCommand, DeleteSessionCommand })
             command?.RaiseCanExecuteChanged();
     }
 }

@@ -81,6 +81,9 @@ public sealed class ShellViewModel : INotifyPropertyChanged
         ObserveError("الرد الآلي", AutoReply, nameof(AutoReplyViewModel.ErrorMessage), () => AutoReply.ErrorMessage);
         ObserveError("المجموعات", Groups, nameof(GroupsViewModel.ErrorMessage), () => Groups.ErrorMessage);
         ObserveError("المزود والجلسات", Provider, nameof(ProviderViewModel.ErrorMessage), () => Provider.ErrorMessage);
+        ObserveError("المزود والجلسات", Provider, nameof(ProviderViewModel.CatalogError), () => Provider.CatalogError);
+        ObserveError("المزود والجلسات", Provider, nameof(ProviderViewModel.AuthenticationExpired),
+            () => Provider.AuthenticationExpired ? Presentation.Provider.ProviderText.AuthenticationRequired : null);
         ObserveError("الإعدادات والتشخيص", Settings, nameof(SettingsViewModel.ErrorMessage), () => Settings.ErrorMessage);
         // The scheduler is observed twice. Each subscription keeps its own last-seen text, so
         // status and runtime errors are deduplicated independently.

@@ -20,6 +20,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     private ProviderRouteKey? _routeKey;
     private Guid? _routeTargetId;
     private WhatsAppDeviceRouteRow? _selectedRoute;
+    private WhatsAppDeviceRouteRow? _editedRoute;
     private string _priorityText = "100";
     private string _search = string.Empty;
     private bool _attached;
@@ -40,6 +41,8 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         NewSessionCommand = new(_ => _ = RequestAsync(() => OpenAsync(ProviderEditorMode.CreateSession)), _ => Model.CreateWhatsAppSessionCommand.CanExecute(null));
         NewRouteCommand = new(_ => _ = RequestAsync(NewRouteAsync), _ => CanInteract && Model.HasDeviceCatalog);
         EditRouteCommand = new(_ => _ = RequestAsync(EditRouteAsync), _ => CanInteract && SelectedRoute is not null);
+        DeleteRouteCommand = new(_ => _ = RequestAsync(DeleteRouteAsync), _ => CanInteract && SelectedRoute is not null);
+        DeleteSessionCommand = new(_ => _ = RequestAsync(() => ExecuteAsync(Model.DeleteSessionCommand)), _ => Model.DeleteSessionCommand.CanExecute(null));
         RefreshCommand = new(_ => _ = RequestAsync(() => ExecuteAsync(Model.RefreshCommand)), _ => Model.RefreshCommand.CanExecute(null));
         SignInCommand = new(_ => _ = RequestAsync(() => ExecuteAsync(Model.ReauthenticateCommand)), _ => Model.ReauthenticateCommand.CanExecute(null));
         SignOutCommand = new(_ => _ = RequestAsync(() => ExecuteAsync(Model.DisconnectCommand)), _ => Model.DisconnectCommand.CanExecute(null));
@@ -92,6 +95,8 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     public string EditorTitle => ConnectionEditor ? ProviderText.Advanced : CreateEditor ? ProviderText.NewSessionTitle : ExistingRoute ? ProviderText.EditRoute : ProviderText.NewRoute;
     public string Search { get => _search; set { _search = value ?? string.Empty; Rows.Refresh(); Notify(); } }
     public WhatsAppDeviceRouteRow? SelectedRoute { get => _selectedRoute; set { _selectedRoute = value; Notify(); } }
+    public ProviderWhatsAppSession? SelectedSession => Model.SelectedWhatsAppSession;
+    public IReadOnlyList<RouteDestinationOption> DestinationOptions => Model.RouteDestinationOptions;
 
     public Guid? RouteTargetId
     {
@@ -122,6 +127,8 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     public RelayCommand NewSessionCommand { get; }
     public RelayCommand NewRouteCommand { get; }
     public RelayCommand EditRouteCommand { get; }
+    public RelayCommand DeleteRouteCommand { get; }
+    public RelayCommand DeleteSessionCommand { get; }
     public RelayCommand RefreshCommand { get; }
     public RelayCommand SignInCommand { get; }
     public RelayCommand SignOutCommand { get; }
@@ -170,7 +177,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
 
     private IEnumerable<ICommand> ObservedCommands()
     {
-        return [Model.SaveCommand, Model.CreateWhatsAppSessionCommand, Model.RefreshCommand, Model.ReauthenticateCommand, Model.DisconnectCommand];
+        return [Model.SaveCommand, Model.CreateWhatsAppSessionCommand, Model.RefreshCommand, Model.ReauthenticateCommand, Model.DisconnectCommand, Model.DeleteSessionCommand];
     }
 
     private void OnRowsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs args) => Notify();
@@ -253,6 +260,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         var route = Model.DeviceRoutes.FirstOrDefault(row => row.DeviceRouteId == SelectedRoute?.DeviceRouteId);
         if (route is null) return Task.CompletedTask;
         _routeKey = new(route.OperationCode, route.BranchScope, route.DestinationType, route.Priority);
+        _editedRoute = route;
         _routeTargetId = route.ProviderSessionId;
         Model.RouteOperationCode = route.OperationCode;
         Model.RouteBranchScope = route.BranchScope;
@@ -261,6 +269,12 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         Model.RoutePriority = route.Priority;
         _priorityText = route.Priority.ToString(CultureInfo.CurrentCulture);
         return OpenAsync(ProviderEditorMode.Route);
+    }
+
+    private Task DeleteRouteAsync()
+    {
+        var route = Model.DeviceRoutes.FirstOrDefault(row => row.DeviceRouteId == SelectedRoute?.DeviceRouteId);
+        return route is null ? Task.CompletedTask : Model.DeleteRouteAsync(route);
     }
 
     /// <summary>
@@ -287,7 +301,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         // Cannot throw here, because CanSaveRoute already ran TryParse on the same text and
         // culture.
         Model.RoutePriority = int.Parse(PriorityText, CultureInfo.CurrentCulture);
-        await Model.SaveRouteForSessionAsync(target, CancellationToken.None);
+        await Model.SaveRouteForSessionAsync(target, CancellationToken.None, ExistingRoute ? _editedRoute : null);
     }
 
     private bool ValidRoute()
@@ -345,7 +359,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     {
         PropertyChanged?.Invoke(this, new(null));
         // RouteSaveCommand is a different command type and is raised separately below.
-        foreach (var command in new[] { OpenConnectionCommand, NewSessionCommand, NewRouteCommand, EditRouteCommand, RefreshCommand, SignInCommand, SignOutCommand, CloseCommand, SaveCommand, KeepCommand }) command.RaiseCanExecuteChanged();
+        foreach (var command in new[] { OpenConnectionCommand, NewSessionCommand, NewRouteCommand, EditRouteCommand, DeleteRouteCommand, DeleteSessionCommand, RefreshCommand, SignInCommand, SignOutCommand, CloseCommand, SaveCommand, KeepCommand }) command.RaiseCanExecuteChanged();
         RouteSaveCommand.RaiseCanExecuteChanged();
     }
 }
