@@ -187,10 +187,14 @@ public sealed class ProviderViewModel : INotifyPropertyChanged
         await LoadAsync(CancellationToken.None).ConfigureAwait(true);
     }
 
+    /// <summary>
+    /// Only a confirmed session counts as created, so a rejected or uncertain one leaves the page's
+    /// editor open with its error or the readback note.
+    /// </summary>
     private async Task CreateSessionAsync()
     {
-        await CreateSessionForOnboardingAsync(NewSessionName).ConfigureAwait(true);
-        SessionCreateVersion++;
+        if ((await CreateSessionForOnboardingAsync(NewSessionName).ConfigureAwait(true)).State == ProviderSessionCreationState.Confirmed)
+            SessionCreateVersion++;
         Notify();
     }
 

@@ -21,6 +21,8 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     private Guid? _routeTargetId;
     private WhatsAppDeviceRouteRow? _selectedRoute;
     private WhatsAppDeviceRouteRow? _editedRoute;
+    private string? _editorError;
+    private string? _seenError;
     private string _priorityText = "100";
     private string _search = string.Empty;
     private bool _attached;
@@ -91,6 +93,11 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         : null;
 
     public bool IsDirty => HasEditor && Capture() != _baseline;
+    /// <summary>
+    /// The last failure while the editor is open; the model's own message is cleared by the reload
+    /// that follows each operation.
+    /// </summary>
+    public string? EditorOperationError => HasEditor ? _editorError : null;
     public string SaveLabel => CreateEditor ? ProviderText.Create : ProviderText.SaveConnection;
     public string EditorTitle => ConnectionEditor ? ProviderText.Advanced : CreateEditor ? ProviderText.NewSessionTitle : ExistingRoute ? ProviderText.EditRoute : ProviderText.NewRoute;
     public string Search { get => _search; set { _search = value ?? string.Empty; Rows.Refresh(); Notify(); } }
@@ -116,7 +123,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     /// <summary>
     /// Create needs no edit, because the prefilled defaults are a valid request.
     /// </summary>
-    public bool CanSave => CanEdit && (IsDirty || CreateEditor) && ValidationError.Length is 0 && (ConnectionEditor ? Model.SaveCommand.CanExecute(null) : CreateEditor && Model.CreateWhatsAppSessionCommand.CanExecute(null));
+    public bool CanSave => CanEdit && (IsDirty || CreateEditor) && ValidationError.Length is 0 && (ConnectionEditor ? Model.SaveCommand.CanExecute(null) : CreateEditor && !Model.RequiresReadback && Model.CreateWhatsAppSessionCommand.CanExecute(null));
 
     /// <summary>
     /// A new route can be saved unchanged. An existing route needs an edit.
@@ -198,6 +205,12 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
             _search = string.Empty;
             Rows.Refresh();
         }
+        // Only a message newly set while an editor is open is the editor's.
+        if (Model.ErrorMessage != _seenError)
+        {
+            _seenError = Model.ErrorMessage;
+            if (HasEditor && _seenError is not null) _editorError = _seenError;
+        }
         if (!Model.IsBusy)
         {
             // Closes the editor once its own save or create has finished, seen as an advanced
@@ -228,6 +241,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     private Task OpenAsync(ProviderEditorMode mode)
     {
         _mode = mode;
+        _editorError = null;
         if (CreateEditor)
         {
             Model.NewSessionName = "Cyrilia";
