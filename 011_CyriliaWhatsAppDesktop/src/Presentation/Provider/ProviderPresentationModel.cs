@@ -20,6 +20,9 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     private ProviderRouteKey? _routeKey;
     private Guid? _routeTargetId;
     private WhatsAppDeviceRouteRow? _selectedRoute;
+    private WhatsAppDeviceRouteRow? _editedRoute;
+    private string? _editorError;
+    private string? _seenError;
     private string _priorityText = "100";
     private string _search = string.Empty;
     private bool _attached;
@@ -40,6 +43,8 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         NewSessionCommand = new(_ => _ = RequestAsync(() => OpenAsync(ProviderEditorMode.CreateSession)), _ => Model.CreateWhatsAppSessionCommand.CanExecute(null));
         NewRouteCommand = new(_ => _ = RequestAsync(NewRouteAsync), _ => CanInteract && Model.HasDeviceCatalog);
         EditRouteCommand = new(_ => _ = RequestAsync(EditRouteAsync), _ => CanInteract && SelectedRoute is not null);
+        DeleteRouteCommand = new(_ => _ = RequestAsync(DeleteRouteAsync), _ => CanInteract && SelectedRoute is not null);
+        DeleteSessionCommand = new(_ => _ = RequestAsync(() => ExecuteAsync(Model.DeleteSessionCommand)), _ => Model.DeleteSessionCommand.CanExecute(null));
         RefreshCommand = new(_ => _ = RequestAsync(() => ExecuteAsync(Model.RefreshCommand)), _ => Model.RefreshCommand.CanExecute(null));
         SignInCommand = new(_ => _ = RequestAsync(() => ExecuteAsync(Model.ReauthenticateCommand)), _ => Model.ReauthenticateCommand.CanExecute(null));
         SignOutCommand = new(_ => _ = RequestAsync(() => ExecuteAsync(Model.DisconnectCommand)), _ => Model.DisconnectCommand.CanExecute(null));
@@ -88,10 +93,17 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         : null;
 
     public bool IsDirty => HasEditor && Capture() != _baseline;
+    /// <summary>
+    /// The last failure while the editor is open; the model's own message is cleared by the reload
+    /// that follows each operation.
+    /// </summary>
+    public string? EditorOperationError => HasEditor ? _editorError : null;
     public string SaveLabel => CreateEditor ? ProviderText.Create : ProviderText.SaveConnection;
     public string EditorTitle => ConnectionEditor ? ProviderText.Advanced : CreateEditor ? ProviderText.NewSessionTitle : ExistingRoute ? ProviderText.EditRoute : ProviderText.NewRoute;
     public string Search { get => _search; set { _search = value ?? string.Empty; Rows.Refresh(); Notify(); } }
     public WhatsAppDeviceRouteRow? SelectedRoute { get => _selectedRoute; set { _selectedRoute = value; Notify(); } }
+    public ProviderWhatsAppSession? SelectedSession => Model.SelectedWhatsAppSession;
+    public IReadOnlyList<RouteDestinationOption> DestinationOptions => Model.RouteDestinationOptions;
 
     public Guid? RouteTargetId
     {
@@ -111,7 +123,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     /// <summary>
     /// Create needs no edit, because the prefilled defaults are a valid request.
     /// </summary>
-    public bool CanSave => CanEdit && (IsDirty || CreateEditor) && ValidationError.Length is 0 && (ConnectionEditor ? Model.SaveCommand.CanExecute(null) : CreateEditor && Model.CreateWhatsAppSessionCommand.CanExecute(null));
+    public bool CanSave => CanEdit && (IsDirty || CreateEditor) && ValidationError.Length is 0 && (ConnectionEditor ? Model.SaveCommand.CanExecute(null) : CreateEditor && !Model.RequiresReadback && Model.CreateWhatsAppSessionCommand.CanExecute(null));
 
     /// <summary>
     /// A new route can be saved unchanged. An existing route needs an edit.
@@ -122,6 +134,8 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     public RelayCommand NewSessionCommand { get; }
     public RelayCommand NewRouteCommand { get; }
     public RelayCommand EditRouteCommand { get; }
+    public RelayCommand DeleteRouteCommand { get; }
+    public RelayCommand DeleteSessionCommand { get; }
     public RelayCommand RefreshCommand { get; }
     public RelayCommand SignInCommand { get; }
     public RelayCommand SignOutCommand { get; }
@@ -170,7 +184,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
 
     private IEnumerable<ICommand> ObservedCommands()
     {
-        return [Model.SaveCommand, Model.CreateWhatsAppSessionCommand, Model.RefreshCommand, Model.ReauthenticateCommand, Model.DisconnectCommand];
+        return [Model.SaveCommand, Model.CreateWhatsAppSessionCommand, Model.RefreshCommand, Model.ReauthenticateCommand, Model.DisconnectCommand, Model.DeleteSessionCommand];
     }
 
     private void OnRowsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs args) => Notify();
@@ -190,6 +204,12 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
             _selectedRoute = null;
             _search = string.Empty;
             Rows.Refresh();
+        }
+        // Only a message newly set while an editor is open is the editor's.
+        if (Model.ErrorMessage != _seenError)
+        {
+            _seenError = Model.ErrorMessage;
+            if (HasEditor && _seenError is not null) _editorError = _seenError;
         }
         if (!Model.IsBusy)
         {
@@ -221,6 +241,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     private Task OpenAsync(ProviderEditorMode mode)
     {
         _mode = mode;
+        _editorError = null;
         if (CreateEditor)
         {
             Model.NewSessionName = "Cyrilia";
@@ -253,6 +274,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         var route = Model.DeviceRoutes.FirstOrDefault(row => row.DeviceRouteId == SelectedRoute?.DeviceRouteId);
         if (route is null) return Task.CompletedTask;
         _routeKey = new(route.OperationCode, route.BranchScope, route.DestinationType, route.Priority);
+        _editedRoute = route;
         _routeTargetId = route.ProviderSessionId;
         Model.RouteOperationCode = route.OperationCode;
         Model.RouteBranchScope = route.BranchScope;
@@ -261,6 +283,12 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         Model.RoutePriority = route.Priority;
         _priorityText = route.Priority.ToString(CultureInfo.CurrentCulture);
         return OpenAsync(ProviderEditorMode.Route);
+    }
+
+    private Task DeleteRouteAsync()
+    {
+        var route = Model.DeviceRoutes.FirstOrDefault(row => row.DeviceRouteId == SelectedRoute?.DeviceRouteId);
+        return route is null ? Task.CompletedTask : Model.DeleteRouteAsync(route);
     }
 
     /// <summary>
@@ -287,7 +315,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
         // Cannot throw here, because CanSaveRoute already ran TryParse on the same text and
         // culture.
         Model.RoutePriority = int.Parse(PriorityText, CultureInfo.CurrentCulture);
-        await Model.SaveRouteForSessionAsync(target, CancellationToken.None);
+        await Model.SaveRouteForSessionAsync(target, CancellationToken.None, ExistingRoute ? _editedRoute : null);
     }
 
     private bool ValidRoute()
@@ -345,7 +373,7 @@ public sealed class ProviderPresentationModel : INotifyPropertyChanged, IDisposa
     {
         PropertyChanged?.Invoke(this, new(null));
         // RouteSaveCommand is a different command type and is raised separately below.
-        foreach (var command in new[] { OpenConnectionCommand, NewSessionCommand, NewRouteCommand, EditRouteCommand, RefreshCommand, SignInCommand, SignOutCommand, CloseCommand, SaveCommand, KeepCommand }) command.RaiseCanExecuteChanged();
+        foreach (var command in new[] { OpenConnectionCommand, NewSessionCommand, NewRouteCommand, EditRouteCommand, DeleteRouteCommand, DeleteSessionCommand, RefreshCommand, SignInCommand, SignOutCommand, CloseCommand, SaveCommand, KeepCommand }) command.RaiseCanExecuteChanged();
         RouteSaveCommand.RaiseCanExecuteChanged();
     }
 }
