@@ -17,15 +17,19 @@ public sealed class ProcessAutoReplyRequestsUseCase
 {
     private readonly IAutoReplyRequestQueueStore queueStore;
     private readonly HandleSystemAutoReplyUseCase system;
-    private readonly HandleAccountBalanceAutoReplyUseCase balance;
-    private readonly HandleBalanceConfirmationAutoReplyUseCase balanceConfirmation;
-    private readonly HandleStatementAutoReplyUseCase statement;
-    private readonly HandleLastActivityAutoReplyUseCase lastActivity;
-    private readonly HandleExchangeRatesAutoReplyUseCase exchangeRates;
-    private readonly HandleNotificationHistoryAutoReplyUseCase notificationHistory;
+    private readonly HandleAccountBalanceAutoReplyUseCase? balance;
+    private readonly HandleBalanceConfirmationAutoReplyUseCase? balanceConfirmation;
+    private readonly HandleStatementAutoReplyUseCase? statement;
+    private readonly HandleLastActivityAutoReplyUseCase? lastActivity;
+    private readonly HandleExchangeRatesAutoReplyUseCase? exchangeRates;
+    private readonly HandleNotificationHistoryAutoReplyUseCase? notificationHistory;
     private readonly ILogger logger;
 
-    public ProcessAutoReplyRequestsUseCase(IAutoReplyRequestQueueStore queueStore, HandleSystemAutoReplyUseCase system, HandleAccountBalanceAutoReplyUseCase balance, HandleBalanceConfirmationAutoReplyUseCase balanceConfirmation, HandleStatementAutoReplyUseCase statement, HandleLastActivityAutoReplyUseCase lastActivity, HandleExchangeRatesAutoReplyUseCase exchangeRates, HandleNotificationHistoryAutoReplyUseCase notificationHistory, ILogger<ProcessAutoReplyRequestsUseCase>? logger = null)
+    /// <summary>
+    /// The business handlers are null when the Worker has no Exchange database; it then claims with
+    /// includeBusinessQueries false, so only system and static-text requests reach this use case.
+    /// </summary>
+    public ProcessAutoReplyRequestsUseCase(IAutoReplyRequestQueueStore queueStore, HandleSystemAutoReplyUseCase system, HandleAccountBalanceAutoReplyUseCase? balance, HandleBalanceConfirmationAutoReplyUseCase? balanceConfirmation, HandleStatementAutoReplyUseCase? statement, HandleLastActivityAutoReplyUseCase? lastActivity, HandleExchangeRatesAutoReplyUseCase? exchangeRates, HandleNotificationHistoryAutoReplyUseCase? notificationHistory, ILogger<ProcessAutoReplyRequestsUseCase>? logger = null)
     {
         this.queueStore = queueStore; this.system = system; this.balance = balance; this.balanceConfirmation = balanceConfirmation; this.statement = statement;
         this.lastActivity = lastActivity; this.exchangeRates = exchangeRates; this.notificationHistory = notificationHistory;
@@ -66,12 +70,12 @@ public sealed class ProcessAutoReplyRequestsUseCase
             try
             {
                 if (handler == typeof(HandleSystemAutoReplyUseCase)) await system.ExecuteAsync(request, ct).ConfigureAwait(false);
-                else if (handler == typeof(HandleAccountBalanceAutoReplyUseCase)) await balance.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
-                else if (handler == typeof(HandleBalanceConfirmationAutoReplyUseCase)) await balanceConfirmation.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
-                else if (handler == typeof(HandleStatementAutoReplyUseCase)) await statement.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
-                else if (handler == typeof(HandleLastActivityAutoReplyUseCase)) await lastActivity.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
-                else if (handler == typeof(HandleExchangeRatesAutoReplyUseCase)) await exchangeRates.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
-                else await notificationHistory.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
+                else if (handler == typeof(HandleAccountBalanceAutoReplyUseCase)) await balance!.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
+                else if (handler == typeof(HandleBalanceConfirmationAutoReplyUseCase)) await balanceConfirmation!.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
+                else if (handler == typeof(HandleStatementAutoReplyUseCase)) await statement!.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
+                else if (handler == typeof(HandleLastActivityAutoReplyUseCase)) await lastActivity!.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
+                else if (handler == typeof(HandleExchangeRatesAutoReplyUseCase)) await exchangeRates!.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
+                else await notificationHistory!.ExecuteAsync(request, businessDate, ct).ConfigureAwait(false);
                 completed++;
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)

@@ -55,14 +55,19 @@ public sealed class DispatchOutboundMessagesUseCase
             }
             if (message.PayloadKind == OutboundPayloadKind.Template && refused is null)
             {
+                // Without a template sender (the Fake provider) the message is stored as failed,
+                // rather than left leased to be reclaimed again and again.
                 if (templates is null)
                 {
                     logger.LogWarning(OutboundSendLogEvents.ProviderUnavailable, "No template sender is configured. OutboundMessageId={OutboundMessageId}", message.OutboundMessageId);
+                    refused = "NO_TEMPLATE_SENDER";
+                }
+                else
+                {
+                    var submitted = await templates.ExecuteAsync(message, ct).ConfigureAwait(false);
+                    sent += submitted.Sent; failed += submitted.Failed + submitted.NeedsAttention; lost += submitted.LeaseLost;
                     continue;
                 }
-                var submitted = await templates.ExecuteAsync(message, ct).ConfigureAwait(false);
-                sent += submitted.Sent; failed += submitted.Failed + submitted.NeedsAttention; lost += submitted.LeaseLost;
-                continue;
             }
             switch (await SendOneAsync(message, leaseDuration, refused, ct).ConfigureAwait(false))
             {
@@ -138,8 +143,11 @@ public sealed class DispatchOutboundMessagesUseCase
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
+            // The provider classifies every gateway answer itself, so an exception means the send
+            // never reached the gateway (e.g. no enabled provider account to take its address from):
+            // it is retried like a transient failure. A request refused as invalid stays a failure.
             logger.LogWarning(OutboundSendLogEvents.ProviderCallFailed, ex, "Provider call failed. OutboundMessageId={OutboundMessageId}", message.OutboundMessageId);
-            return new(false, ProviderResultClass.UnknownFailure, null, ex.GetType().Name);
+            return new(false, ex is ArgumentException ? ProviderResultClass.UnknownFailure : ProviderResultClass.TransientFailure, null, ex.GetType().Name);
         }
     }
 

@@ -43,8 +43,8 @@ internal static class Program
     private static readonly TimeSpan LeaseDuration = TimeSpan.FromMinutes(2);
 
     /// <summary>
-    /// Exit codes follow the ProductDbInstaller: 2 configuration missing, 3 schema not safe,
-    /// 4 Product DB unreachable or unreadable.
+    /// Exit codes follow the ProductDbInstaller: 2 configuration missing or invalid, 3 schema not
+    /// safe, 4 Product DB unreachable or unreadable.
     /// </summary>
     public static async Task<int> Main(string[] args)
     {
@@ -52,19 +52,30 @@ internal static class Program
         // CYRILIA_DATA_ROOT.
         string? dataRoot = args.SkipWhile(arg => arg != "--data-root").Skip(1).FirstOrDefault();
         CyriliaProgramPaths paths = CyriliaProgramPaths.Resolve(dataRoot, WindowsServiceHelpers.IsWindowsService());
-        DotEnvBootstrap.LoadForApplication(paths.ConfigDirectory, paths.IsVelopackInstalled);
         using LoggingRuntime logging = CyriliaLogging.Start("Worker", paths.RootDirectory);
         using var loggerFactory = new SerilogLoggerFactory(logging.Logger);
         Microsoft.Extensions.Logging.ILogger logger = loggerFactory.CreateLogger("Cyrilia.WhatsApp.Worker");
-        string? productDb = Setting("CYRILIA_PRODUCT_DB");
-        if (productDb is null)
+        // A .env the bootstrap refuses, a missing CYRILIA_PRODUCT_DB, or an unknown driver or
+        // provider mode is logged, and the Worker does not start.
+        string driver;
+        ISqlConnectionFactory factory;
+        ISqlCommandDialect dialect;
+        bool belritra;
+        try
         {
-            logger.LogError("CYRILIA_PRODUCT_DB is not configured in the system environment or .env file; the Worker does not start.");
+            DotEnvBootstrap.LoadForApplication(paths.ConfigDirectory, paths.IsVelopackInstalled);
+            string productDb = Setting("CYRILIA_PRODUCT_DB")
+                ?? throw new InvalidOperationException("CYRILIA_PRODUCT_DB is not configured in the system environment or .env file.");
+            driver = (Environment.GetEnvironmentVariable("CYRILIA_SQL_DRIVER") ?? "SqlClient").Trim();
+            (factory, dialect) = CreateSqlAccess(productDb, driver);
+            belritra = IsBelritraMode();
+        }
+        catch (Exception exception) when (exception is DotEnvConfigurationException or InvalidOperationException)
+        {
+            logger.LogError("{Reason} The Worker does not start.", exception.Message);
             return 2;
         }
 
-        string driver = (Environment.GetEnvironmentVariable("CYRILIA_SQL_DRIVER") ?? "SqlClient").Trim();
-        (ISqlConnectionFactory factory, ISqlCommandDialect dialect) = CreateSqlAccess(productDb, driver);
         string serviceName = Setting("CYRILIA_WORKER_SERVICE_NAME") ?? "Cyrilia.WhatsApp.Worker";
         return await RunAsync(
             cancellationToken => WorkerProductSchemaGuard.EvaluateAsync(factory, cancellationToken),
@@ -73,7 +84,7 @@ internal static class Program
                 HostApplicationBuilder builder = Host.CreateApplicationBuilder(args);
                 builder.Services.AddWindowsService(options => options.ServiceName = serviceName);
                 builder.Logging.ClearProviders().AddSerilog(logging.Logger);
-                foreach (WorkerLoop loop in CreateLoops(factory, dialect, driver, serviceName, loggerFactory))
+                foreach (WorkerLoop loop in CreateLoops(factory, dialect, driver, belritra, serviceName, loggerFactory))
                 {
                     builder.Services.AddSingleton<IHostedService>(loop);
                 }
@@ -118,6 +129,7 @@ internal static class Program
         ISqlConnectionFactory factory,
         ISqlCommandDialect dialect,
         string driver,
+        bool belritra,
         string serviceName,
         ILoggerFactory loggerFactory)
     {
@@ -137,24 +149,26 @@ internal static class Program
 
         // Sending goes through the provider that CYRILIA_PROVIDER_MODE names.
         string leaseOwner = serviceName + ":" + identity.InstanceId.ToString("N");
+        // The plan features ("Send Files") come from the active provider account in Belritra mode;
+        // the Fake provider enables them all.
         IWhatsAppProvider provider;
         IProviderTemplateClient? templateClient = null;
-        switch (Setting("CYRILIA_PROVIDER_MODE") ?? "Fake")
+        IProviderFeatureSource features;
+        if (belritra)
         {
-            case var mode when mode.Equals("Fake", StringComparison.OrdinalIgnoreCase):
-                provider = new FakeWhatsAppProvider();
-                break;
-            case var mode when mode.Equals("Belritra", StringComparison.OrdinalIgnoreCase):
-                HttpClient http = BelritraHttpClientFactory.Create(Flag("CYRILIA_BELRITRA_ACCEPT_ANY_CERTIFICATE"));
-                var endpoints = new ProductDbProviderEndpointSource(new ProviderAccountStore(factory, dialect));
-                var tokens = new ProviderSessionAccessTokenSource(new ProviderSessionStore(factory, dialect, new WindowsDpapiMachineSecretProtector()));
-                provider = new DynamicBelritraWhatsAppProvider(http, endpoints, tokens);
-                templateClient = new DynamicBelritraTemplateClient(http, endpoints, tokens);
-                if (Flag("CYRILIA_ENABLE_PROVIDER_LIVE_CONNECTION"))
-                    loops.Add(CreateIncomingLoop(factory, dialect, endpoints, tokens, identity, loggerFactory, logger));
-                break;
-            default:
-                throw new InvalidOperationException("CYRILIA_PROVIDER_MODE must be Fake or Belritra.");
+            HttpClient http = BelritraHttpClientFactory.Create(Flag("CYRILIA_BELRITRA_ACCEPT_ANY_CERTIFICATE"));
+            var endpoints = new ProductDbProviderEndpointSource(new ProviderAccountStore(factory, dialect));
+            var tokens = new ProviderSessionAccessTokenSource(new ProviderSessionStore(factory, dialect, new WindowsDpapiMachineSecretProtector()));
+            provider = new DynamicBelritraWhatsAppProvider(http, endpoints, tokens);
+            templateClient = new DynamicBelritraTemplateClient(http, endpoints, tokens);
+            features = endpoints;
+            if (Flag("CYRILIA_ENABLE_PROVIDER_LIVE_CONNECTION"))
+                loops.Add(CreateIncomingLoop(factory, dialect, endpoints, tokens, identity, loggerFactory, logger));
+        }
+        else
+        {
+            provider = new FakeWhatsAppProvider();
+            features = new AlwaysEnabledProviderFeatureSource();
         }
 
         var outbound = new OutboundQueueStore(factory, dialect);
@@ -214,10 +228,16 @@ internal static class Program
             loops.Add(new("DailyEntryGeneration", WorkInterval, ct => dailyEntries.ExecuteAsync(BatchSize, ct), logger));
         }
 
+        // System-menu and static-text requests are answered always; business queries are claimed
+        // only while the Exchange database is configured.
+        var systemReplies = new HandleSystemAutoReplyUseCase(new AutoReplyCatalogStore(factory, dialect), requests, new NotificationActivationStore(factory, dialect));
+        void AddAutoReplies(ProcessAutoReplyRequestsUseCase autoReplies, bool business) => loops.Add(new("AutoReplyRequests", WorkInterval,
+            ct => autoReplies.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, business, BusinessDate.FromDateTime(DateTime.Today), ct), logger));
         string? exchangeDb = Setting("CYRILIA_EXCHANGE_DB");
         if (exchangeDb is null)
         {
-            logger.LogWarning("CYRILIA_EXCHANGE_DB is not configured; the Exchange source scans do not run.");
+            logger.LogWarning("CYRILIA_EXCHANGE_DB is not configured; the Exchange source scans and business auto-replies do not run.");
+            AddAutoReplies(new(requests, systemReplies, null, null, null, null, null, null, loggerFactory.CreateLogger<ProcessAutoReplyRequestsUseCase>()), false);
             return loops;
         }
 
@@ -231,20 +251,17 @@ internal static class Program
         var selection = new AutoReplyAccountSelectionService(new AutoReplyAccountCandidateStore(factory, dialect),
             new ExchangeAccountCatalogReader(exchangeFactory, exchangeDialect));
         var settings = new ProductSettingReader(factory, dialect);
-        var features = new AlwaysEnabledProviderFeatureSource();
         var bindings = new TemplateDeliveryBindingResolver(new TemplateDeliveryBindingStore(factory, dialect));
-        var autoReplies = new ProcessAutoReplyRequestsUseCase(
+        AddAutoReplies(new(
             requests,
-            new HandleSystemAutoReplyUseCase(new AutoReplyCatalogStore(factory, dialect), requests, new NotificationActivationStore(factory, dialect)),
+            systemReplies,
             new HandleAccountBalanceAutoReplyUseCase(selection, new AccountBalanceSourceReader(exchangeFactory, exchangeDialect), probe, settings, requests),
             new HandleBalanceConfirmationAutoReplyUseCase(selection, new AccountBalanceSourceReader(exchangeFactory, exchangeDialect), probe, documents, features, settings, requests, bindings),
             new HandleStatementAutoReplyUseCase(selection, new AccountStatementSourceReader(exchangeFactory, exchangeDialect), probe, documents, features, settings, requests, bindings),
             new HandleLastActivityAutoReplyUseCase(selection, new LastAccountActivitySourceReader(exchangeFactory, exchangeDialect), probe, requests, settings),
             new HandleExchangeRatesAutoReplyUseCase(new PublishedExchangeRateStore(factory), documents, features, settings, requests, bindings),
             new HandleNotificationHistoryAutoReplyUseCase(selection, new NotificationHistoryReportSource(factory, dialect), documents, features, settings, requests, bindings),
-            loggerFactory.CreateLogger<ProcessAutoReplyRequestsUseCase>());
-        loops.Add(new("AutoReplyRequests", WorkInterval,
-            ct => autoReplies.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, true, BusinessDate.FromDateTime(DateTime.Today), ct), logger));
+            loggerFactory.CreateLogger<ProcessAutoReplyRequestsUseCase>()), true);
         var tasks = new SchedulerTaskDataStore(factory, dialect);
         var scheduler = new ScheduledJobExecutioner(new SchedulerStore(factory, dialect), new ScheduledTaskCatalogHandler(tasks,
             new ScheduledFinancialTaskContentFactory(probe, new AccountBalanceSourceReader(exchangeFactory, exchangeDialect),
@@ -374,6 +391,16 @@ internal static class Program
 
     private static string CursorCode(string sourceCode, string identity, ExchangeSchemaFlavor flavor)
         => TransferSourceScope.CursorCode(sourceCode, identity, sourceCode + ":" + (byte)flavor);
+
+    /// <summary>
+    /// CYRILIA_PROVIDER_MODE: Fake (the default) or Belritra, matched ignoring case.
+    /// </summary>
+    private static bool IsBelritraMode() => (Setting("CYRILIA_PROVIDER_MODE") ?? "Fake") switch
+    {
+        var mode when mode.Equals("Belritra", StringComparison.OrdinalIgnoreCase) => true,
+        var mode when mode.Equals("Fake", StringComparison.OrdinalIgnoreCase) => false,
+        _ => throw new InvalidOperationException("CYRILIA_PROVIDER_MODE must be Fake or Belritra.")
+    };
 
     /// <summary>
     /// SqlClient unless CYRILIA_SQL_DRIVER says Odbc, matched ignoring case.
