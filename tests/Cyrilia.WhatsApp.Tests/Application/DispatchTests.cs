@@ -1,7 +1,9 @@
 using Cyrilia.WhatsApp.Application.Messaging;
 using Cyrilia.WhatsApp.Application.Ports;
 using Cyrilia.WhatsApp.Domain.Messaging;
+using Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
 using Cyrilia.WhatsApp.Provider.Abstractions;
+using Cyrilia.WhatsApp.Provider.Belritra;
 using Cyrilia.WhatsApp.Provider.Fake;
 using Xunit;
 
@@ -54,5 +56,24 @@ public class DispatchTests
         var (queue, _) = Run(Message(1, "TransferOutgoing"), provider, transferLive: false);
         Assert.False(called);
         Assert.Equal(OutboundMessageState.Failed, Assert.Single(queue.Completed).State);
+    }
+
+    private sealed class NoAccount : IProviderAccountStore
+    {
+        public Task<long> UpsertAsync(ProviderAccountMetadata metadata, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<ActiveProviderAccount?> LoadActiveAsync(CancellationToken cancellationToken) => Task.FromResult<ActiveProviderAccount?>(null);
+    }
+
+    [Theory]
+    [InlineData(OutboundPayloadKind.Standard, OutboundMessageState.RetryScheduled)]
+    [InlineData(OutboundPayloadKind.Template, OutboundMessageState.Failed)]
+    public async Task Send_that_never_reached_the_gateway_is_retried_and_a_template_without_sender_ends(OutboundPayloadKind kind, OutboundMessageState expected)
+    {
+        // As the Worker joins Belritra mode while no provider account is enabled; no template sender.
+        var provider = new DynamicBelritraWhatsAppProvider(new HttpClient(), new ProductDbProviderEndpointSource(new NoAccount()), null!);
+        var queue = new Queue(Message(1) with { PayloadKind = kind });
+        await new DispatchOutboundMessagesUseCase(queue, provider, new OutboundDispatchOptions(true, RetryPolicy.Default, "session"))
+            .ExecuteAsync("worker", TimeSpan.FromMinutes(1), 10, CancellationToken.None);
+        Assert.Equal(expected, Assert.Single(queue.Completed).State);
     }
 }
