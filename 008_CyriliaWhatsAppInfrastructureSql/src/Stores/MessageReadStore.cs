@@ -35,6 +35,8 @@ LEFT JOIN dbo.OutboundMessageAttention att ON att.OutboundMessageId = m.Outbound
 LEFT JOIN dbo.OutboundMessageAttentionReview rv ON rv.OutboundMessageId = m.OutboundMessageId
 """;
 
+    internal const string DetailsSql = Columns + "\nWHERE m.OutboundMessageId = @Id;";
+
     public async Task<IReadOnlyList<MessageListItem>> ReadPageAsync(MessagePageRequest request, CancellationToken cancellationToken) =>
         await StoreSql.ListAsync(connectionFactory, dialect, $"""
 SELECT TOP (@Take) * FROM ({Columns}
@@ -79,7 +81,7 @@ FROM dbo.DeliveryAttempt WHERE OutboundMessageId = @Id ORDER BY AttemptNo, Deliv
 """, r => new DeliveryAttemptItem(r.Long("DeliveryAttemptId")!.Value, r.Int("AttemptNo")!.Value, r.Utc("StartedUtc")!.Value,
             r.Utc("CompletedUtc"), (ProviderResultClass?)r.Byte("ResultClass"), r.Str("ProviderReferenceId"), r.Str("ErrorCode"),
             r.Str("ErrorText"), r.Int("DurationMs")), cancellationToken, ("Id", DbType.Int64, outboundMessageId)).ConfigureAwait(false);
-        var details = await StoreSql.ListAsync(connection, null, dialect, Columns + "WHERE m.OutboundMessageId = @Id;", r =>
+        var details = await StoreSql.ListAsync(connection, null, dialect, DetailsSql, r =>
         {
             var (name, number) = MessageAccountSnapshotReader.Read(r.Str("PreparedJson"), r.Str("SnapshotPayload"));
             return new MessageDetails(r.Long("OutboundMessageId")!.Value, name ?? r.Str("CurrentAccountName") ?? "",

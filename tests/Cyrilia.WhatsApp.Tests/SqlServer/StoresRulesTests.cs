@@ -3,6 +3,7 @@ using Cyrilia.WhatsApp.Application.AutoReply;
 using Cyrilia.WhatsApp.Domain.AutoReply;
 using Cyrilia.WhatsApp.Domain.Messaging;
 using Cyrilia.WhatsApp.Infrastructure.SqlServer.ProductDb;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Xunit;
 
 namespace Cyrilia.WhatsApp.Tests.SqlServer;
@@ -17,6 +18,13 @@ public class StoresRulesTests
     [InlineData(null, null)]
     public void Product_setting_booleans_accept_words_and_digits(string? value, bool? expected) =>
         Assert.Equal(expected, ProductSettingReader.ParseBoolean(value));
+
+    [Fact]
+    public void Message_details_statement_parses()
+    {
+        new TSql160Parser(true).Parse(new StringReader(MessageReadStore.DetailsSql), out var errors);
+        Assert.Empty(errors);
+    }
 
     [Theory]
     [InlineData("967711223344", "********3344")]
