@@ -58,6 +58,24 @@ public class DispatchTests
         Assert.Equal(OutboundMessageState.Failed, Assert.Single(queue.Completed).State);
     }
 
+    private sealed class NoRoute : IWhatsAppDeviceRouter
+    {
+        public Task<WhatsAppDeviceRouteResolution> ResolveAsync(WhatsAppDeviceRouteRequest request, CancellationToken cancellationToken) => Task.FromResult<WhatsAppDeviceRouteResolution>(null!);
+    }
+
+    [Fact]
+    public async Task Fake_mode_sends_a_message_without_device_or_route_under_the_worker_default_session()
+    {
+        string? device = null;
+        var provider = new FakeWhatsAppProvider { TextBehavior = r => { device = r.DeviceId; return null!; } };
+        var queue = new Queue(Message(1));
+        await new DispatchOutboundMessagesUseCase(queue, provider, Cyrilia.WhatsApp.Worker.Program.DispatchOptions(belritra: false), new NoRoute())
+            .ExecuteAsync("worker", TimeSpan.FromMinutes(1), 10, CancellationToken.None);
+        Assert.Equal(OutboundMessageState.Sent, Assert.Single(queue.Completed).State);
+        Assert.False(string.IsNullOrWhiteSpace(device));
+        Assert.Null(Cyrilia.WhatsApp.Worker.Program.DispatchOptions(belritra: true).DefaultSessionId);
+    }
+
     private sealed class NoAccount : IProviderAccountStore
     {
         public Task<long> UpsertAsync(ProviderAccountMetadata metadata, CancellationToken cancellationToken) => throw new NotSupportedException();

@@ -177,8 +177,7 @@ internal static class Program
         SubmitOutboundTemplateUseCase? templates = templateClient is null
             ? null
             : new SubmitOutboundTemplateUseCase(templateQueue, outbound, templateClient, new TemplateExecutionOptions(LeaseDuration), router);
-        var dispatch = new DispatchOutboundMessagesUseCase(outbound, provider,
-            new OutboundDispatchOptions(Flag("CYRILIA_ENABLE_TRANSFER_LIVE_SEND"), RetryPolicy.Default), router, templates,
+        var dispatch = new DispatchOutboundMessagesUseCase(outbound, provider, DispatchOptions(belritra), router, templates,
             loggerFactory.CreateLogger<DispatchOutboundMessagesUseCase>(), new DailyEntryDispatchGuard(factory, dialect));
         loops.Add(new("OutboundDispatch", WorkInterval, ct => dispatch.ExecuteAsync(leaseOwner, LeaseDuration, BatchSize, ct), logger));
         var requests = new AutoReplyRequestQueueStore(factory, dialect);
@@ -343,6 +342,14 @@ internal static class Program
 
         return loops;
     }
+
+    /// <summary>
+    /// No device or route exists in Fake mode (the Desktop writes them from Belritra sessions), so a
+    /// message that names no session goes to the Fake provider, which accepts any device id, under
+    /// this one; Belritra mode has no default.
+    /// </summary>
+    internal static OutboundDispatchOptions DispatchOptions(bool belritra)
+        => new(Flag("CYRILIA_ENABLE_TRANSFER_LIVE_SEND"), RetryPolicy.Default, belritra ? null : "fake");
 
     /// <summary>
     /// Listens to the Belritra hub at the active account's address, storing each delivery before it
