@@ -44,7 +44,7 @@ public static class DailyEntryDeliveryPolicy
                     contentMode,
                     renderFormat,
                     null,
-                    PolicySourceRule: "AccountOperationSetting"));
+                    "AccountOperationSetting"));
                 continue;
             }
             var matches = normalizedGroups
