@@ -16,7 +16,7 @@ public static class RetryPolicyCalculator
         if (classification is not (ProviderResultClass.Transient or ProviderResultClass.Uncertain
             or ProviderResultClass.RateLimited or ProviderResultClass.ProviderUnavailable
             or ProviderResultClass.Timeout))
-            return new(OutboundMessageState.RetryableFailed, null);
+            return new(OutboundMessageState.DeadLettered, null);
         // This check comes after classification, so an accepted result completes even on the last
         // attempt.
         if (attemptNo >= policy.MaxAttempts)
