@@ -125,7 +125,7 @@ public static class TemplateFormatter
         if (!element.TryGetProperty(name, out var value)) return string.Empty;
         // Only values that parse as dates are reformatted to day-month-year; any other value,
         // numbers included, is inserted as its raw text.
-        return value.TryGetDateTime(out var date)
+        return value.ValueKind == JsonValueKind.String && value.TryGetDateTime(out var date)
             ? date.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)
             : value.ToString();
     }

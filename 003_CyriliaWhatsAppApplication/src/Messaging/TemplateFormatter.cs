@@ -113,10 +113,11 @@ public static class TemplateFormatter
         => element.TryGetProperty(name, out var value) && value.ValueKind is not JsonValueKind.Undefined and not JsonValueKind.Null ? value.ToString() : string.Empty;
 
     /// <summary>
-    /// A value that does not parse as a date-time is passed through as its raw text.
+    /// A value that does not parse as a date-time, numbers included, is passed through as its raw
+    /// text.
     /// </summary>
     private static string GetDate(JsonElement element, string name)
-        => element.TryGetProperty(name, out var value) && value.TryGetDateTime(out var date)
+        => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && value.TryGetDateTime(out var date)
             ? date.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)
             : element.TryGetProperty(name, out value)
                 ? value.ToString()

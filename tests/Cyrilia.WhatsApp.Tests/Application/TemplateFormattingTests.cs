@@ -18,6 +18,13 @@ public class TemplateFormattingTests
     }
 
     [Fact]
+    public void Daily_entry_date_that_is_not_text_is_inserted_as_written()
+    {
+        var text = TemplateFormatter.RenderDailyEntry("{التاريخ}", Snapshot.Replace("\"2025-03-04T00:00:00\"", "20250304"), false, "شركة");
+        Assert.Equal("20250304", text);
+    }
+
+    [Fact]
     public void Daily_entry_template_with_unknown_token_is_rejected()
     {
         Assert.Throws<ArgumentException>(() => TemplateFormatter.ValidateDailyEntryTemplate("{غير معروف}"));
