@@ -53,7 +53,6 @@ public sealed class ScheduledTaskCatalogHandler : IScheduledTaskHandler
                 target.RecipientAddress,
                 content.MessageText,
                 "Scheduler." + execution.Job.Task,
-                AttachmentAssetId: null,
                 Attachment: content.Attachment,
                 Template: content.Template));
         }
