@@ -27,8 +27,11 @@ public static class SchedulerRecurrenceCalculator
                 // same one.
                 if (localDue > localAfter)
                 {
-                    // A local time inside a spring-forward gap makes this conversion throw.
-                    var dueUtc = TimeZoneInfo.ConvertTimeToUtc(localDue, timeZone);
+                    // A local time inside a spring-forward gap is taken at the offset in force
+                    // before the gap, so it runs that many minutes after the clocks move forward.
+                    var dueUtc = timeZone.IsInvalidTime(localDue)
+                        ? DateTime.SpecifyKind(localDue - timeZone.GetUtcOffset(localDue), DateTimeKind.Utc)
+                        : TimeZoneInfo.ConvertTimeToUtc(localDue, timeZone);
                     return new ScheduleOccurrence(dueUtc, localDue, candidateDate);
                 }
             }

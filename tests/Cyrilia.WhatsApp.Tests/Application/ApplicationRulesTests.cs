@@ -40,6 +40,14 @@ public class ApplicationRulesTests
     }
 
     [Fact]
+    public void Next_occurrence_inside_a_spring_forward_gap_runs_at_the_offset_before_the_gap()
+    {
+        var schedule = Schedule(ScheduleRecurrenceKind.Daily) with { LocalTime = new TimeOfDay(2, 30), TimeZoneId = "America/New_York" };
+        var due = SchedulerRecurrenceCalculator.NextOccurrence(schedule, new DateTime(2025, 3, 9, 5, 0, 0, DateTimeKind.Utc)).DueUtc;
+        Assert.Equal(new DateTime(2025, 3, 9, 7, 30, 0, DateTimeKind.Utc), due);
+    }
+
+    [Fact]
     public void Misfire_runs_only_inside_its_window()
     {
         var schedule = Schedule(ScheduleRecurrenceKind.Daily);
