@@ -185,7 +185,7 @@ SELECT @@ROWCOUNT;
 UPDATE dbo.OutboundTemplateRequest SET Phase=@Phase,LastCheckedUtc=SYSUTCDATETIME(),NextCheckUtc=@Next,
   PollCount=PollCount+1,FailureCount=CASE WHEN @Success=1 THEN 0 ELSE FailureCount+1 END,
   OutgoingMessageId=COALESCE(@Outgoing,OutgoingMessageId),PreparationStatus=COALESCE(@Preparation,PreparationStatus),
-  DeliveryStatus=@Delivery,LastHttpStatus=@Http,SafeErrorCode=@Error WHERE OutboundMessageId=@Id;
+  DeliveryStatus=COALESCE(@Delivery,DeliveryStatus),LastHttpStatus=@Http,SafeErrorCode=@Error WHERE OutboundMessageId=@Id;
 UPDATE dbo.OutboundMessage SET StateChangedUtc=CASE WHEN State<>@State THEN SYSUTCDATETIME() ELSE StateChangedUtc END,
   State=@State,SentUtc=CASE WHEN @State=4 THEN SYSUTCDATETIME() ELSE SentUtc END,
   LeaseOwner=NULL,LeaseToken=NULL,LeaseExpiresUtc=NULL WHERE OutboundMessageId=@Id;
