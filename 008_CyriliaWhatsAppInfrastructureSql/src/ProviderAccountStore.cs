@@ -116,7 +116,7 @@ ORDER BY FeatureCode;
     private static string BuildFeaturesXml(IReadOnlyList<string> features)
     {
         var sb=new StringBuilder("<features>");
-        foreach(var f in features.Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase)) sb.Append("<feature>").Append(SecurityElement.Escape(f.Trim())).Append("</feature>");
+        foreach(var f in features.Where(x=>!string.IsNullOrWhiteSpace(x)).Select(x=>x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase)) sb.Append("<feature>").Append(SecurityElement.Escape(f)).Append("</feature>");
         sb.Append("</features>"); return sb.ToString();
     }
 }
