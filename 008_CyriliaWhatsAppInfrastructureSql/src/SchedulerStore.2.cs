@@ -433,7 +433,7 @@ public sealed class SchedulerStore : ISchedulerStore
         if(x.Attachment?.Content is {Length:>10485760})throw new ArgumentException("Scheduled attachment exceeds 10 MB.");
     }
     void Add(DbCommand cmd,string name,DbType type,object value)
-    {if(dialect.Marker("Probe",0)=="?"){string pattern=System.Text.RegularExpressions.Regex.Escape(name)+"\\b";int count=System.Text.RegularExpressions.Regex.Matches(cmd.CommandText,pattern).Count;cmd.CommandText=System.Text.RegularExpressions.Regex.Replace(cmd.CommandText,pattern,"?");for(int i=0;i<count;i++){var p=cmd.CreateParameter();p.ParameterName="p"+cmd.Parameters.Count;p.DbType=type;p.Value=value;cmd.Parameters.Add(p);}return;}var x=cmd.CreateParameter();x.ParameterName=name;x.DbType=type;x.Value=value;cmd.Parameters.Add(x);}
+    {if(dialect.Marker("Probe",0)=="?"){string pattern=System.Text.RegularExpressions.Regex.Escape(name)+"\\b";System.Text.RegularExpressions.Match m;while((m=System.Text.RegularExpressions.Regex.Match(cmd.CommandText,pattern)).Success){int index=cmd.CommandText.Take(m.Index).Count(ch=>ch=='?');cmd.CommandText=cmd.CommandText[..m.Index]+"?"+cmd.CommandText[(m.Index+m.Length)..];var p=cmd.CreateParameter();p.ParameterName="p"+cmd.Parameters.Count;p.DbType=type;p.Value=value;cmd.Parameters.Insert(index,p);}return;}var x=cmd.CreateParameter();x.ParameterName=name;x.DbType=type;x.Value=value;cmd.Parameters.Add(x);}
     static byte[] Sha256(string value)=>Sha256(Encoding.UTF8.GetBytes(value));
     static byte[] Sha256(byte[] value){using var h=SHA256.Create();return h.ComputeHash(value);}
     /// <summary>
