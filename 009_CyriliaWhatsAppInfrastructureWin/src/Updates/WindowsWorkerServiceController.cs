@@ -65,9 +65,9 @@ public sealed class WindowsWorkerServiceController : IWorkerServiceController, I
     private async Task ChangeStateAsync(bool start, TimeSpan timeout, CancellationToken cancellationToken)
     {
         using var service = new ServiceController(serviceName);
-        // A missing service shows up as the InvalidOperationException on Refresh. Stopping it is a
-        // no-op, but starting it throws. Other Refresh failures propagate.
-        try { service.Refresh(); }
+        // A missing service shows up as the InvalidOperationException on the first Status read.
+        // Stopping it is a no-op, but starting it throws. Other read failures propagate.
+        try { _ = service.Status; }
         catch (InvalidOperationException exception) when (StatusForReadFailure(exception) == WorkerServiceStatus.NotInstalled)
         {
             if (start)
