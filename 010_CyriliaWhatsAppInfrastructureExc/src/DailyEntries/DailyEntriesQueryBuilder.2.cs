@@ -93,6 +93,7 @@ internal static class DailyEntriesQueryBuilder
     {
         var p = CreateParameters(request, dialect, useDocumentIds: true);
         var documentClause = request.ScanAllDocuments ? string.Empty
+            : p.DocumentMarkers.Count == 0 ? " AND 1 = 0"
             : " AND E.DocumentID IN (" + string.Join(",", p.DocumentMarkers) + ")";
         var text = $$"""
             SELECT TOP ({{p.Batch}})
@@ -148,6 +149,7 @@ internal static class DailyEntriesQueryBuilder
     {
         var p = CreateParameters(request, dialect, useDocumentIds: true);
         var documentClause = request.ScanAllDocuments ? string.Empty
+            : p.DocumentMarkers.Count == 0 ? " AND 1 = 0"
             : " AND E.DocumentID IN (" + string.Join(",", p.DocumentMarkers) + ")";
         var text = $$"""
             SELECT TOP ({{p.Batch}})
@@ -205,6 +207,7 @@ internal static class DailyEntriesQueryBuilder
     {
         var p = CreateParameters(request, dialect, useDocumentIds: false);
         var documentClause = request.ScanAllDocuments ? string.Empty
+            : p.DocumentMarkers.Count == 0 ? " AND 1 = 0"
             : " AND E.DocType IN (" + string.Join(",", p.DocumentMarkers) + ")";
         var text = $$"""
             SELECT TOP ({{p.Batch}})
