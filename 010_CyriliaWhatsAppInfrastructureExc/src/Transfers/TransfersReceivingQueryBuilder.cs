@@ -190,6 +190,14 @@ ORDER BY T.ID ASC;";
             string[] accountMarkers = accountNames
                 .Select(n => dialect.Marker(n, ordinal++)).ToArray();
             names.AddRange(accountNames);
+            string ceilingClause = string.Empty;
+            if (request.ReviewCeiling.HasValue)
+            {
+                // The ceiling marker comes after the account markers, matching its place at the
+                // end of the WHERE clause.
+                ceilingClause = " AND T.ID <= " + dialect.Marker("ReviewCeiling", ordinal++);
+                names.Add("ReviewCeiling");
+            }
             // One column drives the balance currency filter, CurrencyId and the currency-name
             // join, so all three always agree.
             string incomingCurrency = request.UseIncomingCurrencyInExchange
@@ -251,7 +259,8 @@ INNER JOIN dbo.tblUsers us ON us.ID = E.UserID
 WHERE T.ID > " + cursor + @"
   AND T.OutgoingDate >= " + fromDate + @"
   AND T.OutgoingPay = N'صادرة'
-  AND T.IncomingAccountID IN (" + string.Join(",", accountMarkers) + @")
+  AND T.IncomingAccountID IN (" + string.Join(",", accountMarkers) + ")" +
+  ceilingClause + @"
 ORDER BY T.ID ASC;";
 
             return new TransfersReceivingSql(commandText, names);
