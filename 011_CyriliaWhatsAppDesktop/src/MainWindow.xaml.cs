@@ -63,15 +63,22 @@ public partial class MainWindow : HandyControl.Controls.Window
         Loaded -= OnLoaded;
         var cancellationToken = _lifetime.Token;
         // Monitors start before any data loads, and each step awaits the one before it, so an
-        // exception skips the remaining steps.
-        await _viewModel.Dashboard.Worker.StartMonitoringAsync(cancellationToken);
-        await _viewModel.Dashboard.SignalR.StartMonitoringAsync(cancellationToken);
-        await _viewModel.Dashboard.Sending.StartMonitoringAsync(cancellationToken);
-        await _viewModel.Scheduler.EnsureLoadedAsync(cancellationToken);
-        await _viewModel.Dashboard.EnsureLoadedAsync(cancellationToken);
-        await _viewModel.Provider.EnsureLoadedAsync(cancellationToken);
-        await _viewModel.Groups.EnsureLoadedAsync(cancellationToken);
-        await _viewModel.Updates.CheckOnStartupAsync(cancellationToken);
+        // exception skips the remaining steps. A failure reaches the application's unhandled
+        // exception handler; a window closed while loading ends the steps quietly.
+        try
+        {
+            await _viewModel.Dashboard.Worker.StartMonitoringAsync(cancellationToken);
+            await _viewModel.Dashboard.SignalR.StartMonitoringAsync(cancellationToken);
+            await _viewModel.Dashboard.Sending.StartMonitoringAsync(cancellationToken);
+            await _viewModel.Scheduler.EnsureLoadedAsync(cancellationToken);
+            await _viewModel.Dashboard.EnsureLoadedAsync(cancellationToken);
+            await _viewModel.Provider.EnsureLoadedAsync(cancellationToken);
+            await _viewModel.Groups.EnsureLoadedAsync(cancellationToken);
+            await _viewModel.Updates.CheckOnStartupAsync(cancellationToken);
+        }
+        catch (Exception) when (cancellationToken.IsCancellationRequested)
+        {
+        }
     }
 
     private void OnClosed(object? sender, EventArgs e)
