@@ -20,6 +20,7 @@ using Cyrilia.WhatsApp.Desktop.Presentation.Resources;
 /// </summary>
 public sealed class AutoReplyPresentationModel: INotifyPropertyChanged, IDisposable
 {private AutoReplyServiceItem? _selected;private AutoReplyServiceItem? _pending;private AutoReplyCommandEditor? _draft;private long _loadedVersion=-1;private AutoReplyRuntimeSettings? _settingsBaseline;private ServiceDraft? _serviceBaseline;private string _days="31";private bool _refreshPending;private bool _attached;private long _settingsVersion,_serviceSavedVersion,_accessVersion,_summaryGeneration;private bool _wasBindingOpen;
+private ServiceDraft? _savingService;private bool _draftSaving;
 public ObservableCollection<AutoReplyServiceItem> Services{get;}=new();
 public string BindingSummary{get;private set;}="";
 public AutoReplyPresentationModel(AutoReplyViewModel model){Model=model;
@@ -95,7 +96,7 @@ private void RequestSelect(AutoReplyServiceItem? item){if(ReferenceEquals(item,S
 /// The page edits a copy made by CreateDraft, so the item's Saved editor only changes when a save
 /// is accepted.
 /// </summary>
-private void Select(AutoReplyServiceItem? item){if(_draft is not null)_draft.PropertyChanged-=OnDraftChanged;_selected=item;_draft=item?.Saved.CreateDraft();if(_draft is not null)_draft.PropertyChanged+=OnDraftChanged;_serviceBaseline=CaptureService();_serviceSavedVersion=_draft?.SavedVersion??0;_=RefreshBindingSummaryAsync();Notify();}
+private void Select(AutoReplyServiceItem? item){if(_draft is not null)_draft.PropertyChanged-=OnDraftChanged;_savingService=null;_draftSaving=false;_selected=item;_draft=item?.Saved.CreateDraft();if(_draft is not null)_draft.PropertyChanged+=OnDraftChanged;_serviceBaseline=CaptureService();_serviceSavedVersion=_draft?.SavedVersion??0;_=RefreshBindingSummaryAsync();Notify();}
 private void RequestRefresh(){if(IsDirty){_refreshPending=true;PendingDiscard=true;Notify();return;}Model.RefreshCommand.Execute(null);}
 /// <summary>
 /// The revert runs first, so the baseline check no longer sees edits when the refresh or the
@@ -109,11 +110,11 @@ private ServiceDraft? CaptureService()=>Draft is null?null:new(Draft.IsActive,Dr
 private void SaveSettings(){if(!ValidDays||!Model.SaveSettingsCommand.CanExecute(null))return;var next=CaptureSettings();Model.Enabled=next.Enabled;Model.AllowUnknownNumbers=next.AllowUnknownNumbers;Model.UnknownCommandReturnsMenu=next.UnknownCommandReturnsMenu;Model.StatementMaxDays=next.StatementMaxDays;Model.SaveSettingsCommand.Execute(null);}
 private void OnModelChanged(object? sender,PropertyChangedEventArgs args){CaptureLoaded();AcceptCompletedSaves();Notify();}
 /// <summary>
-/// Once the model's saved version moves on, the current values become the new baseline. The item
-/// then takes a fresh copy of the saved draft.
+/// Once the model's saved version moves on, the saved values become the new baseline. The item
+/// then takes the values sent by that save, with the draft's new row version.
 /// </summary>
-private void AcceptCompletedSaves(){if(Model.SettingsSavedVersion!=_settingsVersion){_settingsVersion=Model.SettingsSavedVersion;_settingsBaseline=CaptureSettings();}if(Draft is not null&&Draft.SavedVersion!=_serviceSavedVersion){_serviceSavedVersion=Draft.SavedVersion;Selected?.Accept(Draft);_serviceBaseline=CaptureService();}}
-private void OnDraftChanged(object? sender,PropertyChangedEventArgs args){AcceptCompletedSaves();Notify();}
+private void AcceptCompletedSaves(){if(Model.SettingsSavedVersion!=_settingsVersion){_settingsVersion=Model.SettingsSavedVersion;_settingsBaseline=new(Model.Enabled,Model.AllowUnknownNumbers,Model.UnknownCommandReturnsMenu,Model.StatementMaxDays);}if(Draft is not null&&Draft.SavedVersion!=_serviceSavedVersion){_serviceSavedVersion=Draft.SavedVersion;var saved=Draft.CreateDraft();if(_savingService is {} sent){saved.IsActive=sent.Active;saved.TextReply=sent.Text;saved.ProcessingNoticeEnabled=sent.Notice;saved.ProcessingNoticeText=sent.NoticeText;}Selected?.Accept(saved);_serviceBaseline=_savingService??CaptureService();}}
+private void OnDraftChanged(object? sender,PropertyChangedEventArgs args){if(Draft is not null&&Draft.IsSaving&&!_draftSaving)_savingService=CaptureService();_draftSaving=Draft?.IsSaving??false;AcceptCompletedSaves();Notify();}
 /// <summary>
 /// The summary is refreshed only when the binding dialog changes from open to closed.
 /// </summary>
