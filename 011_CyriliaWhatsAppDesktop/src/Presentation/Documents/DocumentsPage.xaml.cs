@@ -21,7 +21,7 @@ public partial class DocumentsPage : UserControl,System.Windows.Markup.IComponen
         InitializeComponent();
         // The previous presentation is disposed before being replaced. A DataContext that is not a
         // DocumentsViewModel leaves Presentation null.
-        DataContextChanged+=(_,_)=>{Presentation?.Dispose();Presentation=DataContext is DocumentsViewModel model?new DocumentsPresentationModel(model):null;};
+        DataContextChanged+=async (_,_)=>{Presentation?.Dispose();Presentation=DataContext is DocumentsViewModel model?new DocumentsPresentationModel(model):null;if(IsLoaded&&Presentation is {} attached)await attached.AttachAsync();};
         Loaded+=OnLoaded;
         Unloaded+=(_,_)=>Presentation?.Dispose();
     }
