@@ -14,7 +14,7 @@ public partial class ProviderPage : System.Windows.Controls.UserControl
         Loaded += OnLoaded;
         Unloaded += (_, _) => Presentation?.Dispose();
     }
-    private void OnContextChanged(object sender, DependencyPropertyChangedEventArgs args)
+    private async void OnContextChanged(object sender, DependencyPropertyChangedEventArgs args)
     {
         Presentation?.Dispose();
         var dashboard = args.NewValue as ProviderViewModel;
@@ -23,6 +23,7 @@ public partial class ProviderPage : System.Windows.Controls.UserControl
         Presentation = dashboard is null ? null : new(dashboard);
         ((System.Windows.Controls.Grid)Content).DataContext = Presentation;
         ((FrameworkElement)RouteEditor.Content).DataContext = Presentation is null ? null : new ProviderRouteEditorModel(Presentation);
+        if (IsLoaded && Presentation is not null) await Presentation.AttachAsync();
     }
     private async void OnLoaded(object sender, RoutedEventArgs args)
     {
