@@ -25,6 +25,10 @@ public partial class ScheduledTasksView : UserControl
         {
             Presentation?.Dispose();
             Presentation = DataContext is SchedulerViewModel model ? new(model) : null;
+            if (IsLoaded)
+            {
+                Presentation?.Attach();
+            }
         };
         Loaded += (_, _) => Presentation?.Attach();
         Unloaded += (_, _) => Presentation?.Dispose();
