@@ -378,6 +378,7 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
         {
             long access = _accessVersion;
             string selectedProviderId = SelectedGroup?.ProviderGroupId;
+            long? selectedGroupId = SelectedGroup?.WhatsAppGroupId;
             // Rows with unsaved edits are kept by WhatsAppGroupId and reused in place of the
             // stored copy, so a reload does not discard drafts. ToDictionary throws if two dirty
             // rows share an id.
@@ -388,9 +389,11 @@ namespace Cyrilia.WhatsApp.Desktop.ViewModels
             Groups.Clear();
             foreach (WhatsAppGroupManagementItem item in items)
                 Groups.Add(drafts.TryGetValue(item.WhatsAppGroupId, out GroupRowEditor draft) ? draft : new GroupRowEditor(item));
-            // The selection is restored by ProviderGroupId, not by reference, because the rows
-            // were just rebuilt.
-            SelectedGroup = Groups.FirstOrDefault(x => string.Equals(x.ProviderGroupId, selectedProviderId, StringComparison.Ordinal));
+            // The selection is restored by ProviderGroupId, or by WhatsAppGroupId when it has none,
+            // not by reference, because the rows were just rebuilt.
+            SelectedGroup = selectedProviderId == null
+                ? Groups.FirstOrDefault(x => x.WhatsAppGroupId == selectedGroupId)
+                : Groups.FirstOrDefault(x => string.Equals(x.ProviderGroupId, selectedProviderId, StringComparison.Ordinal));
             ReconcileGroups();
         }
 
