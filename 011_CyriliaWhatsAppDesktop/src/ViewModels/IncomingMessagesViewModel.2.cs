@@ -262,7 +262,13 @@ public sealed class IncomingMessagesViewModel : INotifyPropertyChanged
         DetailsErrorMessage = null;
         try
         {
-            var details = await _store.ReadDetailsAsync(SelectedMessage.Id, cancellationToken).ConfigureAwait(true);
+            var selected = SelectedMessage;
+            var details = await _store.ReadDetailsAsync(selected.Id, cancellationToken).ConfigureAwait(true);
+            if (!ReferenceEquals(SelectedMessage, selected))
+            {
+                return;
+            }
+
             Details = details is null ? null : new IncomingMessageDetailsViewModel(details);
             // A null result means the row no longer exists, even though it was listed.
             if (details is null)
