@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace Cyrilia.WhatsApp.Desktop.Views;
 
-public partial class AccountImportWindow : Window
+public partial class AccountImportWindow
 {
     private readonly AccountImportViewModel _viewModel;
 
