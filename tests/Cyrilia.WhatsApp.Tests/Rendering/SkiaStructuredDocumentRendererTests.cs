@@ -35,4 +35,14 @@ public class SkiaStructuredDocumentRendererTests
         await Assert.ThrowsAsync<DocumentOverflowException>(() =>
             new SkiaStructuredDocumentRenderer().RenderAsync(Statement, options, CancellationToken.None));
     }
+
+    [Fact]
+    public async Task Table_whose_last_row_ends_just_above_the_bottom_margin_renders_whole()
+    {
+        // On a 360-pixel page the two rows end less than one row height above the bottom margin.
+        var document = new StructuredDocument("كشف", null, [], [new DocumentTable(["A", "B"], [["1", "2"], ["3", "4"]])], null);
+        var options = new DocumentRenderOptions(RenderOutputFormat.Png, PixelWidth: 600, PixelHeight: 360, RequireCompleteContent: true);
+        var rendered = await new SkiaStructuredDocumentRenderer().RenderAsync(document, options, CancellationToken.None);
+        Assert.NotEmpty(rendered.Bytes);
+    }
 }

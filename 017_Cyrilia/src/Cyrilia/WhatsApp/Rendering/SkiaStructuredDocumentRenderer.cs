@@ -233,6 +233,7 @@ public sealed class SkiaStructuredDocumentRenderer : IDocumentRenderer
 
         DrawTableRow(canvas, shaper, typeface, paint, borderPaint, table.Columns, options, tableLeft, y, columnWidth, rowHeight, true);
         y += rowHeight;
+        var remainingRows = table.Rows.Count;
         foreach (var row in table.Rows)
         {
             // Rows are padded with empty cells or cut to the column count, so short or long rows
@@ -242,9 +243,10 @@ public sealed class SkiaStructuredDocumentRenderer : IDocumentRenderer
                 .ToArray();
             DrawTableRow(canvas, shaper, typeface, paint, borderPaint, visibleCells, options, tableLeft, y, columnWidth, rowHeight, false);
             y += rowHeight;
-            // The check runs after a row is drawn and reserves room for one more row, so the last
-            // row that fits is still drawn before stopping or throwing.
-            if (y > options.PixelHeight - options.Margin - rowHeight)
+            // The check runs after a row is drawn and reserves room for one more row while rows
+            // remain, so the last row that fits is still drawn before stopping or throwing.
+            remainingRows--;
+            if (y > options.PixelHeight - options.Margin - (remainingRows > 0 ? rowHeight : 0))
             {
                 if (!options.RequireCompleteContent)
                 {
