@@ -60,7 +60,7 @@ public partial class AccountsPage : UserControl
             }
 
             Presentation = DataContext is AccountsViewModel model ? new AccountsPresentationModel(model) : null;
-            if (Presentation is not null) { Presentation.LegacyRequested += OnLegacyRequested; Presentation.PropertyChanged += OnPresentationChanged; Presentation.Settings.RulesRequested += OnRulesRequested; }
+            if (Presentation is not null) { Presentation.LegacyRequested += OnLegacyRequested; Presentation.PropertyChanged += OnPresentationChanged; Presentation.Settings.RulesRequested += OnRulesRequested; if (IsLoaded) Presentation.Attach(); }
         };
         Loaded += async (_, _) => { Presentation?.Attach(); if (DataContext is AccountsViewModel model) await model.EnsureLoadedAsync(); QueueRequestedOpen(); };
         Unloaded += (_, _) => Presentation?.Dispose();

@@ -55,6 +55,7 @@ public partial class GroupsPage : UserControl
                 current.PropertyChanged += OnChanged;
                 current.RulesRequested += OnRules;
                 current.AccountRequested += OpenAccount;
+                if (IsLoaded) current.Attach();
             }
         };
         Loaded += OnLoaded;

@@ -27,6 +27,7 @@ public partial class OutboxView : UserControl
         {
             Presentation?.Dispose();
             Presentation = DataContext is MessagesViewModel model ? new OutboxPresentationModel(model) : null;
+            if (IsLoaded) Presentation?.Attach();
         };
         // Attach does nothing while already attached. After Unloaded has detached, it subscribes
         // again.

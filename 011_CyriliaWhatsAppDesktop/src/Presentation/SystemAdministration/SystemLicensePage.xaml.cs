@@ -21,7 +21,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.SystemAdministration
             Loaded += OnLoaded;
             Unloaded += delegate { Presentation?.Dispose(); };
         }
-        private void OnContextChanged(object sender, DependencyPropertyChangedEventArgs args)
+        private async void OnContextChanged(object sender, DependencyPropertyChangedEventArgs args)
         {
             // This releases the previous model first, so that two models are never alive for the
             // same page.
@@ -32,6 +32,7 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.SystemAdministration
             // Only the inner root is bound to the model. The UserControl's own DataContext stays
             // the shell, so this handler does not fire again.
             PresentationRoot.DataContext = Presentation;
+            if (IsLoaded && Presentation is { } model) await model.AttachAsync();
         }
         /// <summary>
         /// This is async void, so no caller observes an exception from AttachAsync. The model is

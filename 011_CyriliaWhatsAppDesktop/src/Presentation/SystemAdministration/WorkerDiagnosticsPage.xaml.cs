@@ -18,11 +18,12 @@ namespace Cyrilia.WhatsApp.Desktop.Presentation.SystemAdministration
             Unloaded += delegate { Presentation?.Dispose(); };
         }
 
-        private void OnContextChanged(object sender, DependencyPropertyChangedEventArgs args)
+        private async void OnContextChanged(object sender, DependencyPropertyChangedEventArgs args)
         {
             Presentation?.Dispose();
             Presentation = args.NewValue is ShellViewModel shell ? new(shell, true) : null;
             PresentationRoot.DataContext = Presentation;
+            if (IsLoaded && Presentation is { } model) await model.AttachAsync();
         }
 
         private async void OnLoaded(object sender, RoutedEventArgs args)

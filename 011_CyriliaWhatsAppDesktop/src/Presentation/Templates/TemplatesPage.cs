@@ -22,7 +22,7 @@ public partial class TemplatesPage : UserControl
         InitializeComponent();
         // Detach and dispose the old presentation before building a new one. A data context that
         // is not a TemplatesViewModel leaves none.
-        DataContextChanged += (_, _) => { var old = Presentation; if (old is not null) { old.RulesRequested -= OnRules; old.Dispose(); } Presentation = DataContext as TemplatesViewModel is { } m ? new TemplatesPresentationModel(m) : null; if (Presentation is not null) Presentation.RulesRequested += OnRules; };
+        DataContextChanged += async (_, _) => { var old = Presentation; if (old is not null) { old.RulesRequested -= OnRules; old.Dispose(); } Presentation = DataContext as TemplatesViewModel is { } m ? new TemplatesPresentationModel(m) : null; if (Presentation is not null) Presentation.RulesRequested += OnRules; if (IsLoaded && Presentation is { } attached) await attached.AttachAsync(); };
         // Unloaded disposes without clearing, so a later Loaded calls AttachAsync on the same
         // instance.
         Loaded += OnLoaded; Unloaded += (_, _) => Presentation?.Dispose();
