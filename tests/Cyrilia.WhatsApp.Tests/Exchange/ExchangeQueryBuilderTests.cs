@@ -65,6 +65,7 @@ public class ExchangeQueryBuilderTests
 
     [Theory]
     [InlineData(ExchangeSchemaFlavor.Companies, false, false, false, true, "AND T.ExchangeAccountID IN (@AccountId0) AND T.ID <= @ReviewCeiling")]
+    [InlineData(ExchangeSchemaFlavor.Exchange, false, false, false, true, "AND T.IncomingAccountID IN (@AccountId0) AND T.ID <= @ReviewCeiling")]
     [InlineData(ExchangeSchemaFlavor.Exchange, true, true, false, false, "LEFT OUTER JOIN dbo.tblSyncTransfers S")]
     [InlineData(ExchangeSchemaFlavor.Exchange, true, false, false, false, "INNER JOIN dbo.tblSyncTransfers S")]
     [InlineData(ExchangeSchemaFlavor.Exchange, false, false, true, false, "T.IncomingCurrencyID AS CurrencyId")]
@@ -113,6 +114,21 @@ public class ExchangeQueryBuilderTests
         Assert.EndsWith(expected, sql.CommandText);
         Assert.Equal(Markers(sql.CommandText), sql.ParameterOrder);
         AssertParameterized(sql.CommandText, dialect);
+    }
+
+    [Fact]
+    public void Document_filter_with_no_allowed_documents_matches_no_row()
+    {
+        var dialect = new Dialect();
+        var transfers = TransferOperationQueryBuilder.Build(
+            Operation(TransferSourceOperation.TransfersIncoming, ExchangeSchemaFlavor.Exchange) with { AllowedDocumentNames = [] }, dialect).CommandText;
+        var entries = DailyEntriesQueryBuilder.Build(
+            Daily(ExchangeSchemaFlavor.Exchange, DailyEntrySourceVariant.StandardAccount) with { AllowedDocumentNames = [] }, dialect).CommandText;
+        foreach (var sql in new[] { transfers, entries })
+        {
+            Assert.Contains(" AND 1 = 0", sql);
+            Assert.DoesNotContain("IN ()", sql);
+        }
     }
 
     [Fact]
