@@ -12,6 +12,13 @@ namespace Cyrilia.WhatsApp.Infrastructure.Exchange;
 /// </summary>
 internal static class ExchangeCommand
 {
+    /// <summary>
+    /// The document filter for an allowed list of markers. An empty list matches no row, since
+    /// "IN ()" is not valid SQL.
+    /// </summary>
+    internal static string DocumentFilter(string column, IReadOnlyList<string> markers) =>
+        markers.Count == 0 ? " AND 1 = 0" : " AND " + column + " IN (" + string.Join(",", markers) + ")";
+
     internal static DbCommand Create(
         DbConnection connection,
         ISqlCommandDialect dialect,

@@ -93,8 +93,7 @@ internal static class DailyEntriesQueryBuilder
     {
         var p = CreateParameters(request, dialect, useDocumentIds: true);
         var documentClause = request.ScanAllDocuments ? string.Empty
-            : p.DocumentMarkers.Count == 0 ? " AND 1 = 0"
-            : " AND E.DocumentID IN (" + string.Join(",", p.DocumentMarkers) + ")";
+            : ExchangeCommand.DocumentFilter("E.DocumentID", p.DocumentMarkers);
         var text = $$"""
             SELECT TOP ({{p.Batch}})
                 entD.ID AS DetailId, E.Debited AS IsPosted,
@@ -149,8 +148,7 @@ internal static class DailyEntriesQueryBuilder
     {
         var p = CreateParameters(request, dialect, useDocumentIds: true);
         var documentClause = request.ScanAllDocuments ? string.Empty
-            : p.DocumentMarkers.Count == 0 ? " AND 1 = 0"
-            : " AND E.DocumentID IN (" + string.Join(",", p.DocumentMarkers) + ")";
+            : ExchangeCommand.DocumentFilter("E.DocumentID", p.DocumentMarkers);
         var text = $$"""
             SELECT TOP ({{p.Batch}})
                 entD.ID AS DetailId, E.Debited AS IsPosted,
@@ -207,8 +205,7 @@ internal static class DailyEntriesQueryBuilder
     {
         var p = CreateParameters(request, dialect, useDocumentIds: false);
         var documentClause = request.ScanAllDocuments ? string.Empty
-            : p.DocumentMarkers.Count == 0 ? " AND 1 = 0"
-            : " AND E.DocType IN (" + string.Join(",", p.DocumentMarkers) + ")";
+            : ExchangeCommand.DocumentFilter("E.DocType", p.DocumentMarkers);
         var text = $$"""
             SELECT TOP ({{p.Batch}})
                 entD.ID AS DetailId, E.Debited AS IsPosted,

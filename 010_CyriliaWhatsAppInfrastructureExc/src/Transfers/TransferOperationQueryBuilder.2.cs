@@ -190,9 +190,7 @@ ORDER BY D.ID ASC;
         // being called with needsDocuments false, which creates no document markers.
         var documents = request.ScanAllDocuments
             ? string.Empty
-            : p.DocumentMarkers.Count == 0
-                ? " AND 1 = 0"
-                : " AND E.DocType IN (" + string.Join(",", p.DocumentMarkers) + ")";
+            : ExchangeCommand.DocumentFilter("E.DocType", p.DocumentMarkers);
         // Commission and its currency are joined with INNER JOIN, so a transfer whose commission
         // currency has no tblCurrencies row is left out of the results.
         return new TransferOperationSql(
@@ -264,9 +262,7 @@ ORDER BY T.ID ASC;
         var currency = request.UseIncomingCurrencyInExchange ? "T.IncomingCurrencyID" : "T.TransferCurrencyID";
         var documents = request.ScanAllDocuments
             ? string.Empty
-            : p.DocumentMarkers.Count == 0
-                ? " AND 1 = 0"
-                : " AND E.DocType IN (" + string.Join(",", p.DocumentMarkers) + ")";
+            : ExchangeCommand.DocumentFilter("E.DocType", p.DocumentMarkers);
         // Transfers whose outgoing account is listed in tblNetPointsAccounts are excluded.
         // TargetId and TargetName come from the outgoing account.
         return new TransferOperationSql(
