@@ -105,6 +105,7 @@ public sealed class BelritraWhatsAppProvider : IWhatsAppProvider, IWhatsAppProvi
             return new ProviderSendResult(true, ProviderResultClass.Success, reference);
         }
         catch (ProviderAuthenticationRequiredException ex) { return new(false, ProviderResultClass.Unauthorized, null, "NO_TOKEN", ex.Message); }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return new(false, ProviderResultClass.TransientFailure, null, "TIMEOUT", "Provider request timed out."); }
         catch (HttpRequestException ex) { return new(false, ProviderResultClass.TransientFailure, null, ex.GetType().Name, "Provider HTTP request failed."); }
         catch (ArgumentException ex) { return new(false, ProviderResultClass.PermanentFailure, null, "INVALID_REQUEST", ex.Message); }

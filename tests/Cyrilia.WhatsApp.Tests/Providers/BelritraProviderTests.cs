@@ -113,6 +113,14 @@ public class BelritraProviderTests
     }
 
     [Fact]
+    public async Task Cancelled_send_is_passed_to_the_caller_instead_of_a_failure()
+    {
+        var provider = new BelritraWhatsAppProvider(new HttpClient(new StubHandler(HttpStatusCode.OK, "")), BelritraProviderOptions.Create("https://gateway.test"), new StubToken("tok"));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => provider.SendTextAsync("session-1", "967771234567@c.us", "hello", new CancellationToken(true)));
+    }
+
+    [Fact]
     public async Task Blank_session_is_refused_before_any_request()
     {
         var handler = new StubHandler(HttpStatusCode.OK, "");
