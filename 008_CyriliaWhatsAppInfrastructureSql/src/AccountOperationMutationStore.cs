@@ -100,7 +100,7 @@ internal sealed class AccountOperationMutationStore(ISqlCommandDialect dialect)
                 request.TargetAccountId.Value, cancellationToken).ConfigureAwait(false);
         }
 
-        if (request.Action != AccountOperationAction.Remove)
+        if (request.Action != AccountOperationAction.Copy)
         {
             // A tombstone is inactive; restore clears the tombstone but leaves
             // the row disabled and keeps the same identity.
