@@ -81,7 +81,7 @@ public static class DailyEntryTemplatePayloadMapper
         {
             ["document_type"] = Value("DocumentName", 120, true), ["document_number"] = Value("DocumentNumber", 64, true),
             ["document_date"] = businessDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            ["account_name"] = Value("AccountName", 200, true), ["movement_direction"] = "Movement",
+            ["account_name"] = Value("AccountName", 200, true), ["movement_direction"] = amount < 0 ? "عليكم" : "لكم",
             ["notification_title"] = "إشعار حركة", ["amount"] = Math.Abs(amount),
             ["currency_name"] = Value("CurrencyName", 64, true), ["description"] = Value("Notes", 4096, false)
         };

@@ -18,7 +18,8 @@ public static class DailyEntryTemplatePayloadMapper
             throw new ArgumentException("DailyEntry amount is outside the exact contract.");
         }
         var businessDate = row.GetProperty("BusinessDate").GetDateTime();
-        // Amount is stored unsigned, so the sign is not passed on; the direction text is fixed.
+        // The amount is passed unsigned; movement_direction carries its sign in the words of the
+        // text notice: a negative amount reads "عليكم" and any other "لكم".
         Dictionary<string, object?> values = new()
         {
             ["document_type"] = Text("DocumentName", 120, true),
@@ -26,7 +27,7 @@ public static class DailyEntryTemplatePayloadMapper
             ["document_date"] = businessDate.ToString("yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture),
             ["account_name"] = Text("AccountName", 200, true),
-            ["movement_direction"] = "Movement",
+            ["movement_direction"] = amount < 0 ? "عليكم" : "لكم",
             ["notification_title"] = "إشعار حركة",
             ["amount"] = Math.Abs(amount),
             ["currency_name"] = Text("CurrencyName", 64, true),

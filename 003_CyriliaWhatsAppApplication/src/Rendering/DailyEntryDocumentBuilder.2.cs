@@ -20,7 +20,7 @@ public static class DailyEntryDocumentBuilder
         var fields = new List<DocumentField>
         {
             new("نوع المستند", Text("document_type")), new("رقم المستند", Text("document_number")), new("التاريخ", Text("document_date")),
-            new("الحساب", Text("account_name")), new("رقم الحساب", Text("account_number")), new("المبلغ", Text("amount"), true), new("العملة", Text("currency_name")),
+            new("الحساب", Text("account_name")), new("رقم الحساب", Text("account_number")), new("المبلغ", Text("amount"), true), new("حالة المبلغ", Text("movement_direction")), new("العملة", Text("currency_name")),
             new("البيان", Text("description"))
         };
         // The branch row appears only when the payload carries the key, even if its value is

@@ -78,6 +78,7 @@ public static class DailyEntryDocumentBuilder
             new("الحساب", Text("account_name")),
             new("رقم الحساب", Text("account_number")),
             new("المبلغ", amount, Emphasize: true),
+            new("حالة المبلغ", Text("movement_direction")),
             new("العملة", Text("currency_name")),
             new("البيان", Text("description"))
         };

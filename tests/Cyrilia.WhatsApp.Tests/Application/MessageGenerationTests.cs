@@ -49,6 +49,18 @@ public class MessageGenerationTests
         Assert.Equal("image/png", draft.Attachment!.Document.Rendered.ContentType);
     }
 
+    [Fact]
+    public void Daily_entry_debit_keeps_its_direction_in_template_values_and_document()
+    {
+        string snapshot = JsonSerializer.Serialize(new { DailyEntry = Entry with { Amount = -250m } });
+
+        var values = DailyEntryTemplatePayloadMapper.Values(snapshot, false);
+        var document = DailyEntryDocumentBuilder.Build(snapshot, false, "Cyrilia");
+
+        Assert.Equal((250m, "عليكم"), ((decimal)values["amount"]!, (string)values["movement_direction"]!));
+        Assert.Contains(document.Sections[0].Fields, field => field.Value == "عليكم");
+    }
+
     private sealed class TransferStore(TransferGenerationDestination destination) : ITransferMessageStore
     {
         public List<TransferOutboundMessageDraft> Drafts { get; } = [];
