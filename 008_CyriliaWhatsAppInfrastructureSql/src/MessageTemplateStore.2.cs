@@ -183,21 +183,27 @@ END
         if(x.RowVersion is null||x.RowVersion.Length!=8)throw new ArgumentException("rowversion must be 8 bytes.");
         using var c=await factory.OpenAsync(ct).ConfigureAwait(false);using var cmd=c.CreateCommand();
         var vp=dialect.Marker("VersionId",0);var ep=dialect.Marker("Enabled",1);var pp=dialect.Marker("Priority",2);
-        var ip=dialect.Marker("Id",3);var rp=dialect.Marker("RowVer",4);
-        // Optimistic concurrency: the row updates only if its RowVer still equals the caller's.
-        // OUTPUT returns the new RowVer, so zero rows (a stale or missing id) reads as null and
+        var ip=dialect.Marker("Id",3);var rp=dialect.Marker("RowVer",4);var ep2=dialect.Marker("Enabled2",5);
+        // Optimistic concurrency: the row updates only if its RowVer still equals the caller's and,
+        // when it enables, no other enabled assignment has the same target. OUTPUT returns the new
+        // RowVer, so zero rows (a stale or missing id, or a second enabled one) reads as null and
         // maps to Conflict.
         cmd.CommandText=$$"""
 UPDATE dbo.TemplateAssignment
 SET MessageTemplateVersionId={{vp}},IsEnabled={{ep}},Priority={{pp}},UpdatedUtc=SYSUTCDATETIME()
 OUTPUT inserted.RowVer
-WHERE TemplateAssignmentId={{ip}} AND RowVer={{rp}};
+WHERE TemplateAssignmentId={{ip}} AND RowVer={{rp}}
+  AND ({{ep2}}=0 OR NOT EXISTS(SELECT 1 FROM dbo.TemplateAssignment other WITH(UPDLOCK,HOLDLOCK)
+    WHERE other.TemplateAssignmentId<>TemplateAssignment.TemplateAssignmentId AND other.IsEnabled=1 AND other.OperationCode=TemplateAssignment.OperationCode
+    AND ((other.NotificationAccountId=TemplateAssignment.NotificationAccountId) OR (other.NotificationAccountId IS NULL AND TemplateAssignment.NotificationAccountId IS NULL))
+    AND ((other.WhatsAppGroupId=TemplateAssignment.WhatsAppGroupId) OR (other.WhatsAppGroupId IS NULL AND TemplateAssignment.WhatsAppGroupId IS NULL))));
 """;
         dialect.AddParameter(cmd,"VersionId",0,DbType.Int64,x.MessageTemplateVersionId);
         dialect.AddParameter(cmd,"Enabled",1,DbType.Boolean,x.IsEnabled);
         dialect.AddParameter(cmd,"Priority",2,DbType.Int32,x.Priority);
         dialect.AddParameter(cmd,"Id",3,DbType.Int64,x.TemplateAssignmentId);
         dialect.AddParameter(cmd,"RowVer",4,DbType.Binary,x.RowVersion);
+        dialect.AddParameter(cmd,"Enabled2",5,DbType.Boolean,x.IsEnabled);
         object? raw=await cmd.ExecuteScalarAsync(ct);
         // The returned RowVer must be kept by the caller for the next switch. The old value will
         // no longer match.

@@ -140,12 +140,14 @@ public sealed class MessageTemplateStore:IMessageTemplateStore
         if(x.RowVersion is null||x.RowVersion.Length!=8)throw new ArgumentException("rowversion must be 8 bytes.");
         using var c=await _factory.OpenAsync(ct).ConfigureAwait(false);
         using var cmd=c.CreateCommand();
-        var pv=_dialect.Marker("VersionId",0);var pe=_dialect.Marker("Enabled",1);var pp=_dialect.Marker("Priority",2);var pi=_dialect.Marker("Id",3);var pr=_dialect.Marker("RowVer",4);
-        // The update only applies while RowVer still equals the caller's value, and OUTPUT returns
-        // the new RowVer. No row back means the assignment changed or does not exist; both are
-        // reported as a conflict.
-        cmd.CommandText=$"UPDATE dbo.TemplateAssignment\r\nSET MessageTemplateVersionId={pv},IsEnabled={pe},Priority={pp},UpdatedUtc=SYSUTCDATETIME()\r\nOUTPUT inserted.RowVer\r\nWHERE TemplateAssignmentId={pi} AND RowVer={pr};";
-        _dialect.AddParameter(cmd,"VersionId",0,DbType.Int64,x.MessageTemplateVersionId);_dialect.AddParameter(cmd,"Enabled",1,DbType.Boolean,x.IsEnabled);_dialect.AddParameter(cmd,"Priority",2,DbType.Int32,x.Priority);_dialect.AddParameter(cmd,"Id",3,DbType.Int64,x.TemplateAssignmentId);_dialect.AddParameter(cmd,"RowVer",4,DbType.Binary,x.RowVersion);
+        var pv=_dialect.Marker("VersionId",0);var pe=_dialect.Marker("Enabled",1);var pp=_dialect.Marker("Priority",2);var pi=_dialect.Marker("Id",3);var pr=_dialect.Marker("RowVer",4);var pe2=_dialect.Marker("Enabled2",5);
+        // The update only applies while RowVer still equals the caller's value and, when it
+        // enables, while no other enabled assignment has the same target (the rule that
+        // AssignVersionAsync enforces). OUTPUT returns the new RowVer. No row back means the
+        // assignment changed, does not exist or would be a second enabled one; all are reported as
+        // a conflict.
+        cmd.CommandText=$"UPDATE dbo.TemplateAssignment\r\nSET MessageTemplateVersionId={pv},IsEnabled={pe},Priority={pp},UpdatedUtc=SYSUTCDATETIME()\r\nOUTPUT inserted.RowVer\r\nWHERE TemplateAssignmentId={pi} AND RowVer={pr}\r\n  AND ({pe2}=0 OR NOT EXISTS(SELECT 1 FROM dbo.TemplateAssignment other WITH(UPDLOCK,HOLDLOCK)\r\n    WHERE other.TemplateAssignmentId<>TemplateAssignment.TemplateAssignmentId AND other.IsEnabled=1 AND other.OperationCode=TemplateAssignment.OperationCode\r\n    AND ((other.NotificationAccountId=TemplateAssignment.NotificationAccountId) OR (other.NotificationAccountId IS NULL AND TemplateAssignment.NotificationAccountId IS NULL))\r\n    AND ((other.WhatsAppGroupId=TemplateAssignment.WhatsAppGroupId) OR (other.WhatsAppGroupId IS NULL AND TemplateAssignment.WhatsAppGroupId IS NULL))));";
+        _dialect.AddParameter(cmd,"VersionId",0,DbType.Int64,x.MessageTemplateVersionId);_dialect.AddParameter(cmd,"Enabled",1,DbType.Boolean,x.IsEnabled);_dialect.AddParameter(cmd,"Priority",2,DbType.Int32,x.Priority);_dialect.AddParameter(cmd,"Id",3,DbType.Int64,x.TemplateAssignmentId);_dialect.AddParameter(cmd,"RowVer",4,DbType.Binary,x.RowVersion);_dialect.AddParameter(cmd,"Enabled2",5,DbType.Boolean,x.IsEnabled);
         var v=await cmd.ExecuteScalarAsync(ct);
         // Callers need the returned row version for their next switch.
         return v is null or DBNull?TemplateMutationResult.Conflict():new(true,false,x.TemplateAssignmentId,(byte[])v,null);
