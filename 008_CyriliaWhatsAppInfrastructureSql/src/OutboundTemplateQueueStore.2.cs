@@ -109,7 +109,7 @@ UPDATE dbo.DeliveryAttempt SET CompletedUtc=SYSUTCDATETIME(),ResultClass=@Result
   ProviderReferenceId=@Reference,ErrorCode=@Error WHERE OutboundMessageId=@Id AND CompletedUtc IS NULL;
 UPDATE dbo.OutboundMessage SET StateChangedUtc=CASE WHEN State<>@State THEN SYSUTCDATETIME() ELSE StateChangedUtc END,
   State=@State,LeaseOwner=NULL,LeaseToken=NULL,LeaseExpiresUtc=NULL WHERE OutboundMessageId=@Id;
-""", ("Phase", DbType.Byte, (byte)(success ? TemplateRequestPhase.Accepted : rejected ? TemplateRequestPhase.Completed : TemplateRequestPhase.Starting)),
+""", ("Phase", DbType.Byte, (byte)(success ? TemplateRequestPhase.Accepted : terminal ? TemplateRequestPhase.Completed : TemplateRequestPhase.Starting)),
 ("Request", DbType.Guid, submitted?.RequestId), ("Outgoing", DbType.Guid, submitted?.OutgoingMessageId),
 ("Preparation", DbType.String, TemplateDiagnosticCodes.Preparation(submitted?.PreparationStatus)), ("Delivery", DbType.Int32, submitted?.DeliveryStatus),
 ("Http", DbType.Int32, result.HttpStatusCode), ("Error", DbType.String, TemplateDiagnosticCodes.Safe(result.SafeErrorCode)),

@@ -77,7 +77,7 @@ INSERT dbo.DeliveryAttempt(OutboundMessageId,AttemptNo,StartedUtc)
     }
     /// <summary>
     /// Applies only to rows still in Phase Submitted under a live lease. The provider result then
-    /// sets Phase: 2 if accepted, 3 if definitively rejected, otherwise 1.
+    /// sets Phase: 2 if accepted, 3 if definitively rejected or refused with 401/403, otherwise 1.
     /// </summary>
     public async Task<bool> CompleteSubmissionAsync(ClaimedOutboundMessage message,TemplateSubmitResult result,CancellationToken cancellationToken){
         using DbConnection connection=await connectionFactory.OpenAsync(cancellationToken).ConfigureAwait(false);
@@ -98,8 +98,8 @@ INSERT dbo.DeliveryAttempt(OutboundMessageId,AttemptNo,StartedUtc)
         // number, e.g. stored FailureCount 2 gives attempt 3. The seconds are truncated when
         // passed to SQL, so 2.9 s becomes 2.
         TimeSpan delay=TemplatePollSchedule.Delay(accepted?0:failures+1,result.RetryAfter);
-        // A 401 or 403 that is not a definitive rejection sets State 10 but leaves Phase 1. The
-        // follow-up claim still picks it up, while Phase 3 rows are never claimed again.
+        // A definitive rejection or a 401 or 403 ends the message: State 10 with Phase 3, which
+        // the follow-up claim never takes again.
         bool failed=rejected||result.HttpStatusCode is 401 or 403;
         using DbCommand save=TemplateSql.Command(connection,transaction,commandDialect,"""
 UPDATE dbo.OutboundTemplateRequest SET Phase=@Phase,RequestId=@Request,OutgoingMessageId=@Outgoing,
@@ -111,7 +111,7 @@ UPDATE dbo.DeliveryAttempt SET CompletedUtc=SYSUTCDATETIME(),ResultClass=@Result
   ProviderReferenceId=@Reference,ErrorCode=@Error WHERE OutboundMessageId=@Id AND CompletedUtc IS NULL;
 UPDATE dbo.OutboundMessage SET StateChangedUtc=CASE WHEN State<>@State THEN SYSUTCDATETIME() ELSE StateChangedUtc END,
   State=@State,LeaseOwner=NULL,LeaseToken=NULL,LeaseExpiresUtc=NULL WHERE OutboundMessageId=@Id;
-""",("Phase",DbType.Byte,(byte)(accepted?2:rejected?3:1)),("Request",DbType.Guid,status?.RequestId),("Outgoing",DbType.Guid,status?.OutgoingMessageId),
+""",("Phase",DbType.Byte,(byte)(accepted?2:failed?3:1)),("Request",DbType.Guid,status?.RequestId),("Outgoing",DbType.Guid,status?.OutgoingMessageId),
 ("Preparation",DbType.String,TemplateDiagnosticCodes.Preparation(status?.PreparationStatus)),("Delivery",DbType.Int32,status?.DeliveryStatus),
 ("Http",DbType.Int32,result.HttpStatusCode),("Error",DbType.String,TemplateDiagnosticCodes.Safe(result.SafeErrorCode)),("Id",DbType.Int64,message.OutboundMessageId),
 ("Delay",DbType.Int32,(int)delay.TotalSeconds),("Result",DbType.Byte,accepted?(byte)8:rejected?(byte)2:(byte)7),
