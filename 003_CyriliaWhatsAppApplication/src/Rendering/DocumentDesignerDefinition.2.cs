@@ -27,10 +27,10 @@ public static class DocumentDesignerDefinitionCodec
     public static string Serialize(DocumentDesignerDefinition value)=>JsonSerializer.Serialize(value,JsonOptions);
     public static StructuredDocument Apply(DocumentDesignerDefinition design,StructuredDocument document,IReadOnlyDictionary<string,string> values)=>document with{Title=Expand(design.Title,values)??document.Title,Subtitle=Expand(design.Subtitle,values)??document.Subtitle,Footer=Expand(design.Footer,values)??document.Footer};
     /// <summary>
-    /// Footer height and cell padding are fixed at 54 and 12 and do not come from the stored
+    /// Margin and line spacing are fixed at 54 and 12 and do not come from the stored
     /// design.
     /// </summary>
-    public static DocumentRenderOptions Options(DocumentDesignerDefinition d)=>new(d.Format,d.PixelWidth,d.PixelHeight,d.FontFamily,d.TitleFontSize,d.HeadingFontSize,d.BodyFontSize,FooterHeight:54,CellPadding:12);
+    public static DocumentRenderOptions Options(DocumentDesignerDefinition d)=>new(d.Format,d.PixelWidth,d.PixelHeight,d.FontFamily,d.TitleFontSize,d.HeadingFontSize,d.BodyFontSize,Margin:54,LineSpacing:12);
     /// <summary>
     /// A blank or null field returns null, so Apply keeps the document's own text. A token with no
     /// entry in values stays as written, so "{AccountName}" passes through unchanged.
